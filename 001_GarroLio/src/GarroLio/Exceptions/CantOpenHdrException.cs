@@ -44,7 +44,10 @@ namespace GarroLio.Exceptions
             MinMax = 1,
             Histogram = 2,
             Matrix = 3,
-            Rendering = 4
+            Rendering = 4,
+            Reading = 5,
+            None = 6,
+            Remote = 7
         }
     }
 }

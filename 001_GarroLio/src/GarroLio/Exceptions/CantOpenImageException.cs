@@ -16,7 +16,8 @@ namespace GarroLio.Exceptions
             Reading = 3,
             PsdNotRgb = 4,
             TiffIsZip = 5,
-            UnsupportedDNG = 6
+            UnsupportedDNG = 6,
+            RawUnableToRead = 7
         }
 
         private string mainErroMessage = LocalText.TextMsgErrOpen;
