@@ -1333,7 +1333,7 @@ namespace AldeFen
 
 
                 //Process low-level Raw settings: CA and noise
-                if (( loadRAWWithoutGammaCorrection )  && ( RegistryAccess.RawCorrectCA || RegistryAccess.RawReduceNoise != DenoisingAlgoChoice2.None ))
+                if (( loadRAWWithoutGammaCorrection )  && ( RegistryAccess.RawCorrectCA || RegistryAccess.RawReduceNoise != ENoiseReductionType.None ))
                     InteropPM.adjustImageLevels(RegistryAccess.NumberOfProcessorsToUse, Width, Height, SamplesPerPixel, 1, 1, 
                         RowStride, RowStride, BitsPerSample, BitsPerSample, 1, 0, 100, 2.2f, 100, 
                         ImageBuffer, ImageBuffer);
@@ -1346,14 +1346,14 @@ namespace AldeFen
                     this.ReduceCA(16);
                 }
 
-                if (RegistryAccess.RawReduceNoise != DenoisingAlgoChoice2.None)
+                if (RegistryAccess.RawReduceNoise != ENoiseReductionType.None)
                 {
                     if (this.progNotifier != null)
                         progNotifier.SetProgress(LocalText.TextTxtReduceNoise, 0, 1);
                     this.ReduceNoise2( RegistryAccess.RawReduceNoiseStrenth/100f);
                 }
 
-                if (( loadRAWWithoutGammaCorrection )  && ( RegistryAccess.RawCorrectCA || RegistryAccess.RawReduceNoise != DenoisingAlgoChoice2.None ))
+                if (( loadRAWWithoutGammaCorrection )  && ( RegistryAccess.RawCorrectCA || RegistryAccess.RawReduceNoise != ENoiseReductionType.None ))
                     InteropPM.adjustImageLevels(RegistryAccess.NumberOfProcessorsToUse, Width, Height, SamplesPerPixel, 1, 1, 
                         RowStride, RowStride, BitsPerSample, BitsPerSample, 1, 0, 100, 1/2.2f, 100, 
                         ImageBuffer, ImageBuffer);

@@ -611,9 +611,9 @@ namespace Quarevel.Controls
 					// With doTile the edges and centre repeat their slice instead of stretching
 					// it. i % 3 and j % 3 equal i and j here.
 					if (doTile && ((i % 3 == 1) || (j % 3 == 1)))
-						g.DrawImage(TilePattern(images[ii], outRect.Size), outRect, srcRect, GraphicsUnit.Pixel);
+						DrawSlice(g, TilePattern(images[ii], outRect.Size), outRect, srcRect);
 					else
-						g.DrawImage(images[ii], outRect, srcRect, GraphicsUnit.Pixel);				
+						DrawSlice(g, images[ii], outRect, srcRect);				
 
 					xw += width;
 				}
@@ -625,6 +625,20 @@ namespace Quarevel.Controls
             sizeH[ctrlSize] = bm;
 			return bm;		
 	
+        }
+
+        static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// libgdiplus (Mono) draws a slice unstretched when only one of its sides changes size; a
+        /// thousandth of a pixel more on the destination makes it scale both ways.
+        /// </summary>
+        static void DrawSlice(Graphics g, Bitmap slice, Rectangle outRect, Rectangle srcRect)
+        {
+            if (isMono && (outRect.Width == srcRect.Width) != (outRect.Height == srcRect.Height))
+                g.DrawImage(slice, new RectangleF(outRect.X, outRect.Y, outRect.Width + 0.001f, outRect.Height + 0.001f), srcRect, GraphicsUnit.Pixel);
+            else
+                g.DrawImage(slice, outRect, srcRect, GraphicsUnit.Pixel);
         }
 
         /// <summary>

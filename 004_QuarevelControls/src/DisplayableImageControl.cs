@@ -595,6 +595,51 @@ namespace Quarevel.Controls
         [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(byte* pDest, byte* pSrc, int length);
 
+        /// <summary>
+        /// Mono has neither gdi32 StretchDIBits nor msvfw32 DrawDib; there OnPaint draws the same
+        /// 24-bit DIB in pixelBuf through DrawDibBufferManaged instead.
+        /// </summary>
+        static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// Draws src of the bufWidth x bufHeight 24-bit DIB in pixelBuf into dest, stretching like
+        /// StretchDIBits. src counts rows from the top of the picture; bottomUp tells that the
+        /// buffer stores the last row first, as a DIB with positive height does. The pixels are
+        /// copied into a 32-bit bitmap first, since libgdiplus cannot draw a 24-bit bitmap made
+        /// over outside memory.
+        /// </summary>
+        void DrawDibBufferManaged(Graphics g, Rectangle dest, Rectangle src, int bufWidth, int bufHeight, bool bottomUp)
+        {
+            src.Intersect(new Rectangle(0, 0, bufWidth, bufHeight));
+            if (src.Width <= 0 || src.Height <= 0)
+                return;
+            using (var bmp = new Bitmap(src.Width, src.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            {
+                var data = bmp.LockBits(new Rectangle(0, 0, src.Width, src.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                try
+                {
+                    for (int y = 0; y < src.Height; y++)
+                    {
+                        int row = bottomUp ? bufHeight - 1 - (src.Y + y) : src.Y + y;
+                        byte* from = (byte*)pixelBuf.Address + (long)row * pixelBufRowStride + src.X * 3;
+                        byte* to = (byte*)data.Scan0 + (long)y * data.Stride;
+                        for (int x = 0; x < src.Width; x++, from += 3, to += 4)
+                        {
+                            to[0] = from[0];
+                            to[1] = from[1];
+                            to[2] = from[2];
+                            to[3] = 255;
+                        }
+                    }
+                }
+                finally
+                {
+                    bmp.UnlockBits(data);
+                }
+                g.DrawImage(bmp, dest);
+            }
+        }
+
 		#region Coordinate Conversion
 		/// <summary>
 		/// Converts a point in the source coordinate-space (pixel) into one in the displayed coordinate
@@ -1010,8 +1055,8 @@ namespace Quarevel.Controls
 		/// <param name="factor">The zoom factor to set</param>
 		public void ZoomTo (float factor)
 		{
-			// The current factor is divided by the argument: at factor 2, ZoomTo(4) gives 0.5.
-			ZoomFactor = this.factor / factor;
+			// The current factor is multiplied by the argument: at factor 2, ZoomTo(4) gives 8.
+			ZoomFactor = this.factor * factor;
 		}
 
 		public void SetZoomAndImagePosition(float factor, int x, int y)
@@ -1537,8 +1582,9 @@ namespace Quarevel.Controls
 					if (this.DrawingMode != EDrawingMode.Standard)
 					{
 						var graphics = g;
-                        var hdc = graphics.GetHdc();
+                        var hdc = isMono ? IntPtr.Zero : graphics.GetHdc();
 
+                        if (isMono) DrawDibBufferManaged(graphics, new Rectangle(drawingRect.Left + leftStart, drawingRect.Top + topStart, qWidth, qHeight), new Rectangle(srcX, srcY, srcWidth, srcHeight), photoImage.Width, photoImage.Height, true); else
                         try
                         {
                             if (DrawingMode == EDrawingMode.DrawDIB)
@@ -1811,8 +1857,9 @@ namespace Quarevel.Controls
 				{
 
 					var graphics = g;
-					var hdc = graphics.GetHdc();
+					var hdc = isMono ? IntPtr.Zero : graphics.GetHdc();
 
+					if (isMono) DrawDibBufferManaged(graphics, new Rectangle(drawingRect.Left + screenImageOffsetLeft, drawingRect.Top + screenImageOffsetTop, drawingRect.Width, drawingRect.Height), new Rectangle(0, 0, drawingRect.Width, drawingRect.Height), maxWidth, maxHeight, false); else
 					try
 					{
 							const int rasterOp = SRCCOPY;

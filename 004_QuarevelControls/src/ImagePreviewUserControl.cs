@@ -126,7 +126,7 @@ namespace Quarevel.Controls
 
                         // Only raw and PNG thumbnails are turned here. Flip 6 turns 90 degrees and
                         // Flip 5 turns 270.
-                        if (img.IsRaw || img.ImageFormat == Misc.EImageFormatType.ePNG)
+                        if (img.IsRaw || img.ImageFormat == GarroLio.EImageFormatType.ePNG)
                         {
 
                             if (img.Flip == 5 || img.Flip == 6)
@@ -250,7 +250,7 @@ namespace Quarevel.Controls
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.Resources.ComponentResourceManager resources = new ComponentResourceManager(typeof(ImagePreviewUserControl));
+			System.ComponentModel.ComponentResourceManager resources = new ComponentResourceManager(typeof(ImagePreviewUserControl));
             this.imgPreview = new PictureBox();
 			this.chkShowPreview = new CheckBox();
 			this.lblResolution = new Label();

@@ -94,12 +94,12 @@ namespace Quarevel.Controls
             DropDownItemHeight = ItemHeight;
             scaledItemHeight = ItemHeight;
 
+            DropDownStyle = ComboBoxStyle.DropDownList;
 			SetStyle( ControlStyles.SupportsTransparentBackColor, true );
 			BackColor = Color.Transparent;
             
             this.Font = new Font( "Tahoma", 9, GraphicsUnit.Point );
 
-            DropDownStyle = ComboBoxStyle.DropDownList;
             ItemsCanBeChecked = true;
         }
 

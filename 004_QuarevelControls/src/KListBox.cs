@@ -60,7 +60,7 @@ namespace Quarevel.Controls
 		private Bitmap GetFittingIcon(Bitmap icon)
 		{
 			Size iconSize = icon.Size;
-			int height = GetItemHeight(0);
+			int height = ItemHeight;
 
 			float heightRatio = (float)height / (float)iconSize.Height;
 

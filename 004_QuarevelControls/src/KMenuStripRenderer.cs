@@ -160,6 +160,7 @@ namespace Quarevel.Controls
         {
             if (!e.Item.IsOnDropDown)
             {
+                SliceImages();
                 // The x-offset of renderer text
                 int xoff = 4;
 
@@ -216,6 +217,12 @@ namespace Quarevel.Controls
                 if (e.Item.Enabled)
                     e.Item.ForeColor = QuarevelConstants.ColorForeDark;
             }
+        }
+
+        // Mono paints top-level menu items through the button background.
+        protected override void OnRenderButtonBackground(ToolStripItemRenderEventArgs e)
+        {
+            if (e.Item is ToolStripMenuItem) OnRenderMenuItemBackground(e); else base.OnRenderButtonBackground(e);
         }
 
         private void RenderMainItem(ToolStripItemRenderEventArgs e)

@@ -516,6 +516,9 @@ namespace Quarevel.Controls
 			this.cursorPixInc = (float)this.trailWidth  / (float)valueRange;
 
 			CalcCursorRectangle();
+			// Runs on every paint: the edit box is made once.
+			if( txtVal != null )
+				return;
 
 			txtVal = new KTextSliderControl( this );
 			txtVal.Font = ( textFont );

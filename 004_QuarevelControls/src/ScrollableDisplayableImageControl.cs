@@ -490,8 +490,8 @@ namespace Quarevel.Controls
             base.OnMouseMove(e);
             if (this.dragging)
             {
-                int newX = this.scrollHorizontal.Value - (e.X - this.dragPoint.X);
-                int newY = this.scrollVertical.Value - (e.Y - this.dragPoint.Y);
+                int newX = this.dragImageX - (e.X - this.dragPoint.X);
+                int newY = this.dragImageY - (e.Y - this.dragPoint.Y);
                 this.HandleDragging(newX, newY);
             }
         }

@@ -20,17 +20,18 @@ namespace GarroLio
 	}
 
 	/// <summary>Exposure-fusion types. 10 and above are methods of several files; 12 is the
-	/// single-file exposure fusion.</summary>
+	/// single-file exposure fusion. The settings-file names (ExposureFusion, Exposure, Average) are
+	/// those of the three types that have settings files (Adjusted, Intensive, Realistic), whose
+	/// defaults they share in InteropWrapper.GetDefaultXmpParams; the plain averaging is another type.</summary>
 	public enum EBlendingType : int
 	{
 		Fusion = 10, Adjust = 10, Adjusted = 10, ExposureFusion = 10, EBT_COLORBLENDING_NORMAL = 10,
-		Intensive = 11, EB_COLORBLENDING_INTENSIVE = 11,
+		Intensive = 11, EB_COLORBLENDING_INTENSIVE = 11, Exposure = 11,
 		FusionAuto = 12, EB_COLORBLENDING_AUTO = 12,
-		Average = 13, EBT_COLORBLENDING_AVERAGING = 13,
+		EBT_COLORBLENDING_AVERAGING = 13,
 		TwoImages = 14, EBT_COLORBLENDING_2IMAGES = 14,
-		Realistic = 15, FusionRealistic = 15, EB_DEFAULT = 15,
-		Exposure = 16,
-		Contrast = 17
+		Realistic = 15, FusionRealistic = 15, EB_DEFAULT = 15, Average = 15,
+		Contrast = 16
 	}
 
 	/// <summary>Kind of document: 0 is a floating point HDR, above 0 an 8 or 16-bit image.</summary>

@@ -61,14 +61,12 @@ namespace GarroLio
 					return "Exposure Fusion Intensive";
 				case (int)EBlendingType.FusionAuto:
 					return "Exposure Fusion Auto";
-				case (int)EBlendingType.Average:
+				case (int)EBlendingType.EBT_COLORBLENDING_AVERAGING:
 					return "Average";
 				case (int)EBlendingType.TwoImages:
 					return "Two Images";
 				case (int)EBlendingType.Realistic:
 					return "Fusion Realistic";
-				case (int)EBlendingType.Exposure:
-					return "Exposure";
 				case (int)EBlendingType.Contrast:
 					return "Contrast";
 				default:
@@ -128,14 +126,12 @@ namespace GarroLio
 					return "FusionIntensive";
 				case EBlendingType.FusionAuto:
 					return "FusionAuto";
-				case EBlendingType.Average:
+				case EBlendingType.EBT_COLORBLENDING_AVERAGING:
 					return "Average";
 				case EBlendingType.TwoImages:
 					return "TwoImages";
 				case EBlendingType.Realistic:
 					return "FusionRealistic";
-				case EBlendingType.Exposure:
-					return "FusionExposure";
 				case EBlendingType.Contrast:
 					return "FusionContrast";
 				default:

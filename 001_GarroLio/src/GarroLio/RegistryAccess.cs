@@ -801,7 +801,7 @@ namespace GarroLio
             get
             {
                 string path = mainsAssembly.Location;
-                string part = path.Substring(0, path.LastIndexOf("\\") + 1);
+                string part = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 return part;
             }
         }

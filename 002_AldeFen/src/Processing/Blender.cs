@@ -347,11 +347,11 @@ namespace AldeFen.Processing
 
                         // If adding the suffix returns null, FileName is left unchanged.
                         if (restOfPath != null)
-                            imageOut.FileName = imageOut.FilePath + restOfPath;
+                            imageOut.FileName = FileUtils.GetFilePath(this.InputPhoto.FileName, true) + restOfPath;
                     }
                     else
                     {
-                        imageOut.FileName = imageOut.FilePath + this.GetSetOutputFileName();
+                        imageOut.FileName = FileUtils.GetFilePath(this.InputPhoto.FileName, true) + this.GetSetOutputFileName();
                     }
 
                     this.OutputPhoto = imageOut;

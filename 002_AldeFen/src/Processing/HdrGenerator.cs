@@ -69,7 +69,7 @@ namespace AldeFen.Processing {
 		public int CurveTypeInt { get { return GetPropertyInt("CurveType"); } set { this["CurveType"] = value; } }
 
 		public EGhostingType GhostingType { get { return (EGhostingType)GetPropertyInt("Ghosting"); } set { this["Ghosting"] = (int)value; } }
-		public float GhostingStrength { get { return GetPropertyFloat("GhostingStrength"); } set { this["GhostingStrength"] = value; } }
+		public float GhostingStrength { get { return this["GhostingStrength"] is int ? GetPropertyInt("GhostingStrength") : GetPropertyFloat("GhostingStrength"); } set { this["GhostingStrength"] = value; } }
 		public int GhostingBasePhotoIndex { get { return GetPropertyInt("GhostingBasePhotoIndex"); } set { this["GhostingBasePhotoIndex"] = value; } }
 
 		public int ColorTemperature { get { return GetPropertyInt("ColorTemperature"); } set { this["ColorTemperature"] = value; } }
@@ -285,6 +285,7 @@ namespace AldeFen.Processing {
 
 			MiscUtils.TraceMsg("({0}) Setting delta", Name);
 			MiscUtils.TraceMsg("({0}) Setting curve", Name);
+			SetCurve();
 			float[] mmm = new float[3];
 			progress = 0;
 			ProgressMeter.SetProgress (LocalText.TextTxtCombiHdr, progress, NumSteps);
@@ -455,7 +456,7 @@ namespace AldeFen.Processing {
 								"About to call pm_hdr_merge for blending: k={0}, w={1}, h={2}, spp={3}, bps={4}",
 								NbImages, w, h, spp, bpsIn
 							);
-							status = InteropPM.pm_hdr_merge(HandleCallBack, 0, NbImages, w, h, spp, bpsIn, 0, unghostedPixRatios, -1.0f, deltaT, imagesBuffer, mmm, imagesBufferFull, cntExpo * sizePhoto);
+							status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, mmm, imagesBufferFull, cntExpo * sizePhoto);
 							MiscUtils.TraceMsg("pm_hdr_merge returned: {0}", status);
 							unghostedPixRatios = null;
 							GC.Collect();
@@ -548,7 +549,7 @@ namespace AldeFen.Processing {
 					MiscUtils.TraceMsg("({0}) About to merge to HDR", Name);
 					float[] unghostedPixRatios = new float[1 << bpsIn];
 					try {
-						status = InteropPM.pm_hdr_merge(HandleCallBack, 0, NbImages, w, h, spp, bpsIn, 0, unghostedPixRatios, -1.0f, deltaT, imagesBuffer, mmm, resImage, 0);
+						status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, mmm, resImage, 0);
 					} catch(OutOfMemoryException oome) {
 						string msg = LocalText.TextMsgOutOfMemory;
 						if (NbImages > 3) msg += "\n\n" + String.Format(LocalText.TextMsgOutOfMemoryTooManyPhotos, NbImages);
@@ -623,18 +624,19 @@ namespace AldeFen.Processing {
 
 
 				string s = GetSetOutputFileName ();
-				if (s != null) output.FileName = output.FilePath + s;
+				if (s != null) output.FileName = FileUtils.GetFilePath(fileName, true) + s;
 				MiscUtils.TraceMsg("({0}) Photo '{1}' created", Name, output.FileName);
 				OutputPhoto = output;
 
 				MiscUtils.TraceMsg("({0}) Done processing photo", Name);
 			} catch (System.OutOfMemoryException oome) {
 				MiscUtils.TraceMsg("({0}) Done processing photo", Name);
-				// Memory errors are passed on to the caller. The next handler only traces other
-				// exceptions.
+				// Memory errors are passed on to the caller. The next handler traces other
+				// exceptions and passes them on too.
 				throw oome;
 			} catch (Exception ex) {
 				MiscUtils.TraceMsg("({0}) Done processing photo", Name);
+				throw;
 			} finally {
 				// resImage is always freed, and output keeps only its own reference from
 				// GetNewRef.

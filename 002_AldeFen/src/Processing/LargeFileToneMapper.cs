@@ -75,7 +75,7 @@ namespace AldeFen.Processing
                     if( ex is ProcessException )
                     {
                         ProcessException phEx = ex as ProcessException;
-                        if (phEx.ReturnCode == EProcessReturnCodes.ReturnCode_OutOfMemory)
+                        if (phEx.ReturnCode == EReturnCode.OutOfMemory)
                         {
                             OutOfMemoryException memEx = new OutOfMemoryException(LocalText.TextMsgOutOfMemCombine, phEx);
                             throw (memEx);

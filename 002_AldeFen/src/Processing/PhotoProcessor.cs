@@ -6,12 +6,13 @@ using System.Threading;
 using Quarevel.Utils;
 using GarroLio;
 using GarroLio.Exceptions;
-using GarroLio.QuarevelCallbacks;
+using static GarroLio.QuarevelCallbacks;
 
 using AldeFen.Processing.Settings;
 
 namespace AldeFen.Processing
 {
+    using Utils = Quarevel.Utils;
     public abstract class PhotoProcessor : IDisposable, IProcess
     {
         #region Members

@@ -338,10 +338,10 @@ namespace AldeFen.Processing
                 if (allocation < allocMin)
                     allocation = allocMin;
 
-                nint[] memRetBuffer = new nint[1];
+                IntPtr[] memRetBuffer = new IntPtr[1];
                 // Extra memory the native optimizer asks for is added to the output allocation.
                 // When retCode is 0 or less, nothing is added.
-                retCode = InteropPM.mem4contrast_optimizer(Misc.RegistryAccess.NumberOfProcessorsToUse, dim_param, memRetBuffer);
+                retCode = InteropPM.mem4contrast_optimizer(RegistryAccess.NumberOfProcessorsToUse, dim_param, memRetBuffer);
                 if (retCode > 0)
                     memForCCORetBuffer = (long)(System.IntPtr)memRetBuffer[0];
 
@@ -628,7 +628,7 @@ namespace AldeFen.Processing
 
                 stt = DateTime.Now;
 
-                nint[] memRetBuffer = new nint[1];
+                IntPtr[] memRetBuffer = new IntPtr[1];
 
                 #region Memory Calc Start
 

@@ -166,9 +166,9 @@ namespace Quarevel.Controls.Blending {
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(IntensiveSlidersControl));
 			this.pnlMain = new System.Windows.Forms.Panel();
-			this.sldRadius = new GarroLio.KSlider();
-			this.sldColorSaturation = new GarroLio.KSlider();
-			this.sldStrength = new GarroLio.KSlider();
+			this.sldRadius = new Quarevel.Controls.KSlider();
+			this.sldColorSaturation = new Quarevel.Controls.KSlider();
+			this.sldStrength = new Quarevel.Controls.KSlider();
 			this.pnlMain.SuspendLayout();
 			this.SuspendLayout();
 			// 

@@ -243,13 +243,13 @@ namespace Quarevel.Controls.Blending {
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(RealisticSlidersControl));
 			this.pnlMain = new System.Windows.Forms.Panel();
-			this.sldMidtone = new GarroLio.KSlider();
-			this.sldShadows = new GarroLio.KSlider();
-			this.sldHighlights = new GarroLio.KSlider();
-			this.sldSharpness = new GarroLio.KSlider();
-			this.sldStrength = new GarroLio.KSlider();
-			this.sldColorSaturation = new GarroLio.KSlider();
-			this.chkImage360 = new GarroLio.KCheckBox();
+			this.sldMidtone = new Quarevel.Controls.KSlider();
+			this.sldShadows = new Quarevel.Controls.KSlider();
+			this.sldHighlights = new Quarevel.Controls.KSlider();
+			this.sldSharpness = new Quarevel.Controls.KSlider();
+			this.sldStrength = new Quarevel.Controls.KSlider();
+			this.sldColorSaturation = new Quarevel.Controls.KSlider();
+			this.chkImage360 = new Quarevel.Controls.KCheckBox();
 			this.pnlMain.SuspendLayout();
 			this.SuspendLayout();
 			// 
@@ -282,7 +282,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldMidtone.ShowScale = false;
 			this.sldMidtone.ShowText = true;
 			this.sldMidtone.ShowValueAsFloat = false;
-			this.sldMidtone.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldMidtone.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldMidtone.SmallValue = 0.1F;
 			this.sldMidtone.TextHeight = 15;
 			// 
@@ -302,7 +302,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldShadows.ShowScale = false;
 			this.sldShadows.ShowText = true;
 			this.sldShadows.ShowValueAsFloat = false;
-			this.sldShadows.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldShadows.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldShadows.SmallValue = 0.1F;
 			this.sldShadows.TextHeight = 15;
 			// 
@@ -322,7 +322,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldHighlights.ShowScale = false;
 			this.sldHighlights.ShowText = true;
 			this.sldHighlights.ShowValueAsFloat = false;
-			this.sldHighlights.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldHighlights.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldHighlights.SmallValue = 0.1F;
 			this.sldHighlights.TextHeight = 15;
 			// 
@@ -342,7 +342,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldSharpness.ShowScale = false;
 			this.sldSharpness.ShowText = true;
 			this.sldSharpness.ShowValueAsFloat = false;
-			this.sldSharpness.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldSharpness.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldSharpness.SmallValue = 0.1F;
 			this.sldSharpness.TextHeight = 15;
 			// 
@@ -362,7 +362,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldStrength.ShowScale = false;
 			this.sldStrength.ShowText = true;
 			this.sldStrength.ShowValueAsFloat = false;
-			this.sldStrength.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldStrength.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldStrength.SmallValue = 0.1F;
 			this.sldStrength.TextHeight = 15;
 			// 
@@ -382,7 +382,7 @@ namespace Quarevel.Controls.Blending {
 			this.sldColorSaturation.ShowScale = false;
 			this.sldColorSaturation.ShowText = true;
 			this.sldColorSaturation.ShowValueAsFloat = false;
-			this.sldColorSaturation.SliderSize = GarroLio.KSlider.ESliderSize.Normal;
+			this.sldColorSaturation.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
 			this.sldColorSaturation.SmallValue = 0.1F;
 			this.sldColorSaturation.TextHeight = 15;
 			// 

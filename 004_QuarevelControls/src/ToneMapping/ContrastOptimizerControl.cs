@@ -247,19 +247,19 @@ namespace Quarevel.Controls.ToneMapping
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ContrastOptimizerControl));
-            this.panelHistogramTC = new Quarevel.Controls.ToneMapping.RoundedPanel();
-            this.histogramControlTC = new Quarevel.Controls.ToneMapping.HistogramControl();
+            this.panelHistogramTC = new Quarevel.Controls.RoundedPanel();
+            this.histogramControlTC = new Quarevel.Controls.HistogramControl();
             this.panelTabTC = new System.Windows.Forms.Panel();
-            this.chkIsPano360 = new Quarevel.Controls.ToneMapping.KCheckBox();
-            this.sldColorSaturation = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldContrast = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldColorTemperature = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldBlackClip = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldWhiteClip = new Quarevel.Controls.ToneMapping.KSlider();
+            this.chkIsPano360 = new Quarevel.Controls.KCheckBox();
+            this.sldColorSaturation = new Quarevel.Controls.KSlider();
+            this.sldContrast = new Quarevel.Controls.KSlider();
+            this.sldColorTemperature = new Quarevel.Controls.KSlider();
+            this.sldBlackClip = new Quarevel.Controls.KSlider();
+            this.sldWhiteClip = new Quarevel.Controls.KSlider();
             this.panelMainTC = new System.Windows.Forms.Panel();
-            this.sldLightingEffect = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldStrength = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldToneCompression = new Quarevel.Controls.ToneMapping.KSlider();
+            this.sldLightingEffect = new Quarevel.Controls.KSlider();
+            this.sldStrength = new Quarevel.Controls.KSlider();
+            this.sldToneCompression = new Quarevel.Controls.KSlider();
             this.panelHistogramTC.SuspendLayout();
             this.panelTabTC.SuspendLayout();
             this.panelMainTC.SuspendLayout();
@@ -321,7 +321,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldColorSaturation.ShowScale = false;
             this.sldColorSaturation.ShowText = true;
             this.sldColorSaturation.ShowValueAsFloat = false;
-            this.sldColorSaturation.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldColorSaturation.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldColorSaturation.SmallValue = 0.1F;
             this.sldColorSaturation.TextHeight = 12;
             // 
@@ -341,7 +341,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldContrast.ShowScale = false;
             this.sldContrast.ShowText = true;
             this.sldContrast.ShowValueAsFloat = false;
-            this.sldContrast.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldContrast.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldContrast.SmallValue = 0.1F;
             this.sldContrast.TextHeight = 12;
             // 
@@ -361,7 +361,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldColorTemperature.ShowScale = false;
             this.sldColorTemperature.ShowText = true;
             this.sldColorTemperature.ShowValueAsFloat = false;
-            this.sldColorTemperature.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldColorTemperature.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldColorTemperature.SmallValue = 0.1F;
             this.sldColorTemperature.TextHeight = 12;
             // 
@@ -381,7 +381,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldBlackClip.ShowScale = false;
             this.sldBlackClip.ShowText = true;
             this.sldBlackClip.ShowValueAsFloat = false;
-            this.sldBlackClip.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldBlackClip.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldBlackClip.SmallValue = 1F;
             this.sldBlackClip.TextHeight = 12;
             // 
@@ -401,7 +401,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldWhiteClip.ShowScale = false;
             this.sldWhiteClip.ShowText = true;
             this.sldWhiteClip.ShowValueAsFloat = false;
-            this.sldWhiteClip.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldWhiteClip.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldWhiteClip.SmallValue = 1F;
             this.sldWhiteClip.TextHeight = 12;
             // 
@@ -430,7 +430,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldLightingEffect.ShowScale = false;
             this.sldLightingEffect.ShowText = true;
             this.sldLightingEffect.ShowValueAsFloat = false;
-            this.sldLightingEffect.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldLightingEffect.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldLightingEffect.SmallValue = 1F;
             this.sldLightingEffect.TextHeight = 12;
             // 
@@ -450,7 +450,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldStrength.ShowScale = false;
             this.sldStrength.ShowText = true;
             this.sldStrength.ShowValueAsFloat = false;
-            this.sldStrength.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldStrength.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldStrength.SmallValue = 1F;
             this.sldStrength.TextHeight = 12;
             // 
@@ -470,7 +470,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldToneCompression.ShowScale = false;
             this.sldToneCompression.ShowText = true;
             this.sldToneCompression.ShowValueAsFloat = false;
-            this.sldToneCompression.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldToneCompression.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldToneCompression.SmallValue = 0.1F;
             this.sldToneCompression.TextHeight = 12;
             // 

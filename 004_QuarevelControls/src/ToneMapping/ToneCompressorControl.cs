@@ -39,6 +39,7 @@ namespace Quarevel.Controls.ToneMapping
                     ((XmpSettings)this.settings).SetSticky();
                 else
                     ((XmpSettings)this.settings).SetDefault();
+                this.SetSliderValues();
 
                 this.sldBrightnessTC.SliderValueChanged += new KSlider.SliderValueHandler(this.SlidersValueChanged);
                 this.sldTonalRangeTC.SliderValueChanged += new KSlider.SliderValueHandler(this.SlidersValueChanged);
@@ -116,7 +117,7 @@ namespace Quarevel.Controls.ToneMapping
         public override void SetToolTips()
         {
             ToolTip tp = ToolTipInstance; 
-            tp.SetToolTip(this.sldTemperatureTC, Misc.LocalText.TooltipSldColorTemp);
+            tp.SetToolTip(this.sldTemperatureTC, GarroLio.LocalText.TooltipSldColorTemp);
             tp.SetToolTip(this.sldSaturationTC, LocalText.TextHelpToneCompressorSaturation);
             tp.SetToolTip(this.sldWhitePointTC, LocalText.TextToolTipAdjustWhiteClip);
             tp.SetToolTip(this.sldBlackPointTC, LocalText.TextToolTipAdjustBlackClip);
@@ -194,17 +195,17 @@ namespace Quarevel.Controls.ToneMapping
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ToneCompressorControl));
-            this.panelHistogramTC = new Quarevel.Controls.ToneMapping.RoundedPanel();
-            this.histogramControlTC = new Quarevel.Controls.ToneMapping.HistogramControl();
+            this.panelHistogramTC = new Quarevel.Controls.RoundedPanel();
+            this.histogramControlTC = new Quarevel.Controls.HistogramControl();
             this.panelTabTC = new System.Windows.Forms.Panel();
-            this.sldSaturationTC = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldTemperatureTC = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldBlackPointTC = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldWhitePointTC = new Quarevel.Controls.ToneMapping.KSlider();
+            this.sldSaturationTC = new Quarevel.Controls.KSlider();
+            this.sldTemperatureTC = new Quarevel.Controls.KSlider();
+            this.sldBlackPointTC = new Quarevel.Controls.KSlider();
+            this.sldWhitePointTC = new Quarevel.Controls.KSlider();
             this.panelMainTC = new System.Windows.Forms.Panel();
-            this.sldBrightnessTC = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldTonalRangeTC = new Quarevel.Controls.ToneMapping.KSlider();
-            this.sldContrastTC = new Quarevel.Controls.ToneMapping.KSlider();
+            this.sldBrightnessTC = new Quarevel.Controls.KSlider();
+            this.sldTonalRangeTC = new Quarevel.Controls.KSlider();
+            this.sldContrastTC = new Quarevel.Controls.KSlider();
             this.panelHistogramTC.SuspendLayout();
             this.panelTabTC.SuspendLayout();
             this.panelMainTC.SuspendLayout();
@@ -256,7 +257,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldSaturationTC.ShowScale = false;
             this.sldSaturationTC.ShowText = true;
             this.sldSaturationTC.ShowValueAsFloat = false;
-            this.sldSaturationTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldSaturationTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldSaturationTC.SmallValue = 0.1F;
             this.sldSaturationTC.TextHeight = 12;
             // 
@@ -276,7 +277,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldTemperatureTC.ShowScale = false;
             this.sldTemperatureTC.ShowText = true;
             this.sldTemperatureTC.ShowValueAsFloat = false;
-            this.sldTemperatureTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldTemperatureTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldTemperatureTC.SmallValue = 0.1F;
             this.sldTemperatureTC.TextHeight = 12;
             // 
@@ -296,7 +297,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldBlackPointTC.ShowScale = false;
             this.sldBlackPointTC.ShowText = true;
             this.sldBlackPointTC.ShowValueAsFloat = false;
-            this.sldBlackPointTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldBlackPointTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldBlackPointTC.SmallValue = 1F;
             this.sldBlackPointTC.TextHeight = 12;
             // 
@@ -316,7 +317,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldWhitePointTC.ShowScale = false;
             this.sldWhitePointTC.ShowText = true;
             this.sldWhitePointTC.ShowValueAsFloat = false;
-            this.sldWhitePointTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldWhitePointTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldWhitePointTC.SmallValue = 1F;
             this.sldWhitePointTC.TextHeight = 12;
             // 
@@ -345,7 +346,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldBrightnessTC.ShowScale = false;
             this.sldBrightnessTC.ShowText = true;
             this.sldBrightnessTC.ShowValueAsFloat = false;
-            this.sldBrightnessTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldBrightnessTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldBrightnessTC.SmallValue = 0.1F;
             this.sldBrightnessTC.TextHeight = 12;
             // 
@@ -365,7 +366,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldTonalRangeTC.ShowScale = false;
             this.sldTonalRangeTC.ShowText = true;
             this.sldTonalRangeTC.ShowValueAsFloat = false;
-            this.sldTonalRangeTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldTonalRangeTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldTonalRangeTC.SmallValue = 0.1F;
             this.sldTonalRangeTC.TextHeight = 12;
             // 
@@ -385,7 +386,7 @@ namespace Quarevel.Controls.ToneMapping
             this.sldContrastTC.ShowScale = false;
             this.sldContrastTC.ShowText = true;
             this.sldContrastTC.ShowValueAsFloat = false;
-            this.sldContrastTC.SliderSize = Quarevel.Controls.ToneMapping.KSlider.ESliderSize.Normal;
+            this.sldContrastTC.SliderSize = Quarevel.Controls.KSlider.ESliderSize.Normal;
             this.sldContrastTC.SmallValue = 0.1F;
             this.sldContrastTC.TextHeight = 12;
             // 

@@ -161,7 +161,7 @@ namespace Quarevel.Controls.ToneMapping
 			// histogramDE
 			// 
 			this.histogramControlDE.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(230)), ((System.Byte)(230)), ((System.Byte)(230)));
-			this.histogramControlDE.Border = System.Windows.Forms.BorderStyle.None;
+			this.histogramControlDE.Border = Quarevel.Controls.EHistogramBorder.NoBorder;
 			this.histogramControlDE.BorderColor = System.Drawing.Color.Yellow;
 			this.histogramControlDE.ImageSize = new System.Drawing.Size(0, 0);
 			this.histogramControlDE.ImageValues = null;

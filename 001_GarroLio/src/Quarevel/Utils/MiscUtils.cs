@@ -18,7 +18,13 @@ namespace Quarevel.Utils
 
 		public static void TraceMsg(string format, params object[] args)
 		{
-			if (!TracingEnabled) return;
+			TraceMsg(false, format, args);
+		}
+
+		/// <summary>Traces the message; with always set, even when tracing is off.</summary>
+		public static void TraceMsg(bool always, string format, params object[] args)
+		{
+			if (!TracingEnabled && !always) return;
 			Trace.WriteLine(args == null || args.Length == 0 ? format : string.Format(format, args));
 		}
 
@@ -31,6 +37,12 @@ namespace Quarevel.Utils
 		{
 			if (TracingEnabled)
 				TraceMsg("{0}: managed {1:#,0} bytes, working set {2:#,0} bytes", where, GC.GetTotalMemory(false), Environment.WorkingSet);
+		}
+
+		/// <summary>Traces the memory in use beside the kilobytes that the caller expects to need.</summary>
+		public static void TraceMemory(string where, long expectedKB)
+		{
+			TraceMemory(string.Format("{0} (expects {1:#,0} KB)", where, expectedKB));
 		}
 
 		public static void TraceMemoryDump(bool full, string title)
@@ -80,6 +92,13 @@ namespace Quarevel.Utils
 			for (int i = start; i < end; i++)
 				sb.Append(i > start ? ", " : "").Append(arr.GetValue(i));
 			return sb.Append("]").ToString();
+		}
+
+		public static string DumpArrayRange(PBuffer buffer, int start, int count)
+		{
+			byte[] bytes = new byte[Math.Max(0, Math.Min(count, buffer.FullLength - start))];
+			for (int i = 0; i < bytes.Length; i++) bytes[i] = buffer.GetByte(start + i);
+			return DumpArray(bytes);
 		}
 
 		/// <summary>The text of a zero-terminated array of 8-bit characters.</summary>

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 using AldeFen.Processing.Settings;
 using GarroLio;
-using GarroLio.QuarevelEvents;
+using static GarroLio.QuarevelEvents;
 using Quarevel.Utils;
 
 namespace AldeFen.Processing.Batch

@@ -195,10 +195,10 @@ namespace AldeFen.Processing.Settings
     public enum EFusionAdjustBuiltinPreset
     {
       FusionAdjusted,
-      Surreal2,
-      MonochromeNatural,
-      Painterly5,
-      Soft4,
+      Surreal2, GrungeFusion = Surreal2,
+      MonochromeNatural, Original = MonochromeNatural,
+      Painterly5, Vibrancy = Painterly5,
+      Soft4, Neutral = Soft4,
     }
 
     public static readonly string[] BuiltinPresetFilesAdjustShortList = { "FusionAdjusted.xmp"};
@@ -211,7 +211,7 @@ namespace AldeFen.Processing.Settings
     public static readonly string[] BuiltinPresetFilesRealistic = { "Interior2.xmp" };
     public enum EFusionRealisticBuiltinPreset
     {
-      Interior2,
+      Interior2, Interior = Interior2,
     }
         
     /// <summary>

@@ -22,13 +22,13 @@ namespace AldeFen.Processing.Settings
 		/// </summary>
 		public enum EDetailsEnhancerBuiltinPreset : int
 		{
-			Natural,
+			Default,
 			SoftDE,
-			Soft2,
-			Soft3,
-			SmoothSkies,
-			SmoothSkies2,
-			SmoothSkies3,
+			Soft2, Natural = Soft2,
+			Soft3, Natural2 = Soft3,
+			SmoothSkies, ThreeD = SmoothSkies,
+			SmoothSkies2, Natural3 = SmoothSkies2,
+			SmoothSkies3, Exterior = SmoothSkies3,
 			Painterly,
 			Painterly2,
 			Painterly3,
@@ -36,28 +36,28 @@ namespace AldeFen.Processing.Settings
 			Surreal,
 			Grunge,
 			Grunge2,
-			Creative,
+			Creative, Creative1 = Creative,
 			Creative2, 
 			Creative3,
 			Enhanced,
-			BlackAndWhite,
-			BlackAndWhite2,
-			MonochromeArtistic
+			BlackAndWhite, Exterior2 = BlackAndWhite,
+			BlackAndWhite2, BlackAndWhite1 = BlackAndWhite2,
+			MonochromeArtistic, BlackAndWhite4 = MonochromeArtistic
 		}
 
 		public enum EContrastOptimizerBuiltinPreset : int
 		{
-			Soft,
+			Soft, Interior = Soft,
 			Vibrant,
-			Enhanced2,
-			Interior3,
-			BlackAndWhite3
+			Enhanced2, Natural = Enhanced2,
+			Interior3, Architectural = Interior3,
+			BlackAndWhite3, BlackAndWhite2 = BlackAndWhite3
 		}
 
 		public enum EToneCompressorBuiltinPreset : int
 		{
-			Deep,
-			MonochromePhotographic
+			Deep, Natural = Deep,
+			MonochromePhotographic, BlackAndWhite3 = MonochromePhotographic
 		}
 		#endregion
 
@@ -498,6 +498,7 @@ namespace AldeFen.Processing.Settings
 						ColorSaturation = tmParams[13];
 						break;
 					}
+					case EToneMappingMethod.ContrastOptimizer:
 					case EToneMappingMethod.LocalAdaptation:
 					{
 						Strength = tmParams[0];
@@ -571,7 +572,7 @@ namespace AldeFen.Processing.Settings
 					return true;
 				return false;
 			}
-			else if (tmOtherSettings.Method == EToneMappingMethod.LocalAdaptation)
+			else if (tmOtherSettings.Method == EToneMappingMethod.LocalAdaptation || tmOtherSettings.Method == EToneMappingMethod.ContrastOptimizer)
 			{
 				if (tmOtherSettings.Strength == Strength && 
 					tmOtherSettings.Compression == Compression &&
@@ -752,6 +753,7 @@ namespace AldeFen.Processing.Settings
 					tmParams[2] = Contrast;
 					tmParams[13] = ColorSaturation;
 					break;
+				case EToneMappingMethod.ContrastOptimizer:
 				case EToneMappingMethod.LocalAdaptation:
 					tmParams[0] = Strength;
 					tmParams[1] = Compression;

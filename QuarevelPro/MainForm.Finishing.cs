@@ -1,0 +1,361 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using AldeFen;
+using AldeFen.Processing;
+using AldeFen.Processing.Settings;
+using GarroLio;
+using Quarevel.Controls;
+
+namespace QuarevelPro
+{
+	/// <summary>
+	/// Process > Finishing Touch, Image > Crop and Unwrap Mirror Ball, and View > Exposure and zoom steps.
+	/// </summary>
+	public partial class MainForm
+	{
+		/// <summary>Crop ratios offered, height over width; 1 leaves the box free (CropController).</summary>
+		private static readonly string[] cropRatioNames = { "&Free", "&3:2", "&4:3", "&16:9", "&2:3", "3:&4" };
+		private static readonly float[] cropRatios = { 1f, 2f / 3, 3f / 4, 9f / 16, 3f / 2, 4f / 3 };
+
+		private PostProcessSettings finishingSettings;
+		private CropController crop;
+		/// <summary>The image the crop controller was last used on; another image gets a new controller.</summary>
+		private PhotoImage cropShown;
+		private float cropRatio = 1f;
+		/// <summary>Whether the image could be dragged before crop mode took the mouse.</summary>
+		private bool dragging;
+		private ToolStripMenuItem cropItem, applyCropItem, undoCropItem, exposureUpItem, exposureDownItem, exposureResetItem;
+		private ToolStripMenuItem[] cropRatioItems;
+
+		private void AddFinishingMenus()
+		{
+			// The image is moved by dragging it, except while a crop box is dragged.
+			imageView.AllowDragging = true;
+
+			ToolStripMenuItem process = TopMenu("&Process");
+			process.DropDownItems.Add("&Finishing Touch...", null, delegate { FinishingTouch(); });
+
+			ToolStripMenuItem image = TopMenu("&Image");
+			cropItem = new ToolStripMenuItem("&Crop", null, delegate { ToggleCropMode(); });
+			ToolStripMenuItem ratio = new ToolStripMenuItem("Crop &Ratio");
+			cropRatioItems = new ToolStripMenuItem[cropRatios.Length];
+			for (int i = 0; i < cropRatios.Length; i++)
+			{
+				float r = cropRatios[i];
+				cropRatioItems[i] = new ToolStripMenuItem(cropRatioNames[i], null, delegate { SetCropRatio(r); });
+				cropRatioItems[i].Checked = i == 0;
+			}
+			ratio.DropDownItems.AddRange(cropRatioItems);
+			applyCropItem = new ToolStripMenuItem("&Apply Crop", null, delegate { ApplyCrop(); });
+			undoCropItem = new ToolStripMenuItem("&Undo Crop", null, delegate { UndoCrop(); });
+			ToolStripMenuItem unwrap = new ToolStripMenuItem("Unwrap &Mirror Ball");
+			unwrap.DropDownItems.Add("&Linear", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Linear); });
+			unwrap.DropDownItems.Add("&Cubic", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Cubic); });
+			image.DropDownItems.AddRange(new ToolStripItem[] { cropItem, ratio, applyCropItem, undoCropItem, new ToolStripSeparator(), unwrap });
+			image.DropDownOpening += delegate
+			{
+				bool shown = imageView.Photo != null;
+				// A crop box belongs to the image it was started on.
+				if (cropShown != imageView.Photo)
+					LeaveCropMode();
+				cropItem.Enabled = shown;
+				applyCropItem.Enabled = crop != null && crop.CanCrop;
+				undoCropItem.Enabled = crop != null && crop.UndoPossible && cropShown == imageView.Photo;
+				unwrap.Enabled = shown;
+			};
+
+			ToolStripMenuItem view = TopMenu("&View");
+			exposureUpItem = new ToolStripMenuItem("Exposure &Up", null, delegate { imageView.ExposureUp(); ShowExposure(); });
+			exposureDownItem = new ToolStripMenuItem("Exposure &Down", null, delegate { imageView.ExposureDown(); ShowExposure(); });
+			exposureResetItem = new ToolStripMenuItem("&Reset Exposure", null, delegate { imageView.ExposureLevel = 1f; ShowExposure(); });
+			ToolStripMenuItem zoomIn = new ToolStripMenuItem("Zoom &In x2", null, delegate { imageView.ZoomTo(2f); });
+			ToolStripMenuItem zoomOut = new ToolStripMenuItem("Zoom &Out x1/2", null, delegate { imageView.ZoomTo(0.5f); });
+			view.DropDownItems.AddRange(new ToolStripItem[] { exposureUpItem, exposureDownItem, exposureResetItem, new ToolStripSeparator(), zoomIn, zoomOut });
+			view.DropDownOpening += delegate
+			{
+				// The exposure is that of an HDR image: 32 bits a sample.
+				bool hdr = imageView.Photo != null && imageView.Photo.BitsPerSample == 32;
+				exposureUpItem.Enabled = exposureDownItem.Enabled = exposureResetItem.Enabled = hdr;
+				zoomIn.Enabled = zoomOut.Enabled = imageView.Photo != null;
+			};
+		}
+
+		/// <summary>Names the view's exposure in the toolbar: each step up halves the level the view draws with.</summary>
+		private void ShowExposure()
+		{
+			string text = status.Text;
+			int at = text.IndexOf("  exposure ");
+			if (at >= 0)
+				text = text.Substring(0, at);
+			double ev = -Math.Log(imageView.ExposureLevel, 2);
+			status.Text = text + string.Format("  exposure {0}{1:0.#} EV", ev > 0 ? "+" : "", ev);
+		}
+
+		#region Finishing touch
+		private void FinishingTouch()
+		{
+			PhotoImage photo = imageView.Photo;
+			if (photo == null) return;
+			if (finishingSettings == null)
+			{
+				finishingSettings = new PostProcessSettings();
+				finishingSettings.SetDefault();
+			}
+			using (FinishingTouchDialog dialog = new FinishingTouchDialog(finishingSettings))
+			{
+				if (dialog.ShowDialog(this) != DialogResult.OK) return;
+				finishingSettings = dialog.Settings;
+			}
+			PostProcessor processor = new PostProcessor();
+			processor.CurrentSettings = (PostProcessSettings)finishingSettings.GetCopy();
+			processor.CurrentSettings.Lut16 = FinishingCurve(finishingSettings);
+			processor.InputPhoto = photo;
+			// The shown image is changed in place and stays the view's; its buffer is already loaded.
+			processor.DisposeInput = false;
+			processor.DisposeOutput = false;
+			processor.LoadImagesRequired = false;
+			StartJob(processor, "Applying the finishing touch...", photo);
+		}
+
+		/// <summary>
+		/// The 16-bit curve of the settings' Contrast, Darks, Brightness and Shadows (-100..100), through the engine's
+		/// contrast curve: Contrast undoes its contrast reduction, Darks sets the darkest and Brightness the brightest
+		/// histogram position, Shadows the gamma brightening. Null when all are 0.
+		/// </summary>
+		public static ushort[] FinishingCurve(PostProcessSettings settings)
+		{
+			if (settings.Contrast == 0 && settings.Darks == 0 && settings.Brightness == 0 && settings.Shadows == 0)
+				return null;
+			float[] factors = { -settings.Contrast / 100f, settings.Darks / 100f, settings.Brightness / 100f, settings.Shadows / 100f };
+			int[] lut = new int[0x10000];
+			InteropPM.get_contrast_lut(factors, lut);
+			ushort[] lut16 = new ushort[0x10000];
+			for (int i = 0; i < lut.Length; i++)
+				lut16[i] = (ushort)lut[i];
+			return lut16;
+		}
+		#endregion
+
+		#region Mirror ball
+		private void UnwrapMirrorBall(EInterpolationMethod method)
+		{
+			PhotoImage photo = imageView.Photo;
+			if (photo == null) return;
+			LeaveCropMode();
+			MirrorBallUnwrapper unwrapper = new MirrorBallUnwrapper(method);
+			unwrapper.InputPhoto = photo;
+			unwrapper.DisposeInput = false;
+			unwrapper.DisposeOutput = false;
+			// The unwrapper swaps the image's size and buffer on its thread: the view lets go of the image meanwhile,
+			// keeping it alive by a reference of its own.
+			photo.GetNewRef();
+			imageView.SetPhotoImage(null);
+			StartJob(unwrapper, "Unwrapping the mirror ball...", photo);
+		}
+		#endregion
+
+		/// <summary>
+		/// Runs a processor on its own thread; when it is done the image is shown again, or the error told.
+		/// </summary>
+		private void StartJob(PhotoProcessor processor, string text, PhotoImage photo)
+		{
+			menu.Enabled = false;
+			UseWaitCursor = true;
+			status.Text = text;
+			processor.StartProcess(delegate(IProcess process, EProcessDoneState state)
+			{
+				BeginInvoke((MethodInvoker)delegate
+				{
+					menu.Enabled = true;
+					UseWaitCursor = false;
+					Exception error = processor.LastException;
+					processor.Dispose();
+					ShowImage(photo);
+					if (state == EProcessDoneState.EXCEPTION && error != null)
+						ShowError(error, photo.FileName);
+				});
+			});
+		}
+
+		#region Crop
+		private CropController Crop
+		{
+			get
+			{
+				if (crop == null || cropShown != imageView.Photo)
+				{
+					crop = new CropController(imageView);
+					crop.SetRatio(cropRatio);
+					cropShown = imageView.Photo;
+				}
+				return crop;
+			}
+		}
+
+		private void ToggleCropMode()
+		{
+			if (cropItem.Checked)
+			{
+				LeaveCropMode();
+				return;
+			}
+			if (imageView.Photo == null) return;
+			Crop.StartCropMode();
+			dragging = imageView.AllowDragging;
+			imageView.AllowDragging = false;
+			cropItem.Checked = true;
+			status.Text = "Drag a rectangle on the image, then Image > Apply Crop";
+		}
+
+		private void LeaveCropMode()
+		{
+			if (!cropItem.Checked) return;
+			crop.StopCropMode();
+			imageView.AllowDragging = dragging;
+			cropItem.Checked = false;
+		}
+
+		private void SetCropRatio(float ratio)
+		{
+			cropRatio = ratio;
+			for (int i = 0; i < cropRatios.Length; i++)
+				cropRatioItems[i].Checked = cropRatios[i] == ratio;
+			if (crop != null)
+				crop.SetRatio(ratio);
+		}
+
+		private void ApplyCrop()
+		{
+			PhotoImage photo = imageView.Photo;
+			try
+			{
+				crop.DoCrop(photo, true);
+			}
+			catch (Exception e)
+			{
+				ShowError(e, photo.FileName);
+			}
+			LeaveCropMode();
+			cropShown = imageView.Photo;
+			ShowImage(imageView.Photo);
+		}
+
+		private void UndoCrop()
+		{
+			LeaveCropMode();
+			PhotoImage cropped = imageView.Photo;
+			crop.UndoCrop();
+			cropShown = imageView.Photo;
+			int index = images.IndexOf(cropped);
+			if (index >= 0)
+				images[index] = imageView.Photo;
+			imageView.Photo.FileName = cropped.FileName;
+			ShowImage(imageView.Photo);
+		}
+		#endregion
+	}
+
+	/// <summary>The settings of the finishing touch, as PostProcessSettings holds them.</summary>
+	public class FinishingTouchDialog : Form
+	{
+		private readonly PostProcessSettings settings;
+		private readonly NumericUpDown amount, radius, threshold;
+		private readonly NumericUpDown[] colours = new NumericUpDown[8];
+		private readonly NumericUpDown contrast, brightness, darks, shadows;
+		private static readonly string[] colourNames = { "Red", "Orange", "Yellow", "Green", "Aqua", "Blue", "Purple", "Magenta" };
+
+		public FinishingTouchDialog(PostProcessSettings current)
+		{
+			settings = (PostProcessSettings)current.GetCopy();
+			Text = "Finishing Touch";
+			FormBorderStyle = FormBorderStyle.FixedDialog;
+			MaximizeBox = MinimizeBox = false;
+			StartPosition = FormStartPosition.CenterParent;
+			ClientSize = new Size(520, 330);
+
+			int y = 12;
+			Heading("Sharpening", 12, y);
+			amount = Field("Amount", 12, y += 22, 0, 500, 0, (decimal)settings.SharpenAmount);
+			radius = Field("Radius", 12, y += 28, 0.1m, 10, 1, (decimal)settings.SharpenRadius);
+			threshold = Field("Threshold", 12, y += 28, 0, 255, 0, (decimal)settings.SharpenThreshold);
+			y += 40;
+			Heading("Tone curve", 12, y);
+			contrast = Field("Contrast", 12, y += 22, -100, 100, 0, settings.Contrast);
+			brightness = Field("Brightness", 12, y += 28, -100, 100, 0, settings.Brightness);
+			darks = Field("Darks", 12, y += 28, -100, 100, 0, settings.Darks);
+			shadows = Field("Shadows", 12, y += 28, -100, 100, 0, settings.Shadows);
+
+			y = 12;
+			Heading("Saturation by colour", 270, y);
+			y += 22;
+			int[] values = { settings.Red, settings.Orange, settings.Yellow, settings.Green, settings.Aqua, settings.Blue, settings.Purple, settings.Magenta };
+			for (int i = 0; i < colours.Length; i++, y += 28)
+				colours[i] = Field(colourNames[i], 270, y, -100, 100, 0, values[i]);
+
+			Button ok = new Button();
+			ok.Text = "OK";
+			ok.DialogResult = DialogResult.OK;
+			ok.Bounds = new Rectangle(ClientSize.Width - 180, ClientSize.Height - 36, 80, 26);
+			Button cancel = new Button();
+			cancel.Text = "Cancel";
+			cancel.DialogResult = DialogResult.Cancel;
+			cancel.Bounds = new Rectangle(ClientSize.Width - 92, ClientSize.Height - 36, 80, 26);
+			Controls.Add(ok);
+			Controls.Add(cancel);
+			AcceptButton = ok;
+			CancelButton = cancel;
+		}
+
+		/// <summary>The settings as the dialog leaves them.</summary>
+		public PostProcessSettings Settings
+		{
+			get
+			{
+				settings.SharpenAmount = (float)amount.Value;
+				settings.SharpenRadius = (float)radius.Value;
+				settings.SharpenThreshold = (float)threshold.Value;
+				settings.Contrast = (int)contrast.Value;
+				settings.Brightness = (int)brightness.Value;
+				settings.Darks = (int)darks.Value;
+				settings.Shadows = (int)shadows.Value;
+				settings.Red = (int)colours[0].Value;
+				settings.Orange = (int)colours[1].Value;
+				settings.Yellow = (int)colours[2].Value;
+				settings.Green = (int)colours[3].Value;
+				settings.Aqua = (int)colours[4].Value;
+				settings.Blue = (int)colours[5].Value;
+				settings.Purple = (int)colours[6].Value;
+				settings.Magenta = (int)colours[7].Value;
+				return settings;
+			}
+		}
+
+		private void Heading(string text, int x, int y)
+		{
+			Label label = new Label();
+			label.Text = text;
+			label.Font = new Font(Font, FontStyle.Bold);
+			label.Bounds = new Rectangle(x, y, 230, 18);
+			Controls.Add(label);
+		}
+
+		private NumericUpDown Field(string text, int x, int y, decimal min, decimal max, int decimals, decimal value)
+		{
+			Label label = new Label();
+			label.Text = text;
+			label.Bounds = new Rectangle(x, y + 3, 110, 18);
+			NumericUpDown field = new NumericUpDown();
+			field.Minimum = min;
+			field.Maximum = max;
+			field.DecimalPlaces = decimals;
+			field.Increment = decimals > 0 ? 0.1m : 1;
+			field.Value = Math.Max(min, Math.Min(max, value));
+			field.Bounds = new Rectangle(x + 115, y, 100, 22);
+			field.Name = text;
+			Controls.Add(label);
+			Controls.Add(field);
+			return field;
+		}
+	}
+}

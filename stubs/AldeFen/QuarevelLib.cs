@@ -1,0 +1,98 @@
+// Stand-in for the native image engine's library side (QuarevelLib), which cannot be had here.
+// Row strides and buffer sizes, and what an image file tells about itself (ImageHeaderReader),
+// work; colour profiles and binary metadata are not in the stand-in yet.
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+using GarroLio;
+
+namespace AldeFen
+{
+	public static class QuarevelLib
+	{
+		/// <summary>
+		/// Samples in one row of an image as the engine lays it out in memory (bytes at 8 bits per
+		/// sample; callers multiply by the bytes per sample): width * spp, rounded up to a multiple
+		/// of 4 as the rows of a Windows DIB are.
+		/// </summary>
+		public static int CalcRowStride(int width, int spp)
+		{
+			long samples = (long)width * spp;
+			if (samples <= 0)
+			{
+				return 0;
+			}
+			return (int)((samples + 3) / 4 * 4);
+		}
+
+		/// <summary>
+		/// Bytes of an image buffer. A batch buffer holds rows of width * spp samples with no
+		/// padding; any other holds rows of rowStride samples. nBytes is the bytes per sample.
+		/// </summary>
+		public static long GetImageBufferSize(bool isBatch, int width, int height, int rowStride, int spp, int nBytes)
+		{
+			long rowSamples = isBatch ? (long)width * spp : rowStride;
+			return rowSamples * height * nBytes;
+		}
+
+		/// <summary>As the six-argument form, with the row stride of CalcRowStride.</summary>
+		public static long GetImageBufferSize(bool isBatch, int width, int height, int spp, int nBytes)
+		{
+			return GetImageBufferSize(isBatch, width, height, CalcRowStride(width, spp), spp, nBytes);
+		}
+
+		/// <summary>
+		/// What the file tells about the image when read as the given format (see ImageInfo), or
+		/// null when the file is not there, cannot be read, or is not of that format. Camera raw
+		/// files are read only when built like TIFF. PhotoImage turns null into an unknown format.
+		/// </summary>
+		public static ImageInfo GetImageFileInfo(string fileName, EImageFormatType format)
+		{
+			if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
+			{
+				return null;
+			}
+			try
+			{
+				using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+				{
+					ImageHeaderReader reader = new ImageHeaderReader(fs);
+					if (!reader.Read(format))
+					{
+						return null;
+					}
+					return reader.ToImageInfo(format);
+				}
+			}
+			catch (IOException)
+			{
+				return null;
+			}
+			catch (UnauthorizedAccessException)
+			{
+				return null;
+			}
+		}
+
+		public static byte[] GetColorProfileBuffer(EColorProfile colorProfile)
+		{
+			throw new NotSupportedException("GetColorProfileBuffer: not in the engine stand-in yet");
+		}
+
+		public static byte[] GetBinaryMetadata(int[] exif, int[] gps, int orientation)
+		{
+			throw new NotSupportedException("GetBinaryMetadata: not in the engine stand-in yet");
+		}
+
+		/// <summary>
+		/// The name of the colour profile the system assigns to the screen, null when it assigns
+		/// none. This platform tells the stand-in of no display profile, so the answer is null for
+		/// every screen, and images are drawn without a display profile.
+		/// </summary>
+		public static string GetDefaultDisplayProfileName(Screen screen)
+		{
+			return null;
+		}
+	}
+}

@@ -1,0 +1,261 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using AldeFen;
+using AldeFen.Processing;
+using AldeFen.Processing.Settings;
+using GarroLio;
+using GarroLio.Exceptions;
+using QuarevelPro;
+using Xunit;
+
+namespace Quarevel.Tests.AldeFen
+{
+	[Collection("Registry and memory")]
+	public class HdrGeneratorTests : IDisposable
+	{
+		private const int Width = 64, Height = 48;
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "hdr_tests_" + Guid.NewGuid().ToString("N"));
+
+		public HdrGeneratorTests()
+		{
+			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
+			Directory.CreateDirectory(folder);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
+		/// <summary>
+		/// Radiance of the scene: 0.01 on the left rising to 3 on the right (300 times brighter), with soft spots
+		/// (brighter by up to half) here and there.
+		/// </summary>
+		private static double Scene(double x, double y)
+		{
+			double spots = 0;
+			for (int k = 0; k < 6; k++)
+			{
+				double sx = (k * 23) % Width, sy = (k * 17) % Height, r = 3 + k % 3;
+				spots += Math.Exp(-((x - sx) * (x - sx) + (y - sy) * (y - sy)) / (2 * r * r));
+			}
+			return 0.01 * Math.Pow(300, x / (Width - 1)) * (1 + 0.5 * Math.Min(1, spots));
+		}
+
+		private static byte Srgb(double linear)
+		{
+			linear = Math.Min(1, Math.Max(0, linear));
+			double v = linear <= 0.0031308 ? 12.92 * linear : 1.055 * Math.Pow(linear, 1 / 2.4) - 0.055;
+			return (byte)Math.Round(v * 255);
+		}
+
+		/// <summary>
+		/// Writes a JPEG of the scene seen with that exposure (the scene shifted by dx, dy), of the given size, with EXIF
+		/// exposure time 1/timeDenominator s, f-number and ISO (no EXIF when timeDenominator is 0).
+		/// </summary>
+		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height)
+		{
+			string path = Path.Combine(folder, name + ".jpg");
+			byte[] jpeg;
+			using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+			{
+				for (int y = 0; y < height; y++)
+					for (int x = 0; x < width; x++)
+					{
+						byte v = Srgb(Scene(x + dx, y + dy) * exposure);
+						bitmap.SetPixel(x, y, Color.FromArgb(v, v, v));
+					}
+				ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
+				EncoderParameters quality = new EncoderParameters(1);
+				quality.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 98L);
+				using (MemoryStream stream = new MemoryStream())
+				{
+					bitmap.Save(stream, codec, quality);
+					jpeg = stream.ToArray();
+				}
+			}
+			using (FileStream file = File.Create(path))
+			{
+				file.Write(jpeg, 0, 2);
+				if (timeDenominator > 0)
+				{
+					byte[] exif = Exif(timeDenominator, fNumber, iso);
+					file.Write(new byte[] { 0xFF, 0xE1, (byte)((exif.Length + 2) >> 8), (byte)(exif.Length + 2) }, 0, 4);
+					file.Write(exif, 0, exif.Length);
+				}
+				file.Write(jpeg, 2, jpeg.Length - 2);
+			}
+			return path;
+		}
+
+		/// <summary>An EXIF block (little-endian TIFF) with ExposureTime, FNumber and ISOSpeedRatings.</summary>
+		private static byte[] Exif(int timeDenominator, int fNumber, int iso)
+		{
+			MemoryStream s = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(s);
+			w.Write(new byte[] { (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'I', (byte)'I', 42, 0 });
+			w.Write(8);
+			w.Write((short)1); w.Write((ushort)0x8769); w.Write((short)4); w.Write(1); w.Write(26); w.Write(0);
+			w.Write((short)3);
+			w.Write((ushort)0x829A); w.Write((short)5); w.Write(1); w.Write(68);
+			w.Write((ushort)0x829D); w.Write((short)5); w.Write(1); w.Write(76);
+			w.Write((ushort)0x8827); w.Write((short)3); w.Write(1); w.Write(iso);
+			w.Write(0);
+			w.Write(1); w.Write(timeDenominator);
+			w.Write(fNumber); w.Write(1);
+			return s.ToArray();
+		}
+
+		private static PhotoImage[] Open(params string[] files)
+		{
+			return Array.ConvertAll(files, f => new PhotoImage(f));
+		}
+
+		/// <summary>The green radiance of pixel (x, y) of an RGBE image.</summary>
+		private static double Radiance(PhotoImage hdr, int x, int y)
+		{
+			long p = ((long)y * hdr.Width + x) * 4;
+			int e = hdr.ImageBuffer.GetByte(p + 3);
+			return e == 0 ? 0 : (hdr.ImageBuffer.GetByte(p + 1) + 0.5) * Math.Pow(2, e - 136);
+		}
+
+		[Fact]
+		public void ThreeJpegExposuresMergeToAnHdrThatKeepsTheDarkAndBrightDetail()
+		{
+			PhotoImage[] photos = Open(
+				Exposure("shot_1", 0.25, 400, 8, 100),
+				Exposure("shot_2", 1, 100, 8, 100),
+				Exposure("shot_3", 4, 25, 8, 100));
+			HdrSettings settings = MainForm.ReadHdrSettings();
+			settings.AlignmentType = EAlignmentType.Translation;
+			PhotoImage hdr;
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+			{
+				Assert.True(generator.ExecuteProcess());
+				hdr = generator.OutputPhoto;
+			}
+			Assert.Equal(Path.Combine(folder, "shot_1_2_3"), hdr.FileName);
+			string saved = Path.Combine(folder, "merged.hdr");
+			MainForm.SaveAs(hdr, saved, Array.FindIndex(QuarevelConstants.GetSaveFilter(32), f => f.Extension == QuarevelConstants.HdrDefaultExtension));
+			hdr.Dispose();
+			foreach (PhotoImage p in photos) p.Dispose();
+
+			using (PhotoImage reopened = new PhotoImage(saved))
+			{
+				Assert.Equal(32, reopened.BitsPerSample);
+				Assert.Equal(Width, reopened.Width);
+				// Dark and bright ends, 300 times apart in the scene, each seen well by one exposure only: the merge
+				// keeps them in the scene's order and ratio, the bright end unclipped.
+				int y = 40;
+				double previous = 0;
+				for (int x = 0; x < Width; x += 9)
+				{
+					double value = Radiance(reopened, x, y);
+					Assert.True(value > previous, string.Format("radiance at x={0} is {1}, not above {2}", x, value, previous));
+					previous = value;
+				}
+				double ratio = Radiance(reopened, Width - 1, y) / Radiance(reopened, 0, y);
+				double sceneRatio = Scene(Width - 1, y) / Scene(0, y);
+				Assert.InRange(ratio, sceneRatio * 0.6, sceneRatio / 0.6);
+			}
+		}
+
+		[Fact]
+		public void ExposuresComeFromExifTimeApertureAndIso()
+		{
+			PhotoImage[] photos = Array.ConvertAll(new[] {
+				Exposure("a", 1, 100, 8, 100),
+				Exposure("b", 1, 400, 8, 100),
+				Exposure("c", 1, 100, 4, 100),
+				Exposure("d", 1, 100, 8, 800) }, f => new PhotoImage(f, false));
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, MainForm.ReadHdrSettings()))
+			{
+				float[] exposures = generator.GetDelta();
+				// Relative to a: a quarter of the time; two stops wider; 8 times the ISO.
+				Assert.Equal(1, exposures[1] / exposures[0] * 4, 3);
+				Assert.Equal(4, exposures[2] / exposures[0], 3);
+				Assert.Equal(8, exposures[3] / exposures[0], 3);
+			}
+		}
+
+		[Fact]
+		public void WithoutExifTheExposuresAreGuessedFromTheImages()
+		{
+			PhotoImage[] photos = Open(
+				Exposure("bright", 4, 0, 0, 0),
+				Exposure("dark", 0.25, 0, 0, 0),
+				Exposure("middle", 1, 0, 0, 0));
+			HdrSettings settings = MainForm.ReadHdrSettings();
+			settings.DefaultEV = 2;
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+			{
+				float[] exposures = generator.GetDelta();
+				Assert.Equal(4, exposures[0] / exposures[2], 3);
+				Assert.Equal(0.25, exposures[1] / exposures[2], 3);
+			}
+			foreach (PhotoImage p in photos) p.Dispose();
+		}
+
+		[Fact]
+		public void AShiftedExposureIsAlignedBackAndTheBordersCropped()
+		{
+			PhotoImage[] photos = Open(
+				Exposure("s1", 0.25, 400, 8, 100),
+				Exposure("s2", 1, 100, 8, 100),
+				Exposure("s3", 4, 25, 8, 100, 3, -2));
+			HdrSettings settings = MainForm.ReadHdrSettings();
+			settings.AlignImages = true;
+			settings.AlignmentType = EAlignmentType.Translation;
+			settings.AlignmentCrop = true;
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+			{
+				Assert.True(generator.ExecuteProcess());
+				PhotoImage hdr = generator.OutputPhoto;
+				// The third image saw the scene 3 pixels to the right and 2 up; what all three cover is 61 x 46,
+				// starting 2 rows down.
+				Assert.Equal(new Size(Width - 3, Height - 2), hdr.Size);
+				for (int y = 4; y < hdr.Height; y += 10)
+					for (int x = 2; x < hdr.Width; x += 10)
+						Assert.InRange(Radiance(hdr, x, y) / Scene(x, y + 2), 0.6, 1.6);
+				hdr.Dispose();
+			}
+			foreach (PhotoImage p in photos) p.Dispose();
+		}
+
+		[Fact]
+		public void FewerThanTwoImagesOrImagesOfDifferentSizesAreRefused()
+		{
+			PhotoImage one = new PhotoImage(Exposure("one", 1, 100, 8, 100), false);
+			QuarevelException e = Assert.Throws<QuarevelException>(() => MainForm.MakeHdrGenerator(new[] { one }, MainForm.ReadHdrSettings()));
+			Assert.Equal(LocalText.TextMsgErrProcessNoImages, e.Message);
+
+			PhotoImage[] photos = { one, new PhotoImage(Exposure("big", 4, 25, 8, 100, 0, 0, 80, 60), false) };
+			e = Assert.Throws<QuarevelException>(() => MainForm.MakeHdrGenerator(photos, MainForm.ReadHdrSettings()));
+			Assert.Equal(LocalText.TextMsgErrDim, e.Message);
+		}
+
+		[Fact]
+		public void AMergeThatFailsReportsItsError()
+		{
+			// Images that are HDR already: the engine merges only 8 and 16-bit exposures.
+			PhotoImage[] photos = new PhotoImage[2];
+			for (int i = 0; i < 2; i++)
+			{
+				photos[i] = new PhotoImage(Width, Height, 3, 32, EImageFormatType.Hdr, EPhotoImageType.Hdr);
+				photos[i].ImageBuffer = MemoryManager.AllocOptimal(photos[i].GetImageBufferSize(), false);
+			}
+			using (HdrGenerator generator = new HdrGenerator())
+			{
+				generator.InputPhotos = photos;
+				generator.UseGlobalBuffer = false;
+				generator.AlignImages = false;
+				generator.SetDelta(new float[] { 1, 4 });
+				QuarevelException e = Assert.Throws<QuarevelException>(() => generator.ExecuteProcess());
+				Assert.StartsWith("Error while merging to HDR", e.Message);
+				Assert.Null(generator.OutputPhoto);
+			}
+		}
+	}
+}

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GarroLio;
+using Quarevel.Controls;
+using Xunit;
+
+namespace Quarevel.Tests.QuarevelControls
+{
+	public class ControlsTests
+	{
+		private static void Raise(Control control, string method, EventArgs args)
+		{
+			typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+		}
+
+		[Fact]
+		public void EveryControlOpensAndPaintsOnAForm()
+		{
+			IEnumerable<Type> types = typeof(KButton).Assembly.GetTypes().Where(t => t.IsPublic && !t.IsAbstract
+				&& typeof(Control).IsAssignableFrom(t) && !typeof(Form).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null);
+			Assert.True(types.Count() > 20);
+			using (Form form = new KForm())
+			{
+				form.Size = new Size(800, 600);
+				form.Show();
+				foreach (Type type in types)
+				{
+					Control control = (Control)Activator.CreateInstance(type);
+					form.Controls.Add(control);
+					Application.DoEvents();
+					using (Bitmap bitmap = new Bitmap(Math.Max(1, control.Width), Math.Max(1, control.Height)))
+						control.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+				}
+			}
+		}
+
+		[Fact]
+		public void KeyboardMovesTheSliderAndReportsTheValueOnRelease()
+		{
+			KSlider slider = new KSlider();
+			slider.MinValue = 0;
+			slider.MaxValue = 1;
+			slider.SmallValue = 0.1f;
+			slider.BigValue = 0.5f;
+			slider.CurrentValue = 0.9f;
+			List<float> reported = new List<float>();
+			slider.SliderValueChanged += (sender, e) => reported.Add(slider.CurrentValue);
+
+			Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.Right | Keys.Shift));
+			Assert.Empty(reported);
+			Raise(slider, "OnKeyUp", new KeyEventArgs(Keys.Right));
+			// The step is cut to what is left below the maximum.
+			Assert.Equal(new[] { 1f }, reported);
+			Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.Right));
+			Raise(slider, "OnKeyUp", new KeyEventArgs(Keys.Right));
+			Assert.Single(reported);
+		}
+
+		[Fact]
+		public void PushingAButtonOfAGroupReleasesTheOthers()
+		{
+			Panel group = new Panel();
+			KButton first = new KButton(ECustomControlType.ePushButton) { IsPushButton = true };
+			KButton second = new KButton(ECustomControlType.ePushButton) { IsPushButton = true };
+			group.Controls.Add(first);
+			group.Controls.Add(second);
+			object pushed = null;
+			second.ButtonPushed += sender => pushed = sender;
+
+			first.IsSelectePushButton = true;
+			second.IsSelectePushButton = true;
+
+			Assert.Same(second, pushed);
+			Assert.False(first.IsSelectePushButton);
+			Assert.True(second.IsSelectePushButton);
+		}
+
+		[Fact]
+		public void DisclosureExpandsAndCollapsesToItsSizes()
+		{
+			DisclosureControl disclosure = new DisclosureControl();
+			disclosure.Size = new Size(240, 120);
+			int expandedHeight = disclosure.Height;
+			List<bool> changes = new List<bool>();
+			disclosure.ExpandedChanged += (sender, e) => changes.Add(disclosure.Expanded);
+
+			disclosure.Expanded = !disclosure.Expanded;
+			int otherHeight = disclosure.Height;
+			disclosure.Expanded = !disclosure.Expanded;
+
+			Assert.NotEqual(expandedHeight, otherHeight);
+			Assert.Equal(expandedHeight, disclosure.Height);
+			Assert.Equal(2, changes.Count);
+			Assert.NotEqual(changes[0], changes[1]);
+		}
+
+		[Fact]
+		public void APresetItemsCloneKeepsItsFieldsAndClickHandlers()
+		{
+			PresetComboMenuItem item = new PresetComboMenuItem("Soft", true, "/presets/Soft.xmp");
+			item.ProcessingMethod = (int)EToneMappingMethod.Details;
+			int clicks = 0;
+			item.Click += delegate { clicks++; };
+
+			PresetComboMenuItem clone = (PresetComboMenuItem)item.Clone();
+			clone.PerformClick();
+
+			Assert.Equal(1, clicks);
+			Assert.Equal("Soft", clone.Text);
+			Assert.Equal("/presets/Soft.xmp", clone.FileName);
+			Assert.True(clone.IsBuiltin);
+			Assert.Equal((int)EToneMappingMethod.Details, clone.ProcessingMethod);
+		}
+	}
+}
