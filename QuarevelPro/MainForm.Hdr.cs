@@ -31,6 +31,15 @@ namespace QuarevelPro
 		private void OpenMergeToHdr()
 		{
 			if (hdrGenerator != null) return;
+			try
+			{
+				CheckHdrInputs(images.ToArray());
+			}
+			catch (Exception e)
+			{
+				ShowError(e, null);
+				return;
+			}
 			HdrSettings settings = ReadHdrSettings();
 			using (HdrMergeDialog dialog = new HdrMergeDialog(settings))
 			{
@@ -65,13 +74,7 @@ namespace QuarevelPro
 		/// </summary>
 		public static HdrGenerator MakeHdrGenerator(PhotoImage[] photos, HdrSettings settings)
 		{
-			// The generator merges a single photo too; the window asks for bracketed exposures.
-			if (photos.Length < 2)
-				throw new QuarevelException(LocalText.TextMsgErrProcessNoImages);
-			// The generator checks no sizes (its check is off) and would stack differing images as if they were one size.
-			foreach (PhotoImage p in photos)
-				if (p.Width != photos[0].Width || p.Height != photos[0].Height)
-					throw new QuarevelException(LocalText.TextMsgErrDim);
+			CheckHdrInputs(photos);
 			string[] fileNames = new string[photos.Length];
 			for (int i = 0; i < photos.Length; i++)
 				fileNames[i] = photos[i].FileName;
@@ -95,6 +98,18 @@ namespace QuarevelPro
 			else if (exposureInfo == EExposureInfo.Different)
 				generator.GuessMultipleEV = true;
 			return generator;
+		}
+
+		/// <summary>Throws the code's message when there are fewer than two photos or they differ in size.</summary>
+		private static void CheckHdrInputs(PhotoImage[] photos)
+		{
+			// The generator merges a single photo too; the window asks for bracketed exposures.
+			if (photos.Length < 2)
+				throw new QuarevelException(LocalText.TextMsgErrProcessNoImages);
+			// The generator checks no sizes (its check is off) and would stack differing images as if they were one size.
+			foreach (PhotoImage p in photos)
+				if (p.Width != photos[0].Width || p.Height != photos[0].Height)
+					throw new QuarevelException(LocalText.TextMsgErrDim);
 		}
 
 		private void MergeToHdrDone(HdrGenerator generator, EProcessDoneState state)
@@ -201,8 +216,8 @@ namespace QuarevelPro
 				RoundedPanel cleaning = Group("Noise and chromatic aberrations", 172, 80);
 				Place(cleaning, new Label(), "Reduce noise of", 10, 26, 110);
 				Place(cleaning, noise, null, 122, 22, 200);
-				Place(cleaning, new Label(), "Strength", 330, 26, 60);
-				Place(cleaning, noiseStrength, null, 390, 22, 54);
+				Place(cleaning, new Label(), "Strength", 328, 26, 60);
+				Place(cleaning, noiseStrength, null, 384, 22, 54);
 				Place(cleaning, reduceCA, "Reduce chromatic aberrations", 10, 50, 260);
 				noise.Items.AddRange(noiseNames);
 				noise.SelectedIndex = Math.Max(0, Array.IndexOf(noiseTypes, settings.ReduceNoise));
@@ -256,7 +271,7 @@ namespace QuarevelPro
 				control.Location = new Point(left, top);
 				if (control is UpDownControl) ((UpDownControl)control).Size = new Size(width, 22);
 				else control.Size = new Size(width, control is Label ? 18 : 22);
-				control.BackColor = Color.Transparent;
+				if (control is Label) control.BackColor = Color.Transparent;
 				parent.Controls.Add(control);
 			}
 

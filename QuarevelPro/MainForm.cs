@@ -23,6 +23,7 @@ namespace QuarevelPro
 
 		public MainForm()
 		{
+			RegistryAccess.MainAssembly = typeof(MainForm).Assembly;
 			Text = LocalText.GetApplicationNameWithFullVersion(false);
 			StartPosition = FormStartPosition.Manual;
 			Bounds = new Rectangle(RegistryAccess.MainLeft, RegistryAccess.MainTop, RegistryAccess.MainWidth, RegistryAccess.MainHeight);
@@ -52,6 +53,7 @@ namespace QuarevelPro
 			AddFinishingMenus();
 			AddToneMappingMenu();
 			AddHdrMenu();
+			TopMenu("&Help").DropDownItems.Add("&Register...", null, delegate { using (RegisterForm form = new RegisterForm()) form.ShowDialog(this); });
 			MainMenuStrip = menu;
 
 			// Docked controls are laid out from the last added, so the menu ends on top.

@@ -829,6 +829,9 @@ namespace AldeFen
 					this.ImportFromTif32();
 					break;
 
+				case EImageFormatType.Unknown :
+					this.ImportFromUnknown();
+					break;
 
 			}
 
@@ -2935,11 +2938,11 @@ namespace AldeFen
 				throw new Exception("Invalid usage for ReduceBitDepth");
 
 
-			// The source is assumed tightly packed, so the stride passed in bytes is w*spp*2.
+			// The source rows are tightly packed in a flat buffer, else RowStride long; the stride is passed in bytes.
 			int destStride = Width* SamplesPerPixel;
 
 			PBuffer afterBitDepthRdc = MemoryManager.AllocOptimal(this.ImageBuffer.Length/2, false);
-			InteropPM.from16to8copy(this.Width, this.Height, this.SamplesPerPixel, w* spp*2, 
+			InteropPM.from16to8copy(this.Width, this.Height, this.SamplesPerPixel, (isBufferFlat? w* spp : RowStride)*2, 
 				this.ImageBuffer, 0, afterBitDepthRdc, 0);
 
 			this.ImageBuffer = afterBitDepthRdc;

@@ -3,7 +3,7 @@
 // JPEG markers (frame, JFIF, EXIF, XMP, ICC, IPTC), TIFF directories (also the EXIF, GPS and
 // thumbnail directories), PSD image resources, PNG chunks, BMP headers, Radiance and OpenEXR
 // headers. When a JPEG, TIFF, BMP or PNG header cannot be walked, System.Drawing is asked for size
-// and resolution instead.
+// and resolution instead. Camera raw files are also identified by the raw converter (dcraw).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -43,6 +43,9 @@ namespace AldeFen
 		public byte[] Iptc;
 		public byte[] LensInfo;
 
+		/// <summary>The file the stream reads, for a camera raw file, which the raw converter identifies.</summary>
+		public string FileName;
+
 		private readonly Stream stream;
 
 		public ImageHeaderReader(Stream stream)
@@ -71,18 +74,7 @@ namespace AldeFen
 						ok = ReadTiffFile();
 						break;
 					case EImageFormatType.Raw:
-						ok = ReadTiffFile() && RawData;
-						if (ok)
-						{
-							// The raw converter gives 16-bit RGB at the sensor size.
-							Width = RawWidth;
-							Height = RawHeight;
-							SamplesPerPixel = 3;
-							BitsPerSample = 16;
-							XResolution = RawWidth;
-							YResolution = RawHeight;
-						}
-						return ok;
+						return ReadRaw();
 					case EImageFormatType.Psd8:
 					case EImageFormatType.Psd32:
 						ok = ReadPsd();
@@ -786,6 +778,138 @@ namespace AldeFen
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Camera raw: metadata from the file's TIFF structure where it has one; the size from the
+		/// raw converter (dcraw, which converts it; else the largest raw image of the TIFF
+		/// structure), which also gives exposure values when the file has no EXIF block it can
+		/// read. The converter gives 16-bit RGB at the sensor size; width and height are told as
+		/// shown, swapped for a quarter turn (flip 5, 6), which PhotoImage undoes before converting.
+		/// </summary>
+		private bool ReadRaw()
+		{
+			bool tiff = false;
+			try
+			{
+				tiff = ReadTiffFile() && RawData;
+			}
+			catch (EndOfStreamException)
+			{
+			}
+			catch (InvalidDataException)
+			{
+			}
+			if (IdentifyRaw())
+			{
+				RawData = true;
+			}
+			else if (!tiff)
+			{
+				return false;
+			}
+			int flip = FlipOfOrientation(Orientation);
+			bool quarter = flip == 5 || flip == 6;
+			Width = quarter ? RawHeight : RawWidth;
+			Height = quarter ? RawWidth : RawHeight;
+			SamplesPerPixel = 3;
+			BitsPerSample = 16;
+			XResolution = RawWidth;
+			YResolution = RawHeight;
+			return Width > 0 && Height > 0;
+		}
+
+		/// <summary>What dcraw -i -v tells of the file: its image size, and its exposure when no EXIF was read. False when dcraw is missing or does not know the file.</summary>
+		private bool IdentifyRaw()
+		{
+			if (string.IsNullOrEmpty(FileName))
+			{
+				return false;
+			}
+			byte[] output;
+			string errors;
+			try
+			{
+				if (ExternalTool.Run(ExternalTool.RawConverter, new[] { "-i", "-v", FileName }, null, out output, out errors) != 0)
+				{
+					return false;
+				}
+			}
+			catch (FileNotFoundException)
+			{
+				return false;
+			}
+			bool haveSize = false;
+			int[] exif = new int[10];
+			foreach (string line in Encoding.ASCII.GetString(output).Split('\n'))
+			{
+				int colon = line.IndexOf(':');
+				if (colon < 0)
+				{
+					continue;
+				}
+				string key = line.Substring(0, colon).Trim();
+				string value = line.Substring(colon + 1).Trim();
+				double number;
+				switch (key)
+				{
+					case "Image size":
+						string[] size = value.Split('x');
+						int w, h;
+						if (size.Length == 2 && int.TryParse(size[0].Trim(), out w) && int.TryParse(size[1].Trim(), out h) && w > 0 && h > 0)
+						{
+							RawWidth = w;
+							RawHeight = h;
+							haveSize = true;
+						}
+						break;
+					case "ISO speed":
+						if (Number(value, out number))
+						{
+							exif[5] = (int)Math.Round(number);
+						}
+						break;
+					case "Shutter":
+						bool inverse = value.StartsWith("1/");
+						if (Number(inverse ? value.Substring(2) : value, out number) && number > 0)
+						{
+							exif[0] = inverse ? 10 : (int)Math.Round(number * 10);
+							exif[1] = inverse ? (int)Math.Round(number * 10) : 10;
+						}
+						break;
+					case "Aperture":
+						if (Number(value.TrimStart('f', '/'), out number) && number > 0)
+						{
+							exif[2] = (int)Math.Round(number * 10);
+							exif[3] = 10;
+						}
+						break;
+					case "Focal length":
+						if (Number(value, out number) && number > 0)
+						{
+							exif[7] = (int)Math.Round(number * 10);
+							exif[8] = 10;
+						}
+						break;
+				}
+			}
+			if (haveSize && !HasExif && (exif[1] > 0 || exif[3] > 0 || exif[5] > 0))
+			{
+				HasExif = true;
+				Array.Copy(exif, Exif, exif.Length);
+			}
+			return haveSize;
+		}
+
+		/// <summary>The number a value of dcraw starts with ("125.0 sec", "8.0").</summary>
+		private static bool Number(string text, out double number)
+		{
+			int end = 0;
+			while (end < text.Length && (char.IsDigit(text[end]) || text[end] == '.'))
+			{
+				end++;
+			}
+			return double.TryParse(text.Substring(0, end), NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+		}
 
 		#region Photoshop
 

@@ -1,6 +1,7 @@
 // Stand-in for the native image engine's library side (QuarevelLib), which cannot be had here.
-// Row strides and buffer sizes, and what an image file tells about itself (ImageHeaderReader),
-// work; colour profiles and binary metadata are not in the stand-in yet.
+// Row strides and buffer sizes, what an image file tells about itself (ImageHeaderReader), and the
+// colour profiles of the output colour spaces (made from their primaries, IccProfile) work; binary
+// metadata is not in the stand-in yet.
 using System;
 using System.IO;
 using System.Windows.Forms;
@@ -45,7 +46,8 @@ namespace AldeFen
 		/// <summary>
 		/// What the file tells about the image when read as the given format (see ImageInfo), or
 		/// null when the file is not there, cannot be read, or is not of that format. Camera raw
-		/// files are read only when built like TIFF. PhotoImage turns null into an unknown format.
+		/// files are identified by the raw converter (dcraw), or when built like TIFF by their
+		/// structure. PhotoImage turns null into an unknown format.
 		/// </summary>
 		public static ImageInfo GetImageFileInfo(string fileName, EImageFormatType format)
 		{
@@ -58,6 +60,7 @@ namespace AldeFen
 				using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					ImageHeaderReader reader = new ImageHeaderReader(fs);
+					reader.FileName = fileName;
 					if (!reader.Read(format))
 					{
 						return null;
@@ -75,9 +78,35 @@ namespace AldeFen
 			}
 		}
 
+		private static readonly byte[][] profiles = new byte[3][];
+
+		/// <summary>
+		/// The ICC profile of an output colour space: sRGB, Adobe RGB (1998), or (2) ProPhoto RGB,
+		/// made from the space's primaries, white point and gamma. Any other value gives ProPhoto,
+		/// as InteropWrapper.ExtractColorProfile picks it.
+		/// </summary>
 		public static byte[] GetColorProfileBuffer(EColorProfile colorProfile)
 		{
-			throw new NotSupportedException("GetColorProfileBuffer: not in the engine stand-in yet");
+			int index = colorProfile == EColorProfile.sRGB ? 0 : colorProfile == EColorProfile.AdobeRGB ? 1 : 2;
+			lock (profiles)
+			{
+				if (profiles[index] == null)
+				{
+					switch (index)
+					{
+						case 0:
+							profiles[0] = IccProfile.Build("sRGB IEC61966-2.1", new[] { 0.64, 0.33, 0.30, 0.60, 0.15, 0.06 }, new[] { 0.3127, 0.3290 }, 2.2);
+							break;
+						case 1:
+							profiles[1] = IccProfile.Build("Adobe RGB (1998)", new[] { 0.64, 0.33, 0.21, 0.71, 0.15, 0.06 }, new[] { 0.3127, 0.3290 }, 563 / 256.0);
+							break;
+						default:
+							profiles[2] = IccProfile.Build("ProPhoto RGB", new[] { 0.7347, 0.2653, 0.1596, 0.8404, 0.0366, 0.0001 }, new[] { 0.3457, 0.3585 }, 1.8);
+							break;
+					}
+				}
+				return (byte[])profiles[index].Clone();
+			}
 		}
 
 		public static byte[] GetBinaryMetadata(int[] exif, int[] gps, int orientation)

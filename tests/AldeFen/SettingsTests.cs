@@ -4,7 +4,7 @@ using GarroLio;
 using GarroLio.Exceptions;
 using Xunit;
 
-namespace Quarevel.Tests.AldeFen
+namespace Quarevel.Tests.Settings
 {
 	public class SettingsTests
 	{

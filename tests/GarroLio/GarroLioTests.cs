@@ -6,7 +6,7 @@ using GarroLio.Exceptions;
 using Quarevel.Utils;
 using Xunit;
 
-namespace Quarevel.Tests.GarroLio
+namespace Quarevel.Tests.Core
 {
 	[Collection("Registry and memory")]
 	public class RegistryAccessTests

@@ -8,7 +8,7 @@ using GarroLio;
 using Quarevel.Controls;
 using Xunit;
 
-namespace Quarevel.Tests.QuarevelControls
+namespace Quarevel.Tests.Controls
 {
 	public class ControlsTests
 	{
