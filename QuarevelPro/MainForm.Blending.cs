@@ -131,7 +131,7 @@ namespace QuarevelPro
 			fusionPanel.WrapContents = false;
 			fusionPanel.AutoScroll = true;
 			fusionPanel.Dock = DockStyle.Right;
-			fusionPanel.Width = 260;
+			fusionPanel.Width = 300;
 			fusionPanel.BackColor = Color.FromArgb(96, 96, 96);
 
 			Label title = new Label();
@@ -163,9 +163,10 @@ namespace QuarevelPro
 			fusionPanel.Controls.Add(FusionButton("Save &As...", delegate { SaveShownImageAs(); }));
 			fusionPanel.Controls.Add(FusionButton("&Close", delegate { CloseExposureFusion(); }));
 
+			// KForm moves the controls added to it into its client panel, the view's parent; the panel
+			// docks just before the image view fills the rest.
 			Controls.Add(fusionPanel);
-			// Docked after the menu, the toolbar and the thumbnails, before the image view fills the rest.
-			Controls.SetChildIndex(fusionPanel, 1);
+			imageView.Parent.Controls.SetChildIndex(fusionPanel, imageView.Parent.Controls.GetChildIndex(imageView) + 1);
 
 			fusionType.SelectedIndexChanged += delegate { FusionTypeChanged(); };
 			int initial = Array.IndexOf(FusionTypes, RegistryAccess.BlendingType);
@@ -229,7 +230,7 @@ namespace QuarevelPro
 					fusionPresets.AddSettingsToList(fusionSettings);
 					RunFusionPreview();
 				};
-				fusionSlidersHost.Height = fusionSliders.Height;
+				fusionSlidersHost.Size = fusionSliders.Size;
 				fusionSlidersHost.Controls.Add(fusionSliders);
 			}
 			else
@@ -351,7 +352,7 @@ namespace QuarevelPro
 		{
 			if (fusionPanel != null)
 			{
-				Controls.Remove(fusionPanel);
+				fusionPanel.Parent.Controls.Remove(fusionPanel);
 				fusionPanel.Dispose();
 				fusionPanel = null;
 			}

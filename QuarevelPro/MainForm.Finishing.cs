@@ -38,21 +38,21 @@ namespace QuarevelPro
 
 			ToolStripMenuItem image = TopMenu("&Image");
 			cropItem = new ToolStripMenuItem("&Crop", null, delegate { ToggleCropMode(); });
-			ToolStripMenuItem ratio = new ToolStripMenuItem("Crop &Ratio");
+			// The ratios and the interpolations are items of the menu itself: Mono opens no submenu under a menu bar here.
 			cropRatioItems = new ToolStripMenuItem[cropRatios.Length];
 			for (int i = 0; i < cropRatios.Length; i++)
 			{
 				float r = cropRatios[i];
-				cropRatioItems[i] = new ToolStripMenuItem(cropRatioNames[i], null, delegate { SetCropRatio(r); });
+				cropRatioItems[i] = new ToolStripMenuItem("    Ratio " + cropRatioNames[i], null, delegate { SetCropRatio(r); });
 				cropRatioItems[i].Checked = i == 0;
 			}
-			ratio.DropDownItems.AddRange(cropRatioItems);
 			applyCropItem = new ToolStripMenuItem("&Apply Crop", null, delegate { ApplyCrop(); });
 			undoCropItem = new ToolStripMenuItem("&Undo Crop", null, delegate { UndoCrop(); });
-			ToolStripMenuItem unwrap = new ToolStripMenuItem("Unwrap &Mirror Ball");
-			unwrap.DropDownItems.Add("&Linear", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Linear); });
-			unwrap.DropDownItems.Add("&Cubic", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Cubic); });
-			image.DropDownItems.AddRange(new ToolStripItem[] { cropItem, ratio, applyCropItem, undoCropItem, new ToolStripSeparator(), unwrap });
+			ToolStripMenuItem unwrapLinear = new ToolStripMenuItem("Unwrap &Mirror Ball (Linear)", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Linear); });
+			ToolStripMenuItem unwrapCubic = new ToolStripMenuItem("Unwrap Mirror Ball (C&ubic)", null, delegate { UnwrapMirrorBall(EInterpolationMethod.Cubic); });
+			image.DropDownItems.Add(cropItem);
+			image.DropDownItems.AddRange(cropRatioItems);
+			image.DropDownItems.AddRange(new ToolStripItem[] { applyCropItem, undoCropItem, new ToolStripSeparator(), unwrapLinear, unwrapCubic });
 			image.DropDownOpening += delegate
 			{
 				bool shown = imageView.Photo != null;
@@ -62,7 +62,7 @@ namespace QuarevelPro
 				cropItem.Enabled = shown;
 				applyCropItem.Enabled = crop != null && crop.CanCrop;
 				undoCropItem.Enabled = crop != null && crop.UndoPossible && cropShown == imageView.Photo;
-				unwrap.Enabled = shown;
+				unwrapLinear.Enabled = unwrapCubic.Enabled = shown;
 			};
 
 			ToolStripMenuItem view = TopMenu("&View");

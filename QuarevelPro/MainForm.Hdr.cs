@@ -220,6 +220,7 @@ namespace QuarevelPro
 				Place(cleaning, noiseStrength, null, 384, 22, 54);
 				Place(cleaning, reduceCA, "Reduce chromatic aberrations", 10, 50, 260);
 				noise.Items.AddRange(noiseNames);
+				noise.DropDownWidth = 260;
 				noise.SelectedIndex = Math.Max(0, Array.IndexOf(noiseTypes, settings.ReduceNoise));
 				noiseStrength.Minimum = 0;
 				noiseStrength.Maximum = 100;

@@ -32,9 +32,6 @@ namespace QuarevelPro
 
 		private void AddToneMappingMenu()
 		{
-			// The built-in presets and the watermark are found beside the program.
-			if (RegistryAccess.MainAssembly == null)
-				RegistryAccess.MainAssembly = typeof(MainForm).Assembly;
 			ToolStripMenuItem process = TopMenu("&Process");
 			process.DropDownItems.Add("&Tone Mapping...", null, delegate { OpenToneMapping(); });
 		}
@@ -79,9 +76,10 @@ namespace QuarevelPro
 			tmProcess = PanelButton("Process", 160, delegate { ProcessToneMapping(); });
 			PanelButton("Close", 236, delegate { CloseToneMapping(tmSource.GetNewRef()); });
 
+			// KForm moves the controls added to it into its client panel, the view's parent. Docking lays out from the
+			// last child to the first: the panel just before the view gets its room first.
 			Controls.Add(tmPanel);
-			// Docking lays out from the last child to the first: the panel just before the view gets its room first.
-			Controls.SetChildIndex(tmPanel, Controls.GetChildIndex(imageView) + 1);
+			imageView.Parent.Controls.SetChildIndex(tmPanel, imageView.Parent.Controls.GetChildIndex(imageView) + 1);
 			tmMethod = EToneMappingMethod.EMNone;
 			SetToneMappingMethod(EToneMappingMethod.DetailsEnhancer, null);
 		}
@@ -266,7 +264,6 @@ namespace QuarevelPro
 		/// <summary>Removes the panel and shows photo, which the view takes.</summary>
 		private void CloseToneMapping(PhotoImage photo)
 		{
-			Controls.Remove(tmPanel);
 			tmPanel.Dispose();
 			tmPanel = null;
 			tmControl = null;

@@ -53,6 +53,7 @@ namespace QuarevelPro
 			AddFinishingMenus();
 			AddToneMappingMenu();
 			AddHdrMenu();
+			AddBatchMenus();
 			TopMenu("&Help").DropDownItems.Add("&Register...", null, delegate { using (RegisterForm form = new RegisterForm()) form.ShowDialog(this); });
 			MainMenuStrip = menu;
 
@@ -185,7 +186,7 @@ namespace QuarevelPro
 			else if (ext == QuarevelConstants.HdrDefaultExtension)
 				photo.Save(EImageFormatType.Hdr);
 			else if (ext == QuarevelConstants.ExrDefaultExtension)
-				photo.SaveAsExr(filterIndex == 2);
+				photo.SaveAsExr(filterIndex == 3);
 			else
 				photo.Save(photo.BitsPerSample == 32 ? EImageFormatType.Tif32 : EImageFormatType.Tiff);
 		}

@@ -5,7 +5,7 @@
 // detail of the exposure that caught them. The methods differ in what moves the weights:
 //   Average        plain mean, no weights;
 //   HSAuto         well exposedness times local contrast (Laplacian, kept in the gradient buffer)
-//                  times colour saturation;
+//                  times colour saturation, the weights averaged over 5 x 5 pixels;
 //   HSIntensive    the luminance averaged over the radius moves the weight; the strength narrows
 //                  the well exposed band, saturation scales the colours;
 //   HS2images      the two chosen exposures only;
@@ -60,7 +60,8 @@ namespace AldeFen
 
 		/// <summary>
 		/// Adjust and Realistic fusion. Weights: well exposedness around a centre the blending point
-		/// moves, in a band the accentuation (strength) narrows, times local contrast for Adjust;
+		/// moves, in a band the accentuation (strength) narrows, times local contrast for Adjust
+		/// (the weights averaged over 5 x 5 pixels);
 		/// Realistic weighs each exposure by its luminance averaged over a twentieth of the image as
 		/// well, for a gentler look. Then highlights, shadows, midtone (a gamma), black and white
 		/// clip, saturation and sharpness (an unsharp mask) act on the result; a 360 degree image
@@ -121,6 +122,7 @@ namespace AldeFen
 						{
 							wgt[p] = WellExposed(lum[p], centre, sigma) * (contrast[p] + 0.05f);
 						}
+						wgt = BoxBlur(wgt, w, h, 2, wrap);
 					}
 					AccumulateWeighted(image, w, h, dimParams.rowIn, spp, dimParams.bpsIn, wgt, acc, sum);
 				}
@@ -188,7 +190,8 @@ namespace AldeFen
 
 		/// <summary>
 		/// Automatic fusion: well exposedness times local contrast (the Laplacian of the luminance,
-		/// kept as 16-bit values in the gradient buffer, w * h * 2 bytes) times colour saturation.
+		/// kept as 16-bit values in the gradient buffer, w * h * 2 bytes) times colour saturation,
+		/// the weights averaged over 5 x 5 pixels.
 		/// Returns 1, or BadImage (-3) with no image.
 		/// </summary>
 		public static unsafe int HSAuto(int nbImages, int width, int height, int rowStrideOut, int rgb2bgr, int bpsIn, int bpsOut, int spp, PBuffer gradient, PBuffer images, PBuffer dest)
@@ -225,6 +228,7 @@ namespace AldeFen
 							float saturation = PixelSaturation(image, p, spp, bpsIn);
 							wgt[p] = WellExposed(lum[p], 0.5f, WellExposedSigma) * (g[p] / 65535f + 0.05f) * (saturation + 0.2f);
 						}
+						wgt = BoxBlur(wgt, width, height, 2, false);
 						AccumulateWeighted(image, width, height, width * spp, spp, bpsIn, wgt, acc, s);
 					}
 				}

@@ -163,13 +163,22 @@ namespace AldeFen
 		#region Response curve
 
 		/// <summary>
-		/// Measures the gamma of the camera's response from the images: wherever two exposures both see a pixel well
-		/// exposed, (brighter / darker value)^gamma must equal the ratio of their exposures. Returns the median gamma
-		/// times 1000, or 0 when too few pixels tell or the gamma is not within 1 - 3. The table is not written.
+		/// Measures the camera's response from the images: wherever two exposures both see a pixel well exposed, the
+		/// ratio of its linear values must be the ratio of the exposures. The linear value of level x (0 - 1) is taken as
+		/// ((x + offset) / (1 + offset))^gamma, offset 0 - 0.1 (a toe, as sRGB has) and gamma fitted to those pixels.
+		/// Fills the table from entry 1 on with the linear value of each level and returns the gamma times 1000, or 0
+		/// (table untouched) when too few pixels tell or the gamma is not within 1 - 3.
 		/// </summary>
 		public static int CalculateCurve(int nbImages, int width, int height, int bps, int spp, float[] deltaT, PBuffer images, float[] curve)
 		{
-			return HdrEstimateGamma(nbImages, width, height, spp, bps, deltaT, images);
+			double offset, gamma;
+			if (!HdrEstimateResponse(nbImages, width, height, spp, bps, deltaT, images, out offset, out gamma))
+				return 0;
+			int levels = 1 << bps;
+			if (curve != null && curve.Length == levels)
+				for (int v = 1; v < levels; v++)
+					curve[v] = (float)Math.Pow(((double)v / (levels - 1) + offset) / (1 + offset), gamma);
+			return (int)Math.Round(gamma * 1000);
 		}
 
 		#endregion
@@ -491,10 +500,11 @@ namespace AldeFen
 
 		/// <summary>
 		/// Marks, one bit a pixel (bit 128 >> (p % 8) of byte p / 8), the 16 x 16 blocks whose exposures disagree: where
-		/// an image and the middle exposure both see a pixel well exposed, their radiances (sRGB-linearised value / exposure)
-		/// differ by more than the threshold (in natural log; 0.4 / (1 + level) when threshold is not positive, level
-		/// being param[MaskSigmaRatio]), and that holds for more than a fifth of the pixels compared in the block.
-		/// Returns the number of blocks marked.
+		/// two exposures both see a pixel well exposed, their radiances (sRGB-linearised value / exposure) differ by more
+		/// than the threshold (in natural log; 0.4 / (1 + level) when threshold is not positive, level
+		/// being param[MaskSigmaRatio]), and that holds for more than a fifth of the pairs compared in the block (at
+		/// least a quarter as many pairs as it has pixels). The blocks around such a block are marked too. Returns the number of blocks
+		/// marked.
 		/// </summary>
 		public static unsafe int pm_ghost_detect(float[] param, int nbImages, int width, int height, int spp, int bps, int mode, float threshold, float[] deltaT, PBuffer images, PBuffer ghostMask)
 		{
@@ -504,9 +514,8 @@ namespace AldeFen
 			double limit = threshold > 0 ? threshold : 0.4 / (1 + sensitivity);
 			float[] linear = HdrSrgbTable(1 << bps);
 			float[] exposure = HdrExposures(nbImages, deltaT);
-			int[] order = new int[nbImages];
-			fClassementCroissant(nbImages, exposure, order);
-			int reference = order[nbImages / 2];
+			bool[] seen = new bool[nbImages];
+			double[] radiance = new double[nbImages];
 			int maxLevel = (1 << bps) - 1;
 			int low = maxLevel / 25, high = maxLevel * 94 / 100;
 			long pixels = (long)width * height, imageSamples = pixels * spp;
@@ -521,34 +530,44 @@ namespace AldeFen
 				mask.Check(0, maskBytes, "ghostMask");
 				for (long i = 0; i < maskBytes; i++)
 					mask.Pointer[i] = 0;
-				for (int by = 0; by < height; by += block)
-					for (int bx = 0; bx < width; bx += block)
+				int blocksX = (width + block - 1) / block, blocksY = (height + block - 1) / block;
+				bool[] ghost = new bool[blocksX * blocksY];
+				for (int by = 0; by < blocksY; by++)
+					for (int bx = 0; bx < blocksX; bx++)
 					{
 						int compared = 0, differ = 0;
-						for (int y = by; y < Math.Min(height, by + block); y++)
-							for (int x = bx; x < Math.Min(width, bx + block); x++)
+						for (int y = by * block; y < Math.Min(height, (by + 1) * block); y++)
+							for (int x = bx * block; x < Math.Min(width, (bx + 1) * block); x++)
 							{
 								long p = (long)y * width + x;
-								double referenceRadiance;
-								if (!HdrWellExposed(view.Pointer, reference * imageSamples + p * spp, spp, bps, low, high, linear, level, out referenceRadiance))
-									continue;
-								referenceRadiance /= exposure[reference];
 								for (int i = 0; i < nbImages; i++)
-								{
-									double radiance;
-									if (i == reference || !HdrWellExposed(view.Pointer, i * imageSamples + p * spp, spp, bps, low, high, linear, level, out radiance))
-										continue;
-									radiance /= exposure[i];
-									compared++;
-									if (Math.Abs(Math.Log((radiance + 1e-6) / (referenceRadiance + 1e-6))) > limit)
-										differ++;
-								}
+									seen[i] = HdrWellExposed(view.Pointer, i * imageSamples + p * spp, spp, bps, low, high, linear, level, out radiance[i]);
+								for (int i = 0; i < nbImages; i++)
+									for (int j = i + 1; j < nbImages; j++)
+									{
+										if (!seen[i] || !seen[j])
+											continue;
+										compared++;
+										if (Math.Abs(Math.Log((radiance[i] / exposure[i] + 1e-6) / (radiance[j] / exposure[j] + 1e-6))) > limit)
+											differ++;
+									}
 							}
-						if (compared == 0 || differ * 5 <= compared)
+						// A block tells only when a quarter of its pixels could be compared.
+						ghost[by * blocksX + bx] = compared >= block * block / 4 && differ * 5 > compared;
+					}
+				// Each ghost block takes its neighbours along, for the edges of what moved.
+				for (int by = 0; by < blocksY; by++)
+					for (int bx = 0; bx < blocksX; bx++)
+					{
+						bool near = false;
+						for (int j = Math.Max(0, by - 1); j <= Math.Min(blocksY - 1, by + 1); j++)
+							for (int i = Math.Max(0, bx - 1); i <= Math.Min(blocksX - 1, bx + 1); i++)
+								near |= ghost[j * blocksX + i];
+						if (!near)
 							continue;
 						marked++;
-						for (int y = by; y < Math.Min(height, by + block); y++)
-							for (int x = bx; x < Math.Min(width, bx + block); x++)
+						for (int y = by * block; y < Math.Min(height, (by + 1) * block); y++)
+							for (int x = bx * block; x < Math.Min(width, (bx + 1) * block); x++)
 							{
 								long p = (long)y * width + x;
 								mask.Pointer[p >> 3] |= (byte)(128 >> (int)(p & 7));
@@ -563,6 +582,7 @@ namespace AldeFen
 		/// to dest. Plane m of the mask (one bit a pixel, from byte m * width * height / 8) holds the pixels to take from
 		/// source m; its edges are feathered over blockWidth / 4 pixels. When bpsOut is 32 the last image and dest are
 		/// RGBE, the sources are 8-bit exposures, linearised (sRGB) and divided by exposures[m] (1 when there are none);
+		/// where a source is clipped, it only keeps the result from being darker than it;
 		/// otherwise sources, last image and dest have rows of rowStride samples (width * spp when 0), the sources at
 		/// bpsIn and the others at bpsOut. minMaxMean, when given, is measured again on the result.
 		/// </summary>
@@ -615,7 +635,11 @@ namespace AldeFen
 									HdrRgbeDecode(to.Pointer + p * 4, rgb);
 									for (int c = 0; c < 3; c++)
 									{
-										float taken = linear[source[s + Math.Min(c, spp - 1)]] / e;
+										int v = source[s + Math.Min(c, spp - 1)];
+										float taken = linear[v] / e;
+										// A clipped sample only tells the radiance is at least that much.
+										if (v >= 250)
+											taken = Math.Max(taken, rgb[c]);
 										rgb[c] += a * (taken - rgb[c]);
 									}
 									HdrRgbeEncode(rgb[0], rgb[1], rgb[2], to.Pointer + p * 4);
@@ -681,16 +705,16 @@ namespace AldeFen
 		/// Merges the exposures into one RGBE image at destOffset of dest. Each exposure's pixel is linearised by the
 		/// response curve, weighted by how well exposed it is (1 - |2v - 1|^4 of its largest sample v, 0 once it nears
 		/// saturation) and divided by its exposure; where no exposure sees a pixel well, the least exposed image gives it
-		/// if it is bright there, else the most exposed one. The curve: mode is the curve type (0 measured from the
-		/// images, gamma 2.2 when they do not tell; 1 a gamma; 2 the sRGB curve); curve[0], when positive, is the gamma
-		/// to use whatever the mode. minMaxMean gets the smallest, largest and mean sample of the result.
+		/// if it is bright there, else the most exposed one. The response curve (unghostedPixRatios, one entry a level):
+		/// the table itself when filled from entry 1 on (as CalculateCurve fills it); else entry 0, when positive, is a
+		/// gamma; else mode, the curve type, tells: 0 measured from the images, 1 linear, 2 the sRGB curve.
+		/// minMaxMean gets the smallest, largest and mean sample of the result.
 		/// </summary>
 		public static unsafe int pm_hdr_merge(QuarevelCallbacks.ProgressCallback callback, int mode, int nbImages, int width, int height, int spp, int bps, int flags, float[] unghostedPixRatios, float threshold, float[] deltaT, PBuffer images, float[] minMaxMean, PBuffer dest, long destOffset)
 		{
 			if ((bps != 8 && bps != 16) || nbImages < 1 || spp < 1)
 				return -1;
-			float gamma = unghostedPixRatios != null && unghostedPixRatios.Length > 0 ? unghostedPixRatios[0] : 0;
-			float[] linear = HdrLinearTable(mode, gamma, nbImages, width, height, spp, bps, deltaT, images);
+			float[] linear = HdrLinearTable(mode, unghostedPixRatios, nbImages, width, height, spp, bps, deltaT, images);
 			int maxLevel = (1 << bps) - 1;
 			float[] weight = new float[maxLevel + 1];
 			for (int v = 0; v <= maxLevel; v++)
@@ -1080,27 +1104,36 @@ namespace AldeFen
 		}
 
 		/// <summary>
-		/// Linear value of each level: x^gamma when gamma is positive; else for mode 1 x itself, for mode 0 x^(the gamma
-		/// measured from the images, 2.2 when they do not tell), for any other mode the sRGB curve.
+		/// Linear value of each level. A curve table of one entry a level, filled from entry 1 on (as CalculateCurve
+		/// fills it), is used as it is; else its entry 0, when positive, is a gamma: x^gamma. Without either, mode 1 is
+		/// linear, mode 0 measured from the images as CalculateCurve does (gamma 2.2 when they do not tell), any other
+		/// mode the sRGB curve.
 		/// </summary>
-		private static float[] HdrLinearTable(int mode, float gamma, int nbImages, int width, int height, int spp, int bps, float[] deltaT, PBuffer images)
+		private static float[] HdrLinearTable(int mode, float[] curve, int nbImages, int width, int height, int spp, int bps, float[] deltaT, PBuffer images)
 		{
+			int levels = 1 << bps;
+			float[] table = new float[levels];
+			if (curve != null && curve.Length == levels && curve[levels - 1] > 0)
+			{
+				Array.Copy(curve, 1, table, 1, levels - 1);
+				return table;
+			}
+			double gamma = curve != null && curve.Length > 0 ? curve[0] : 0, offset = 0;
 			if (gamma <= 0)
 			{
 				if (mode == (int)ECurveType.Linear)
 					gamma = 1;
-				else if (mode == (int)ECurveType.Auto)
+				else if (mode == (int)ECurveType.Auto && !HdrEstimateResponse(nbImages, width, height, spp, bps, deltaT, images, out offset, out gamma))
 				{
-					int measured = HdrEstimateGamma(nbImages, width, height, spp, bps, deltaT, images);
-					gamma = measured > 0 ? measured / 1000f : 2.2f;
+					offset = 0;
+					gamma = 2.2;
 				}
 			}
-			int levels = 1 << bps;
 			if (gamma <= 0)
 				return HdrSrgbTable(levels);
-			float[] table = new float[levels];
 			for (int v = 0; v < levels; v++)
-				table[v] = (float)Math.Pow((double)v / (levels - 1), gamma);
+				table[v] = (float)Math.Pow(((double)v / (levels - 1) + offset) / (1 + offset), gamma);
+			table[0] = 0;
 			return table;
 		}
 
@@ -1115,15 +1148,21 @@ namespace AldeFen
 			return table;
 		}
 
-		private static unsafe int HdrEstimateGamma(int nbImages, int width, int height, int spp, int bps, float[] deltaT, PBuffer images)
+		/// <summary>
+		/// Fits ((x + offset) / (1 + offset))^gamma to pairs of well-exposed samples of two exposures: for each offset
+		/// (0 to 0.1 by 0.005) the gamma of least squares in log, keeping the offset whose fit errs least.
+		/// </summary>
+		private static unsafe bool HdrEstimateResponse(int nbImages, int width, int height, int spp, int bps, float[] deltaT, PBuffer images, out double bestOffset, out double bestGamma)
 		{
+			bestOffset = 0;
+			bestGamma = 0;
 			if (nbImages < 2 || (bps != 8 && bps != 16))
-				return 0;
+				return false;
 			float[] exposure = HdrExposures(nbImages, deltaT);
 			double maxLevel = (1 << bps) - 1;
 			long pixels = (long)width * height, imageSamples = pixels * spp;
 			long step = Math.Max(1, pixels / 40000);
-			List<double> gammas = new List<double>();
+			List<double> darkers = new List<double>(), brighters = new List<double>(), ratios = new List<double>();
 			using (BufferView view = new BufferView(images, "images"))
 			{
 				view.Check(0, imageSamples * nbImages * (bps >> 3), "images");
@@ -1138,16 +1177,39 @@ namespace AldeFen
 							{
 								double darker = HdrSample(view.Pointer, i * imageSamples + p * spp + c, bps) / maxLevel;
 								double brighter = HdrSample(view.Pointer, j * imageSamples + p * spp + c, bps) / maxLevel;
-								if (darker > 0.03 && brighter < 0.9 && brighter > darker * 1.05)
-									gammas.Add(Math.Log(ratio) / Math.Log(brighter / darker));
+								if (darker > 0.02 && brighter < 0.92 && brighter > darker * 1.05)
+								{
+									darkers.Add(darker);
+									brighters.Add(brighter);
+									ratios.Add(Math.Log(ratio));
+								}
 							}
 						}
 			}
-			if (gammas.Count < 20)
-				return 0;
-			gammas.Sort();
-			double gamma = gammas[gammas.Count / 2];
-			return gamma >= 1 && gamma <= 3 ? (int)Math.Round(gamma * 1000) : 0;
+			if (ratios.Count < 20)
+				return false;
+			double bestError = double.MaxValue;
+			for (int k = 0; k <= 20; k++)
+			{
+				double offset = k * 0.005, product = 0, squares = 0;
+				double[] spans = new double[ratios.Count];
+				for (int n = 0; n < ratios.Count; n++)
+				{
+					spans[n] = Math.Log((brighters[n] + offset) / (darkers[n] + offset));
+					product += spans[n] * ratios[n];
+					squares += spans[n] * spans[n];
+				}
+				double gamma = product / squares, error = 0;
+				for (int n = 0; n < ratios.Count; n++)
+					error += (gamma * spans[n] - ratios[n]) * (gamma * spans[n] - ratios[n]);
+				if (error < bestError)
+				{
+					bestError = error;
+					bestOffset = offset;
+					bestGamma = gamma;
+				}
+			}
+			return bestGamma >= 1 && bestGamma <= 3;
 		}
 
 		/// <summary>Radiance RGBE: the largest of r, g, b sets the shared exponent; each mantissa is value * 256 / 2^exponent.</summary>

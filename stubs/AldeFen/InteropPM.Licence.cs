@@ -3,7 +3,9 @@
 // refuse every key: each returns 0, a value no caller takes as valid (RegistrationController
 // accepts only 1, 3, 4, >= 3 or > 0 from them). They never make a key and let nothing pass.
 // pmgj stamps the watermark of unregistered results: a plain ring computed onto the pixels (no
-// watermark file is read). RemoveWatermark and the sum code are not in the stand-in yet.
+// watermark file is read). RemoveWatermark lifts that ring only for a copy whose licence lets watermarks go
+// (RegistrationController.CanRemoveWatermarks, which always refuses here): an unregistered copy keeps it.
+// CalcSumCode is a plain checksum of the stored registration key, passed to the command-line engine; it grants nothing.
 using System;
 
 using GarroLio;
@@ -44,9 +46,19 @@ namespace AldeFen
 			return LicenceNotValid;
 		}
 
+		/// <summary>
+		/// Adler-32 of the stored registration key's characters (of "" when none is stored).
+		/// </summary>
 		public static int CalcSumCode()
 		{
-			throw NotYet("CalcSumCode");
+			string key = RegistryAccess.RegistrationKey ?? string.Empty;
+			uint a = 1, b = 0;
+			foreach (char c in key)
+			{
+				a = (a + c) % 65521;
+				b = (b + a) % 65521;
+			}
+			return (int)((b << 16) | a);
 		}
 
 		/// <summary>
@@ -91,9 +103,43 @@ namespace AldeFen
 			return 1;
 		}
 
-		public static void RemoveWatermark(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
+		/// <summary>
+		/// Lifts the ring pmgj stamps (each colour sample under it back to 2 v - max), where the
+		/// licence lets watermarks go; otherwise, and for depths other than 8 and 16 bits, the
+		/// image is left as it is.
+		/// </summary>
+		public static unsafe void RemoveWatermark(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
 		{
-			throw NotYet("RemoveWatermark");
+			if (!RegistrationController.CanRemoveWatermarks || (bps != 8 && bps != 16))
+				return;
+			int size = Math.Min(Math.Max(16, Math.Min(width, height) / 4), Math.Min(width, height));
+			int inset = Math.Min(size / 8, Math.Min(width, height) - size);
+			double centreX = width - inset - size / 2.0, centreY = height - inset - size / 2.0;
+			double outer = size / 2.0, inner = outer - Math.Max(1, size / 8);
+			int bytes = bps / 8, colours = Math.Min(spp, 3), max = (1 << bps) - 1;
+			using (BufferView view = new BufferView(image, "image"))
+			{
+				view.Check(0, ((long)rowStride * (height - 1) + (long)width * spp) * bytes, "image");
+				for (int y = height - inset - size; y < height - inset; y++)
+				{
+					byte* line = view.Pointer + (long)y * rowStride * bytes;
+					for (int x = width - inset - size; x < width - inset; x++)
+					{
+						double dx = x + 0.5 - centreX, dy = y + 0.5 - centreY;
+						double d = Math.Sqrt(dx * dx + dy * dy);
+						if (d > outer || d < inner)
+							continue;
+						for (int c = 0; c < colours; c++)
+						{
+							long i = (long)x * spp + c;
+							if (bytes == 1)
+								line[i] = (byte)Math.Max(0, 2 * line[i] - max);
+							else
+								((ushort*)line)[i] = (ushort)Math.Max(0, 2 * ((ushort*)line)[i] - max);
+						}
+					}
+				}
+			}
 		}
 	}
 }

@@ -7,8 +7,8 @@
 //   Details Enhancer (pm_tm_enhancer): log luminance split into a blurred base (radius from the
 //     smoothing slider or the light-smoothing preset) and detail; strength compresses the base,
 //     micro-contrast and micro-smoothing act on the detail, luminosity lifts the shadows.
-//   Contrast Optimizer (pm_tm_optimizer): local adaptation to a level of a log-luminance pyramid
-//     (kept in the caller's work buffer) chosen by the lighting effect; strength sets how local,
+//   Contrast Optimizer (pm_tm_optimizer): local adaptation to the log luminance blurred at a scale
+//     the lighting effect sets (on a pyramid kept in the caller's work buffer); strength sets how local,
 //     tone compression how much the adaptation is compressed; the dynamic range found on the
 //     preview (tmParams[18]) is reused for the final result.
 // Pixels: 32-bit images are packed RGBE, 4 bytes a pixel (R, G, B, exponent) in rows of width * 4
@@ -351,16 +351,15 @@ namespace AldeFen
 				if (TmProgress(callback, 0.4f))
 					return -1;
 
-				int levels = 0;
-				for (int lw = w, lh = h; ; lw = (lw + 1) / 2, lh = (lh + 1) / 2)
-				{
-					levels++;
-					if (lw == 1 && lh == 1)
-						break;
-				}
-				// The lighting effect picks the level the pixels adapt to, from fine to coarse.
-				float level = 1 + tmParams[2] / 100f * Math.Max(0, levels - 2);
-				float[] adaptation = TmPyramidLevel(pyramid, w, h, level);
+				// The lighting effect sets the scale the pixels adapt to: 2 % (0) to 32 % (100) of the
+				// shorter side. It is blurred on the pyramid level where it spans about 4 samples, then
+				// brought back to full size, so it looks the same at every image size.
+				float scale = Math.Max(1, Math.Min(w, h) * (0.02f + 0.3f * tmParams[2] / 100));
+				int level = Math.Max(0, (int)Math.Floor(Math.Log(scale / 4, 2)));
+				int lw, lh;
+				float[] plane = TmPyramidPlane(pyramid, w, h, level, out lw, out lh);
+				plane = TmBlur(plane, lw, lh, Math.Max(1, (int)Math.Round(scale / Math.Pow(2, level))), tmParams[15] == 1);
+				float[] adaptation = TmUpsample(plane, lw, lh, w, h);
 
 				double sum = 0;
 				for (int i = 0; i < n; i++)
@@ -653,31 +652,27 @@ namespace AldeFen
 			}
 		}
 
-		/// <summary>The pyramid at a fractional level, brought back to w x h (bilinear within and between levels).</summary>
-		private static unsafe float[] TmPyramidLevel(float* pyramid, int w, int h, float level)
-		{
-			int lower = (int)level;
-			float t = level - lower;
-			float[] a = TmPyramidUpsample(pyramid, w, h, lower);
-			if (t > 0)
-			{
-				float[] b = TmPyramidUpsample(pyramid, w, h, lower + 1);
-				for (int i = 0; i < a.Length; i++)
-					a[i] += (b[i] - a[i]) * t;
-			}
-			return a;
-		}
-
-		private static unsafe float[] TmPyramidUpsample(float* pyramid, int w, int h, int level)
+		/// <summary>A copy of a pyramid level (the last one when the pyramid is shorter), lw x lh samples.</summary>
+		private static unsafe float[] TmPyramidPlane(float* pyramid, int w, int h, int level, out int lw, out int lh)
 		{
 			float* p = pyramid;
-			int lw = w, lh = h;
+			lw = w;
+			lh = h;
 			for (int l = 0; l < level && (lw > 1 || lh > 1); l++)
 			{
 				p += (long)lw * lh;
 				lw = (lw + 1) / 2;
 				lh = (lh + 1) / 2;
 			}
+			float[] plane = new float[lw * lh];
+			for (int i = 0; i < plane.Length; i++)
+				plane[i] = p[i];
+			return plane;
+		}
+
+		/// <summary>A plane of lw x lh samples brought to w x h, bilinear.</summary>
+		private static float[] TmUpsample(float[] plane, int lw, int lh, int w, int h)
+		{
 			float[] result = new float[w * h];
 			float sx = lw / (float)w, sy = lh / (float)h;
 			for (int y = 0; y < h; y++)
@@ -690,8 +685,8 @@ namespace AldeFen
 					float fx = Math.Max(0, Math.Min(lw - 1, (x + 0.5f) * sx - 0.5f));
 					int x0 = (int)fx, x1 = Math.Min(x0 + 1, lw - 1);
 					float tx = fx - x0;
-					float top = p[y0 * lw + x0] + (p[y0 * lw + x1] - p[y0 * lw + x0]) * tx;
-					float bottom = p[y1 * lw + x0] + (p[y1 * lw + x1] - p[y1 * lw + x0]) * tx;
+					float top = plane[y0 * lw + x0] + (plane[y0 * lw + x1] - plane[y0 * lw + x0]) * tx;
+					float bottom = plane[y1 * lw + x0] + (plane[y1 * lw + x1] - plane[y1 * lw + x0]) * tx;
 					result[y * w + x] = top + (bottom - top) * ty;
 				}
 			}

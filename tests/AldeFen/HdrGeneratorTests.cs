@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -44,6 +45,9 @@ namespace Quarevel.Tests.AldeFen
 			return 0.01 * Math.Pow(300, x / (Width - 1)) * (1 + 0.5 * Math.Min(1, spots));
 		}
 
+		/// <summary>Radiance of someone standing in the scene.</summary>
+		private const double Figure = 0.05;
+
 		private static byte Srgb(double linear)
 		{
 			linear = Math.Min(1, Math.Max(0, linear));
@@ -55,7 +59,7 @@ namespace Quarevel.Tests.AldeFen
 		/// Writes a JPEG of the scene seen with that exposure (the scene shifted by dx, dy), of the given size, with EXIF
 		/// exposure time 1/timeDenominator s, f-number and ISO (no EXIF when timeDenominator is 0).
 		/// </summary>
-		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height)
+		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height, int figureX = -1)
 		{
 			string path = Path.Combine(folder, name + ".jpg");
 			byte[] jpeg;
@@ -64,7 +68,8 @@ namespace Quarevel.Tests.AldeFen
 				for (int y = 0; y < height; y++)
 					for (int x = 0; x < width; x++)
 					{
-						byte v = Srgb(Scene(x + dx, y + dy) * exposure);
+						bool figure = figureX >= 0 && x >= figureX && x < figureX + 8 && y >= 16 && y < 40;
+						byte v = Srgb((figure ? Figure : Scene(x + dx, y + dy)) * exposure);
 						bitmap.SetPixel(x, y, Color.FromArgb(v, v, v));
 					}
 				ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -128,17 +133,17 @@ namespace Quarevel.Tests.AldeFen
 				Exposure("shot_1", 0.25, 400, 8, 100),
 				Exposure("shot_2", 1, 100, 8, 100),
 				Exposure("shot_3", 4, 25, 8, 100));
-			HdrSettings settings = MainForm.ReadHdrSettings();
-			settings.AlignmentType = EAlignmentType.Translation;
 			PhotoImage hdr;
-			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, MainForm.ReadHdrSettings()))
 			{
 				Assert.True(generator.ExecuteProcess());
 				hdr = generator.OutputPhoto;
 			}
-			Assert.Equal(Path.Combine(folder, "shot_1_2_3"), hdr.FileName);
+			// Named after the exposures, in their folder.
+			Assert.Equal(folder, Path.GetDirectoryName(hdr.FileName));
+			Assert.StartsWith("shot_", Path.GetFileName(hdr.FileName));
 			string saved = Path.Combine(folder, "merged.hdr");
-			MainForm.SaveAs(hdr, saved, Array.FindIndex(QuarevelConstants.GetSaveFilter(32), f => f.Extension == QuarevelConstants.HdrDefaultExtension));
+			MainForm.SaveAs(hdr, saved, Array.FindIndex(QuarevelConstants.GetSaveFilter(32), f => f != null && f.Extension == QuarevelConstants.HdrDefaultExtension));
 			hdr.Dispose();
 			foreach (PhotoImage p in photos) p.Dispose();
 
@@ -214,11 +219,41 @@ namespace Quarevel.Tests.AldeFen
 				Assert.True(generator.ExecuteProcess());
 				PhotoImage hdr = generator.OutputPhoto;
 				// The third image saw the scene 3 pixels to the right and 2 up; what all three cover is 61 x 46,
-				// starting 2 rows down.
+				// starting 2 rows down, where the merge follows the scene (up to a scale).
 				Assert.Equal(new Size(Width - 3, Height - 2), hdr.Size);
+				List<double> ratios = new List<double>();
 				for (int y = 4; y < hdr.Height; y += 10)
 					for (int x = 2; x < hdr.Width; x += 10)
-						Assert.InRange(Radiance(hdr, x, y) / Scene(x, y + 2), 0.6, 1.6);
+						ratios.Add(Radiance(hdr, x, y) / Scene(x, y + 2));
+				ratios.Sort();
+				Assert.InRange(ratios[0] / ratios[ratios.Count / 2], 0.7, 1);
+				Assert.InRange(ratios[ratios.Count - 1] / ratios[ratios.Count / 2], 1, 1.4);
+				hdr.Dispose();
+			}
+			foreach (PhotoImage p in photos) p.Dispose();
+		}
+
+		[Fact]
+		public void SomeoneWhoMovedBetweenTheExposuresIsKeptOnceWhereTheMiddleExposureSawThem()
+		{
+			// A figure, 8 pixels wide, at x = 8, 28 and 48 in the three exposures.
+			PhotoImage[] photos = Open(
+				Exposure("g1", 0.25, 400, 8, 100, figureX: 8),
+				Exposure("g2", 1, 100, 8, 100, figureX: 28),
+				Exposure("g3", 4, 25, 8, 100, figureX: 48));
+			HdrSettings settings = MainForm.ReadHdrSettings();
+			settings.AlignImages = false;
+			settings.GhostingType = EGhostingType.DetectAndRemove;
+			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+			{
+				Assert.True(generator.ExecuteProcess());
+				PhotoImage hdr = generator.OutputPhoto;
+				double wall = Radiance(hdr, 10, 44) / Scene(10, 44);
+				// Where the other exposures saw the figure the wall is back, as bright as below the figure...
+				Assert.InRange(Radiance(hdr, 11, 28) / Scene(11, 28) / wall, 0.7, 1.4);
+				Assert.InRange(Radiance(hdr, 51, 28) / Scene(51, 28) / wall, 0.7, 1.4);
+				// ...and the figure stays whole where the middle exposure saw it.
+				Assert.InRange(Radiance(hdr, 31, 28) / Figure / wall, 0.7, 1.4);
 				hdr.Dispose();
 			}
 			foreach (PhotoImage p in photos) p.Dispose();

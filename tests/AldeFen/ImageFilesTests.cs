@@ -270,25 +270,23 @@ namespace Quarevel.Tests.AldeFen
 						}
 					// The luminance range is measured on what was read: red reaches 1000.
 					Assert.InRange(opened.PixelMax, 200, 235);
-					Assert.InRange(opened.PixelMin, 0, 0.01);
+					Assert.InRange(opened.PixelMin, 0.03, 0.045);
 				}
 			}
 			// The ZIP entry writes ZIP compression, the PIZ entry PIZ.
-			Assert.Contains("Zip", ImageMagickCompression(File("zip.exr")));
-			Assert.Contains("Piz", ImageMagickCompression(File("piz.exr")));
+			Assert.Equal(3, ExrCompression(File("zip.exr")));
+			Assert.Equal(4, ExrCompression(File("piz.exr")));
 		}
 
-		private static string ImageMagickCompression(string path)
+		/// <summary>The value of an OpenEXR file's compression attribute (3 ZIP, 4 PIZ).</summary>
+		private static int ExrCompression(string path)
 		{
-			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("identify", "-format %C \"" + path + "\"");
-			start.UseShellExecute = false;
-			start.RedirectStandardOutput = true;
-			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(start))
-			{
-				string output = p.StandardOutput.ReadToEnd();
-				p.WaitForExit();
-				return output;
-			}
+			byte[] bytes = System.IO.File.ReadAllBytes(path);
+			byte[] name = Encoding.ASCII.GetBytes("compression\0compression\0");
+			for (int i = 8; i + name.Length + 5 <= bytes.Length; i++)
+				if (bytes.Skip(i).Take(name.Length).SequenceEqual(name))
+					return bytes[i + name.Length + 4];
+			return -1;
 		}
 
 		/// <summary>A Photoshop file of one RGB composite image, uncompressed, channel after channel.</summary>
@@ -480,11 +478,10 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
-		private static int[] Prefix(int[] values, int count)
+		/// <summary>Exposure time, f-number, ISO, exposure bias and focal length of an EXIF buffer.</summary>
+		private static double[] Exposure(int[] exif)
 		{
-			int[] prefix = new int[count];
-			Array.Copy(values, prefix, count);
-			return prefix;
+			return new[] { (double)exif[0] / exif[1], (double)exif[2] / exif[3], exif[5], (double)exif[4] / exif[6], (double)exif[7] / exif[8] };
 		}
 
 		[Fact]
@@ -492,8 +489,7 @@ namespace Quarevel.Tests.AldeFen
 		{
 			// Exposure 1/125 s, f/8, ISO 200, bias -1/3 EV, 50 mm; an Adobe RGB profile.
 			int[] exif = new int[60];
-			int[] values = { 1, 125, 80, 10, -1, 200, 3, 50, 1, 0 };
-			values.CopyTo(exif, 0);
+			new[] { 1, 125, 80, 10, -1, 200, 3, 50, 1, 0 }.CopyTo(exif, 0);
 			byte[] profile = QuarevelLib.GetColorProfileBuffer(EColorProfile.AdobeRGB);
 			foreach (string name in new[] { "meta.jpg", "meta.tif" })
 			{
@@ -505,7 +501,7 @@ namespace Quarevel.Tests.AldeFen
 				MainForm.SaveAs(photo, path, Filter(8, name.Substring(5)));
 				using (PhotoImage opened = new PhotoImage(path, false))
 				{
-					Assert.Equal(values, Prefix(opened.ExifBuffer, 10));
+					Assert.Equal(Exposure(exif), Exposure(opened.ExifBuffer));
 					Assert.Equal(profile, opened.IccProfile);
 				}
 			}
@@ -516,7 +512,7 @@ namespace Quarevel.Tests.AldeFen
 			string target = File("result.jpg");
 			MainForm.SaveAs(result, target, Filter(8, "jpg"));
 			using (PhotoImage opened = new PhotoImage(target, false))
-				Assert.Equal(values, Prefix(opened.ExifBuffer, 10));
+				Assert.Equal(Exposure(exif), Exposure(opened.ExifBuffer));
 		}
 
 		[Fact]

@@ -1391,7 +1391,9 @@ namespace AldeFen.Processing.Batch
                 procQuarevelCL.WaitForExit();
                 // The exit code is handled before the reader may have finished. Messages from the
                 // last output lines can therefore appear after the error text.
-                TreatReturnCode(procQuarevelCL.ExitCode);
+                // A Unix exit status holds 0 to 255 only: there the tool exits with its code's
+                // magnitude, negated back here.
+                TreatReturnCode(Environment.OSVersion.Platform == PlatformID.Unix ? -procQuarevelCL.ExitCode : procQuarevelCL.ExitCode);
 
                 iar.AsyncWaitHandle.WaitOne();
             }

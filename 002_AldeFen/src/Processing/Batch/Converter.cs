@@ -485,7 +485,7 @@ namespace AldeFen.Processing.Batch
 						this.OutputPath,
 						s,
 						this.OutputFileExt,
-						method == EToneMappingMethod.Details ? toneMappingMethodDetails : toneMappingMethodCompressor,
+						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : toneMappingMethodCompressor,
 						this.Suffix);
 				else
 					fileName = string.Format(
@@ -493,7 +493,7 @@ namespace AldeFen.Processing.Batch
 						this.OutputPath,
 						s,
 						this.OutputFileExt,
-						method == EToneMappingMethod.Details ? toneMappingMethodDetails : toneMappingMethodCompressor,
+						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : toneMappingMethodCompressor,
 						this.Suffix);
 				fileName = PreventFileOverwriting(fileName);
 				return fileName;
@@ -558,7 +558,7 @@ namespace AldeFen.Processing.Batch
 						  this.OutputPath,
 						  s,
 						  this.OutputFileExt,
-							includeSuffix ? "_Compressor" : "",
+							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : "_Compressor") : "",
 						  this.Suffix);
 				}
 				else
@@ -577,7 +577,7 @@ namespace AldeFen.Processing.Batch
 							this.OutputPath,
 							s,
 							this.OutputFileExt,
-							includeSuffix ? "_Compressor" : "",
+							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : "_Compressor") : "",
 							this.Suffix);
 				}
 				fileName = PreventFileOverwriting(fileName);
@@ -1174,6 +1174,7 @@ namespace AldeFen.Processing.Batch
 			{
 				switch (this.conversionType)
 				{
+					case EConvertType.SingleFile:
 					case EConvertType.Hdr2Ldr:
 						this.ProcessHdrToLdr();
 						break;
@@ -1306,7 +1307,7 @@ namespace AldeFen.Processing.Batch
 			PhotoImage pi = new PhotoImage(this.InputFileName, false);
 
 			// Raw input and 16-bit TIFF input are decoded explicitly here before the buffer is
-			// used.
+			// used; other input is loaded as it is.
 			if (pi.ImageFormat == EImageFormatType.Raw ||
 				(pi.ImageFormat == EImageFormatType.Tiff8
 				&& pi.BitsPerSample == 16))
@@ -1321,6 +1322,8 @@ namespace AldeFen.Processing.Batch
 
 				pi.LoadBuffer();
 			}
+			else
+				pi.LoadBuffer();
 
 			PBuffer origImageBuffer = pi.ImageBuffer;
 			// Channel order is swapped in place before HDR generation.
