@@ -96,11 +96,14 @@ namespace QuarevelPro
 
 			RoundedPanel presets = Group("Presets", 8, 154, 440, 232);
 			presetChooser.Location = new Point(10, 22);
-			// Its resources leave the preset menu docked at the top, over the filter: it goes below the filter.
+			// Its resources leave the preset menu docked at the top, over the filter, and too narrow for its padding (the
+			// menu then hides its entry): it goes below the filter, unpadded and wider.
 			presetChooser.ComboBoxPresetsList.Dock = DockStyle.None;
+			presetChooser.ComboBoxPresetsList.Padding = Padding.Empty;
 			presetChooser.PresetComboLocation = new Point(0, 26);
+			presetChooser.PresetComboSize = new Size(316, 22);
+			presetChooser.Width = 320;
 			presetChooser.InitializePresets();
-			Shown += delegate { foreach (Control dbg in presetChooser.Controls) Console.WriteLine("DBG {0} {1} {2} {3} [{4}] {5}", dbg.Name, dbg.Bounds, dbg.Dock, dbg.Visible, dbg.Text, dbg is MenuStrip ? ((MenuStrip)dbg).Items.Count + " " + ((MenuStrip)dbg).Items[0].Text + " " + ((MenuStrip)dbg).Items[0].Bounds + ((MenuStrip)dbg).Items[0].Visible: ""); Console.WriteLine("DBG size {0} {1}", presetChooser.Bounds, presetChooser.Parent.Bounds); };
 			presetChooser.SelectedName = RegistryAccess.BatchSettings.LastUsedPreset;
 			presets.Controls.Add(presetChooser);
 			int below = presetChooser.Bottom + 6;
@@ -185,10 +188,10 @@ namespace QuarevelPro
 			sharpenRadius.Increment = 0.5m;
 			sharpenRadius.Maximum = 10;
 			sharpenThreshold.Maximum = 255;
-			Place(finishing, new Label(), "Contrast (high, light, shadow, dark)", 10, 84, 190);
+			Place(finishing, new Label(), "Contrast (high, light, shadow, dark)", 10, 84, 206);
 			for (int i = 0; i < contrast.Length; i++)
 			{
-				Place(finishing, contrast[i], null, 200 + i * 56, 80, 52);
+				Place(finishing, contrast[i], null, 216 + i * 54, 80, 50);
 				contrast[i].Maximum = 100;
 			}
 
@@ -331,6 +334,10 @@ namespace QuarevelPro
 				preset.Type = CustomSettings.SettingsType.BuiltInPreset;
 				preset.Settings = item.Settings;
 				preset.FileName = item.FileName;
+				// The default tone-mapping presets come without values (ToneMappingSettings sets none for a built-in
+				// without a file): they take their method's defaults.
+				if (preset.FileName == null && item.Settings is ToneMappingSettings)
+					preset.Settings = new ToneMappingSettings(((ToneMappingSettings)item.Settings).Method, XmpSettings.ESettingsType.Default);
 				// Averaging and automatic fusion are named, not filed: the batch passes them by these names.
 				if (preset.FileName == null && (preset.Name == LocalText.TextTxtAve || preset.Name == LocalText.TextPresetThumbnailsFusionAuto))
 					preset.FileName = preset.Name;

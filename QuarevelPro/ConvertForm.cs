@@ -40,7 +40,7 @@ namespace QuarevelPro
 		public ConvertForm()
 		{
 			Text = "Convert";
-			ClientSize = new Size(640, 600);
+			ClientSize = new Size(640, 650);
 			StartPosition = FormStartPosition.CenterParent;
 
 			RoundedPanel files = Group("Files", 8, 8, 624, 150);
@@ -49,43 +49,43 @@ namespace QuarevelPro
 			Place(files, Button("Add...", delegate { AddFiles(); }), null, 520, 24, 94);
 			Place(files, Button("Clear", delegate { inputs.Items.Clear(); }), null, 520, 56, 94);
 
-			RoundedPanel type = Group("Conversion", 8, 166, 624, 176);
-			Place(type, toLdr, "HDR to LDR, tone-mapped with", 10, 24, 230);
+			RoundedPanel type = Group("Conversion", 8, 166, 624, 200);
+			Place(type, toLdr, "HDR to LDR, tone-mapped with", 10, 24, 300);
 			for (int i = 0; i < methods.Length; i++)
-				Place(type, methodBoxes[i], LocalText.GetMethodName(methods[i]), 250 + i * 120, 24, 118);
+				Place(type, methodBoxes[i], LocalText.GetMethodName(methods[i]), 30 + i * 180, 50, 176);
 			methodBoxes[0].Checked = RegistryAccess.SingleFileConvSettings.DoDetailsEnhancer;
 			methodBoxes[2].Checked = RegistryAccess.SingleFileConvSettings.DoToneCompressor;
-			Place(type, new Label(), "as", 30, 54, 24);
-			Place(type, ldrFormat, null, 56, 50, 130);
-			Place(type, new Label(), "JPEG quality", 196, 54, 90);
-			Place(type, jpegQuality, null, 288, 50, 56);
+			Place(type, new Label(), "as", 30, 80, 24);
+			Place(type, ldrFormat, null, 56, 76, 130);
+			Place(type, new Label(), "JPEG quality", 196, 80, 90);
+			Place(type, jpegQuality, null, 288, 76, 56);
 			ldrFormat.Items.AddRange(new object[] { "JPEG", "TIFF 8 bits", "TIFF 16 bits" });
 			ldrFormat.SelectedIndex = Math.Max(0, Math.Min(2, RegistryAccess.SingleFileConvSettings.ToneMapOutputFormat));
 			jpegQuality.Minimum = 1;
 			jpegQuality.Maximum = 100;
 			jpegQuality.Value = Math.Max(1, Math.Min(100, RegistryAccess.SingleFileConvSettings.JpegQuality));
-			Place(type, toHdr, "LDR or RAW to HDR, as", 10, 86, 200);
-			Place(type, hdrFormat, null, 214, 82, 150);
+			Place(type, toHdr, "LDR or RAW to HDR, as", 10, 112, 200);
+			Place(type, hdrFormat, null, 214, 108, 150);
 			hdrFormat.Items.AddRange(new object[] { "Radiance (.hdr)", "OpenEXR (.exr)" });
 			hdrFormat.SelectedIndex = Math.Max(0, Math.Min(1, RegistryAccess.SingleFileConvSettings.ConvertRAWOutputFormat));
-			Place(type, unwatermark, "Remove the watermark", 10, 118, 200);
-			Place(type, licenceNote, string.Empty, 30, 144, 580);
+			Place(type, unwatermark, "Remove the watermark", 10, 144, 200);
+			Place(type, licenceNote, string.Empty, 30, 170, 580);
 			// The licence decides: an unregistered copy keeps its watermarks.
 			unwatermark.Enabled = RegistrationController.CanRemoveWatermarks;
 			if (!unwatermark.Enabled)
 				licenceNote.Text = "Watermarks can only be removed by a registered copy (Help > Register).";
 			toLdr.Checked = true;
 
-			RoundedPanel output = Group("Output folder", 8, 350, 624, 56);
+			RoundedPanel output = Group("Output folder", 8, 374, 624, 56);
 			Place(output, outputFolder, RegistryAccess.SingleFileConvSettings.DestinationPath, 10, 24, 500);
 			Place(output, Button("Browse...", delegate { ChooseFolder(); }), null, 520, 22, 94);
 
-			Place(this, log, null, 8, 414, 624);
+			Place(this, log, null, 8, 438, 624);
 			log.Height = 110;
-			Place(this, progress, null, 8, 530, 624);
-			Place(this, convert, "Convert", 344, 564, 90);
-			Place(this, stop, "Stop", 442, 564, 90);
-			Place(this, close, "Close", 540, 564, 90);
+			Place(this, progress, null, 8, 554, 624);
+			Place(this, convert, "Convert", 344, 586, 90);
+			Place(this, stop, "Stop", 442, 586, 90);
+			Place(this, close, "Close", 540, 586, 90);
 			convert.Click += delegate { StartConversion(); };
 			stop.Click += delegate
 			{

@@ -737,8 +737,9 @@ namespace AldeFen
 		/// <summary>
 		/// Converts a camera raw file through dcraw. convParams: 0 demosaicing quality
 		/// (EDemosaicingQuality: Medium gives AHD, Fast bilinear), 1 output colour space
-		/// (EColorProfile; 2 is ProPhoto), 2 white balance (EWhiteBalance.AsShot, or a colour temperature in
-		/// kelvin the image is corrected from), 3 highlight recovery (1 blends clipped highlights).
+		/// (EColorProfile; 2 is ProPhoto), 2 white balance (EWhiteBalance.AsShot, or a colour
+		/// temperature in kelvin the image is corrected from), 3 highlight recovery (1 blends
+		/// clipped highlights).
 		/// With info slots 2, 3 set (a preview size) the image is made at that size with 8-bit
 		/// samples; else at the sensor size with 16-bit samples, turned as the file's flip asks
 		/// except for quarter turns (info slot 15), which the callers do. Rows hold rowOut samples
