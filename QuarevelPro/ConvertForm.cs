@@ -209,6 +209,8 @@ namespace QuarevelPro
 						foreach (EToneMappingMethod method in checkedMethods)
 							if (!stopped)
 								ToneMapLarge(f, method, format, folder);
+					if (large.Count > 0 && !stopped)
+						BeginInvoke((MethodInvoker)delegate { Log(string.Format(LocalText.TextMsgBatchEnd, folder)); });
 				}
 				catch (Exception e)
 				{
@@ -245,7 +247,7 @@ namespace QuarevelPro
 			running.BatchProgressing += delegate(string text, ELoggingType messageType)
 			{
 				// The converter's trace lines stay out of the log, except its failures.
-				if (messageType != ELoggingType.Trace || text.StartsWith("##"))
+				if (messageType != ELoggingType.Trace || text.Contains("failed"))
 					BeginInvoke((MethodInvoker)delegate { Log(text); });
 			};
 			running.BatchProgressedGlobally += delegate(int value, int max)

@@ -82,7 +82,10 @@ namespace QuarevelPro
 					previewSize = FusionPreviewSize(fusionSource);
 					PhotoImage[] previewPhotos = new PhotoImage[fusionSource.NbImages];
 					for (int i = 0; i < previewPhotos.Length; i++)
+					{
 						previewPhotos[i] = new PhotoImage(previewSize.Width, previewSize.Height, fusionSource.spp, 8);
+						previewPhotos[i].FileName = fusionImages[0].FileName;
+					}
 					fusionPreview.InputPhotos = previewPhotos;
 					fusionPreview.UsesFakeExposures = true;
 					fusionPreview.InputPhotosBuffer = fusionGenerator.GetPreviewBigBuffer(previewSize, true);
