@@ -3,9 +3,10 @@
 // refuse every key: each returns 0, a value no caller takes as valid (RegistrationController
 // accepts only 1, 3, 4, >= 3 or > 0 from them). They never make a key and let nothing pass.
 // pmgj stamps the watermark of unregistered results: a plain ring computed onto the pixels (no
-// watermark file is read). RemoveWatermark lifts that ring only for a copy whose licence lets watermarks go
-// (RegistrationController.CanRemoveWatermarks, which always refuses here): an unregistered copy keeps it.
-// CalcSumCode is a plain checksum of the stored registration key, passed to the command-line engine; it grants nothing.
+// watermark file is read). RemoveWatermark lifts that ring only for a copy whose licence lets
+// watermarks go (RegistrationController.CanRemoveWatermarks, which always refuses here): an
+// unregistered copy keeps it. CalcSumCode is a plain checksum of the stored registration key,
+// passed to the command-line engine; it grants nothing.
 using System;
 
 using GarroLio;

@@ -10,8 +10,8 @@
 // Lines printed: "code" or "code index" for each step (1001 RAW file, 1005 noise reduction, 1010 alignment, 1103 or
 // 1110 (strip by strip) HDR merging, 1201 to 1203 tone mapping with the preset of that index, 1100 to 1105 blending,
 // 5000 once a file is written); any other line is a message. The exit code is 0, or the negative code of the
-// failure BatchProcessor knows (on Unix its magnitude): -113 a file of the set cannot be loaded, -201 sizes, -202 channels, -203 depths
-// differ, -4 out of memory, -1 anything else (bad arguments, an unreadable preset).
+// failure BatchProcessor knows (on Unix its magnitude): -113 a file of the set cannot be loaded, -201 sizes,
+// -202 channels, -203 depths differ, -4 out of memory, -1 anything else (bad arguments, an unreadable preset).
 //
 // Output names (-n digit, or -ns digit "suffix"): the set's name is 0 the first file's name followed by the parts
 // in which the others differ (PhotoProcessor.GetCombinedFileName, e.g. IMG_1, IMG_2, IMG_3 give IMG_1_2_3), 5 the
@@ -19,7 +19,8 @@
 // set number, 9 the folder name (-o). Then comes the suffix, then "_" and the preset's name where -xn gives one, then
 // the extension; an existing file is never overwritten: "_1", "_2"... go before the extension.
 // -Z (the code CalcSumCode gives) is only read; -z, -mp, -tr, -k (PhotoImage adds the registry's keyword itself),
-// -r, -sd and -go are accepted and need nothing here.
+// -r, -sd and -go are accepted and need nothing here. Saving the aligned images (-a?s, BatchProcessor.SaveAlignedOutput,
+// which nothing sets) is refused.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -53,7 +54,7 @@ namespace QuarevelCL
 
 		private static readonly List<Preset> presets = new List<Preset>();
 		private static readonly List<string> files = new List<string>();
-		private static bool saveHdr, removeHdr, exr, reduceCA, linearCurve, stripByStrip, align, noCrop, saveAligned, tif, proportional;
+		private static bool saveHdr, removeHdr, exr, reduceCA, linearCurve, stripByStrip, align, noCrop, tif, proportional;
 		private static int forceEv, noiseStrength, ghosting, colorTemperature, colorSpace = 1, naming, bits = 8, jpegQuality = 100;
 		private static int contrastHighlights, contrastLights, contrastShadows, contrastDarks, sharpenAmount, sharpenThreshold, resizeLong, resizeShort;
 		private static float defaultEv, sharpenRadius, maxShift = 0.12f;
@@ -172,13 +173,15 @@ namespace QuarevelCL
 						case "-s": tif = Next(args, ref i) == "tif"; break;
 						case "-d": outputFolder = LocalPath(Next(args, ref i)); break;
 						default:
-							// -a, then the alignment type + 1, then n (no crop) and s (save the aligned images).
+							// -a, then the alignment type + 1, then n (no crop) and s (save the aligned images: the merge
+							// frees them, and nothing in the program asks for them).
 							if (a.Length >= 3 && a.StartsWith("-a") && char.IsDigit(a[2]))
 							{
+								if (a.IndexOf('s', 3) > 0)
+									throw new ArgumentsException("Saving the aligned images is not done by this stand-in");
 								align = true;
 								alignmentType = (EAlignmentType)(a[2] - '1');
 								noCrop = a.IndexOf('n', 3) > 0;
-								saveAligned = a.IndexOf('s', 3) > 0;
 								break;
 							}
 							throw new ArgumentsException("Unknown option " + a);
@@ -399,20 +402,7 @@ namespace QuarevelCL
 					Print(CodeAlign);
 				Print(stripByStrip ? CodeStripHdr : CodeHdr);
 				generator.ExecuteProcess();
-				if (saveAligned)
-					SaveAligned(photos);
 				return generator.OutputPhoto;
-			}
-		}
-
-		/// <summary>With -a?s: each aligned file, as the merge left it, named after its source with "_aligned".</summary>
-		private static void SaveAligned(PhotoImage[] photos)
-		{
-			foreach (PhotoImage p in photos)
-			{
-				p.FileName = FreeName(p.ShortFileNameNoExt + "_aligned", QuarevelConstants.TiffDefaultExtension);
-				p.SaveAsTiff();
-				Print(CodeOutput);
 			}
 		}
 
