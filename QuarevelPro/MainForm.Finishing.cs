@@ -120,7 +120,7 @@ namespace QuarevelPro
 
 		/// <summary>
 		/// The 16-bit curve of the settings' Contrast, Darks, Brightness and Shadows (-100..100), through the engine's
-		/// contrast curve: Contrast undoes its contrast reduction, Darks sets the darkest and Brightness the brightest
+		/// contrast curve: Contrast is the opposite of its contrast reduction, Darks sets the darkest and Brightness the brightest
 		/// histogram position, Shadows the gamma brightening. Null when all are 0.
 		/// </summary>
 		public static ushort[] FinishingCurve(PostProcessSettings settings)

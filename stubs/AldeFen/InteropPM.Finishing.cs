@@ -1,9 +1,9 @@
 // Stand-in for the native image engine (InteropPM), which cannot be had here: finishing touch, crop and mirror-ball unwrap.
 // The finishing touch (get_hsl, post_adj, get_contrast_lut) applies a 16-bit tone curve, per-hue saturation and an unsharp
 // mask; the crops copy a rectangle of rows; remap_ldr and remap_hdr unwrap a mirror ball that fills the image into a
-// latitude/longitude panorama twice as wide. Samples are 8 or 16 bits, read as R, G, B (and alpha, left alone); 32-bit
+// latitude/longitude panorama twice as wide. Samples are 8 or 16 bits, in the B, G, R order of the program's buffers (and alpha, left alone); 32-bit
 // images of the engine are packed RGBE, 4 bytes a pixel (remap_hdr). nbProc is accepted and the work done on one thread.
-// CropAndMoveImage throws NotSupportedException until the issue of its job writes it.
+// CropAndMoveImage moves one image of a stack into a packed stack of the common size.
 using System;
 
 using GarroLio;
@@ -12,9 +12,42 @@ namespace AldeFen
 {
 	public static partial class InteropPM
 	{
-		public static int CropAndMoveImage(PBuffer source, PBuffer dest, int width, int height, int widthIn, int heightIn, long offset, int imageIndex, int bps, int bpsOut, int spp, int sppOut)
+		/// <summary>
+		/// Moves one image of a stack: the top-left width x height pixels of the widthIn x heightIn image that starts
+		/// offset samples into source (rows packed) go to slot imageIndex of dest, where width x height images of
+		/// sppOut samples lie packed one after another. A one-channel image is repeated into each output channel.
+		/// Returns 1.
+		/// </summary>
+		public static unsafe int CropAndMoveImage(PBuffer source, PBuffer dest, int width, int height, int widthIn, int heightIn, long offset, int imageIndex, int bps, int bpsOut, int spp, int sppOut)
 		{
-			throw NotYet("CropAndMoveImage");
+			if (bps != bpsOut)
+			{
+				throw NotYet("CropAndMoveImage (" + bps + " to " + bpsOut + " bits)");
+			}
+			long bytes = bps / 8;
+			long outStart = (long)imageIndex * width * height * sppOut * bytes;
+			using (BufferView from = new BufferView(source, "source"))
+			using (BufferView to = new BufferView(dest, "dest"))
+			{
+				from.Check(offset * bytes, (long)widthIn * heightIn * spp * bytes, "the source image");
+				to.Check(outStart, (long)width * height * sppOut * bytes, "the destination slot");
+				for (long y = 0; y < height; y++)
+				{
+					for (long x = 0; x < width; x++)
+					{
+						byte* pixelIn = from.Pointer + (offset + (y * widthIn + x) * spp) * bytes;
+						byte* pixelOut = to.Pointer + outStart + (y * width + x) * sppOut * bytes;
+						for (int c = 0; c < sppOut; c++)
+						{
+							for (long b = 0; b < bytes; b++)
+							{
+								pixelOut[c * bytes + b] = pixelIn[(spp == 1 ? 0 : c) * bytes + b];
+							}
+						}
+					}
+				}
+			}
+			return 1;
 		}
 
 		/// <summary>
@@ -308,8 +341,8 @@ namespace AldeFen
 
 		/// <summary>
 		/// Fills hslMap with three bytes a pixel, rows of width pixels without padding: hue (0-255 for 0-360 degrees),
-		/// saturation and lightness (0-255), as HSL gives them from the pixel's R, G, B (grey for one sample a pixel).
-		/// Returns 1. Mode 1, the only one the program uses, reads the samples as R, G, B.
+		/// saturation and lightness (0-255), as HSL gives them from the pixel's colour (grey for one sample a pixel).
+		/// Returns 1. Mode 1, the only one the program uses, reads the samples as B, G, R.
 		/// </summary>
 		public static unsafe int get_hsl(int nbProc, int width, int height, int spp, int mode, int rowStride, int bps, PBuffer source, PBuffer hslMap)
 		{
@@ -328,9 +361,9 @@ namespace AldeFen
 					byte* m = map.Pointer + (long)y * width * 3;
 					for (int x = 0; x < width; x++, m += 3)
 					{
-						float r = FinSample(row, x * spp, bytes) / maxValue;
-						float g = spp >= 3 ? FinSample(row, x * spp + 1, bytes) / maxValue : r;
-						float b = spp >= 3 ? FinSample(row, x * spp + 2, bytes) / maxValue : r;
+						float b = FinSample(row, x * spp, bytes) / maxValue;
+						float g = spp >= 3 ? FinSample(row, x * spp + 1, bytes) / maxValue : b;
+						float r = spp >= 3 ? FinSample(row, x * spp + 2, bytes) / maxValue : b;
 						FinRgbToHsl(r, g, b, out h, out s, out l);
 						m[0] = (byte)((int)(h * 256 / 360) & 255);
 						m[1] = (byte)(s * 255 + 0.5f);
@@ -396,7 +429,7 @@ namespace AldeFen
 							}
 							else
 							{
-								FinRgbToHsl(c[0] / maxValue, c[1] / maxValue, c[2] / maxValue, out h, out s, out l);
+								FinRgbToHsl(c[2] / maxValue, c[1] / maxValue, c[0] / maxValue, out h, out s, out l);
 								hue = (int)h % 360;
 							}
 							float factor = Math.Max(0, 1 + saturationAdjustments[hue % saturationAdjustments.Length]);

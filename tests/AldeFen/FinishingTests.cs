@@ -29,9 +29,9 @@ namespace Quarevel.Tests.AldeFen
 				{
 					Color c = colour(x, y);
 					long at = (long)y * photo.RowStride + x * 3;
-					photo.ImageBuffer.SetByte(at, c.R);
+					photo.ImageBuffer.SetByte(at, c.B);
 					photo.ImageBuffer.SetByte(at + 1, c.G);
-					photo.ImageBuffer.SetByte(at + 2, c.B);
+					photo.ImageBuffer.SetByte(at + 2, c.R);
 				}
 			return photo;
 		}
@@ -39,7 +39,7 @@ namespace Quarevel.Tests.AldeFen
 		private static Color Pixel(PhotoImage photo, int x, int y)
 		{
 			long at = (long)y * photo.RowStride + x * photo.SamplesPerPixel;
-			return Color.FromArgb(photo.ImageBuffer.GetByte(at), photo.ImageBuffer.GetByte(at + 1), photo.ImageBuffer.GetByte(at + 2));
+			return Color.FromArgb(photo.ImageBuffer.GetByte(at + 2), photo.ImageBuffer.GetByte(at + 1), photo.ImageBuffer.GetByte(at));
 		}
 
 		private static float Saturation(Color c)

@@ -107,6 +107,20 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
+		[Fact]
+		public void AGreyJpegOpensWithItsGreyInThreeChannels()
+		{
+			string path = File("grey.jpg");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("convert-im6.q16hdri", "-size 63x47 gradient: -colorspace Gray " + path) { UseShellExecute = false }).WaitForExit();
+
+			using (PhotoImage opened = new PhotoImage(path))
+			{
+				Assert.Equal(3, opened.SamplesPerPixel);
+				Assert.Equal(Sample(opened, W - 1, H - 1, 0), Sample(opened, W - 1, H - 1, 2));
+				Assert.InRange(Sample(opened, W - 1, 0, 1) - Sample(opened, W - 1, H - 1, 1), 200, 255);
+			}
+		}
+
 		/// <summary>An EXIF block holding only an orientation, as a camera writes it into a JPEG.</summary>
 		private static byte[] OrientationSegment(int orientation)
 		{
