@@ -10,13 +10,12 @@ namespace GarroLio
 		EMNone = 0,
 		Details = 1, DetailsEnhancer = 1, DetailEnhancer = 1, TONEMAPPING_ENHANCER = 1,
 		Compressor = 2, ToneCompressor = 2, TONE_COMPRESSOR = 2, TONEMAPPING_COMPRESSOR = 2, Tone = 2,
-		Contrast = 3, ContrastOptimizer = 3, TONEMAPPING_OPTIMIZER = 3,
-		LocalAdaptation = 4,
-		Painterly = 5,
-		Highlights = 6,
-		Unprocessed = 7,
-		EMExposureFusion = 8,
-		EMEqualizeHistogram = 9
+		Contrast = 3, ContrastOptimizer = 3, TONEMAPPING_OPTIMIZER = 3, LocalAdaptation = 3,
+		Painterly = 4,
+		Highlights = 5,
+		Unprocessed = 6,
+		EMExposureFusion = 7,
+		EMEqualizeHistogram = 8
 	}
 
 	/// <summary>Exposure-fusion types. 10 and above are methods of several files; 12 is the

@@ -43,8 +43,6 @@ namespace GarroLio
 					return "Tone Compressor";
 				case (int)EToneMappingMethod.ContrastOptimizer:
 					return "Contrast Optimizer";
-				case (int)EToneMappingMethod.LocalAdaptation:
-					return "Local Adaptation";
 				case (int)EToneMappingMethod.Painterly:
 					return "Painterly";
 				case (int)EToneMappingMethod.Highlights:
@@ -99,8 +97,6 @@ namespace GarroLio
 					return "ToneCompressor";
 				case EToneMappingMethod.ContrastOptimizer:
 					return "ContrastOptimizer";
-				case EToneMappingMethod.LocalAdaptation:
-					return "LocalAdaptation";
 				case EToneMappingMethod.Painterly:
 					return "Painterly";
 				case EToneMappingMethod.Highlights:

@@ -498,7 +498,6 @@ namespace AldeFen.Processing.Settings
 						ColorSaturation = tmParams[13];
 						break;
 					}
-					case EToneMappingMethod.ContrastOptimizer:
 					case EToneMappingMethod.LocalAdaptation:
 					{
 						Strength = tmParams[0];
@@ -572,7 +571,7 @@ namespace AldeFen.Processing.Settings
 					return true;
 				return false;
 			}
-			else if (tmOtherSettings.Method == EToneMappingMethod.LocalAdaptation || tmOtherSettings.Method == EToneMappingMethod.ContrastOptimizer)
+			else if (tmOtherSettings.Method == EToneMappingMethod.LocalAdaptation)
 			{
 				if (tmOtherSettings.Strength == Strength && 
 					tmOtherSettings.Compression == Compression &&
@@ -753,7 +752,6 @@ namespace AldeFen.Processing.Settings
 					tmParams[2] = Contrast;
 					tmParams[13] = ColorSaturation;
 					break;
-				case EToneMappingMethod.ContrastOptimizer:
 				case EToneMappingMethod.LocalAdaptation:
 					tmParams[0] = Strength;
 					tmParams[1] = Compression;
