@@ -11,13 +11,8 @@ namespace QuarevelPro
 		private void AddBatchMenus()
 		{
 			ToolStripMenuItem file = TopMenu("&File");
-			// Above the separator before Exit.
-			int at = file.DropDownItems.Count;
-			while (at > 0 && !(file.DropDownItems[at - 1] is ToolStripSeparator))
-				at--;
-			at = at > 0 ? at - 1 : file.DropDownItems.Count;
-			file.DropDownItems.Insert(at, new ToolStripMenuItem("&Batch...", null, delegate { using (BatchForm form = new BatchForm()) form.ShowDialog(this); }));
-			file.DropDownItems.Insert(at + 1, new ToolStripMenuItem("&Convert...", null, delegate { using (ConvertForm form = new ConvertForm()) form.ShowDialog(this); }));
+			file.DropDownItems.Add(new ToolStripMenuItem("&Batch...", null, delegate { using (BatchForm form = new BatchForm()) form.ShowDialog(this); }));
+			file.DropDownItems.Add(new ToolStripMenuItem("&Convert...", null, delegate { using (ConvertForm form = new ConvertForm()) form.ShowDialog(this); }));
 		}
 	}
 }

@@ -46,14 +46,14 @@ namespace QuarevelPro
 			ToolStripMenuItem file = TopMenu("&File");
 			file.DropDownItems.Add("&Open...", null, delegate { OpenImages(); });
 			file.DropDownItems.Add("Save &As...", null, delegate { SaveShownImageAs(); });
+			// Each job adds its menu entries, from its own MainForm.*.cs file.
+			AddBatchMenus();
 			file.DropDownItems.Add(new ToolStripSeparator());
 			file.DropDownItems.Add("E&xit", null, delegate { Close(); });
-			// Each job adds its menu entries below, from its own MainForm.*.cs file.
+			AddHdrMenu();
+			AddToneMappingMenu();
 			AddBlendingMenu();
 			AddFinishingMenus();
-			AddToneMappingMenu();
-			AddHdrMenu();
-			AddBatchMenus();
 			TopMenu("&Help").DropDownItems.Add("&Register...", null, delegate { using (RegisterForm form = new RegisterForm()) form.ShowDialog(this); });
 			MainMenuStrip = menu;
 
