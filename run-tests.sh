@@ -7,4 +7,10 @@ dotnet build Quarevel.sln -nologo -v quiet
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 export HOME="$(mktemp -d)" MONO_IOMAP=all
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/Quarevel.Tests.dll -noshadow "$@"
+log="$(mktemp)"
+status=0
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/Quarevel.Tests.dll -noshadow "$@" | tee "$log" || status=$?
+# The runner's summary as the plain closing line: N passed, N failed.
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" |
+  awk '{ print "tests: " ($1 - $2 - $3 - $4) " passed, " ($2 + $3) " failed, " $4 " skipped" }'
+exit "$status"
