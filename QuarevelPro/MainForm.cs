@@ -94,10 +94,14 @@ namespace QuarevelPro
 				imageView.ZoomFactor = Math.Max(imageView.MinimumZoomFactor, Math.Min(imageView.MaximumZoomFactor, imageView.ZoomFactor * step));
 		}
 
-		/// <summary>Shows an image in the view and names it in the toolbar.</summary>
+		/// <summary>Shows an image in the view, which disposes it when another replaces it, and names it in the toolbar.
+		/// The view takes its own reference to an opened image, so the list keeps it.</summary>
 		public void ShowImage(PhotoImage photo)
 		{
-			imageView.SetPhotoImage(photo);
+			if (images.Contains(photo))
+				imageView.SetPhotoImageCopy(photo);
+			else
+				imageView.SetPhotoImage(photo);
 			status.Text = string.Format("{0}  {1} x {2}, {3} bits", photo.ShortFileName, photo.Width, photo.Height, photo.BitsPerSample);
 		}
 

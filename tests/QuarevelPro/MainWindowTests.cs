@@ -37,7 +37,11 @@ namespace Quarevel.Tests.MainWindow
 				using (MainForm form = new MainForm())
 				{
 					form.Show();
-					form.OpenImages(new[] { path });
+					form.OpenImages(new[] { path, path });
+					// Showing the other opened image keeps the first one usable.
+					form.ShowImage(form.Images[1]);
+					form.ShowImage(form.Images[0]);
+					Assert.True(form.Images[1].HasBuffer);
 					Application.DoEvents();
 
 					Assert.NotNull(form.ImageView.Photo);
