@@ -9,6 +9,7 @@ using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
 using Quarevel.Utils;
+using static QuarevelPro.DialogLayout;
 
 namespace QuarevelPro
 {
@@ -60,7 +61,7 @@ namespace QuarevelPro
 			ClientSize = new Size(900, 730);
 			StartPosition = FormStartPosition.CenterParent;
 
-			RoundedPanel source = Group("Source images", 8, 8, 440, 138);
+			RoundedPanel source = Group(this, "Source images", 8, 8, 440, 138);
 			Place(source, fromFolder, "Folder", 10, 24, 76);
 			Place(source, sourceFolder, RegistryAccess.BatchSettings.SourcePath, 90, 23, 254);
 			Place(source, Button("Browse...", delegate { ChooseFolder(sourceFolder); }), null, 350, 21, 80);
@@ -94,7 +95,7 @@ namespace QuarevelPro
 			imagesPerSet.ValueChanged += delegate { ShowSets(); };
 			autoMax.ValueChanged += delegate { ShowSets(); };
 
-			RoundedPanel presets = Group("Presets", 8, 154, 440, 232);
+			RoundedPanel presets = Group(this, "Presets", 8, 154, 440, 232);
 			presetChooser.Location = new Point(10, 22);
 			// Its resources leave the preset menu docked at the top, over the filter, and too narrow for its padding (the
 			// menu then hides its entry): it goes below the filter, unpadded and wider.
@@ -113,7 +114,7 @@ namespace QuarevelPro
 			chosenPresets.Height = 198 - below;
 			Place(presets, hdrOnly, "Only merge to HDR, no presets", 10, 206, 300);
 
-			RoundedPanel merging = Group("Merging", 8, 394, 440, 134);
+			RoundedPanel merging = Group(this, "Merging", 8, 394, 440, 134);
 			Place(merging, align, "Align", 10, 24, 60);
 			Place(merging, alignment, null, 74, 22, 180);
 			Place(merging, crop, "Crop to what all cover", 262, 24, 170);
@@ -138,7 +139,7 @@ namespace QuarevelPro
 			Place(merging, reduceCA, "Reduce chromatic aberrations", 10, 106, 260);
 			reduceCA.Checked = RegistryAccess.BatchSettings.ReduceCA;
 
-			RoundedPanel output = Group("Output", 456, 8, 436, 196);
+			RoundedPanel output = Group(this, "Output", 456, 8, 436, 196);
 			Place(output, new Label(), "Folder", 10, 26, 56);
 			Place(output, outputFolder, RegistryAccess.BatchSettings.DestinationPath, 70, 23, 270);
 			Place(output, Button("Browse...", delegate { ChooseFolder(outputFolder); }), null, 346, 21, 80);
@@ -164,7 +165,7 @@ namespace QuarevelPro
 			Place(output, new Label(), "Suffix", 10, 166, 56);
 			Place(output, suffix, string.Empty, 70, 163, 150);
 
-			RoundedPanel finishing = Group("Finishing", 456, 212, 436, 112);
+			RoundedPanel finishing = Group(this, "Finishing", 456, 212, 436, 112);
 			Place(finishing, resize, "Resize to", 10, 24, 84);
 			Place(finishing, longEdge, null, 96, 22, 64);
 			Place(finishing, new Label(), "x", 164, 26, 14);
@@ -207,35 +208,6 @@ namespace QuarevelPro
 			close.Click += delegate { Close(); };
 			stop.Enabled = false;
 			ShowSets();
-		}
-
-		private RoundedPanel Group(string title, int left, int top, int width, int height)
-		{
-			RoundedPanel group = new RoundedPanel();
-			group.ControlType = ECustomControlType._GroupBoxSettings;
-			group.Bounds = new Rectangle(left, top, width, height);
-			Place(group, new Label(), title, 8, 4, width - 16);
-			Controls.Add(group);
-			return group;
-		}
-
-		private static void Place(Control parent, Control control, string text, int left, int top, int width)
-		{
-			if (text != null) control.Text = text;
-			control.Location = new Point(left, top);
-			if (control is UpDownControl) ((UpDownControl)control).Size = new Size(width, 22);
-			else if (control is KButton) control.Size = new Size(width, 26);
-			else control.Size = new Size(width, control is Label ? 18 : 22);
-			if (control is Label) control.BackColor = Color.Transparent;
-			parent.Controls.Add(control);
-		}
-
-		private static KButton Button(string text, EventHandler click)
-		{
-			KButton button = new KButton(ECustomControlType.ePushButton);
-			button.Text = text;
-			button.Click += click;
-			return button;
 		}
 
 		private void ChooseFolder(TextBox box)

@@ -11,6 +11,7 @@ using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
 using Quarevel.Utils;
+using static QuarevelPro.DialogLayout;
 
 namespace QuarevelPro
 {
@@ -43,13 +44,13 @@ namespace QuarevelPro
 			ClientSize = new Size(640, 650);
 			StartPosition = FormStartPosition.CenterParent;
 
-			RoundedPanel files = Group("Files", 8, 8, 624, 150);
+			RoundedPanel files = Group(this, "Files", 8, 8, 624, 150);
 			Place(files, inputs, null, 10, 24, 500);
 			inputs.Height = 116;
 			Place(files, Button("Add...", delegate { AddFiles(); }), null, 520, 24, 94);
 			Place(files, Button("Clear", delegate { inputs.Items.Clear(); }), null, 520, 56, 94);
 
-			RoundedPanel type = Group("Conversion", 8, 166, 624, 200);
+			RoundedPanel type = Group(this, "Conversion", 8, 166, 624, 200);
 			Place(type, toLdr, "HDR to LDR, tone-mapped with", 10, 24, 300);
 			for (int i = 0; i < methods.Length; i++)
 				Place(type, methodBoxes[i], LocalText.GetMethodName(methods[i]), 30 + i * 180, 50, 176);
@@ -76,7 +77,7 @@ namespace QuarevelPro
 				licenceNote.Text = "Watermarks can only be removed by a registered copy (Help > Register).";
 			toLdr.Checked = true;
 
-			RoundedPanel output = Group("Output folder", 8, 374, 624, 56);
+			RoundedPanel output = Group(this, "Output folder", 8, 374, 624, 56);
 			Place(output, outputFolder, RegistryAccess.SingleFileConvSettings.DestinationPath, 10, 24, 500);
 			Place(output, Button("Browse...", delegate { ChooseFolder(); }), null, 520, 22, 94);
 
@@ -95,35 +96,6 @@ namespace QuarevelPro
 			};
 			close.Click += delegate { Close(); };
 			stop.Enabled = false;
-		}
-
-		private RoundedPanel Group(string title, int left, int top, int width, int height)
-		{
-			RoundedPanel group = new RoundedPanel();
-			group.ControlType = ECustomControlType._GroupBoxSettings;
-			group.Bounds = new Rectangle(left, top, width, height);
-			Place(group, new Label(), title, 8, 4, width - 16);
-			Controls.Add(group);
-			return group;
-		}
-
-		private static void Place(Control parent, Control control, string text, int left, int top, int width)
-		{
-			if (text != null) control.Text = text;
-			control.Location = new Point(left, top);
-			if (control is UpDownControl) ((UpDownControl)control).Size = new Size(width, 22);
-			else if (control is KButton) control.Size = new Size(width, 26);
-			else control.Size = new Size(width, control is Label ? 18 : 22);
-			if (control is Label) control.BackColor = Color.Transparent;
-			parent.Controls.Add(control);
-		}
-
-		private static KButton Button(string text, EventHandler click)
-		{
-			KButton button = new KButton(ECustomControlType.ePushButton);
-			button.Text = text;
-			button.Click += click;
-			return button;
 		}
 
 		private void AddFiles()

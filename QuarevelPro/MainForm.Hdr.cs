@@ -8,6 +8,7 @@ using GarroLio;
 using GarroLio.Exceptions;
 using Quarevel.Controls;
 using Quarevel.Utils;
+using static QuarevelPro.DialogLayout;
 
 namespace QuarevelPro
 {
@@ -258,22 +259,7 @@ namespace QuarevelPro
 
 			private RoundedPanel Group(string title, int top, int height)
 			{
-				RoundedPanel group = new RoundedPanel();
-				group.ControlType = ECustomControlType._GroupBoxSettings;
-				group.Bounds = new Rectangle(8, top, 444, height);
-				Place(group, new Label(), title, 8, 4, 400);
-				Controls.Add(group);
-				return group;
-			}
-
-			private static void Place(Control parent, Control control, string text, int left, int top, int width)
-			{
-				if (text != null) control.Text = text;
-				control.Location = new Point(left, top);
-				if (control is UpDownControl) ((UpDownControl)control).Size = new Size(width, 22);
-				else control.Size = new Size(width, control is Label ? 18 : 22);
-				if (control is Label) control.BackColor = Color.Transparent;
-				parent.Controls.Add(control);
+				return DialogLayout.Group(this, title, 8, top, 444, height);
 			}
 
 			private void Apply()

@@ -116,6 +116,15 @@ namespace AldeFen
 			return exponent == 0 ? 0 : (mantissa + 0.5f) * Scale[exponent];
 		}
 
+		/// <summary>Decodes the pixel at p into rgb[0..2].</summary>
+		public static unsafe void ToFloat(byte* p, float[] rgb)
+		{
+			for (int c = 0; c < 3; c++)
+			{
+				rgb[c] = ToFloat(p[c], p[3]);
+			}
+		}
+
 		/// <summary>Luminance (Rec. 709 weights) of the RGBE pixel at p.</summary>
 		public static unsafe float Luminance(byte* p)
 		{

@@ -191,13 +191,13 @@ namespace AldeFen
 						int taps = FinInterpolate(interpMethod, sx, sy, width, height, tapX, tapY, tapWeight);
 						for (int t = 0; t < taps; t++)
 						{
-							FinRgbeToFloat(from.Pointer + ((long)tapY[t] * width + tapX[t]) * 4, pixel);
+							Rgbe.ToFloat(from.Pointer + ((long)tapY[t] * width + tapX[t]) * 4, pixel);
 							for (int c = 0; c < 3; c++)
 							{
 								rgb[c] += tapWeight[t] * pixel[c];
 							}
 						}
-						FinFloatToRgbe(rgb, to.Pointer + ((long)v * outWidth + u) * 4);
+						Rgbe.FromFloat(rgb[0], rgb[1], rgb[2], to.Pointer + ((long)v * outWidth + u) * 4);
 					}
 				}
 			}
@@ -283,37 +283,6 @@ namespace AldeFen
 		private static int FinClamp(int i, int size)
 		{
 			return i < 0 ? 0 : (i >= size ? size - 1 : i);
-		}
-
-		private static unsafe void FinRgbeToFloat(byte* p, float[] rgb)
-		{
-			if (p[3] == 0)
-			{
-				rgb[0] = rgb[1] = rgb[2] = 0;
-				return;
-			}
-			float f = (float)Math.Pow(2, p[3] - (128 + 8));
-			for (int c = 0; c < 3; c++)
-			{
-				rgb[c] = (p[c] + 0.5f) * f;
-			}
-		}
-
-		private static unsafe void FinFloatToRgbe(float[] rgb, byte* p)
-		{
-			float v = Math.Max(rgb[0], Math.Max(rgb[1], rgb[2]));
-			if (v < 1e-32f)
-			{
-				p[0] = p[1] = p[2] = p[3] = 0;
-				return;
-			}
-			int e = (int)Math.Floor(Math.Log(v, 2)) + 1;
-			float scale = (float)(256 / Math.Pow(2, e));
-			for (int c = 0; c < 3; c++)
-			{
-				p[c] = (byte)Math.Max(0, Math.Min(255, rgb[c] * scale));
-			}
-			p[3] = (byte)(e + 128);
 		}
 
 		/// <summary>

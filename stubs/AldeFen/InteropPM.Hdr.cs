@@ -632,7 +632,7 @@ namespace AldeFen
 								if (hdr)
 								{
 									float e = exposures != null && exposures.Length > m && exposures[m] > 0 ? exposures[m] : 1;
-									HdrRgbeDecode(to.Pointer + p * 4, rgb);
+									Rgbe.ToFloat(to.Pointer + p * 4, rgb);
 									for (int c = 0; c < 3; c++)
 									{
 										int v = source[s + Math.Min(c, spp - 1)];
@@ -642,7 +642,7 @@ namespace AldeFen
 											taken = Math.Max(taken, rgb[c]);
 										rgb[c] += a * (taken - rgb[c]);
 									}
-									HdrRgbeEncode(rgb[0], rgb[1], rgb[2], to.Pointer + p * 4);
+									Rgbe.FromFloat(rgb[0], rgb[1], rgb[2], to.Pointer + p * 4);
 								}
 								else
 								{
@@ -768,7 +768,7 @@ namespace AldeFen
 							g = linear[level[1]] / exposure[i];
 							b = linear[level[2]] / exposure[i];
 						}
-						HdrRgbeEncode((float)r, (float)g, (float)b, result + p * 4);
+						Rgbe.FromFloat((float)r, (float)g, (float)b, result + p * 4);
 					}
 					if (callback != null && y % 32 == 0)
 					{
@@ -1027,7 +1027,7 @@ namespace AldeFen
 				{
 					long p = (long)y * width + x;
 					if (bps == 32)
-						HdrRgbeDecode(image + (long)y * rowStride + (long)x * 4, rgb);
+						Rgbe.ToFloat(image + (long)y * rowStride + (long)x * 4, rgb);
 					else
 					{
 						byte* row = image + (long)y * rowStride;
@@ -1046,7 +1046,7 @@ namespace AldeFen
 				{
 					long p = (long)y * width + x;
 					if (bps == 32)
-						HdrRgbeEncode(planes[0][p], planes[1][p], planes[2][p], image + (long)y * rowStride + (long)x * 4);
+						Rgbe.FromFloat(planes[0][p], planes[1][p], planes[2][p], image + (long)y * rowStride + (long)x * 4);
 					else
 					{
 						byte* row = image + (long)y * rowStride;
@@ -1212,39 +1212,6 @@ namespace AldeFen
 			return bestGamma >= 1 && bestGamma <= 3;
 		}
 
-		/// <summary>Radiance RGBE: the largest of r, g, b sets the shared exponent; each mantissa is value * 256 / 2^exponent.</summary>
-		private static unsafe void HdrRgbeEncode(float r, float g, float b, byte* rgbe)
-		{
-			float v = Math.Max(r, Math.Max(g, b));
-			if (!(v > 1e-32f))
-			{
-				rgbe[0] = rgbe[1] = rgbe[2] = rgbe[3] = 0;
-				return;
-			}
-			int exponent = (int)Math.Floor(Math.Log(v, 2)) + 1;
-			double scale = Math.Pow(2, -exponent);
-			if (v * scale >= 1) { exponent++; scale /= 2; }
-			else if (v * scale < 0.5) { exponent--; scale *= 2; }
-			scale *= 256;
-			rgbe[0] = (byte)Math.Min(255, Math.Max(0, r * scale));
-			rgbe[1] = (byte)Math.Min(255, Math.Max(0, g * scale));
-			rgbe[2] = (byte)Math.Min(255, Math.Max(0, b * scale));
-			rgbe[3] = (byte)Math.Min(255, Math.Max(0, exponent + 128));
-		}
-
-		private static unsafe void HdrRgbeDecode(byte* rgbe, float[] rgb)
-		{
-			if (rgbe[3] == 0)
-			{
-				rgb[0] = rgb[1] = rgb[2] = 0;
-				return;
-			}
-			float f = (float)Math.Pow(2, rgbe[3] - 136);
-			rgb[0] = (rgbe[0] + 0.5f) * f;
-			rgb[1] = (rgbe[1] + 0.5f) * f;
-			rgb[2] = (rgbe[2] + 0.5f) * f;
-		}
-
 		/// <summary>Smallest, largest and mean sample of an RGBE image.</summary>
 		private static unsafe void HdrMinMaxMean(byte* rgbe, long pixels, float[] minMaxMean)
 		{
@@ -1252,7 +1219,7 @@ namespace AldeFen
 			double min = double.MaxValue, max = 0, sum = 0;
 			for (long p = 0; p < pixels; p++)
 			{
-				HdrRgbeDecode(rgbe + p * 4, rgb);
+				Rgbe.ToFloat(rgbe + p * 4, rgb);
 				for (int c = 0; c < 3; c++)
 				{
 					min = Math.Min(min, rgb[c]);

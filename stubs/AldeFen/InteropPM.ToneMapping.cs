@@ -84,7 +84,7 @@ namespace AldeFen
 							{
 								if (bps == 32)
 								{
-									TmRgbeToFloat(line + x * 4, rgb);
+									Rgbe.ToFloat(line + x * 4, rgb);
 									sum[0] += rgb[0];
 									sum[1] += rgb[1];
 									sum[2] += rgb[2];
@@ -101,7 +101,7 @@ namespace AldeFen
 						{
 							for (int c = 0; c < 3; c++)
 								rgb[c] = (float)(sum[c] / count);
-							TmFloatToRgbe(rgb, outLine + ox * 4);
+							Rgbe.FromFloat(rgb[0], rgb[1], rgb[2], outLine + ox * 4);
 						}
 						else
 						{
@@ -165,7 +165,7 @@ namespace AldeFen
 					rgb[0] = r[i];
 					rgb[1] = g[i];
 					rgb[2] = b[i];
-					TmFloatToRgbe(rgb, to.Pointer + (long)i * 4);
+					Rgbe.FromFloat(rgb[0], rgb[1], rgb[2], to.Pointer + (long)i * 4);
 				}
 			}
 			return 1;
@@ -427,33 +427,6 @@ namespace AldeFen
 		private static float TmSrgbToLinear(float v)
 		{
 			return v <= 0.04045f ? v / 12.92f : (float)Math.Pow((v + 0.055) / 1.055, 2.4);
-		}
-
-		private static unsafe void TmRgbeToFloat(byte* p, float[] rgb)
-		{
-			if (p[3] == 0)
-			{
-				rgb[0] = rgb[1] = rgb[2] = 0;
-				return;
-			}
-			float f = (float)Math.Pow(2, p[3] - (128 + 8));
-			for (int c = 0; c < 3; c++)
-				rgb[c] = (p[c] + 0.5f) * f;
-		}
-
-		private static unsafe void TmFloatToRgbe(float[] rgb, byte* p)
-		{
-			float v = Math.Max(rgb[0], Math.Max(rgb[1], rgb[2]));
-			if (v < 1e-32f)
-			{
-				p[0] = p[1] = p[2] = p[3] = 0;
-				return;
-			}
-			int e = (int)Math.Floor(Math.Log(v, 2)) + 1;
-			float scale = (float)(256 / Math.Pow(2, e));
-			for (int c = 0; c < 3; c++)
-				p[c] = (byte)Math.Max(0, Math.Min(255, rgb[c] * scale));
-			p[3] = (byte)(e + 128);
 		}
 
 		/// <summary>
