@@ -69,38 +69,11 @@ namespace AldeFen
 		/// white, so 2 v' - max gives it back. 8 and 16-bit images (rows of rowStride samples);
 		/// returns 1, or -1 for another depth.
 		/// </summary>
-		public static unsafe int pmgj(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
+		public static int pmgj(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
 		{
 			if (bps != 8 && bps != 16)
 				return -1;
-			int size = Math.Min(Math.Max(16, Math.Min(width, height) / 4), Math.Min(width, height));
-			int inset = Math.Min(size / 8, Math.Min(width, height) - size);
-			double centreX = width - inset - size / 2.0, centreY = height - inset - size / 2.0;
-			double outer = size / 2.0, inner = outer - Math.Max(1, size / 8);
-			int bytes = bps / 8, colours = Math.Min(spp, 3), max = (1 << bps) - 1;
-			using (BufferView view = new BufferView(image, "image"))
-			{
-				view.Check(0, ((long)rowStride * (height - 1) + (long)width * spp) * bytes, "image");
-				for (int y = height - inset - size; y < height - inset; y++)
-				{
-					byte* line = view.Pointer + (long)y * rowStride * bytes;
-					for (int x = width - inset - size; x < width - inset; x++)
-					{
-						double dx = x + 0.5 - centreX, dy = y + 0.5 - centreY;
-						double d = Math.Sqrt(dx * dx + dy * dy);
-						if (d > outer || d < inner)
-							continue;
-						for (int c = 0; c < colours; c++)
-						{
-							long i = (long)x * spp + c;
-							if (bytes == 1)
-								line[i] = (byte)((line[i] + max) / 2);
-							else
-								((ushort*)line)[i] = (ushort)((((ushort*)line)[i] + max) / 2);
-						}
-					}
-				}
-			}
+			ChangeRing(width, height, rowStride, spp, bps, image, (v, max) => (v + max) / 2);
 			return 1;
 		}
 
@@ -109,10 +82,16 @@ namespace AldeFen
 		/// licence lets watermarks go; otherwise, and for depths other than 8 and 16 bits, the
 		/// image is left as it is.
 		/// </summary>
-		public static unsafe void RemoveWatermark(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
+		public static void RemoveWatermark(int width, int height, int rowStride, int spp, int bps, string watermarkFile, PBuffer image)
 		{
 			if (!RegistrationController.CanRemoveWatermarks || (bps != 8 && bps != 16))
 				return;
+			ChangeRing(width, height, rowStride, spp, bps, image, (v, max) => Math.Max(0, 2 * v - max));
+		}
+
+		/// <summary>Gives each colour sample under the watermark's ring the value change(v, max).</summary>
+		private static unsafe void ChangeRing(int width, int height, int rowStride, int spp, int bps, PBuffer image, Func<int, int, int> change)
+		{
 			int size = Math.Min(Math.Max(16, Math.Min(width, height) / 4), Math.Min(width, height));
 			int inset = Math.Min(size / 8, Math.Min(width, height) - size);
 			double centreX = width - inset - size / 2.0, centreY = height - inset - size / 2.0;
@@ -134,9 +113,9 @@ namespace AldeFen
 						{
 							long i = (long)x * spp + c;
 							if (bytes == 1)
-								line[i] = (byte)Math.Max(0, 2 * line[i] - max);
+								line[i] = (byte)change(line[i], max);
 							else
-								((ushort*)line)[i] = (ushort)Math.Max(0, 2 * ((ushort*)line)[i] - max);
+								((ushort*)line)[i] = (ushort)change(((ushort*)line)[i], max);
 						}
 					}
 				}
