@@ -68,7 +68,6 @@ namespace AldeFen
 						ok = ReadJpeg();
 						break;
 					case EImageFormatType.Tiff:
-					case EImageFormatType.Tiff8:
 					case EImageFormatType.Tiff16:
 					case EImageFormatType.Tif32:
 						ok = ReadTiffFile();

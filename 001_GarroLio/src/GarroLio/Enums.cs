@@ -48,18 +48,17 @@ namespace GarroLio
 	{
 		Unknown = 0,
 		Jpeg = 1, JPEG = 1,
-		Tiff = 2, TIFF = 2,
-		Tiff8 = 3,
-		Tiff16 = 4,
-		Tif32 = 5,
-		Psd8 = 6, PSD = 6, Photoshop = 6,
-		Psd32 = 7,
-		Hdr = 8, HdrFormat = 8,
-		Exr = 9,
-		Raw = 10,
-		Bmp = 11,
-		Quarevel = 12,
-		ePNG = 13
+		Tiff = 2, TIFF = 2, Tiff8 = 2,
+		Tiff16 = 3,
+		Tif32 = 4,
+		Psd8 = 5, PSD = 5, Photoshop = 5,
+		Psd32 = 6,
+		Hdr = 7, HdrFormat = 7,
+		Exr = 8,
+		Raw = 9,
+		Bmp = 10,
+		Quarevel = 11,
+		ePNG = 12
 	}
 
 	public enum EColorProfile : int { sRGB = 0, AdobeRgb = 1, AdobeRGB = 1 }

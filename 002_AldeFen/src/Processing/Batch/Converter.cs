@@ -1032,8 +1032,8 @@ namespace AldeFen.Processing.Batch
 						#region Save using correct data type
 
 						// Any output other than Tiff16 is reduced to 8 bits. For Tiff16 the format
-						// is relabelled Tiff8 while the 16-bit data is kept; both are written as TIFF
-						// files (Save knows no Tiff8).
+						// is relabelled Tiff8 while the 16-bit data is kept, so Save writes a TIFF
+						// file.
 						if( this.OutputImageFormat != EImageFormatType.Tiff16 )
 							img.From16To8();
 						else
@@ -1042,7 +1042,7 @@ namespace AldeFen.Processing.Batch
 						if( img.ImageFormat == EImageFormatType.Jpeg )
 							img.SaveAsJpeg(this.JpegQuality);
 						else
-							img.SaveAsTiff();
+							img.Save();
 
 						#endregion
 
