@@ -49,6 +49,7 @@ namespace QuarevelPro
 		private readonly KListBox chosenPresets = new KListBox(), log = new KListBox();
 		private readonly KCheckBox hdrOnly = new KCheckBox(), align = new KCheckBox(), crop = new KCheckBox(), ghosts = new KCheckBox(), reduceCA = new KCheckBox();
 		private readonly KCheckBox relative = new KCheckBox(), keepHdr = new KCheckBox(), resize = new KCheckBox(), proportional = new KCheckBox();
+		private readonly KCheckBox saveAligned = new KCheckBox();
 		private readonly KComboBox alignment = new KComboBox(), noise = new KComboBox(), format = new KComboBox(), hdrFormat = new KComboBox(), naming = new KComboBox();
 		private readonly ProgressBar setProgress = new ProgressBar(), batchProgress = new ProgressBar();
 		private readonly KButton start = new KButton(ECustomControlType.ePushButton), stop = new KButton(ECustomControlType.ePushButton), close = new KButton(ECustomControlType.ePushButton);
@@ -122,6 +123,7 @@ namespace QuarevelPro
 			alignment.SelectedIndex = 0;
 			align.Checked = RegistryAccess.BatchSettings.DoAlign;
 			crop.Checked = true;
+			Place(merging, saveAligned, "Save the aligned images", 262, 52, 170);
 			Place(merging, ghosts, "Reduce ghosts, strength", 10, 52, 190);
 			Place(merging, ghostStrength, null, 204, 50, 56);
 			ghostStrength.Minimum = 1;
@@ -359,6 +361,7 @@ namespace QuarevelPro
 			batch.AlignImages = align.Checked;
 			batch.AlignmentType = alignmentTypes[Math.Max(0, alignment.SelectedIndex)];
 			batch.NoCrop = !crop.Checked;
+			batch.SaveAlignedOutput = saveAligned.Checked;
 			if (resize.Checked)
 			{
 				batch.ResizeLongEdge = (int)longEdge.Value;

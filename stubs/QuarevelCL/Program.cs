@@ -18,9 +18,10 @@
 // first file's name, 1 and 2 the set number (-q) then "_" and the name of 0 or 5, 3 and 4 that name then "_" and the
 // set number, 9 the folder name (-o). Then comes the suffix, then "_" and the preset's name where -xn gives one, then
 // the extension; an existing file is never overwritten: "_1", "_2"... go before the extension.
+// With -a?s (BatchProcessor.SaveAlignedOutput, which then passes no presets) an ImageLoader loads and aligns the set's
+// files first, and each aligned file is written as its own name followed by "_aligned", in the -s format.
 // -Z (the code CalcSumCode gives) is only read; -z, -mp, -tr, -k (PhotoImage adds the registry's keyword itself),
-// -r, -sd and -go are accepted and need nothing here. Saving the aligned images (-a?s, BatchProcessor.SaveAlignedOutput,
-// which nothing sets) is refused.
+// -r, -sd and -go are accepted and need nothing here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -54,7 +55,7 @@ namespace QuarevelCL
 
 		private static readonly List<Preset> presets = new List<Preset>();
 		private static readonly List<string> files = new List<string>();
-		private static bool saveHdr, removeHdr, exr, reduceCA, linearCurve, stripByStrip, align, noCrop, tif, proportional;
+		private static bool saveHdr, removeHdr, exr, reduceCA, linearCurve, stripByStrip, align, noCrop, saveAligned, tif, proportional;
 		private static int forceEv, noiseStrength, ghosting, colorTemperature, colorSpace = 1, naming, bits = 8, jpegQuality = 100;
 		private static int contrastHighlights, contrastLights, contrastShadows, contrastDarks, sharpenAmount, sharpenThreshold, resizeLong, resizeShort;
 		private static float defaultEv, sharpenRadius, maxShift = 0.12f;
@@ -173,15 +174,13 @@ namespace QuarevelCL
 						case "-s": tif = Next(args, ref i) == "tif"; break;
 						case "-d": outputFolder = LocalPath(Next(args, ref i)); break;
 						default:
-							// -a, then the alignment type + 1, then n (no crop) and s (save the aligned images: the merge
-							// frees them, and nothing in the program asks for them).
+							// -a, then the alignment type + 1, then n (no crop) and s (save the aligned images).
 							if (a.Length >= 3 && a.StartsWith("-a") && char.IsDigit(a[2]))
 							{
-								if (a.IndexOf('s', 3) > 0)
-									throw new ArgumentsException("Saving the aligned images is not done by this stand-in");
 								align = true;
 								alignmentType = (EAlignmentType)(a[2] - '1');
 								noCrop = a.IndexOf('n', 3) > 0;
+								saveAligned = a.IndexOf('s', 3) > 0;
 								break;
 							}
 							throw new ArgumentsException("Unknown option " + a);
@@ -246,6 +245,8 @@ namespace QuarevelCL
 			PhotoImage hdr = null;
 			try
 			{
+				if (saveAligned)
+					SaveAligned();
 				bool toneMapping = false;
 				foreach (Preset preset in presets)
 					toneMapping |= preset.File != null && MethodOf(preset) < (int)EBlendingType.Fusion;
@@ -398,11 +399,57 @@ namespace QuarevelCL
 					generator.GuessMultipleEV = true;
 				if (noise != ENoiseReductionType.None)
 					Print(CodeNoise);
-				if (align)
+				if (align && !saveAligned)
 					Print(CodeAlign);
 				Print(stripByStrip ? CodeStripHdr : CodeHdr);
 				generator.ExecuteProcess();
 				return generator.OutputPhoto;
+			}
+		}
+
+		/// <summary>
+		/// The set's files loaded and aligned by an ImageLoader, each aligned image written to -d in the -s format as
+		/// its file's name followed by "_aligned".
+		/// </summary>
+		private static void SaveAligned()
+		{
+			using (ImageLoader loader = new ImageLoader())
+			{
+				loader.InputPhotos = Array.ConvertAll(files.ToArray(), f => new PhotoImage(f, false));
+				loader.AlignmentType = alignmentType;
+				loader.AlignmentCrop = !noCrop;
+				loader.AligmentMaxShiftProportion = maxShift;
+				loader.alignOnExit = true;
+				Print(CodeAlign);
+				loader.ExecuteProcess();
+				// The aligned images lie one after the other in the loader's buffer, rows without padding.
+				PBuffer stack = loader.InputPhotosBuffer;
+				for (int i = 0; i < files.Count; i++)
+				{
+					PhotoImage image = loader.InputPhotos[i];
+					int bytes = image.BitsPerSample >> 3;
+					long row = (long)image.Width * image.SamplesPerPixel * bytes, stride = (long)image.RowStride * bytes;
+					PBuffer own = MemoryManager.AllocMem(stride * image.Height);
+					for (int y = 0; y < image.Height; y++)
+						MemoryManager.CopyPBuffer(stack, ((long)i * image.Height + y) * row, own, y * stride, row);
+					image.GlobalIndex = -1;
+					image.GlobalImageBuffer = null;
+					image.ImageBuffer = own;
+					image.FileName = FreeName(FileUtils.GetFileWithoutImageExt(files[i], false) + "_aligned",
+						tif ? QuarevelConstants.TiffDefaultExtension : QuarevelConstants.JpegDefaultExtension);
+					if (tif)
+					{
+						if (bits != 16)
+							image.From16To8();
+						image.SaveAsTiff();
+					}
+					else
+					{
+						image.From16To8();
+						image.SaveAsJpeg(jpegQuality);
+					}
+					Print(CodeOutput);
+				}
 			}
 		}
 

@@ -171,6 +171,56 @@ namespace Quarevel.Tests.AldeFen
 			Assert.True(Outputs().Length < 3);
 		}
 
+		[Fact]
+		public void SavingTheAlignedImagesWritesEachExposureAlignedInsteadOfThePresets()
+		{
+			// Three exposures of a ramp with a dark square, the scene shifted by (-2, -1), (0, 0) and (2, 1).
+			string[] files = new string[3];
+			for (int i = 0; i < 3; i++)
+			{
+				files[i] = Path.Combine(folder, "s_" + (i + 1) + ".jpg");
+				using (Bitmap bitmap = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
+				{
+					for (int y = 0; y < Height; y++)
+						for (int x = 0; x < Width; x++)
+						{
+							int sx = x - 2 * (i - 1), sy = y - (i - 1);
+							double light = 0.02 * Math.Pow(50, (double)sx / Width) * Math.Pow(4, i - 1) * (sx >= 26 && sx < 38 && sy >= 18 && sy < 30 ? 0.1 : 1);
+							int v = (int)Math.Min(255, Math.Pow(light, 1 / 2.2) * 255);
+							bitmap.SetPixel(x, y, Color.FromArgb(v, v, v));
+						}
+					bitmap.Save(files[i], ImageFormat.Jpeg);
+				}
+			}
+			BatchProcessor batch = NewBatch(files, new[] { 3 });
+			batch.AlignImages = true;
+			batch.SaveAlignedOutput = true;
+			Run run = Start(batch);
+
+			Assert.Equal(false, run.Cancelled);
+			Assert.Equal(new[] { "s_1_aligned.jpg", "s_2_aligned.jpg", "s_3_aligned.jpg" }, Outputs());
+			Size size = Size.Empty;
+			Point square = Point.Empty;
+			foreach (string name in Outputs())
+				using (PhotoImage image = new PhotoImage(Path.Combine(output, name)))
+				{
+					// The square's left and top edges: where the light falls to under 60 % of its neighbour's.
+					int left = 1, top = 1, middle = image.Height / 2;
+					while (Sample(image, left, middle) >= 0.6 * Sample(image, left - 1, middle))
+						left++;
+					while (Sample(image, left + 2, top) >= 0.6 * Sample(image, left + 2, top - 1))
+						top++;
+					if (size.IsEmpty)
+					{
+						size = image.Size;
+						square = new Point(left, top);
+					}
+					Assert.Equal(size, image.Size);
+					Assert.Equal(square, new Point(left, top));
+				}
+			Assert.InRange(size.Width, Width - 4, Width - 1);
+		}
+
 		private Converter NewConverter(EConvertType type, string input)
 		{
 			Converter converter = new Converter();
