@@ -979,36 +979,14 @@ namespace AldeFen
 		/// profile, EXIF, GPS and IPTC data given, and the tone-mapping method and its parameters as
 		/// an XMP settings packet when a method is set. Returns 1.
 		/// </summary>
-		public static unsafe int WriteJpeg(string fileName, int quality, int[] info, int rowStride, byte[] profile, int[] exif, int[] gps, int iptcLen, byte[] iptc, int method, float[] tmParams, PBuffer image)
+		public static int WriteJpeg(string fileName, int quality, int[] info, int rowStride, byte[] profile, int[] exif, int[] gps, int iptcLen, byte[] iptc, int method, float[] tmParams, PBuffer image)
 		{
 			int width = info[0], height = info[1], spp = info[2];
 			int bytes = BufferBytesPerSample(image, width, height, rowStride, spp, info[3]);
 			Raster r = LoadLdr(image, 0, width, height, rowStride, spp, bytes, 8);
 			byte[] jpeg;
-			using (Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+			using (Bitmap bmp = ToBitmap(r, width, height, spp))
 			{
-				BitmapData locked = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-				try
-				{
-					for (int y = 0; y < height; y++)
-					{
-						byte* p = (byte*)locked.Scan0 + (long)y * locked.Stride;
-						long s = (long)y * width * spp;
-						for (int x = 0; x < width; x++, p += 3, s += spp)
-						{
-							byte red = r.Bytes[s];
-							byte green = spp >= 3 ? r.Bytes[s + 1] : red;
-							byte blue = spp >= 3 ? r.Bytes[s + 2] : red;
-							p[0] = blue;
-							p[1] = green;
-							p[2] = red;
-						}
-					}
-				}
-				finally
-				{
-					bmp.UnlockBits(locked);
-				}
 				if (info[4] > 0)
 				{
 					bmp.SetResolution(info[4], info[5] > 0 ? info[5] : info[4]);
@@ -1153,31 +1131,38 @@ namespace AldeFen
 			return 1;
 		}
 
-		/// <summary>Writes an RGB buffer (rows of rowStride samples) as a 24-bit BMP file through System.Drawing. Returns 1.</summary>
-		public static unsafe int WriteBmp(string fileName, int width, int height, int rowStride, int spp, int bps, PBuffer image)
+		/// <summary>A 24-bit bitmap of an 8-bit raster of packed R, G, B rows (grey for one sample a pixel).</summary>
+		private static unsafe Bitmap ToBitmap(Raster r, int width, int height, int spp)
 		{
-			Raster r = LoadLdr(image, 0, width, height, rowStride, spp, bps / 8, 8);
-			using (Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+			Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			BitmapData locked = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+			try
 			{
-				BitmapData locked = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-				try
+				for (int y = 0; y < height; y++)
 				{
-					for (int y = 0; y < height; y++)
+					byte* p = (byte*)locked.Scan0 + (long)y * locked.Stride;
+					long s = (long)y * width * spp;
+					for (int x = 0; x < width; x++, p += 3, s += spp)
 					{
-						byte* p = (byte*)locked.Scan0 + (long)y * locked.Stride;
-						long s = (long)y * width * spp;
-						for (int x = 0; x < width; x++, p += 3, s += spp)
-						{
-							p[2] = r.Bytes[s];
-							p[1] = spp >= 3 ? r.Bytes[s + 1] : r.Bytes[s];
-							p[0] = spp >= 3 ? r.Bytes[s + 2] : r.Bytes[s];
-						}
+						p[2] = r.Bytes[s];
+						p[1] = spp >= 3 ? r.Bytes[s + 1] : r.Bytes[s];
+						p[0] = spp >= 3 ? r.Bytes[s + 2] : r.Bytes[s];
 					}
 				}
-				finally
-				{
-					bmp.UnlockBits(locked);
-				}
+			}
+			finally
+			{
+				bmp.UnlockBits(locked);
+			}
+			return bmp;
+		}
+
+		/// <summary>Writes an RGB buffer (rows of rowStride samples) as a 24-bit BMP file through System.Drawing. Returns 1.</summary>
+		public static int WriteBmp(string fileName, int width, int height, int rowStride, int spp, int bps, PBuffer image)
+		{
+			Raster r = LoadLdr(image, 0, width, height, rowStride, spp, bps / 8, 8);
+			using (Bitmap bmp = ToBitmap(r, width, height, spp))
+			{
 				bmp.Save(fileName, ImageFormat.Bmp);
 			}
 			return 1;

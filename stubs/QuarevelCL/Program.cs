@@ -271,20 +271,7 @@ namespace QuarevelCL
 					try
 					{
 						Finish(result);
-						result.FileName = FreeName(setName + suffix + (preset.Name != null ? "_" + preset.Name : string.Empty),
-							tif ? QuarevelConstants.TiffDefaultExtension : QuarevelConstants.JpegDefaultExtension);
-						if (tif)
-						{
-							if (bits != 16)
-								result.From16To8();
-							result.SaveAsTiff();
-						}
-						else
-						{
-							result.From16To8();
-							result.SaveAsJpeg(jpegQuality);
-						}
-						Print(CodeOutput);
+						SaveOutput(result, setName + suffix + (preset.Name != null ? "_" + preset.Name : string.Empty));
 					}
 					finally
 					{
@@ -335,6 +322,24 @@ namespace QuarevelCL
 				case 9: return Path.GetFileName(LocalPath(folderName).TrimEnd(Path.DirectorySeparatorChar));
 				default: return combined;
 			}
+		}
+
+		/// <summary>Saves an output under that name in the chosen format (8-bit JPEG, 8 or 16-bit TIFF) and reports it.</summary>
+		private static void SaveOutput(PhotoImage image, string name)
+		{
+			image.FileName = FreeName(name, tif ? QuarevelConstants.TiffDefaultExtension : QuarevelConstants.JpegDefaultExtension);
+			if (tif)
+			{
+				if (bits != 16)
+					image.From16To8();
+				image.SaveAsTiff();
+			}
+			else
+			{
+				image.From16To8();
+				image.SaveAsJpeg(jpegQuality);
+			}
+			Print(CodeOutput);
 		}
 
 		/// <summary>The output file of that name and extension; "_1", "_2"... are added while such a file exists.</summary>
@@ -435,20 +440,7 @@ namespace QuarevelCL
 					image.GlobalIndex = -1;
 					image.GlobalImageBuffer = null;
 					image.ImageBuffer = own;
-					image.FileName = FreeName(FileUtils.GetFileWithoutImageExt(files[i], false) + "_aligned",
-						tif ? QuarevelConstants.TiffDefaultExtension : QuarevelConstants.JpegDefaultExtension);
-					if (tif)
-					{
-						if (bits != 16)
-							image.From16To8();
-						image.SaveAsTiff();
-					}
-					else
-					{
-						image.From16To8();
-						image.SaveAsJpeg(jpegQuality);
-					}
-					Print(CodeOutput);
+					SaveOutput(image, FileUtils.GetFileWithoutImageExt(files[i], false) + "_aligned");
 				}
 			}
 		}
