@@ -151,7 +151,7 @@ namespace QuarevelPro
 			Place(output, new Label(), "JPEG quality", 210, 80, 90);
 			Place(output, jpegQuality, null, 302, 76, 56);
 			format.Items.AddRange(new object[] { "JPEG", "TIFF 8 bits", "TIFF 16 bits" });
-			format.SelectedIndex = RegistryAccess.BatchSettings.SaveAs == EImageFormatType.Tiff ? 1 : 0;
+			format.SelectedIndex = Math.Max(0, Array.IndexOf(ConvertForm.ldrFormats, RegistryAccess.BatchSettings.SaveAs));
 			jpegQuality.Minimum = 1;
 			jpegQuality.Maximum = 100;
 			jpegQuality.Value = Math.Max(1, Math.Min(100, RegistryAccess.BatchSettings.JpegQuality));
@@ -231,7 +231,7 @@ namespace QuarevelPro
 				dialog.InitialDirectory = sourceFolder.Text;
 				if (dialog.ShowDialog(this) != DialogResult.OK) return;
 				files = dialog.FileNames;
-				Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+				Array.Sort(files, new NaturalComparer());
 				chosenFiles.Text = string.Format("{0} files", files.Length);
 				fromFiles.Checked = true;
 				ShowSets();
@@ -249,7 +249,7 @@ namespace QuarevelPro
 			foreach (string f in Directory.GetFiles(sourceFolder.Text))
 				if (FileUtils.IsImageExtension(FileUtils.GetFileExtension(f)))
 					images.Add(f);
-			images.Sort(StringComparer.OrdinalIgnoreCase);
+			images.Sort(new NaturalComparer());
 			return images.ToArray();
 		}
 
@@ -419,7 +419,7 @@ namespace QuarevelPro
 			RegistryAccess.BatchSettings.DestinationPath = outputFolder.Text;
 			RegistryAccess.BatchSettings.FrameCount = (int)imagesPerSet.Value;
 			RegistryAccess.BatchSettings.AutoBracketMax = (int)autoMax.Value;
-			RegistryAccess.BatchSettings.SaveAs = format.SelectedIndex == 0 ? EImageFormatType.Jpeg : EImageFormatType.Tiff;
+			RegistryAccess.BatchSettings.SaveAs = ConvertForm.ldrFormats[format.SelectedIndex];
 			RegistryAccess.BatchSettings.JpegQuality = (int)jpegQuality.Value;
 			RegistryAccess.BatchSettings.SaveHdrImageAs = hdrFormat.SelectedIndex == 1 ? EImageFormatType.Exr : EImageFormatType.Hdr;
 			RegistryAccess.BatchSettings.DoRemoveHdr = !keepHdr.Checked;

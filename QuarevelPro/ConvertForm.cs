@@ -24,7 +24,7 @@ namespace QuarevelPro
 	public class ConvertForm : KForm
 	{
 		private static readonly EToneMappingMethod[] methods = { EToneMappingMethod.DetailsEnhancer, EToneMappingMethod.ContrastOptimizer, EToneMappingMethod.ToneCompressor };
-		private static readonly EImageFormatType[] ldrFormats = { EImageFormatType.Jpeg, EImageFormatType.Tiff8, EImageFormatType.Tiff16 };
+		internal static readonly EImageFormatType[] ldrFormats = { EImageFormatType.Jpeg, EImageFormatType.Tiff8, EImageFormatType.Tiff16 };
 
 		private readonly KListBox inputs = new KListBox(), log = new KListBox();
 		private readonly KRadioButton toLdr = new KRadioButton(), toHdr = new KRadioButton(), unwatermark = new KRadioButton();

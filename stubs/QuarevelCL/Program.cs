@@ -8,8 +8,9 @@
 // quality; tif, -bi 16 keeps 16 bits).
 //
 // Lines printed: "code" or "code index" for each step (1001 RAW file, 1005 noise reduction, 1010 alignment, 1103 or
-// 1110 (strip by strip) HDR merging, 1201 to 1203 tone mapping with the preset of that index, 1100 to 1105 blending,
-// 5000 once a file is written); any other line is a message. The exit code is 0, or the negative code of the
+// 1110 (strip by strip) HDR merging, 1110 for the -3 step too (the floating-point HDR, written unless "-h remove"),
+// 1201 to 1203 tone mapping with the preset of that index, 1100 to 1105 blending, 5000 once a file is written); any
+// other line is a message. The exit code is 0, or the negative code of the
 // failure BatchProcessor knows (on Unix its magnitude): -113 a file of the set cannot be loaded, -201 sizes,
 // -202 channels, -203 depths differ, -4 out of memory, -1 anything else (bad arguments, an unreadable preset).
 //
@@ -253,6 +254,8 @@ namespace QuarevelCL
 				if (saveHdr || toneMapping)
 				{
 					hdr = MergeToHdr(photos);
+					if (saveHdr)
+						Print(CodeStripHdr);
 					if (saveHdr && !removeHdr)
 					{
 						hdr.FileName = FreeName(setName + suffix, exr ? QuarevelConstants.ExrDefaultExtension : QuarevelConstants.HdrDefaultExtension);

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using AldeFen;
 using AldeFen.Processing;
 using AldeFen.Processing.Batch;
@@ -72,7 +74,7 @@ namespace Quarevel.Tests.AldeFen
 		private class Run
 		{
 			public readonly List<string> Messages = new List<string>();
-			public int Progress = -1, MaxProgress;
+			public int Progress = -1, MaxProgress, SetProgress, MaxSetProgress;
 			public bool? Cancelled;
 		}
 
@@ -97,8 +99,13 @@ namespace Quarevel.Tests.AldeFen
 			{
 				batch.BatchProgressing += delegate(string text, ELoggingType type) { lock (run.Messages) run.Messages.Add(text); };
 				batch.BatchProgressedGlobally += delegate(int value, int max) { run.Progress = value; run.MaxProgress = max; };
-				if (onLocalProgress != null)
-					batch.BatchProgressedLocally += delegate(int value, int max) { if (value > 0) onLocalProgress(batch); };
+				batch.BatchProgressedLocally += delegate(int value, int max)
+				{
+					run.SetProgress = value;
+					run.MaxSetProgress = max;
+					if (onLocalProgress != null && value > 0)
+						onLocalProgress(batch);
+				};
 				batch.BatchFinished += delegate(bool cancelled) { run.Cancelled = cancelled; done.Set(); };
 				batch.StartBatch();
 				Assert.True(done.WaitOne(120000));
@@ -138,6 +145,7 @@ namespace Quarevel.Tests.AldeFen
 			Assert.Contains(string.Format(LocalText.TextMsgBatchProcessingWithPreset, "Painterly"), run.Messages);
 			Assert.True(run.MaxProgress > 0);
 			Assert.Equal(run.MaxProgress, run.Progress);
+			Assert.Equal(run.MaxSetProgress, run.SetProgress);
 			Assert.StartsWith(LocalText.TextMsgBatchEnd.Substring(0, 20), run.Messages[run.Messages.Count - 1]);
 		}
 
@@ -219,6 +227,19 @@ namespace Quarevel.Tests.AldeFen
 					Assert.Equal(square, new Point(left, top));
 				}
 			Assert.InRange(size.Width, Width - 4, Width - 1);
+		}
+
+		[Fact]
+		public void TiffAt16BitsChosenInTheBatchWindowIsStillChosenWhenItOpensAgain()
+		{
+			FieldInfo format = typeof(BatchForm).GetField("format", BindingFlags.NonPublic | BindingFlags.Instance);
+			using (BatchForm form = new BatchForm())
+			{
+				((ComboBox)format.GetValue(form)).SelectedIndex = 2;
+				typeof(BatchForm).GetMethod("SaveChoices", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+			}
+			using (BatchForm form = new BatchForm())
+				Assert.Equal(2, ((ComboBox)format.GetValue(form)).SelectedIndex);
 		}
 
 		private Converter NewConverter(EConvertType type, string input)

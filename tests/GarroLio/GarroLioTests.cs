@@ -105,11 +105,11 @@ namespace Quarevel.Tests.Core
 		}
 
 		[Fact]
-		public void NaturalComparerFallsBackToPlainOrderWithoutShlwapi()
+		public void NaturalComparerOrdersRunsOfDigitsByTheirValue()
 		{
-			string[] names = { "img2", "img10", "img1" };
+			string[] names = { "img12", "IMG2", "img10", "img1" };
 			Array.Sort(names, new NaturalComparer());
-			Assert.Equal(new[] { "img1", "img10", "img2" }, names);
+			Assert.Equal(new[] { "img1", "IMG2", "img10", "img12" }, names);
 		}
 	}
 

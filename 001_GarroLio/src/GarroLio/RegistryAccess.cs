@@ -220,6 +220,7 @@ namespace GarroLio
 
             private const int BitSaveLdrFormat = 1;
             private const int BitSaveHdrFormat = 2;
+            private const int BitSaveLdr16Bits = 4;
 
             public static string LastUsedPreset
             {
@@ -412,8 +413,8 @@ namespace GarroLio
 
             /// <summary>
             /// Shares the OutputFormat value with the public OutputFormat property. Bit 1 selects
-            /// the LDR format and bit 2 the HDR format. Writing OutputFormat replaces both bits at
-            /// once.
+            /// the LDR format, bit 4 its 16 bits and bit 2 the HDR format. Writing OutputFormat
+            /// replaces all bits at once.
             /// </summary>
             private static int OutputFormatBits
             {
@@ -425,13 +426,19 @@ namespace GarroLio
             {
                 get
                 {
+                    if ((OutputFormatBits & BitSaveLdr16Bits) > 0)
+                        return EImageFormatType.Tiff16;
                     if ((OutputFormatBits & BitSaveLdrFormat) > 0)
                         return EImageFormatType.Tiff;
                     return EImageFormatType.Jpeg;
                 }
-                // Only Tiff sets the bit. Any other format, not just Jpeg, clears it and therefore
-                // reads back as Jpeg.
-                set { OutputFormatBits = SetVariableBit(OutputFormatBits, BitSaveLdrFormat, value == EImageFormatType.Tiff); }
+                // Only Tiff and Tiff16 set bit 1, and Tiff16 bit 4 too. Any other format, not just
+                // Jpeg, clears both and therefore reads back as Jpeg.
+                set
+                {
+                    OutputFormatBits = SetVariableBit(SetVariableBit(OutputFormatBits, BitSaveLdrFormat, value == EImageFormatType.Tiff || value == EImageFormatType.Tiff16),
+                                                      BitSaveLdr16Bits, value == EImageFormatType.Tiff16);
+                }
             }
 
             public static int OutputFormat

@@ -30,9 +30,23 @@ namespace Quarevel.Utils
             if ( useDLL ) {
 				return StrCmpLogicalW( x, y );
             } else {
-                // Without shlwapi this falls back to culture-sensitive ordinal-free comparison,
-                // and "img10" sorts before "img2".
-                return x.CompareTo( y );
+                // Without shlwapi, runs of digits are compared by their value and other characters
+                // ignoring case, as StrCmpLogicalW does, so "img2" sorts before "img10".
+                int i = 0, j = 0;
+                while ( i < x.Length && j < y.Length ) {
+                    int c;
+                    if ( Char.IsDigit( x[i] ) && Char.IsDigit( y[j] ) ) {
+                        int si = i, sj = j;
+                        while ( i < x.Length && Char.IsDigit( x[i] ) ) i++;
+                        while ( j < y.Length && Char.IsDigit( y[j] ) ) j++;
+                        String a = x.Substring( si, i - si ).TrimStart( '0' ), b = y.Substring( sj, j - sj ).TrimStart( '0' );
+                        c = a.Length != b.Length ? a.Length - b.Length : String.CompareOrdinal( a, b );
+                    } else
+                        c = String.Compare( x, i++, y, j++, 1, StringComparison.CurrentCultureIgnoreCase );
+                    if ( c != 0 )
+                        return c;
+                }
+                return ( x.Length - i ) - ( y.Length - j );
             }
 		}
 
