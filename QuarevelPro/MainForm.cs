@@ -182,17 +182,26 @@ namespace QuarevelPro
 		public static void SaveAs(PhotoImage photo, string fileName, int filterIndex)
 		{
 			string ext = QuarevelConstants.GetSaveFilter(photo.BitsPerSample)[filterIndex].Extension;
+			// The 8-bit entries of a 16-bit image write it at 8 bits; the image itself keeps its 16.
 			if (photo.BitsPerSample == 16 && filterIndex > 1)
-				photo.ReduceBitDepth();
+				photo.From16To8();
+			// The opened file's metadata (camera, thumbnail) is copied into the saved JPEG and TIFF.
+			if (photo.SourceImageFileForMetaData == null)
+				photo.SourceImageFileForMetaData = photo.FileName;
 			photo.FileName = Path.ChangeExtension(fileName, ext);
+			bool ok;
 			if (ext == QuarevelConstants.JpegDefaultExtension)
-				photo.Save(EImageFormatType.Jpeg);
+				ok = photo.Save(EImageFormatType.Jpeg);
 			else if (ext == QuarevelConstants.HdrDefaultExtension)
-				photo.Save(EImageFormatType.Hdr);
+				ok = photo.Save(EImageFormatType.Hdr);
 			else if (ext == QuarevelConstants.ExrDefaultExtension)
-				photo.SaveAsExr(filterIndex == 3);
+				ok = photo.SaveAsExr(filterIndex == 3);
 			else
-				photo.Save(photo.BitsPerSample == 32 ? EImageFormatType.Tif32 : EImageFormatType.Tiff);
+				ok = photo.Save(photo.BitsPerSample == 32 ? EImageFormatType.Tif32 : EImageFormatType.Tiff);
+			if (photo.BitsPerSample == 16)
+				photo.ResetSaveTo16();
+			if (!ok)
+				throw new QuarevelException(LocalText.TextMsgErrSave, photo.FileName);
 		}
 
 		protected override void OnFormClosing(FormClosingEventArgs e)

@@ -1698,8 +1698,9 @@ namespace AldeFen
 
 
             // Runs after the file is written, because the metadata is copied into the finished
-            // file.
-            this.WrapMetaData();
+            // file; a failed write leaves none to copy into.
+            if (ok)
+                this.WrapMetaData();
 
 			return ok;
 
@@ -1769,10 +1770,10 @@ namespace AldeFen
 			}
 			}
 		
-			// Metadata is copied unless the output is 16-bit, on a network or removable drive, and
-			// the system is older than Vista.
-			if (this.BitsPerSampleForSave == 8 || 	RegistryAccess.IsVistaOrGreater ||
-				!shouldNotWrapMetaDataTiffOnNetWorksOrRemovable) 
+			// Metadata is copied into a written file unless the output is 16-bit, on a network or
+			// removable drive, and the system is older than Vista.
+			if (ok && (this.BitsPerSampleForSave == 8 || 	RegistryAccess.IsVistaOrGreater ||
+				!shouldNotWrapMetaDataTiffOnNetWorksOrRemovable)) 
 				WrapMetaData();
 
 

@@ -973,11 +973,28 @@ namespace AldeFen
 		}
 
 		/// <summary>
+		/// Writes a file as the engine's writers report it, by their return value: 1 when written, -1 when
+		/// the file cannot be written (a folder of that name, no access, a full disk).
+		/// </summary>
+		private static int Written(Action write)
+		{
+			try
+			{
+				write();
+				return 1;
+			}
+			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ExternalException)
+			{
+				return -1;
+			}
+		}
+
+		/// <summary>
 		/// Writes an RGB buffer (rows of rowStride samples) as a JPEG file through System.Drawing,
 		/// at the quality (1 - 100) and the resolution of info (slots 0 - 7 of PhotoImage's save
 		/// info: width, height, spp, bps, x and y dpi, profile length, 8-bit flag), with the ICC
 		/// profile, EXIF, GPS and IPTC data given, and the tone-mapping method and its parameters as
-		/// an XMP settings packet when a method is set. Returns 1.
+		/// an XMP settings packet when a method is set. Returns 1, -1 when the file cannot be written.
 		/// </summary>
 		public static int WriteJpeg(string fileName, int quality, int[] info, int rowStride, byte[] profile, int[] exif, int[] gps, int iptcLen, byte[] iptc, int method, float[] tmParams, PBuffer image)
 		{
@@ -1061,16 +1078,18 @@ namespace AldeFen
 				}
 				insertAt = 4 + ((jpeg[4] << 8) | jpeg[5]);
 			}
-			using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
+			return Written(() =>
 			{
-				fs.Write(jpeg, 0, insertAt);
-				foreach (byte[] segment in segments)
+				using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
 				{
-					fs.Write(segment, 0, segment.Length);
+					fs.Write(jpeg, 0, insertAt);
+					foreach (byte[] segment in segments)
+					{
+						fs.Write(segment, 0, segment.Length);
+					}
+					fs.Write(jpeg, insertAt, jpeg.Length - insertAt);
 				}
-				fs.Write(jpeg, insertAt, jpeg.Length - insertAt);
-			}
-			return 1;
+			});
 		}
 
 		private static byte[] Segment(int marker, byte[] payload)
@@ -1096,7 +1115,7 @@ namespace AldeFen
 		/// Writes an RGB buffer as an uncompressed TIFF file. info: PhotoImage's save info (width,
 		/// height, spp, bps of the file, dpi, ...); rowStride is in bytes. The ICC profile, EXIF,
 		/// GPS, IPTC and XMP data given go into the file; a set method replaces the XMP with its
-		/// settings packet. Returns 1.
+		/// settings packet. Returns 1, -1 when the file cannot be written.
 		/// </summary>
 		public static int Buf2Tif(PBuffer image, int[] info, int rowStride, byte[] profile, int[] exif, int[] gps, int iptcLen, byte[] iptc, int method, float[] tmParams, int xmpLen, byte[] xmp, string fileName)
 		{
@@ -1127,8 +1146,7 @@ namespace AldeFen
 				xmpData = new byte[Math.Min(xmpLen, xmp.Length)];
 				Array.Copy(xmp, xmpData, xmpData.Length);
 			}
-			TiffCodec.Write(fileName, r, info[4], icc, exif, gps, iptcData, xmpData);
-			return 1;
+			return Written(() => TiffCodec.Write(fileName, r, info[4], icc, exif, gps, iptcData, xmpData));
 		}
 
 		/// <summary>A 24-bit bitmap of an 8-bit raster of packed R, G, B rows (grey for one sample a pixel).</summary>
@@ -1157,28 +1175,26 @@ namespace AldeFen
 			return bmp;
 		}
 
-		/// <summary>Writes an RGB buffer (rows of rowStride samples) as a 24-bit BMP file through System.Drawing. Returns 1.</summary>
+		/// <summary>Writes an RGB buffer (rows of rowStride samples) as a 24-bit BMP file through System.Drawing. Returns 1, -1 when the file cannot be written.</summary>
 		public static int WriteBmp(string fileName, int width, int height, int rowStride, int spp, int bps, PBuffer image)
 		{
 			Raster r = LoadLdr(image, 0, width, height, rowStride, spp, bps / 8, 8);
 			using (Bitmap bmp = ToBitmap(r, width, height, spp))
 			{
-				bmp.Save(fileName, ImageFormat.Bmp);
+				return Written(() => bmp.Save(fileName, ImageFormat.Bmp));
 			}
-			return 1;
 		}
 
 		/// <summary>
 		/// Writes a packed RGBE buffer as a Radiance file with run-length encoded scanlines; the
 		/// primaries (rgbwCoords, 8 values) are written when given, the profile name as a comment.
-		/// Returns 1.
+		/// Returns 1, -1 when the file cannot be written.
 		/// </summary>
 		public static int WriteRgbe(string fileName, int width, int height, int[] exif, float[] rgbwCoords, byte[] profileName32, PBuffer image)
 		{
 			byte[] rgbe = CopyOut(image, 0, (long)width * height * 4);
 			string profileName = profileName32 == null ? null : Encoding.ASCII.GetString(profileName32).TrimEnd('\0');
-			RadianceCodec.Write(fileName, width, height, rgbe, rgbwCoords, string.IsNullOrEmpty(profileName) ? null : "Colour profile: " + profileName);
-			return 1;
+			return Written(() => RadianceCodec.Write(fileName, width, height, rgbe, rgbwCoords, string.IsNullOrEmpty(profileName) ? null : "Colour profile: " + profileName));
 		}
 
 		/// <summary>
@@ -1214,15 +1230,14 @@ namespace AldeFen
 		/// <summary>
 		/// Writes a packed RGBE buffer as a TIFF file of 32-bit float RGB samples. needNormalise
 		/// (1 on every call) asks for the RGBE pixels as plain floats; their values are written
-		/// unscaled. Returns 1.
+		/// unscaled. Returns 1, -1 when the file cannot be written.
 		/// </summary>
 		public static int WriteFloatingPointTiff(string fileName, int width, int height, int needNormalise, PBuffer image)
 		{
 			Raster r = new Raster(width, height, 3, 32);
 			float[] rgb = LoadRgbe(image, 0, width, height);
 			Array.Copy(rgb, r.Floats, rgb.Length);
-			TiffCodec.Write(fileName, r, 0, null, null, null, null, null);
-			return 1;
+			return Written(() => TiffCodec.Write(fileName, r, 0, null, null, null, null, null));
 		}
 
 		/// <summary>

@@ -187,6 +187,9 @@ namespace Quarevel.Tests.AldeFen
 			{
 				PhotoImage photo = Ldr(bps, false);
 				string path = File("exact" + bps + ".tif");
+				// Saved as JPEG first, a 16-bit image keeps its 16 bits for the next save.
+				if (bps == 16)
+					MainForm.SaveAs(photo, File("first.jpg"), Filter(16, "jpg"));
 				MainForm.SaveAs(photo, path, Filter(bps, "tif", bps == 16 ? "16" : null));
 				using (PhotoImage opened = new PhotoImage(path))
 				{
@@ -527,6 +530,47 @@ namespace Quarevel.Tests.AldeFen
 			MainForm.SaveAs(result, target, Filter(8, "jpg"));
 			using (PhotoImage opened = new PhotoImage(target, false))
 				Assert.Equal(Exposure(exif), Exposure(opened.ExifBuffer));
+		}
+
+		[Fact]
+		public void AnOpenedJpegSavedAsTiffAndJpegKeepsItsCameraMakeAndModel()
+		{
+			string source = File("camera.jpg");
+			MainForm.SaveAs(Ldr(8, true), source, Filter(8, "jpg"));
+			Exiftool("-overwrite_original -Make=Maker -Model=Box " + source);
+			using (PhotoImage opened = new PhotoImage(source))
+				foreach (string name in new[] { "camera.tif", "camera2.jpg" })
+				{
+					MainForm.SaveAs(opened, File(name), Filter(8, Path.GetExtension(name).Substring(1)));
+					Assert.Equal("Maker\nBox\n", Exiftool("-s3 -Make -Model " + File(name)));
+				}
+		}
+
+		private static string Exiftool(string arguments)
+		{
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("exiftool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+			using (System.Diagnostics.Process exiftool = System.Diagnostics.Process.Start(start))
+				return exiftool.StandardOutput.ReadToEnd();
+		}
+
+		[Fact]
+		public void AFailedSaveIsReportedAndLeavesTheColoursAsTheyWere()
+		{
+			PhotoImage photo = Ldr(8, false);
+			byte[] before = photo.ImageBuffer.GetByteArray().ToArray();
+			// Saved once, the image has a file to copy metadata from; none goes into the files of the folder.
+			string saved = File("saved.jpg");
+			MainForm.SaveAs(photo, saved, Filter(8, "jpg"));
+			foreach (string extension in new[] { "jpg", "tif" })
+			{
+				string path = File("dirx." + extension);
+				Directory.CreateDirectory(path);
+				System.IO.File.Copy(saved, Path.Combine(path, "inside.jpg"));
+				QuarevelException e = Assert.Throws<QuarevelException>(() => MainForm.SaveAs(photo, path, Filter(8, extension)));
+				Assert.Equal(string.Format(LocalText.TextMsgErrSave, path), e.Message);
+				Assert.Equal(System.IO.File.ReadAllBytes(saved), System.IO.File.ReadAllBytes(Path.Combine(path, "inside.jpg")));
+			}
+			Assert.Equal(before, photo.ImageBuffer.GetByteArray());
 		}
 
 		[Fact]

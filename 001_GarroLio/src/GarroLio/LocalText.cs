@@ -535,6 +535,11 @@ namespace GarroLio
 			get { return "There are no images to process."; }
 		}
 
+		public static string TextMsgErrSave
+		{
+			get { return "Cannot save the file {0}."; }
+		}
+
 		public static string TextMsgErrTifComp1
 		{
 			get { return "Cannot open the TIFF file {0} because its compression is not supported."; }
