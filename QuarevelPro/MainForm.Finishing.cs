@@ -59,9 +59,11 @@ namespace QuarevelPro
 				// A crop box belongs to the image it was started on.
 				if (cropShown != imageView.Photo)
 					LeaveCropMode();
-				cropItem.Enabled = shown;
-				applyCropItem.Enabled = crop != null && crop.CanCrop;
-				undoCropItem.Enabled = crop != null && crop.UndoPossible && cropShown == imageView.Photo;
+				// CropController crops 8-bit images only.
+				bool croppable = shown && imageView.Photo.IsLdr;
+				cropItem.Enabled = croppable;
+				applyCropItem.Enabled = croppable && crop != null && crop.CanCrop;
+				undoCropItem.Enabled = croppable && crop != null && crop.UndoPossible && cropShown == imageView.Photo;
 				unwrapLinear.Enabled = unwrapCubic.Enabled = shown;
 			};
 

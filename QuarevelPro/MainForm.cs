@@ -32,7 +32,7 @@ namespace QuarevelPro
 
 			imageView.Dock = DockStyle.Fill;
 			thumbnails.Dock = DockStyle.Left;
-			thumbnails.Width = 150;
+			thumbnails.Width = 190;
 			toolbar.Dock = DockStyle.Top;
 			toolbar.Height = 32;
 			toolbar.Controls.Add(ToolButton(ECustomControlType.eZoomIn, 4, delegate { Zoom(1.25f); }));

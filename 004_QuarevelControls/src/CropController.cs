@@ -101,7 +101,7 @@ namespace Quarevel.Controls
         }
 
         /// <summary>
-        /// Hit-tests the mouse against a band one cursor wide straddling each edge, e.g. a 32x32
+        /// Hit-tests the mouse against a band one system cursor wide straddling each edge, e.g. a 32x32
         /// cursor gives a 32 px band, 16 px each side of the edge. Corners are tested first so they
         /// win where bands overlap, and the interior comes last. When the box is smaller than the
         /// cursor, bands come out with negative size and never match.
@@ -110,8 +110,8 @@ namespace Quarevel.Controls
         {
             ERectangleArea area = ERectangleArea.Outside;
 
-            int halfWidthCursor = ctrlImage.Cursor.Size.Width / 2;
-            int halfHeightCursor = ctrlImage.Cursor.Size.Height / 2;
+            int halfWidthCursor = SystemInformation.CursorSize.Width / 2;
+            int halfHeightCursor = SystemInformation.CursorSize.Height / 2;
 
             Rectangle r1 = new Rectangle(cropRect.X - halfWidthCursor, cropRect.Y - halfHeightCursor, halfWidthCursor * 2, halfHeightCursor * 2);
             Rectangle r2 = new Rectangle(cropRect.X + halfWidthCursor, cropRect.Y - halfHeightCursor, cropRect.Width - halfWidthCursor * 2, halfHeightCursor * 2);

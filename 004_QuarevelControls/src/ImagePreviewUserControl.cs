@@ -73,8 +73,8 @@ namespace Quarevel.Controls
 		public ImagePreviewUserControl(bool isBatch)
 			: this()
 		{
-			// Fits the control to the preview box with an equal margin on both sides. With X = 8
-			// and width 120 the control is 136 wide.
+			// Fits the control to the preview box with an equal margin on both sides. With X = 24
+			// and width 120 the control is 168 wide.
 			if(isBatch)
 				this.Width = this.imgPreview.Width + this.imgPreview.Location.X*2;
 		}

@@ -571,6 +571,8 @@ namespace Quarevel.Controls
         {
             this.SetScrollValues(this.HasBorder);
             this.UpdateScrollsWithBorder(false);
+            // The image is drawn again for the new size, so a newly shown strip is not left black.
+            this.forceRefresh = true;
         }
 		#endregion Methods
 

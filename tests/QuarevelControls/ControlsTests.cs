@@ -99,6 +99,25 @@ namespace Quarevel.Tests.Controls
 		}
 
 		[Fact]
+		public void AThumbnailEntryShowsItsResolutionWhole()
+		{
+			string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "entry_" + Guid.NewGuid().ToString("N") + ".jpg");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("convert-im6.q16hdri", "-size 4000x3000 xc:gray " + path) { UseShellExecute = false }).WaitForExit();
+			try
+			{
+				ImagePreviewUserControl entry = new ImagePreviewUserControl(true);
+				entry.LoadImage(path);
+				Label resolution = entry.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Resolution"));
+				Assert.Equal("Resolution: 4000 x 3000", resolution.Text);
+				Assert.InRange(TextRenderer.MeasureText(resolution.Text, resolution.Font).Width, 0, Math.Min(resolution.Width, entry.Width - resolution.Left));
+			}
+			finally
+			{
+				System.IO.File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void APresetItemsCloneKeepsItsFieldsAndClickHandlers()
 		{
 			PresetComboMenuItem item = new PresetComboMenuItem("Soft", true, "/presets/Soft.xmp");
