@@ -143,7 +143,7 @@ namespace QuarevelPro
 			title.AutoSize = true;
 			fusionPanel.Controls.Add(title);
 
-			fusionType = new ComboBox();
+			fusionType = new KComboBox();
 			fusionType.DropDownStyle = ComboBoxStyle.DropDownList;
 			fusionType.Width = 240;
 			foreach (EBlendingType type in FusionTypes)
@@ -162,9 +162,9 @@ namespace QuarevelPro
 			fusionStatus.Size = new Size(240, 48);
 			fusionPanel.Controls.Add(fusionStatus);
 
-			fusionPanel.Controls.Add(FusionButton("&Process", delegate { RunFinalFusion(); }));
-			fusionPanel.Controls.Add(FusionButton("Save &As...", delegate { SaveShownImageAs(); }));
-			fusionPanel.Controls.Add(FusionButton("&Close", delegate { CloseExposureFusion(); }));
+			fusionPanel.Controls.Add(FusionButton("Process", delegate { RunFinalFusion(); }));
+			fusionPanel.Controls.Add(FusionButton("Save As...", delegate { SaveShownImageAs(); }));
+			fusionPanel.Controls.Add(FusionButton("Close", delegate { CloseExposureFusion(); }));
 
 			// KForm moves the controls added to it into its client panel, the view's parent; the panel
 			// docks just before the image view fills the rest.
@@ -178,11 +178,8 @@ namespace QuarevelPro
 
 		private static Button FusionButton(string text, EventHandler click)
 		{
-			Button button = new Button();
-			button.Text = text;
-			button.Width = 240;
-			button.BackColor = SystemColors.Control;
-			button.Click += click;
+			Button button = DialogLayout.Button(text, click);
+			button.Size = new Size(240, 26);
 			return button;
 		}
 

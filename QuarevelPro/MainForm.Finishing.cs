@@ -259,52 +259,43 @@ namespace QuarevelPro
 	}
 
 	/// <summary>The settings of the finishing touch, as PostProcessSettings holds them.</summary>
-	public class FinishingTouchDialog : Form
+	public class FinishingTouchDialog : KForm
 	{
 		private readonly PostProcessSettings settings;
-		private readonly NumericUpDown amount, radius, threshold;
-		private readonly NumericUpDown[] colours = new NumericUpDown[8];
-		private readonly NumericUpDown contrast, brightness, darks, shadows;
+		private readonly UpDownControl amount, radius, threshold;
+		private readonly UpDownControl[] colours = new UpDownControl[8];
+		private readonly UpDownControl contrast, brightness, darks, shadows;
 		private static readonly string[] colourNames = { "Red", "Orange", "Yellow", "Green", "Aqua", "Blue", "Purple", "Magenta" };
 
 		public FinishingTouchDialog(PostProcessSettings current)
 		{
 			settings = (PostProcessSettings)current.GetCopy();
 			Text = "Finishing Touch";
-			FormBorderStyle = FormBorderStyle.FixedDialog;
 			MaximizeBox = MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
-			ClientSize = new Size(520, 330);
+			ClientSize = new Size(528, 340);
 
-			int y = 12;
-			Heading("Sharpening", 12, y);
-			amount = Field("Amount", 12, y += 22, 0, 500, 0, (decimal)settings.SharpenAmount);
-			radius = Field("Radius", 12, y += 28, 0.1m, 10, 1, (decimal)settings.SharpenRadius);
-			threshold = Field("Threshold", 12, y += 28, 0, 255, 0, (decimal)settings.SharpenThreshold);
-			y += 40;
-			Heading("Tone curve", 12, y);
-			contrast = Field("Contrast", 12, y += 22, -100, 100, 0, settings.Contrast);
-			brightness = Field("Brightness", 12, y += 28, -100, 100, 0, settings.Brightness);
-			darks = Field("Darks", 12, y += 28, -100, 100, 0, settings.Darks);
-			shadows = Field("Shadows", 12, y += 28, -100, 100, 0, settings.Shadows);
+			RoundedPanel sharpening = DialogLayout.Group(this, "Sharpening", 8, 8, 250, 110);
+			amount = Field(sharpening, "Amount", 24, 0, 500, 0, (decimal)settings.SharpenAmount);
+			radius = Field(sharpening, "Radius", 52, 0.1m, 10, 1, (decimal)settings.SharpenRadius);
+			threshold = Field(sharpening, "Threshold", 80, 0, 255, 0, (decimal)settings.SharpenThreshold);
+			RoundedPanel curve = DialogLayout.Group(this, "Tone curve", 8, 126, 250, 138);
+			contrast = Field(curve, "Contrast", 24, -100, 100, 0, settings.Contrast);
+			brightness = Field(curve, "Brightness", 52, -100, 100, 0, settings.Brightness);
+			darks = Field(curve, "Darks", 80, -100, 100, 0, settings.Darks);
+			shadows = Field(curve, "Shadows", 108, -100, 100, 0, settings.Shadows);
 
-			y = 12;
-			Heading("Saturation by colour", 270, y);
-			y += 22;
+			RoundedPanel saturation = DialogLayout.Group(this, "Saturation by colour", 270, 8, 250, 256);
 			int[] values = { settings.Red, settings.Orange, settings.Yellow, settings.Green, settings.Aqua, settings.Blue, settings.Purple, settings.Magenta };
-			for (int i = 0; i < colours.Length; i++, y += 28)
-				colours[i] = Field(colourNames[i], 270, y, -100, 100, 0, values[i]);
+			for (int i = 0; i < colours.Length; i++)
+				colours[i] = Field(saturation, colourNames[i], 24 + i * 28, -100, 100, 0, values[i]);
 
-			Button ok = new Button();
-			ok.Text = "OK";
+			KButton ok = DialogLayout.Button("OK", null);
 			ok.DialogResult = DialogResult.OK;
-			ok.Bounds = new Rectangle(ClientSize.Width - 180, ClientSize.Height - 36, 80, 26);
-			Button cancel = new Button();
-			cancel.Text = "Cancel";
+			DialogLayout.Place(this, ok, null, 352, 274, 80);
+			KButton cancel = DialogLayout.Button("Cancel", null);
 			cancel.DialogResult = DialogResult.Cancel;
-			cancel.Bounds = new Rectangle(ClientSize.Width - 92, ClientSize.Height - 36, 80, 26);
-			Controls.Add(ok);
-			Controls.Add(cancel);
+			DialogLayout.Place(this, cancel, null, 440, 274, 80);
 			AcceptButton = ok;
 			CancelButton = cancel;
 		}
@@ -333,30 +324,17 @@ namespace QuarevelPro
 			}
 		}
 
-		private void Heading(string text, int x, int y)
+		private static UpDownControl Field(Control group, string text, int y, decimal min, decimal max, int decimals, decimal value)
 		{
-			Label label = new Label();
-			label.Text = text;
-			label.Font = new Font(Font, FontStyle.Bold);
-			label.Bounds = new Rectangle(x, y, 230, 18);
-			Controls.Add(label);
-		}
-
-		private NumericUpDown Field(string text, int x, int y, decimal min, decimal max, int decimals, decimal value)
-		{
-			Label label = new Label();
-			label.Text = text;
-			label.Bounds = new Rectangle(x, y + 3, 110, 18);
-			NumericUpDown field = new NumericUpDown();
+			DialogLayout.Place(group, new Label(), text, 10, y + 4, 110);
+			UpDownControl field = new UpDownControl();
 			field.Minimum = min;
 			field.Maximum = max;
 			field.DecimalPlaces = decimals;
 			field.Increment = decimals > 0 ? 0.1m : 1;
 			field.Value = Math.Max(min, Math.Min(max, value));
-			field.Bounds = new Rectangle(x + 115, y, 100, 22);
 			field.Name = text;
-			Controls.Add(label);
-			Controls.Add(field);
+			DialogLayout.Place(group, field, null, 125, y, 100);
 			return field;
 		}
 	}

@@ -63,7 +63,7 @@ namespace QuarevelPro
 			for (int i = 0; i < toneMappingMethods.Length; i++)
 			{
 				EToneMappingMethod method = toneMappingMethods[i];
-				RadioButton button = new RadioButton();
+				RadioButton button = new KRadioButton();
 				button.Text = LocalText.GetMethodName(method);
 				button.Bounds = new Rectangle(8, 6 + i * 22, 280, 20);
 				button.Checked = i == 0;
@@ -86,10 +86,8 @@ namespace QuarevelPro
 
 		private Button PanelButton(string text, int left, EventHandler click)
 		{
-			Button button = new Button();
-			button.Text = text;
+			Button button = DialogLayout.Button(text, click);
 			button.Bounds = new Rectangle(left, 74, 72, 26);
-			button.Click += click;
 			tmPanel.Controls.Add(button);
 			return button;
 		}
