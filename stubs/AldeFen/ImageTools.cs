@@ -54,11 +54,6 @@ namespace AldeFen
 					throw new NotSupportedException(bits + " bits per sample");
 			}
 		}
-
-		public long SampleCount
-		{
-			get { return (long)Width * Height * Channels; }
-		}
 	}
 
 	/// <summary>Radiance RGBE pixels: three 8-bit mantissas sharing one exponent byte.</summary>

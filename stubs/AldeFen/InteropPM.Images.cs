@@ -4,9 +4,9 @@
 // batch readers and the writers (PhotoImage swaps with BgrToRgb around saving). HDR images are
 // packed RGBE: 4 bytes a pixel (R, G, B mantissas and a shared exponent, Radiance's encoding), no
 // row padding, w * h * 4 bytes as their callers allocate them.
-// Work handed on: JPEG and BMP go through System.Drawing (libgdiplus); TIFF (8/16-bit, float) and
-// Radiance are read and written here (TiffCodec, RadianceCodec); PSD and OpenEXR go through
-// ImageMagick, camera raw files through dcraw, metadata copies through exiftool (ExternalTool).
+// Work handed on: JPEG and BMP go through System.Drawing (libgdiplus); TIFF is written here
+// (TiffCodec) and read through ImageMagick; Radiance is read and written here (RadianceCodec); PSD
+// and OpenEXR go through ImageMagick, camera raw files through dcraw, metadata copies through exiftool (ExternalTool).
 // Readers turn mirrored and half-turned images (EXIF orientations 2 - 4) upright; quarter turns are
 // left to the callers, which rotate those buffers themselves. Writers write upright pixels and no
 // orientation. Colour profiles are carried, not applied: the display and profile transforms keep
@@ -397,33 +397,18 @@ namespace AldeFen
 		}
 
 		/// <summary>
-		/// Decodes a TIFF page: here for the kinds TiffCodec knows, through ImageMagick (16-bit
-		/// RGB) for the others. A file that is broken or cut short throws CantOpenImageException.
+		/// Decodes a TIFF page through ImageMagick (16-bit RGB). A file that is broken or cut short
+		/// throws CantOpenImageException.
 		/// </summary>
 		private static Raster ReadTiffRaster(string fileName, int page, int width, int height)
 		{
-			try
-			{
-				return TiffCodec.Read(fileName, page);
-			}
-			catch (NotSupportedException)
-			{
-				float[] unused;
-				Raster r = ReadThroughImageMagick(fileName + "[" + page + "]", width, height, false, out unused);
-				if (r == null)
-				{
-					throw CantOpen(fileName);
-				}
-				return r;
-			}
-			catch (InvalidDataException)
+			float[] unused;
+			Raster r = ReadThroughImageMagick(fileName + "[" + page + "]", width, height, false, out unused);
+			if (r == null)
 			{
 				throw CantOpen(fileName);
 			}
-			catch (EndOfStreamException)
-			{
-				throw CantOpen(fileName);
-			}
+			return r;
 		}
 
 		/// <summary>
@@ -519,36 +504,24 @@ namespace AldeFen
 		}
 
 		/// <summary>
-		/// Reads a float TIFF (the size GetTiffInfoMac gave) into the buffer as RGBE, with its
-		/// minimum, maximum and average luminance. Returns 1; -1 for a file that is not a float
-		/// TIFF this reader decodes or is cut short, -2 for one of another size.
+		/// Reads a float TIFF (the size GetTiffInfoMac gave) through ImageMagick into the buffer as
+		/// RGBE, with its minimum, maximum and average luminance. Returns 1; -1 for a file that is
+		/// not a 32-bit TIFF or that ImageMagick cannot decode.
 		/// </summary>
 		public static int FloatingPointTiff2Rgbe(string fileName, int[] info, float[] pixMin, float[] pixMax, float[] pixAverage, PBuffer image)
 		{
-			Raster r;
-			try
+			float[] rgb = null;
+			if (info[3] == 32)
 			{
-				r = TiffCodec.Read(fileName, 0);
+				ReadThroughImageMagick(fileName + "[0]", info[0], info[1], true, out rgb);
 			}
-			catch (Exception e)
-			{
-				if (e is IOException || e is InvalidDataException || e is NotSupportedException)
-				{
-					return -1;
-				}
-				throw;
-			}
-			if (r.Floats == null)
+			if (rgb == null)
 			{
 				return -1;
 			}
-			if ((info[0] > 0 && info[0] != r.Width) || (info[1] > 0 && info[1] != r.Height))
-			{
-				return -2;
-			}
-			StoreRgbe(r.Floats, r.Width, r.Height, r.Channels, image, 0);
+			StoreRgbe(rgb, info[0], info[1], 3, image, 0);
 			float[] pixDim = new float[3];
-			GetHdrMinMax(r.Width, r.Height, image, 0, pixDim);
+			GetHdrMinMax(info[0], info[1], image, 0, pixDim);
 			pixMin[0] = pixDim[0];
 			pixMax[0] = pixDim[1];
 			pixAverage[0] = pixDim[2];
