@@ -53,11 +53,10 @@ namespace GarroLio
 		Tif32 = 4,
 		Psd8 = 5, PSD = 5, Photoshop = 5,
 		Psd32 = 6,
-		Hdr = 7, HdrFormat = 7,
+		Hdr = 7, HdrFormat = 7, Quarevel = 7,
 		Exr = 8,
 		Raw = 9,
 		Bmp = 10,
-		Quarevel = 11,
 		ePNG = 12
 	}
 

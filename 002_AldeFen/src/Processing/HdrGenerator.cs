@@ -574,7 +574,7 @@ namespace AldeFen.Processing {
 
 
 				MiscUtils.TraceMsg("({0}) Creating results HDR image", Name);
-				PhotoImage output = new PhotoImage(w, h, 3, 32, EImageFormatType.Hdr, EPhotoImageType.Hdr);
+				PhotoImage output = new PhotoImage(w, h, 3, 32, EImageFormatType.Quarevel, EPhotoImageType.Hdr);
 				output.PixelDimensions = mmm;
 				output.ImageBuffer = PBuffer.GetNewRef(resImage);
 				// Output from RAW photos not flipped on load is rotated here, so the width and
