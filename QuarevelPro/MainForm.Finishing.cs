@@ -127,13 +127,7 @@ namespace QuarevelPro
 		{
 			if (settings.Contrast == 0 && settings.Darks == 0 && settings.Brightness == 0 && settings.Shadows == 0)
 				return null;
-			float[] factors = { -settings.Contrast / 100f, settings.Darks / 100f, settings.Brightness / 100f, settings.Shadows / 100f };
-			int[] lut = new int[0x10000];
-			InteropPM.get_contrast_lut(factors, lut);
-			ushort[] lut16 = new ushort[0x10000];
-			for (int i = 0; i < lut.Length; i++)
-				lut16[i] = (ushort)lut[i];
-			return lut16;
+			return AldeFen.Processing.Batch.Converter.ContrastLut(new float[] { -settings.Contrast / 100f, settings.Darks / 100f, settings.Brightness / 100f, settings.Shadows / 100f });
 		}
 		#endregion
 

@@ -30,6 +30,9 @@ namespace AldeFen.Processing.Batch
 
 		private bool includeSuffix = true;
 
+		// The file name suffix of the contrast optimizer's output.
+		private const string toneMappingMethodOptimizer = "_Optimizer";
+
 		private EImageFormatType imageFormat;
 
 		private int valLum = 7;
@@ -485,7 +488,7 @@ namespace AldeFen.Processing.Batch
 						this.OutputPath,
 						s,
 						this.OutputFileExt,
-						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : toneMappingMethodCompressor,
+						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? toneMappingMethodOptimizer : toneMappingMethodCompressor,
 						this.Suffix);
 				else
 					fileName = string.Format(
@@ -493,7 +496,7 @@ namespace AldeFen.Processing.Batch
 						this.OutputPath,
 						s,
 						this.OutputFileExt,
-						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : toneMappingMethodCompressor,
+						method == EToneMappingMethod.Details ? toneMappingMethodDetails : method == EToneMappingMethod.ContrastOptimizer ? toneMappingMethodOptimizer : toneMappingMethodCompressor,
 						this.Suffix);
 				fileName = PreventFileOverwriting(fileName);
 				return fileName;
@@ -558,7 +561,7 @@ namespace AldeFen.Processing.Batch
 						  this.OutputPath,
 						  s,
 						  this.OutputFileExt,
-							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : "_Compressor") : "",
+							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? toneMappingMethodOptimizer : "_Compressor") : "",
 						  this.Suffix);
 				}
 				else
@@ -577,7 +580,7 @@ namespace AldeFen.Processing.Batch
 							this.OutputPath,
 							s,
 							this.OutputFileExt,
-							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? "_Optimizer" : "_Compressor") : "",
+							includeSuffix ? (method == EToneMappingMethod.ContrastOptimizer ? toneMappingMethodOptimizer : "_Compressor") : "",
 							this.Suffix);
 				}
 				fileName = PreventFileOverwriting(fileName);
@@ -987,16 +990,7 @@ namespace AldeFen.Processing.Batch
 							// -----------------------------------------
 							// -----------------------------------------
 
-							int[] lut = new int[ 0x10000 ];
-							InteropPM.get_contrast_lut( contrastFactors, lut );
-
-							ushort[] lutContrast = new ushort[ 0x10000 ];
-							for( int i = 0; i < 0x10000; i++ )
-							{
-								// The native LUT comes back as int and is narrowed to ushort for
-								// the 16-bit lookup. Values above 65535 would wrap.
-								lutContrast[ i ] = (ushort)lut[ i ];
-							}
+							ushort[] lutContrast = ContrastLut( contrastFactors );
 							#endregion
 
 							// -----------------------------------------
@@ -1066,6 +1060,22 @@ namespace AldeFen.Processing.Batch
 			// the batch through StartProcess.
 			if(!ok)
 				throw new GarroLio.Exceptions.ConverterException(-1);
+		}
+
+		/// <summary>The engine's contrast curve of the contrast factors as a 16-bit lookup table.</summary>
+		public static ushort[] ContrastLut( float[] contrastFactors )
+		{
+			int[] lut = new int[ 0x10000 ];
+			InteropPM.get_contrast_lut( contrastFactors, lut );
+
+			ushort[] lutContrast = new ushort[ 0x10000 ];
+			for( int i = 0; i < 0x10000; i++ )
+			{
+				// The native LUT comes back as int and is narrowed to ushort for
+				// the 16-bit lookup. Values above 65535 would wrap.
+				lutContrast[ i ] = (ushort)lut[ i ];
+			}
+			return lutContrast;
 		}
 
 		/// <summary>
