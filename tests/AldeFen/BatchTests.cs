@@ -15,24 +15,15 @@ using Xunit;
 namespace Quarevel.Tests.AldeFen
 {
 	[Collection("Registry and memory")]
-	public class BatchTests : IDisposable
+	public class BatchTests : FileTests
 	{
 		private const int Width = 64, Height = 48;
-		private readonly string folder = Path.Combine(Path.GetTempPath(), "batch_tests_" + Guid.NewGuid().ToString("N"));
 		private readonly string output;
 
 		public BatchTests()
 		{
-			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
-			// The command-line engine and the built-in presets are found beside the program.
-			RegistryAccess.MainAssembly = typeof(MainForm).Assembly;
 			output = Path.Combine(folder, "out");
 			Directory.CreateDirectory(output);
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(folder, true);
 		}
 
 		/// <summary>A JPEG (no EXIF) of a grey ramp seen with that exposure.</summary>

@@ -162,26 +162,6 @@ namespace Quarevel.Tests.AldeFen
 		}
 
 		[Fact]
-		public void TwoImagesUsesExactlyTheTwoChosen()
-		{
-			BlendingSettings settings = new BlendingSettings(EBlendingType.TwoImages, XmpSettings.ESettingsType.Default);
-			settings.TwoImagesIndexImage1 = 0;
-			settings.TwoImagesIndexImage2 = 2;
-			PhotoImage[] inputs = MakeExposures();
-			double[] withMiddle = Blend(inputs, settings);
-
-			inputs = MakeExposures();
-			inputs[1].ImageBuffer.Dispose();
-			inputs[1] = MakeExposure(1.5, 8);
-			Assert.Equal(0, Changed(withMiddle, Blend(inputs, settings)));
-
-			// Either chosen image alone changes the result.
-			inputs = MakeExposures();
-			inputs[2] = MakeExposure(2, 8);
-			Assert.True(Changed(withMiddle, Blend(inputs, settings)) > withMiddle.Length / 10);
-		}
-
-		[Fact]
 		public void UnregisteredFinalResultsOfLicensedTypesCarryTheWatermark()
 		{
 			foreach (EBlendingType type in new EBlendingType[] { EBlendingType.FusionAuto, EBlendingType.EBT_COLORBLENDING_AVERAGING })

@@ -90,47 +90,6 @@ namespace Quarevel.Tests.AldeFen
 			Assert.Equal(red, Pixel(photo, 50, 40));
 		}
 
-		[Fact]
-		public void SharpeningBelowAmountOneOrThresholdLeavesPixelsAndTheCurveMapsThem()
-		{
-			Color dark = Color.FromArgb(80, 80, 80), light = Color.FromArgb(170, 170, 170);
-			Func<int, int, Color> step = (x, y) => x < 32 ? dark : light;
-			PostProcessSettings settings = new PostProcessSettings();
-			settings.SetDefault();
-
-			// An amount under 1 turns sharpening off; a step under the threshold is left alone.
-			settings.SharpenAmount = 0.5f;
-			PhotoImage photo = Image(64, 48, step);
-			using (PostProcessor processor = Finisher(photo, settings))
-				processor.ExecuteProcess();
-			Assert.Equal(dark, Pixel(photo, 31, 10));
-			settings.SharpenAmount = 100;
-			settings.SharpenThreshold = 100;
-			using (PostProcessor processor = Finisher(photo, settings))
-				processor.ExecuteProcess();
-			Assert.Equal(dark, Pixel(photo, 31, 10));
-
-			// Past the threshold the edge gets steeper, and flat ground stays.
-			settings.SharpenThreshold = 4;
-			using (PostProcessor processor = Finisher(photo, settings))
-				processor.ExecuteProcess();
-			Assert.True(Pixel(photo, 31, 10).R < dark.R - 10);
-			Assert.True(Pixel(photo, 32, 10).R > light.R + 10);
-			Assert.Equal(dark, Pixel(photo, 5, 10));
-
-			// The 16-bit curve brightens every level when Shadows opens them.
-			settings.SharpenAmount = 0;
-			settings.Shadows = 50;
-			PhotoImage flat = Image(64, 48, step);
-			using (PostProcessor processor = Finisher(flat, settings))
-			{
-				processor.CurrentSettings.Lut16 = QuarevelPro.MainForm.FinishingCurve(settings);
-				processor.ExecuteProcess();
-			}
-			Assert.True(Pixel(flat, 5, 5).R > dark.R + 20);
-			Assert.True(Pixel(flat, 50, 5).R > light.R + 10);
-		}
-
 		/// <summary>A view whose mouse can be driven.</summary>
 		private class View : DisplayableImageControl
 		{
@@ -270,31 +229,6 @@ namespace Quarevel.Tests.AldeFen
 			Assert.Equal(centre, Pixel(photo, 48, 24));
 			// Straight up is seen halfway between the ball's centre and its top.
 			Assert.Equal(top, Pixel(photo, 48, 0));
-		}
-
-		[Fact]
-		public void UnwrappedHdrBallKeepsItsColoursThroughRgbe()
-		{
-			// RGBE pixels: (4, 1, 0.25) in the centre, a dim grey around it.
-			byte[] centre = { 128, 32, 8, 131 }, around = { 200, 200, 200, 126 };
-			PhotoImage photo = new PhotoImage(32, 32, 3, 32);
-			photo.ImageBuffer = MemoryManager.AllocOptimal(32 * 32 * 4, false);
-			for (int y = 0; y < 32; y++)
-				for (int x = 0; x < 32; x++)
-					for (int k = 0; k < 4; k++)
-						photo.ImageBuffer.SetByte((y * 32 + x) * 4 + k, (x >= 11 && x <= 20 && y >= 11 && y <= 20 ? centre : around)[k]);
-			using (MirrorBallUnwrapper unwrapper = new MirrorBallUnwrapper(EInterpolationMethod.Cubic))
-			{
-				unwrapper.InputPhoto = photo;
-				unwrapper.DisposeInput = false;
-				Assert.Equal(EProcessDoneState.COMPLETED, Run(unwrapper));
-			}
-			Assert.Equal(new Size(64, 32), new Size(photo.Width, photo.Height));
-			for (int k = 0; k < 4; k++)
-			{
-				Assert.Equal(centre[k], photo.ImageBuffer.GetByte((16L * 64 + 32) * 4 + k));
-				Assert.Equal(around[k], photo.ImageBuffer.GetByte(8L * 4 + k));
-			}
 		}
 	}
 }

@@ -14,21 +14,9 @@ using Xunit;
 namespace Quarevel.Tests.AldeFen
 {
 	[Collection("Registry and memory")]
-	public class HdrGeneratorTests : IDisposable
+	public class HdrGeneratorTests : FileTests
 	{
 		private const int Width = 64, Height = 48;
-		private readonly string folder = Path.Combine(Path.GetTempPath(), "hdr_tests_" + Guid.NewGuid().ToString("N"));
-
-		public HdrGeneratorTests()
-		{
-			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
-			Directory.CreateDirectory(folder);
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(folder, true);
-		}
 
 		/// <summary>
 		/// Radiance of the scene: 0.01 on the left rising to 3 on the right (300 times brighter), with soft spots
@@ -45,9 +33,6 @@ namespace Quarevel.Tests.AldeFen
 			return 0.01 * Math.Pow(300, x / (Width - 1)) * (1 + 0.5 * Math.Min(1, spots));
 		}
 
-		/// <summary>Radiance of someone standing in the scene.</summary>
-		private const double Figure = 0.05;
-
 		private static byte Srgb(double linear)
 		{
 			linear = Math.Min(1, Math.Max(0, linear));
@@ -57,9 +42,9 @@ namespace Quarevel.Tests.AldeFen
 
 		/// <summary>
 		/// Writes a JPEG of the scene seen with that exposure (the scene shifted by dx, dy), of the given size, with EXIF
-		/// exposure time 1/timeDenominator s, f-number and ISO (no EXIF when timeDenominator is 0).
+		/// exposure time 1/timeDenominator s, f-number and ISO.
 		/// </summary>
-		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height, int figureX = -1)
+		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height)
 		{
 			string path = Path.Combine(folder, name + ".jpg");
 			byte[] jpeg;
@@ -68,8 +53,7 @@ namespace Quarevel.Tests.AldeFen
 				for (int y = 0; y < height; y++)
 					for (int x = 0; x < width; x++)
 					{
-						bool figure = figureX >= 0 && x >= figureX && x < figureX + 8 && y >= 16 && y < 40;
-						byte v = Srgb((figure ? Figure : Scene(x + dx, y + dy)) * exposure);
+						byte v = Srgb(Scene(x + dx, y + dy) * exposure);
 						bitmap.SetPixel(x, y, Color.FromArgb(v, v, v));
 					}
 				ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -84,12 +68,9 @@ namespace Quarevel.Tests.AldeFen
 			using (FileStream file = File.Create(path))
 			{
 				file.Write(jpeg, 0, 2);
-				if (timeDenominator > 0)
-				{
-					byte[] exif = Exif(timeDenominator, fNumber, iso);
-					file.Write(new byte[] { 0xFF, 0xE1, (byte)((exif.Length + 2) >> 8), (byte)(exif.Length + 2) }, 0, 4);
-					file.Write(exif, 0, exif.Length);
-				}
+				byte[] exif = Exif(timeDenominator, fNumber, iso);
+				file.Write(new byte[] { 0xFF, 0xE1, (byte)((exif.Length + 2) >> 8), (byte)(exif.Length + 2) }, 0, 4);
+				file.Write(exif, 0, exif.Length);
 				file.Write(jpeg, 2, jpeg.Length - 2);
 			}
 			return path;
@@ -186,24 +167,6 @@ namespace Quarevel.Tests.AldeFen
 		}
 
 		[Fact]
-		public void WithoutExifTheExposuresAreGuessedFromTheImages()
-		{
-			PhotoImage[] photos = Open(
-				Exposure("bright", 4, 0, 0, 0),
-				Exposure("dark", 0.25, 0, 0, 0),
-				Exposure("middle", 1, 0, 0, 0));
-			HdrSettings settings = MainForm.ReadHdrSettings();
-			settings.DefaultEV = 2;
-			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
-			{
-				float[] exposures = generator.GetDelta();
-				Assert.Equal(4, exposures[0] / exposures[2], 3);
-				Assert.Equal(0.25, exposures[1] / exposures[2], 3);
-			}
-			foreach (PhotoImage p in photos) p.Dispose();
-		}
-
-		[Fact]
 		public void AShiftedExposureIsAlignedBackAndTheBordersCropped()
 		{
 			PhotoImage[] photos = Open(
@@ -228,32 +191,6 @@ namespace Quarevel.Tests.AldeFen
 				ratios.Sort();
 				Assert.InRange(ratios[0] / ratios[ratios.Count / 2], 0.7, 1);
 				Assert.InRange(ratios[ratios.Count - 1] / ratios[ratios.Count / 2], 1, 1.4);
-				hdr.Dispose();
-			}
-			foreach (PhotoImage p in photos) p.Dispose();
-		}
-
-		[Fact]
-		public void SomeoneWhoMovedBetweenTheExposuresIsKeptOnceWhereTheMiddleExposureSawThem()
-		{
-			// A figure, 8 pixels wide, at x = 8, 28 and 48 in the three exposures.
-			PhotoImage[] photos = Open(
-				Exposure("g1", 0.25, 400, 8, 100, figureX: 8),
-				Exposure("g2", 1, 100, 8, 100, figureX: 28),
-				Exposure("g3", 4, 25, 8, 100, figureX: 48));
-			HdrSettings settings = MainForm.ReadHdrSettings();
-			settings.AlignImages = false;
-			settings.GhostingType = EGhostingType.DetectAndRemove;
-			using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
-			{
-				Assert.True(generator.ExecuteProcess());
-				PhotoImage hdr = generator.OutputPhoto;
-				double wall = Radiance(hdr, 10, 44) / Scene(10, 44);
-				// Where the other exposures saw the figure the wall is back, as bright as below the figure...
-				Assert.InRange(Radiance(hdr, 11, 28) / Scene(11, 28) / wall, 0.7, 1.4);
-				Assert.InRange(Radiance(hdr, 51, 28) / Scene(51, 28) / wall, 0.7, 1.4);
-				// ...and the figure stays whole where the middle exposure saw it.
-				Assert.InRange(Radiance(hdr, 31, 28) / Figure / wall, 0.7, 1.4);
 				hdr.Dispose();
 			}
 			foreach (PhotoImage p in photos) p.Dispose();

@@ -16,24 +16,10 @@ namespace Quarevel.Tests.AldeFen
 	/// family of formats; files made here for the formats the program only opens (PSD, camera raw).
 	/// </summary>
 	[Collection("Registry and memory")]
-	public class ImageFilesTests : IDisposable
+	public class ImageFilesTests : FileTests
 	{
 		// An odd width, so rows carry padding (63 * 3 = 189 samples in rows of 192).
 		private const int W = 63, H = 47;
-		private readonly string folder = Path.Combine(Path.GetTempPath(), "image_files_" + Guid.NewGuid().ToString("N"));
-
-		public ImageFilesTests()
-		{
-			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
-			// As the program's start sets it: exiftool and temporary files are found from it.
-			RegistryAccess.MainAssembly = typeof(MainForm).Assembly;
-			Directory.CreateDirectory(folder);
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(folder, true);
-		}
 
 		private string File(string name)
 		{

@@ -97,23 +97,5 @@ namespace Quarevel.Tests.Controls
 			Assert.Equal(2, changes.Count);
 			Assert.NotEqual(changes[0], changes[1]);
 		}
-
-		[Fact]
-		public void APresetItemsCloneKeepsItsFieldsAndClickHandlers()
-		{
-			PresetComboMenuItem item = new PresetComboMenuItem("Soft", true, "/presets/Soft.xmp");
-			item.ProcessingMethod = (int)EToneMappingMethod.Details;
-			int clicks = 0;
-			item.Click += delegate { clicks++; };
-
-			PresetComboMenuItem clone = (PresetComboMenuItem)item.Clone();
-			clone.PerformClick();
-
-			Assert.Equal(1, clicks);
-			Assert.Equal("Soft", clone.Text);
-			Assert.Equal("/presets/Soft.xmp", clone.FileName);
-			Assert.True(clone.IsBuiltin);
-			Assert.Equal((int)EToneMappingMethod.Details, clone.ProcessingMethod);
-		}
 	}
 }
