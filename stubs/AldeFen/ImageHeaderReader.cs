@@ -828,7 +828,7 @@ namespace AldeFen
 			string errors;
 			try
 			{
-				if (ExternalTool.Run(ExternalTool.RawConverter, new[] { "-i", "-v", FileName }, null, out output, out errors) != 0)
+				if (ExternalTool.Run(ExternalTool.RawConverter, new[] { "-i", "-v", ExternalTool.LocalPath(FileName) }, null, out output, out errors) != 0)
 				{
 					return false;
 				}

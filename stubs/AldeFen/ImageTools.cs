@@ -137,12 +137,21 @@ namespace AldeFen
 	}
 
 	/// <summary>Runs the outside programs the engine hands work on to.</summary>
-	internal static class ExternalTool
+	public static class ExternalTool
 	{
 		/// <summary>ImageMagick with high dynamic range samples, so float values pass unclipped.</summary>
 		public const string ImageMagick = "convert-im6.q16hdri";
 		public const string RawConverter = "dcraw";
 		public const string Exiftool = "exiftool";
+
+		/// <summary>
+		/// A path as the program writes it (folders joined with backslashes), for this system: what is handed to an
+		/// outside program, which sees no mapping of the program's own file calls.
+		/// </summary>
+		public static string LocalPath(string path)
+		{
+			return path.Replace('\\', Path.DirectorySeparatorChar);
+		}
 
 		/// <summary>The full path of a program on PATH, or null.</summary>
 		public static string Find(string name)

@@ -434,7 +434,7 @@ namespace AldeFen
 		private static Raster ReadThroughImageMagick(string source, int width, int height, bool asFloat, out float[] floats)
 		{
 			floats = null;
-			List<string> args = new List<string> { source };
+			List<string> args = new List<string> { ExternalTool.LocalPath(source) };
 			if (asFloat)
 			{
 				// The samples are taken as they are: no conversion to or from a gamma curve.
@@ -768,7 +768,7 @@ namespace AldeFen
 				args.Add("-q");
 				args.Add(convParams[0] == (int)EDemosaicingQuality.Fast ? "0" : "3");
 			}
-			args.Add(fileName);
+			args.Add(ExternalTool.LocalPath(fileName));
 			byte[] ppm;
 			string errors;
 			try
@@ -1188,6 +1188,7 @@ namespace AldeFen
 		/// </summary>
 		public static int WriteExr(string fileName, int width, int height, int compressionType, PBuffer image)
 		{
+			fileName = ExternalTool.LocalPath(fileName);
 			float[] rgb = LoadRgbe(image, 0, width, height);
 			byte[] input = new byte[rgb.Length * 4];
 			Buffer.BlockCopy(rgb, 0, input, 0, input.Length);
@@ -1260,7 +1261,7 @@ namespace AldeFen
 		public static int wrapMetadata(string sourceFile, string targetFile, string exiftoolPath, string thumbFile, string logFile, string originMeta, int mode)
 		{
 			string exiftool = !string.IsNullOrEmpty(exiftoolPath) && File.Exists(exiftoolPath) ? exiftoolPath : ExternalTool.Exiftool;
-			List<string> args = new List<string> { "-m", "-overwrite_original", "-TagsFromFile", sourceFile, "-all:all" };
+			List<string> args = new List<string> { "-m", "-overwrite_original", "-TagsFromFile", ExternalTool.LocalPath(sourceFile), "-all:all" };
 			args.Add("-Orientation#=1");
 			if (!string.IsNullOrEmpty(originMeta))
 			{
@@ -1269,9 +1270,9 @@ namespace AldeFen
 			EImageFormatType target = PhotoImage.GetProbableFileFormat(targetFile);
 			if (target == EImageFormatType.Jpeg && !string.IsNullOrEmpty(thumbFile) && File.Exists(thumbFile))
 			{
-				args.Add("-ThumbnailImage<=" + thumbFile);
+				args.Add("-ThumbnailImage<=" + ExternalTool.LocalPath(thumbFile));
 			}
-			args.Add(targetFile);
+			args.Add(ExternalTool.LocalPath(targetFile));
 			byte[] output;
 			string errors;
 			int code;

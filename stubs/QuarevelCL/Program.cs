@@ -103,12 +103,6 @@ namespace QuarevelCL
 			return float.Parse(Next(args, ref i), CultureInfo.CurrentCulture);
 		}
 
-		/// <summary>A path as the program writes it (folders joined with backslashes), for this system.</summary>
-		private static string LocalPath(string path)
-		{
-			return path.Replace('\\', Path.DirectorySeparatorChar);
-		}
-
 		private static void ReadArguments(string[] args)
 		{
 			for (int i = 0; i < args.Length; i++)
@@ -172,7 +166,7 @@ namespace QuarevelCL
 							break;
 						case "-j": jpegQuality = NextInt(args, ref i); break;
 						case "-s": tif = Next(args, ref i) == "tif"; break;
-						case "-d": outputFolder = LocalPath(Next(args, ref i)); break;
+						case "-d": outputFolder = ExternalTool.LocalPath(Next(args, ref i)); break;
 						default:
 							// -a, then the alignment type + 1, then n (no crop) and s (save the aligned images).
 							if (a.Length >= 3 && a.StartsWith("-a") && char.IsDigit(a[2]))
@@ -319,7 +313,7 @@ namespace QuarevelCL
 				case 3: return combined + "_" + setNumber;
 				case 4: return first + "_" + setNumber;
 				case 5: return first;
-				case 9: return Path.GetFileName(LocalPath(folderName).TrimEnd(Path.DirectorySeparatorChar));
+				case 9: return Path.GetFileName(ExternalTool.LocalPath(folderName).TrimEnd(Path.DirectorySeparatorChar));
 				default: return combined;
 			}
 		}

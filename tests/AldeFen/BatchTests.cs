@@ -230,15 +230,35 @@ namespace Quarevel.Tests.AldeFen
 			return converter;
 		}
 
+		/// <summary>Converts the file to an HDR file of that format as File > Convert does; the files in the output folder.</summary>
+		private string[] Ldr2Hdr(string input, EImageFormatType format)
+		{
+			Converter converter = NewConverter(EConvertType.Ldr2Hdr, input);
+			converter.OutputImageFormat = format;
+			converter.StartBatchProcess();
+			return Outputs();
+		}
+
 		[Fact]
 		public void Ldr2HdrTurnsAnEightBitJpegIntoAnHdrFile()
 		{
-			Converter converter = NewConverter(EConvertType.Ldr2Hdr, Exposure("scene", 1));
-			converter.OutputImageFormat = EImageFormatType.Hdr;
-			converter.StartBatchProcess();
-
-			Assert.Equal(new[] { "scene.hdr" }, Outputs());
+			Assert.Equal(new[] { "scene.hdr" }, Ldr2Hdr(Exposure("scene", 1), EImageFormatType.Hdr));
 			AssertOpens(Path.Combine(output, "scene.hdr"), 32);
+		}
+
+		[Fact]
+		public void Ldr2HdrTurnsASixteenBitTiffIntoAnHdrFile()
+		{
+			string tiff = Path.Combine(folder, "deep.tif");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("convert-im6.q16hdri", Exposure("deep", 1) + " -depth 16 -compress none " + tiff) { UseShellExecute = false }).WaitForExit();
+			Assert.Equal(new[] { "deep.hdr" }, Ldr2Hdr(tiff, EImageFormatType.Hdr));
+			AssertOpens(Path.Combine(output, "deep.hdr"), 32);
+		}
+
+		[Fact]
+		public void Ldr2HdrWritesAnOpenExrIntoTheChosenFolder()
+		{
+			Assert.Equal(new[] { "scene.exr" }, Ldr2Hdr(Exposure("scene", 1), EImageFormatType.Exr));
 		}
 
 		/// <summary>An RGBE file of about 6 stops, brighter to the right.</summary>

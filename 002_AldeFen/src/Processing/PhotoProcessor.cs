@@ -1052,16 +1052,19 @@ namespace AldeFen.Processing
             int dstW = previewSize.Width;
             int dstH = previewSize.Height;
             long srcImageLen = (long)srcW * (long)samples * srcH * (bps >> 3);
-            // The preview images are 8 bits per sample, whatever the source depth is.
+            // The preview images are 8 bits per sample, whatever the source depth is: pm_downsample keeps the
+            // source depth, so 16-bit images are downsampled at 16 bits and then narrowed in place.
             long dstImageLen = dstW * samples * dstH;
-            PBuffer previewBuffer = MemoryManager.AllocMem(dstImageLen * nbImages);
+            PBuffer previewBuffer = MemoryManager.AllocMem(dstImageLen * nbImages * (bps >> 3));
             for (int i = 0; i < nbImages; i++)
             {
                 long srcOffs = i * srcImageLen;
-                long dstOffs = i * dstImageLen;
+                long dstOffs = i * dstImageLen * (bps >> 3);
                 previewBuffer.SetByte(dstOffs, (byte)168);
                 InteropPM.pm_downsample(srcW, srcH, srcW * samples, dstW, dstH, dstW * samples, samples, bps, sourceBuffer, srcOffs, previewBuffer, dstOffs);
             }
+            if (bps == 16)
+                InteropPM.from16to8(dstW, dstH * nbImages, samples, dstW * samples * 2, previewBuffer, 0);
             return previewBuffer;
         }
 
