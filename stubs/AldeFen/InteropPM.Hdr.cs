@@ -176,8 +176,7 @@ namespace AldeFen
 				return 0;
 			int levels = 1 << bps;
 			if (curve != null && curve.Length == levels)
-				for (int v = 1; v < levels; v++)
-					curve[v] = (float)Math.Pow(((double)v / (levels - 1) + offset) / (1 + offset), gamma);
+				Array.Copy(HdrPowerTable(levels, offset, gamma), 1, curve, 1, levels - 1);
 			return (int)Math.Round(gamma * 1000);
 		}
 
@@ -186,8 +185,8 @@ namespace AldeFen
 		#region Alignment
 
 		/// <summary>
-		/// Aligns every image of the stack on the middle one by a shift, found on threshold bitmaps (pixels brighter
-		/// than their surroundings, which do not depend on exposure) from the coarsest level of a pyramid down, within maxShift of the width and height.
+		/// Aligns every image of the stack on the middle one by a shift, found on the ranks of their levels (which do not
+		/// depend on exposure or response; HdrFindShift) from the coarsest level of a pyramid down, within maxShift of the width and height.
 		/// offsetShift[0] comes in as 1 to keep the size (borders repeat their edge pixels), 0 to crop every image to the
 		/// part all of them cover; the images are then stacked again at that size, which comes back in offsetShift[0]
 		/// and [1].
@@ -404,9 +403,10 @@ namespace AldeFen
 		/// <summary>
 		/// The shift (gray(x + dx, y + dy) matches reference(x, y)), coarse to fine on a pyramid: every shift within
 		/// reach on the coarsest level, then at each level the shift found below is doubled and its 8 neighbours are
-		/// tried. Images are compared on the log of their linearised (sRGB) values, where an exposure only adds a
-		/// constant: the cost is the mean distance of the differences from their mean, over the pixels clipped in
-		/// neither. Returns that cost.
+		/// tried. Images are compared on the rank of their levels (the share of the image's pixels darker than the
+		/// level), which neither the exposure nor the camera's response changes, whatever response the merge then
+		/// uses: the cost is the mean distance of the differences from their mean, over the pixels clipped (level 5 or
+		/// less, 250 or more) in neither. Returns that cost.
 		/// </summary>
 		private static double HdrFindShift(byte[] referenceGray, byte[] gray, int width, int height, int maxShiftX, int maxShiftY, out int dx, out int dy)
 		{
@@ -428,9 +428,7 @@ namespace AldeFen
 					w /= 2; h /= 2;
 				}
 			}
-			float[] logLinear = HdrSrgbTable(256);
-			for (int v = 0; v < 256; v++)
-				logLinear[v] = v > 5 && v < 250 ? (float)Math.Log(logLinear[v]) : float.NaN;
+			float[] referenceRanks = HdrRanks(referenceGray), ranks = HdrRanks(gray);
 			dx = 0; dy = 0;
 			double cost = 0;
 			for (int l = levels; l >= 0; l--)
@@ -454,7 +452,7 @@ namespace AldeFen
 						for (int y = Math.Max(0, -sy); y < Math.Min(h, h - sy); y += step)
 							for (int x = Math.Max(0, -sx); x < Math.Min(w, w - sx); x += step)
 							{
-								float d = logLinear[referenceLevel[(long)y * w + x]] - logLinear[level[(long)(y + sy) * w + x + sx]];
+								float d = referenceRanks[referenceLevel[(long)y * w + x]] - ranks[level[(long)(y + sy) * w + x + sx]];
 								if (float.IsNaN(d))
 									continue;
 								sum += d;
@@ -474,6 +472,22 @@ namespace AldeFen
 				cost = bestCost;
 			}
 			return cost;
+		}
+
+		/// <summary>The rank of each level of the gray image: the share of its pixels below it plus half its own; NaN where clipped.</summary>
+		private static float[] HdrRanks(byte[] gray)
+		{
+			long[] histogram = new long[256];
+			foreach (byte v in gray)
+				histogram[v]++;
+			float[] ranks = new float[256];
+			long below = 0;
+			for (int v = 0; v < 256; v++)
+			{
+				ranks[v] = v > 5 && v < 250 ? (float)((below + histogram[v] / 2.0) / gray.Length) : float.NaN;
+				below += histogram[v];
+			}
+			return ranks;
 		}
 
 		/// <summary>Sample c at (x, y) of an image of 8 or 16 bits, interpolated between its 4 neighbours; edges repeat.</summary>
@@ -500,7 +514,8 @@ namespace AldeFen
 
 		/// <summary>
 		/// Marks, one bit a pixel (bit 128 >> (p % 8) of byte p / 8), the 16 x 16 blocks whose exposures disagree: where
-		/// two exposures both see a pixel well exposed, their radiances (sRGB-linearised value / exposure) differ by more
+		/// two exposures both see a pixel well exposed, their radiances (value linearised by the response pm_hdr_merge
+		/// gives curve type mode without a curve table, measured from the images for 0, divided by the exposure) differ by more
 		/// than the threshold (in natural log; 0.4 / (1 + level) when threshold is not positive, level
 		/// being param[MaskSigmaRatio]), and that holds for more than a fifth of the pairs compared in the block (at
 		/// least a quarter as many pairs as it has pixels). The blocks around such a block are marked too. Returns the number of blocks
@@ -512,7 +527,7 @@ namespace AldeFen
 				return -1;
 			float sensitivity = param != null && param.Length > (int)EParamFloat.MaskSigmaRatio ? Math.Max(0, param[(int)EParamFloat.MaskSigmaRatio]) : 0;
 			double limit = threshold > 0 ? threshold : 0.4 / (1 + sensitivity);
-			float[] linear = HdrSrgbTable(1 << bps);
+			float[] linear = HdrLinearTable(mode, null, nbImages, width, height, spp, bps, deltaT, images);
 			float[] exposure = HdrExposures(nbImages, deltaT);
 			bool[] seen = new bool[nbImages];
 			double[] radiance = new double[nbImages];
@@ -581,7 +596,8 @@ namespace AldeFen
 		/// Puts nbImages - 1 source images over the last image of the stack where the mask says so, and writes the result
 		/// to dest. Plane m of the mask (one bit a pixel, from byte m * width * height / 8) holds the pixels to take from
 		/// source m; its edges are feathered over blockWidth / 4 pixels. When bpsOut is 32 the last image and dest are
-		/// RGBE, the sources are 8-bit exposures, linearised (sRGB) and divided by exposures[m] (1 when there are none);
+		/// RGBE, the sources are 8-bit exposures, linearised by the response the merge (the last image) was made with
+		/// (HdrMergedResponse) and divided by exposures[m] (1 when there are none);
 		/// where a source is clipped, it only keeps the result from being darker than it;
 		/// otherwise sources, last image and dest have rows of rowStride samples (width * spp when 0), the sources at
 		/// bpsIn and the others at bpsOut. minMaxMean, when given, is measured again on the result.
@@ -597,7 +613,6 @@ namespace AldeFen
 			long pixels = (long)width * height;
 			long sourceBytes = (long)stride * height * (sourceBps >> 3);
 			long resultBytes = hdr ? pixels * 4 : (long)stride * height * (bpsOut >> 3);
-			float[] linear = HdrSrgbTable(256);
 			int radius = Math.Max(1, blockWidth / 4);
 			int cancel = 0;
 			using (BufferView from = new BufferView(images, "images"))
@@ -615,6 +630,7 @@ namespace AldeFen
 						bits.Check(planeOffset, (pixels + 7) / 8, "mask");
 						alpha[m] = HdrFeather(bits.Pointer + planeOffset, width, height, radius);
 					}
+					float[] linear = hdr ? HdrMergedResponse(from.Pointer, sources, sourceBytes, stride, width, height, spp, exposures, alpha) : null;
 					MoveBytes(from.Pointer + sourceBytes * sources, to.Pointer, resultBytes);
 					float[] rgb = new float[3];
 					for (int y = 0; y < height; y++)
@@ -631,7 +647,7 @@ namespace AldeFen
 								long s = (long)y * stride + (long)x * spp;
 								if (hdr)
 								{
-									float e = exposures != null && exposures.Length > m && exposures[m] > 0 ? exposures[m] : 1;
+									float e = HdrExposures(m + 1, exposures)[m];
 									Rgbe.ToFloat(to.Pointer + p * 4, rgb);
 									for (int c = 0; c < 3; c++)
 									{
@@ -669,6 +685,55 @@ namespace AldeFen
 				}
 			}
 			return 1;
+		}
+
+		/// <summary>
+		/// The linear value of each level of the 8-bit sources as the merge (RGBE, after the sources) gave it: the curve
+		/// ((x + offset) / (1 + offset))^gamma that CalculateCurve measures, fitted here to the mean of the merged samples
+		/// times the exposure at each level of the sources (levels 5 - 249), weighted by how far the pixel lies from
+		/// what is to be replaced (1 - alpha); gamma 2.2 when fewer than 20 levels tell, as pm_hdr_merge has it then.
+		/// </summary>
+		private static unsafe float[] HdrMergedResponse(byte* images, int sources, long sourceBytes, int stride, int width, int height, int spp, float[] exposures, float[][] alpha)
+		{
+			double[] sum = new double[256], weight = new double[256];
+			float[] rgb = new float[3];
+			byte* merged = images + sourceBytes * sources;
+			for (int m = 0; m < sources; m++)
+			{
+				float e = HdrExposures(m + 1, exposures)[m];
+				for (int y = 0; y < height; y++)
+					for (int x = 0; x < width; x++)
+					{
+						long p = (long)y * width + x;
+						double w = 1 - alpha[m][p];
+						if (w <= 0)
+							continue;
+						Rgbe.ToFloat(merged + p * 4, rgb);
+						for (int c = 0; c < 3; c++)
+						{
+							int v = images[m * sourceBytes + (long)y * stride + (long)x * spp + Math.Min(c, spp - 1)];
+							sum[v] += w * rgb[c] * e;
+							weight[v] += w;
+						}
+					}
+			}
+			// Each level v gives one pair: v and full scale, which the merge puts 1 / mean times apart.
+			List<double> levels = new List<double>(), ones = new List<double>(), logs = new List<double>();
+			for (int v = 5; v < 250; v++)
+				if (weight[v] >= 1 && sum[v] > 0)
+				{
+					levels.Add(v / 255.0);
+					ones.Add(1);
+					logs.Add(-Math.Log(sum[v] / weight[v]));
+				}
+			double offset, gamma;
+			// Any gamma the merge shows is kept (a linear merge's may come out just under 1).
+			if (!HdrFitResponse(levels, ones, logs, out offset, out gamma) && gamma <= 0)
+			{
+				offset = 0;
+				gamma = 2.2;
+			}
+			return HdrPowerTable(256, offset, gamma);
 		}
 
 		/// <summary>The bit plane box-blurred over (2 radius + 1)² pixels: 1 deep inside, 0 far outside.</summary>
@@ -1129,11 +1194,15 @@ namespace AldeFen
 					gamma = 2.2;
 				}
 			}
-			if (gamma <= 0)
-				return HdrSrgbTable(levels);
-			for (int v = 0; v < levels; v++)
+			return gamma <= 0 ? HdrSrgbTable(levels) : HdrPowerTable(levels, offset, gamma);
+		}
+
+		/// <summary>((v / (levels - 1) + offset) / (1 + offset))^gamma for each level v, 0 at level 0.</summary>
+		private static float[] HdrPowerTable(int levels, double offset, double gamma)
+		{
+			float[] table = new float[levels];
+			for (int v = 1; v < levels; v++)
 				table[v] = (float)Math.Pow(((double)v / (levels - 1) + offset) / (1 + offset), gamma);
-			table[0] = 0;
 			return table;
 		}
 
@@ -1186,6 +1255,18 @@ namespace AldeFen
 							}
 						}
 			}
+			return HdrFitResponse(darkers, brighters, ratios, out bestOffset, out bestGamma);
+		}
+
+		/// <summary>
+		/// The offset (0 to 0.1 by 0.005) and gamma of least squares in log for which each pair of levels (0 - 1) lies
+		/// its ratio (natural log) of exposures apart: gamma * log((brighter + offset) / (darker + offset)) = ratio. False
+		/// when fewer than 20 pairs tell or the gamma is not within 1 - 3.
+		/// </summary>
+		private static bool HdrFitResponse(List<double> darkers, List<double> brighters, List<double> ratios, out double bestOffset, out double bestGamma)
+		{
+			bestOffset = 0;
+			bestGamma = 0;
 			if (ratios.Count < 20)
 				return false;
 			double bestError = double.MaxValue;

@@ -57,9 +57,10 @@ namespace Quarevel.Tests.AldeFen
 
 		/// <summary>
 		/// Writes a JPEG of the scene seen with that exposure (the scene shifted by dx, dy), of the given size, with EXIF
-		/// exposure time 1/timeDenominator s, f-number and ISO (no EXIF when timeDenominator is 0).
+		/// exposure time 1/timeDenominator s, f-number and ISO (no EXIF when timeDenominator is 0), its levels on the sRGB
+		/// curve or, when given, on a plain gamma.
 		/// </summary>
-		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height, int figureX = -1)
+		private string Exposure(string name, double exposure, int timeDenominator, int fNumber, int iso, int dx = 0, int dy = 0, int width = Width, int height = Height, int figureX = -1, double gamma = 0)
 		{
 			string path = Path.Combine(folder, name + ".jpg");
 			byte[] jpeg;
@@ -69,7 +70,8 @@ namespace Quarevel.Tests.AldeFen
 					for (int x = 0; x < width; x++)
 					{
 						bool figure = figureX >= 0 && x >= figureX && x < figureX + 8 && y >= 16 && y < 40;
-						byte v = Srgb((figure ? Figure : Scene(x + dx, y + dy)) * exposure);
+						double linear = (figure ? Figure : Scene(x + dx, y + dy)) * exposure;
+						byte v = gamma > 0 ? (byte)Math.Round(Math.Pow(Math.Min(1, linear), 1 / gamma) * 255) : Srgb(linear);
 						bitmap.SetPixel(x, y, Color.FromArgb(v, v, v));
 					}
 				ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -206,10 +208,11 @@ namespace Quarevel.Tests.AldeFen
 		[Fact]
 		public void AShiftedExposureIsAlignedBackAndTheBordersCropped()
 		{
+			// Exposures with a plain gamma of 2.2, not the sRGB curve.
 			PhotoImage[] photos = Open(
-				Exposure("s1", 0.25, 400, 8, 100),
-				Exposure("s2", 1, 100, 8, 100),
-				Exposure("s3", 4, 25, 8, 100, 3, -2));
+				Exposure("s1", 0.25, 400, 8, 100, gamma: 2.2),
+				Exposure("s2", 1, 100, 8, 100, gamma: 2.2),
+				Exposure("s3", 4, 25, 8, 100, 3, -2, gamma: 2.2));
 			HdrSettings settings = MainForm.ReadHdrSettings();
 			settings.AlignImages = true;
 			settings.AlignmentType = EAlignmentType.Translation;
@@ -255,6 +258,31 @@ namespace Quarevel.Tests.AldeFen
 				// ...and the figure stays whole where the middle exposure saw it.
 				Assert.InRange(Radiance(hdr, 31, 28) / Figure / wall, 0.7, 1.4);
 				hdr.Dispose();
+			}
+			foreach (PhotoImage p in photos) p.Dispose();
+		}
+
+		[Fact]
+		public void OnExposuresWhereNothingMovedGhostRemovalLeavesTheMergeAsItIs()
+		{
+			// Exposures of 1/400, 1/100 and 1/25 s with a plain gamma of 2.2.
+			PhotoImage[] photos = Array.ConvertAll(new[] { 0.25, 1, 4 }, e => new PhotoImage(Exposure("n" + e, e, (int)(100 / e), 8, 100, gamma: 2.2)));
+			double[] plain = new double[Width * Height];
+			foreach (EGhostingType ghosts in new[] { EGhostingType.None, EGhostingType.DetectAndRemove })
+			{
+				HdrSettings settings = MainForm.ReadHdrSettings();
+				settings.AlignImages = false;
+				settings.GhostingType = ghosts;
+				using (HdrGenerator generator = MainForm.MakeHdrGenerator(photos, settings))
+				{
+					Assert.True(generator.ExecuteProcess());
+					for (int p = 0; p < plain.Length; p++)
+						if (ghosts == EGhostingType.None)
+							plain[p] = Radiance(generator.OutputPhoto, p % Width, p / Width);
+						else
+							Assert.InRange(Radiance(generator.OutputPhoto, p % Width, p / Width) / plain[p], 0.9, 1.1);
+					generator.OutputPhoto.Dispose();
+				}
 			}
 			foreach (PhotoImage p in photos) p.Dispose();
 		}
