@@ -92,6 +92,7 @@ namespace QuarevelPro
 				}
 				else
 				{
+					CheckSameSize(fusionImages);
 					fusionSource.InputPhotos = fusionImages;
 					// Reading the stack loads it (CheckIntegrity, LoadImages) once for every run.
 					PBuffer stack = fusionSource.InputPhotosBuffer;
@@ -202,13 +203,13 @@ namespace QuarevelPro
 			fusionSliders = null;
 			if (type == EBlendingType.Intensive)
 			{
-				IntensiveSlidersControl intensive = new IntensiveSlidersControl(false);
+				IntensiveSlidersControl intensive = new IntensiveSlidersControl(RegistryAccess.UsePreviousSettings);
 				fusionSettings = intensive.CurrentSettings;
 				fusionSliders = intensive;
 			}
 			else if (type == EBlendingType.Realistic)
 			{
-				RealisticSlidersControl realistic = new RealisticSlidersControl(false);
+				RealisticSlidersControl realistic = new RealisticSlidersControl(RegistryAccess.UsePreviousSettings);
 				fusionSettings = realistic.CurrentSettings;
 				fusionSliders = realistic;
 			}
@@ -328,6 +329,7 @@ namespace QuarevelPro
 				return;
 			fusionStatus.Text = string.Format(LocalText.TextBlendingProcessingStatus, LocalText.GetMethodName(FusionSelectedType));
 			fusionSource.ApplySettings(fusionSettings);
+			fusionSettings.SaveSticky();
 			fusionSource.OutputPhotos = null;
 			Blender source = fusionSource;
 			source.StartProcess(delegate(IProcess process, EProcessDoneState state)

@@ -57,15 +57,21 @@ namespace QuarevelPro
 				return;
 			}
 			HdrGenerator generator = hdrGenerator;
-			generator.ProgressMeter.NotifyProgress += delegate(string text, int progress, int total)
-			{
-				GlobalProgressNotifier.Instance.SetTaskProgress(generator, progress, total);
-				BeginInvoke((MethodInvoker)delegate { status.Text = total > 0 ? string.Format("{0} {1}%", text, Math.Min(100, 100 * progress / total)) : text; });
-			};
+			ShowProgress(generator);
 			generator.StartProcess(delegate(IProcess process, EProcessDoneState state)
 			{
 				BeginInvoke((MethodInvoker)delegate { MergeToHdrDone(generator, state); });
 			});
+		}
+
+		/// <summary>The progress the process reports, in the toolbar and the task bar, until TaskFinished.</summary>
+		private void ShowProgress(PhotoProcessor process)
+		{
+			process.ProgressMeter.NotifyProgress += delegate(string text, int progress, int total)
+			{
+				GlobalProgressNotifier.Instance.SetTaskProgress(process, progress, total);
+				BeginInvoke((MethodInvoker)delegate { status.Text = total > 0 ? string.Format("{0} {1}%", text, Math.Min(100, 100 * progress / total)) : text; });
+			};
 		}
 
 		/// <summary>
@@ -107,7 +113,13 @@ namespace QuarevelPro
 			// The generator merges a single photo too; the window asks for bracketed exposures.
 			if (photos.Length < 2)
 				throw new QuarevelException(LocalText.TextMsgErrProcessNoImages);
-			// The generator checks no sizes (its check is off) and would stack differing images as if they were one size.
+			CheckSameSize(photos);
+		}
+
+		/// <summary>Throws the code's message when the photos differ in size.</summary>
+		private static void CheckSameSize(PhotoImage[] photos)
+		{
+			// The generator and the blender check no sizes and would stack differing images as if they were one size.
 			foreach (PhotoImage p in photos)
 				if (p.Width != photos[0].Width || p.Height != photos[0].Height)
 					throw new QuarevelException(LocalText.TextMsgErrDim);
@@ -129,6 +141,8 @@ namespace QuarevelPro
 				status.Text = string.Empty;
 				ShowError(generator.LastException, null);
 			}
+			// The generator frees its low resolution copy of the inputs only with its output, which the view keeps.
+			generator.LowResInputPhotosBuffer = null;
 			generator.Dispose();
 		}
 

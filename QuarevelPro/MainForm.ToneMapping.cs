@@ -7,6 +7,7 @@ using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
 using Quarevel.Controls.ToneMapping;
+using Quarevel.Utils;
 
 namespace QuarevelPro
 {
@@ -108,15 +109,16 @@ namespace QuarevelPro
 				tmPresets.Dispose();
 			}
 			if (method == EToneMappingMethod.DetailsEnhancer)
-				tmControl = new DetailsEnhancerControl(false, tmSource.DocumentType);
+				tmControl = new DetailsEnhancerControl(RegistryAccess.UsePreviousSettings, tmSource.DocumentType);
 			else if (method == EToneMappingMethod.ToneCompressor)
-				tmControl = new ToneCompressorControl(false);
+				tmControl = new ToneCompressorControl(RegistryAccess.UsePreviousSettings);
 			else
-				tmControl = new ContrastOptimizerControl(false);
+				tmControl = new ContrastOptimizerControl(RegistryAccess.UsePreviousSettings);
 			if (settings != null)
 				tmControl.CurrentSettings = settings;
 
-			tmPresets = new PresetControl(method, (ToneMappingSettings)tmControl.CurrentSettings.GetCopy());
+			// A clone keeps the settings' type, from which the presets check Previous for sticky settings.
+			tmPresets = new PresetControl(method, (ToneMappingSettings)tmControl.CurrentSettings.Clone());
 			tmPresets.Bounds = new Rectangle(8, 108, 284, tmPresets.Height);
 			tmPresets.SettingsChanged += ToneMappingPresetChanged;
 			tmControl.Location = new Point(8, tmPresets.Bottom + 6);
@@ -239,10 +241,12 @@ namespace QuarevelPro
 			status.Text = string.Format("Tone mapping with {0}...", LocalText.GetMethodName(tmMethod));
 			tmControl.CurrentSettings.SaveSticky();
 			ToneMapper mapper = NewToneMapper(tmSource, false);
+			ShowProgress(mapper);
 			mapper.StartProcess(delegate(IProcess process, EProcessDoneState state)
 			{
 				BeginInvoke((MethodInvoker)delegate
 				{
+					GlobalProgressNotifier.Instance.TaskFinished(mapper, state == EProcessDoneState.COMPLETED);
 					menu.Enabled = true;
 					UseWaitCursor = false;
 					PhotoImage output = mapper.OutputPhoto;
@@ -261,7 +265,7 @@ namespace QuarevelPro
 			});
 		}
 
-		/// <summary>Removes the panel and shows photo, which the view takes.</summary>
+		/// <summary>Removes the panel and shows photo, which the view takes (of an opened image, a reference of its own).</summary>
 		private void CloseToneMapping(PhotoImage photo)
 		{
 			tmPanel.Dispose();
@@ -269,6 +273,8 @@ namespace QuarevelPro
 			tmControl = null;
 			tmPresets = null;
 			ShowImage(photo);
+			if (images.Contains(photo))
+				photo.Dispose();
 			if (!tmPreviewRunning)
 				tmPreviewInput.Dispose();
 			tmPreviewInput = null;

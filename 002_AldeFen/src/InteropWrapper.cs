@@ -579,8 +579,8 @@ namespace AldeFen {
 				if (retCode == 0) {		// Need to convert pixel resolution
 					PBuffer lpImage = MemoryManager.AllocMem((long)outRowStride*(long)h*(bpsOut>>3));
 					InteropPM.copyAndConvertImageRows(w, h, w*spp, outRowStride, spp, bpsOut, 0, imageBuffer, lpImage);
-					// imageBuffer is replaced here with the converted buffer, and the converted
-					// buffer is what gets returned.
+					// The pyramid buffer is freed and the converted buffer is what gets returned.
+					imageBuffer.Dispose();
 					imageBuffer = lpImage;
 				}
 

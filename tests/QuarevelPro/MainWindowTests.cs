@@ -1,20 +1,108 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using AldeFen.Processing.Settings;
 using GarroLio;
+using Quarevel.Controls;
+using Quarevel.Controls.Blending;
+using Quarevel.Controls.ToneMapping;
 using QuarevelPro;
 using Xunit;
 
 namespace Quarevel.Tests.MainWindow
 {
 	[Collection("Registry and memory")]
-	public class MainWindowTests
+	public class MainWindowTests : IDisposable
 	{
+		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "main_window_" + Guid.NewGuid().ToString("N"))).FullName;
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
 		private static bool Near(Color c, Color expected)
 		{
 			return Math.Abs(c.R - expected.R) + Math.Abs(c.G - expected.G) + Math.Abs(c.B - expected.B) < 60;
+		}
+
+		/// <summary>A JPEG of that size and grey with a white disc in the middle.</summary>
+		private string Jpeg(int width, int height, int grey)
+		{
+			string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".jpg");
+			using (Bitmap picture = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+			{
+				using (Graphics g = Graphics.FromImage(picture))
+				{
+					g.Clear(Color.FromArgb(grey, grey, grey));
+					g.FillEllipse(Brushes.White, width / 4, height / 4, width / 2, height / 2);
+				}
+				picture.Save(path, ImageFormat.Jpeg);
+			}
+			return path;
+		}
+
+		private static void Choose(MainForm form, string item)
+		{
+			form.TopMenu("&Process").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+		}
+
+		private static IEnumerable<Control> All(Control parent)
+		{
+			return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+		}
+
+		private static T Find<T>(Control parent, string text = null) where T : Control
+		{
+			return All(parent).OfType<T>().FirstOrDefault(c => text == null || c.Text == text);
+		}
+
+		private static void WaitFor(Func<bool> done)
+		{
+			DateTime end = DateTime.Now.AddSeconds(60);
+			while (!done())
+			{
+				Assert.True(DateTime.Now < end, "timed out");
+				Application.DoEvents();
+				Thread.Sleep(5);
+			}
+		}
+
+		/// <summary>Does the action, pressing the accept button of the dialogs it opens; their texts are returned.</summary>
+		private static List<string> AcceptDialogs(Action action)
+		{
+			List<string> texts = new List<string>();
+			EventHandler accept = delegate
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+				if (dialog == null) return;
+				FieldInfo message = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+				texts.Add(message != null ? (string)message.GetValue(dialog) : dialog.Text);
+				if (dialog.AcceptButton != null) dialog.AcceptButton.PerformClick();
+				else dialog.Close();
+			};
+			Application.Idle += accept;
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Application.Idle -= accept;
+			}
+			return texts;
+		}
+
+		private static int ServerBlocks()
+		{
+			return ((ICollection)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance)).Count;
 		}
 
 		[Fact]
@@ -69,6 +157,33 @@ namespace Quarevel.Tests.MainWindow
 			finally
 			{
 				File.Delete(path);
+			}
+		}
+
+		[Fact]
+		public void MergesAndClosedPanelsGiveTheirMemoryBack()
+		{
+			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
+			string[] paths = { Jpeg(240, 160, 30), Jpeg(240, 160, 110), Jpeg(240, 160, 200) };
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(paths);
+				int blocks = ServerBlocks();
+				Choose(form, "&Tone Mapping...");
+				Find<Button>(form, "Close").PerformClick();
+				HdrSettings settings = MainForm.ReadHdrSettings();
+				settings.GhostingType = EGhostingType.DetectAndRemove;
+				MainForm.SaveHdrSettings(settings);
+				AcceptDialogs(delegate { Choose(form, "&Merge to HDR..."); });
+				WaitFor(() => form.ImageView.Photo.BitsPerSample == 32);
+				form.ShowImage(form.Images[0]);
+				Choose(form, "Exposure &Fusion...");
+				WaitFor(() => !form.Images.Contains(form.ImageView.Photo));
+				Find<Button>(form, "&Close").PerformClick();
+				// Once the images are opened again, only they hold memory.
+				form.OpenImages(paths);
+				WaitFor(() => ServerBlocks() == blocks);
 			}
 		}
 	}

@@ -2672,9 +2672,9 @@ namespace GarroLio
         {
             try
             {
-                return (float)GetQuarevelKey(section, variable, def);
+                return Convert.ToSingle(GetQuarevelKey(section, variable, def));
             }
-            catch (InvalidCastException)
+            catch (Exception e) when (e is InvalidCastException || e is FormatException)
             {
                 return def;
             }

@@ -280,11 +280,13 @@ namespace Quarevel.Controls.ToneMapping
 		protected void RegisterSettingsChangedHook()
 		{
 			ctrlLightSmoothing.LightSmoothingChanged+= LightCheckedChanged;
+			chkIsPano360.CheckedChanged+= Check360CheckedChanged;
 		}
 
 		protected void UnRegisterSettingsChangedHook()
 		{
 			ctrlLightSmoothing.LightSmoothingChanged-= LightCheckedChanged;
+			chkIsPano360.CheckedChanged-= Check360CheckedChanged;
 		}
 
 		
