@@ -34,6 +34,13 @@ namespace Quarevel.Tests.Core
 			RegistryAccess.SetQuarevelKey(RegistryAccess.GeneralSection, RegistryAccess.KeyMainWindowState, "5");
 			Assert.Equal(10, RegistryAccess.MainWindowState);
 		}
+
+		[Fact]
+		public void FloatSettingsAreReadBackFromTheTextTheRegistryKeeps()
+		{
+			RegistryAccess.CombinationSettings.SetGhostingDetection(RegistryAccess.GenerateHDRSection, 2f);
+			Assert.Equal(2f, RegistryAccess.CombinationSettings.GetGhostingDetection(RegistryAccess.GenerateHDRSection));
+		}
 	}
 
 	[Collection("Registry and memory")]

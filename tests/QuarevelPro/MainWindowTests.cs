@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using AldeFen;
 using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
@@ -100,9 +101,16 @@ namespace Quarevel.Tests.MainWindow
 			return texts;
 		}
 
-		private static int ServerBlocks()
+		/// <summary>What the list of presets reads.</summary>
+		private static string Shown(PresetControl presets)
 		{
-			return ((ICollection)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance)).Count;
+			return ((ToolStripItem)typeof(PresetControl).GetField("mnuMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presets)).Text;
+		}
+
+		/// <summary>The names of the processing server's blocks.</summary>
+		private static string[] ServerBlocks()
+		{
+			return ((IDictionary)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance)).Keys.Cast<string>().ToArray();
 		}
 
 		[Fact]
@@ -168,8 +176,9 @@ namespace Quarevel.Tests.MainWindow
 			using (MainForm form = new MainForm())
 			{
 				form.Show();
+				string[] earlier = ServerBlocks();
 				form.OpenImages(paths);
-				int blocks = ServerBlocks();
+				int opened = ServerBlocks().Except(earlier).Count();
 				Choose(form, "&Tone Mapping...");
 				Find<Button>(form, "Close").PerformClick();
 				HdrSettings settings = MainForm.ReadHdrSettings();
@@ -181,9 +190,93 @@ namespace Quarevel.Tests.MainWindow
 				Choose(form, "Exposure &Fusion...");
 				WaitFor(() => !form.Images.Contains(form.ImageView.Photo));
 				Find<Button>(form, "&Close").PerformClick();
-				// Once the images are opened again, only they hold memory.
+				// Once the images are opened again, only they hold memory (of what the blocks held before).
 				form.OpenImages(paths);
-				WaitFor(() => ServerBlocks() == blocks);
+				WaitFor(() => ServerBlocks().Except(earlier).Count() == opened);
+			}
+		}
+
+		[Fact]
+		public void ToneMappingShowsTheProgressOfProcess()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 110) });
+				Choose(form, "&Tone Mapping...");
+				Label status = (Label)typeof(MainForm).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				List<string> texts = new List<string>();
+				status.TextChanged += delegate { texts.Add(status.Text); };
+				Find<Button>(form, "Process").PerformClick();
+				WaitFor(() => Find<Button>(form, "Process") == null);
+				Assert.Contains(texts, t => t.EndsWith("%"));
+			}
+		}
+
+		[Fact]
+		public void ThePresetDefaultReplacesSettingsOfA360Panorama()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 110) });
+				Choose(form, "&Tone Mapping...");
+				DetailsEnhancerControl sliders = Find<DetailsEnhancerControl>(form);
+				PresetControl presets = Find<PresetControl>(form);
+				ToneMappingSettings panorama = (ToneMappingSettings)sliders.CurrentSettings.GetCopy();
+				panorama.IsPano360 = true;
+				panorama.Smoothing = panorama.Smoothing + 3;
+				sliders.CurrentSettings = panorama;
+				((ToolStripItem)typeof(PresetControl).GetField("mnuItmDefault", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presets)).PerformClick();
+				Application.DoEvents();
+				Assert.Equal(panorama.Smoothing - 3, sliders.CurrentSettings.Smoothing);
+				Assert.Equal("Default", Shown(presets));
+				Find<Button>(form, "Close").PerformClick();
+			}
+		}
+
+		[Fact]
+		public void FusionOfImagesOfDifferentSizesIsRefusedWithTheProgramsMessage()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(480, 320, 60), Jpeg(400, 300, 180) });
+				List<string> messages = AcceptDialogs(delegate { Choose(form, "Exposure &Fusion..."); });
+				Assert.Contains(LocalText.TextMsgErrDim, Assert.Single(messages));
+			}
+		}
+
+		[Fact]
+		public void PanelsOpenAgainWithTheSettingsOfTheLastProcess()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 60), Jpeg(240, 160, 180) });
+				Choose(form, "&Tone Mapping...");
+				ToneMappingSettings settings = (ToneMappingSettings)Find<DetailsEnhancerControl>(form).CurrentSettings.GetCopy();
+				settings.Strength = 55;
+				Find<DetailsEnhancerControl>(form).CurrentSettings = settings;
+				Find<Button>(form, "Process").PerformClick();
+				WaitFor(() => Find<Button>(form, "Process") == null);
+				Choose(form, "&Tone Mapping...");
+				Application.DoEvents();
+				Assert.Equal(55, Find<DetailsEnhancerControl>(form).CurrentSettings.Strength);
+				Assert.Equal("Previous", Shown(Find<PresetControl>(form)));
+				Find<Button>(form, "Close").PerformClick();
+
+				Choose(form, "Exposure &Fusion...");
+				Find<ComboBox>(form).SelectedItem = LocalText.GetMethodName(EBlendingType.Intensive);
+				Find<IntensiveSlidersControl>(form).CurrentSettings.IntensiveStrength = 7.5f;
+				Find<Button>(form, "&Process").PerformClick();
+				Find<Button>(form, "&Close").PerformClick();
+				Choose(form, "Exposure &Fusion...");
+				Find<ComboBox>(form).SelectedItem = LocalText.GetMethodName(EBlendingType.Intensive);
+				Application.DoEvents();
+				Assert.Equal(7.5f, Find<IntensiveSlidersControl>(form).CurrentSettings.IntensiveStrength);
+				Assert.Equal("Previous", Shown(Find<PresetControl>(form)));
+				Find<Button>(form, "&Close").PerformClick();
 			}
 		}
 	}
