@@ -110,7 +110,10 @@ namespace Quarevel.Tests.MainWindow
 		/// <summary>The names of the processing server's blocks.</summary>
 		private static string[] ServerBlocks()
 		{
-			return ((IDictionary)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance)).Keys.Cast<string>().ToArray();
+			IDictionary blocks = (IDictionary)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance);
+			// The server's threads change the blocks under this lock.
+			lock (blocks)
+				return blocks.Keys.Cast<string>().ToArray();
 		}
 
 		[Fact]
