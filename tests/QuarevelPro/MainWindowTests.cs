@@ -1,20 +1,34 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using AldeFen;
+using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
+using Quarevel.Controls.Blending;
+using Quarevel.Controls.ToneMapping;
 using QuarevelPro;
 using Xunit;
 
 namespace Quarevel.Tests.MainWindow
 {
 	[Collection("Registry and memory")]
-	public class MainWindowTests
+	public class MainWindowTests : IDisposable
 	{
+		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "main_window_" + Guid.NewGuid().ToString("N"))).FullName;
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
+
 		private static bool Near(Color c, Color expected)
 		{
 			return Math.Abs(c.R - expected.R) + Math.Abs(c.G - expected.G) + Math.Abs(c.B - expected.B) < 60;
@@ -25,20 +39,87 @@ namespace Quarevel.Tests.MainWindow
 			MemoryManager.Initialize(RegistryAccess.UseMemoryManager, true);
 		}
 
-		/// <summary>A JPEG file of that size, left part red up to redWidth, the rest blue.</summary>
-		private static string Jpeg(int width, int height, int redWidth)
+		/// <summary>A JPEG file of that size, left part red up to redWidth, the rest blue, both at that brightness.</summary>
+		private string Jpeg(int width, int height, int redWidth, int brightness = 255)
 		{
-			string path = Path.Combine(Path.GetTempPath(), "main_window_" + Guid.NewGuid().ToString("N") + ".jpg");
+			string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".jpg");
 			using (Bitmap picture = new Bitmap(width, height, PixelFormat.Format24bppRgb))
 			{
 				using (Graphics g = Graphics.FromImage(picture))
+				using (Brush red = new SolidBrush(Color.FromArgb(brightness, 0, 0)), blue = new SolidBrush(Color.FromArgb(0, 0, brightness)))
 				{
-					g.FillRectangle(Brushes.Red, 0, 0, redWidth, height);
-					g.FillRectangle(Brushes.Blue, redWidth, 0, width - redWidth, height);
+					g.FillRectangle(red, 0, 0, redWidth, height);
+					g.FillRectangle(blue, redWidth, 0, width - redWidth, height);
 				}
 				picture.Save(path, ImageFormat.Jpeg);
 			}
 			return path;
+		}
+
+		private static void Choose(MainForm form, string item)
+		{
+			form.TopMenu("&Process").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+		}
+
+		private static IEnumerable<Control> All(Control parent)
+		{
+			return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+		}
+
+		private static T Find<T>(Control parent, string text = null) where T : Control
+		{
+			return All(parent).OfType<T>().FirstOrDefault(c => text == null || c.Text == text);
+		}
+
+		private static void WaitFor(Func<bool> done)
+		{
+			DateTime end = DateTime.Now.AddSeconds(60);
+			while (!done())
+			{
+				Assert.True(DateTime.Now < end, "timed out");
+				Application.DoEvents();
+				Thread.Sleep(5);
+			}
+		}
+
+		/// <summary>Does the action, pressing the accept button of the dialogs it opens; their texts are returned.</summary>
+		private static List<string> AcceptDialogs(Action action)
+		{
+			List<string> texts = new List<string>();
+			EventHandler accept = delegate
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+				if (dialog == null) return;
+				FieldInfo message = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+				texts.Add(message != null ? (string)message.GetValue(dialog) : dialog.Text);
+				if (dialog.AcceptButton != null) dialog.AcceptButton.PerformClick();
+				else dialog.Close();
+			};
+			Application.Idle += accept;
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Application.Idle -= accept;
+			}
+			return texts;
+		}
+
+		/// <summary>What the list of presets reads.</summary>
+		private static string Shown(PresetControl presets)
+		{
+			return ((ToolStripItem)typeof(PresetControl).GetField("mnuMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presets)).Text;
+		}
+
+		/// <summary>The names of the processing server's blocks.</summary>
+		private static string[] ServerBlocks()
+		{
+			IDictionary blocks = (IDictionary)typeof(ProcessingServerHandler).GetField("blocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ProcessingServerHandler.Instance);
+			// The server's threads change the blocks under this lock.
+			lock (blocks)
+				return blocks.Keys.Cast<string>().ToArray();
 		}
 
 		private static ToolStripItem Item(ToolStripItemCollection items, string text)
@@ -201,6 +282,117 @@ namespace Quarevel.Tests.MainWindow
 					Assert.True(Near(shown.GetPixel(bounds.Width - 40, bounds.Height - 40), Color.Red));
 				}
 			});
+		}
+
+		[Fact]
+		public void MergesAndClosedPanelsGiveTheirMemoryBack()
+		{
+			string[] paths = { Jpeg(240, 160, 120, 30), Jpeg(240, 160, 120, 110), Jpeg(240, 160, 120, 200) };
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				string[] earlier = ServerBlocks();
+				form.OpenImages(paths);
+				int opened = ServerBlocks().Except(earlier).Count();
+				Choose(form, "&Tone Mapping...");
+				Find<Button>(form, "Close").PerformClick();
+				HdrSettings settings = MainForm.ReadHdrSettings();
+				settings.GhostingType = EGhostingType.DetectAndRemove;
+				MainForm.SaveHdrSettings(settings);
+				AcceptDialogs(delegate { Choose(form, "&Merge to HDR..."); });
+				WaitFor(() => form.ImageView.Photo.BitsPerSample == 32);
+				form.ShowImage(form.Images[0]);
+				Choose(form, "Exposure &Fusion...");
+				WaitFor(() => !form.Images.Contains(form.ImageView.Photo));
+				Find<Button>(form, "Close").PerformClick();
+				// Once the images are opened again, only they hold memory (of what the blocks held before).
+				form.OpenImages(paths);
+				WaitFor(() => ServerBlocks().Except(earlier).Count() == opened);
+			}
+		}
+
+		[Fact]
+		public void ToneMappingShowsTheProgressOfProcess()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 120, 110) });
+				Choose(form, "&Tone Mapping...");
+				Label status = (Label)typeof(MainForm).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				List<string> texts = new List<string>();
+				status.TextChanged += delegate { texts.Add(status.Text); };
+				Find<Button>(form, "Process").PerformClick();
+				WaitFor(() => Find<Button>(form, "Process") == null);
+				Assert.Contains(texts, t => t.EndsWith("%"));
+			}
+		}
+
+		[Fact]
+		public void ThePresetDefaultReplacesSettingsOfA360Panorama()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 120, 110) });
+				Choose(form, "&Tone Mapping...");
+				DetailsEnhancerControl sliders = Find<DetailsEnhancerControl>(form);
+				PresetControl presets = Find<PresetControl>(form);
+				ToneMappingSettings panorama = (ToneMappingSettings)sliders.CurrentSettings.GetCopy();
+				panorama.IsPano360 = true;
+				panorama.Smoothing = panorama.Smoothing + 3;
+				sliders.CurrentSettings = panorama;
+				((ToolStripItem)typeof(PresetControl).GetField("mnuItmDefault", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presets)).PerformClick();
+				Application.DoEvents();
+				Assert.Equal(panorama.Smoothing - 3, sliders.CurrentSettings.Smoothing);
+				Assert.Equal("Default", Shown(presets));
+				Find<Button>(form, "Close").PerformClick();
+			}
+		}
+
+		[Fact]
+		public void FusionOfImagesOfDifferentSizesIsRefusedWithTheProgramsMessage()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(480, 320, 240, 60), Jpeg(400, 300, 200, 180) });
+				List<string> messages = AcceptDialogs(delegate { Choose(form, "Exposure &Fusion..."); });
+				Assert.Contains(LocalText.TextMsgErrDim, Assert.Single(messages));
+			}
+		}
+
+		[Fact]
+		public void PanelsOpenAgainWithTheSettingsOfTheLastProcess()
+		{
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.OpenImages(new[] { Jpeg(240, 160, 120, 60), Jpeg(240, 160, 120, 180) });
+				Choose(form, "&Tone Mapping...");
+				ToneMappingSettings settings = (ToneMappingSettings)Find<DetailsEnhancerControl>(form).CurrentSettings.GetCopy();
+				settings.Strength = 55;
+				Find<DetailsEnhancerControl>(form).CurrentSettings = settings;
+				Find<Button>(form, "Process").PerformClick();
+				WaitFor(() => Find<Button>(form, "Process") == null);
+				Choose(form, "&Tone Mapping...");
+				Application.DoEvents();
+				Assert.Equal(55, Find<DetailsEnhancerControl>(form).CurrentSettings.Strength);
+				Assert.Equal("Previous", Shown(Find<PresetControl>(form)));
+				Find<Button>(form, "Close").PerformClick();
+
+				Choose(form, "Exposure &Fusion...");
+				Find<ComboBox>(form).SelectedItem = LocalText.GetMethodName(EBlendingType.Intensive);
+				Find<IntensiveSlidersControl>(form).CurrentSettings.IntensiveStrength = 7.5f;
+				Find<Button>(form, "Process").PerformClick();
+				Find<Button>(form, "Close").PerformClick();
+				Choose(form, "Exposure &Fusion...");
+				Find<ComboBox>(form).SelectedItem = LocalText.GetMethodName(EBlendingType.Intensive);
+				Application.DoEvents();
+				Assert.Equal(7.5f, Find<IntensiveSlidersControl>(form).CurrentSettings.IntensiveStrength);
+				Assert.Equal("Previous", Shown(Find<PresetControl>(form)));
+				Find<Button>(form, "Close").PerformClick();
+			}
 		}
 	}
 }
