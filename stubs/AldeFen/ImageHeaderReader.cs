@@ -1,16 +1,14 @@
 // Stand-in for the native image engine, which cannot be had here: how it reads what an image file
 // tells about itself without decoding pixels. Headers and metadata blocks are read from the file:
 // JPEG markers (frame, JFIF, EXIF, XMP, ICC, IPTC), TIFF directories (also the EXIF, GPS and
-// thumbnail directories), PSD image resources, PNG chunks, BMP headers, Radiance and OpenEXR
-// headers. When a JPEG, TIFF, BMP or PNG header cannot be walked, System.Drawing is asked for size
-// and resolution instead. Camera raw files are also identified by the raw converter (dcraw).
+// thumbnail directories), PSD image resources, Radiance and OpenEXR headers. When a JPEG or TIFF
+// header cannot be walked, System.Drawing is asked for size and resolution instead. Camera raw files are also identified by the raw converter (dcraw).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 
 using GarroLio;
@@ -82,12 +80,6 @@ namespace AldeFen
 						return ReadRadiance();
 					case EImageFormatType.Exr:
 						return ReadExr();
-					case EImageFormatType.Bmp:
-						ok = ReadBmp();
-						break;
-					case EImageFormatType.ePNG:
-						ok = ReadPng();
-						break;
 					default:
 						return false;
 				}
@@ -100,9 +92,7 @@ namespace AldeFen
 			{
 				ok = false;
 			}
-			bool drawable = format != EImageFormatType.Psd8 && format != EImageFormatType.Psd32 && format != EImageFormatType.Raw
-				&& format != EImageFormatType.Hdr && format != EImageFormatType.Exr;
-			if (!ok && drawable)
+			if (!ok && format != EImageFormatType.Psd8 && format != EImageFormatType.Psd32)
 			{
 				ok = ReadThroughSystemDrawing(format);
 			}
@@ -1002,131 +992,7 @@ namespace AldeFen
 
 		#endregion
 
-		#region PNG and BMP
-
-		private bool ReadPng()
-		{
-			byte[] signature = ReadAt(0, 8);
-			if (signature[0] != 0x89 || !StartsWith(new byte[] { signature[1], signature[2], signature[3] }, "PNG"))
-			{
-				return false;
-			}
-			long pos = 8;
-			bool haveHeader = false;
-			while (pos + 8 <= stream.Length)
-			{
-				byte[] chunk = ReadAt(pos, 8);
-				long length = U32BE(chunk, 0);
-				string type = Encoding.ASCII.GetString(chunk, 4, 4);
-				long data = pos + 8;
-				if (data + length > stream.Length)
-				{
-					break;
-				}
-				if (type == "IHDR" && length >= 13)
-				{
-					byte[] h = ReadAt(data, 13);
-					Width = (int)U32BE(h, 0);
-					Height = (int)U32BE(h, 4);
-					BitsPerSample = h[8];
-					switch (h[9])
-					{
-						case 0: SamplesPerPixel = 1; break;
-						case 2: SamplesPerPixel = 3; break;
-						case 3: SamplesPerPixel = 3; BitsPerSample = 8; break;
-						case 4: SamplesPerPixel = 2; break;
-						case 6: SamplesPerPixel = 4; break;
-						default: return false;
-					}
-					haveHeader = true;
-				}
-				else if (type == "pHYs" && length >= 9)
-				{
-					byte[] p = ReadAt(data, 9);
-					if (p[8] == 1)
-					{
-						XResolution = (int)Math.Round(U32BE(p, 0) * 0.0254);
-						YResolution = (int)Math.Round(U32BE(p, 4) * 0.0254);
-					}
-				}
-				else if (type == "iCCP" && length > 3 && length <= MaxBlockLength)
-				{
-					byte[] p = ReadAt(data, (int)length);
-					int nameEnd = Array.IndexOf(p, (byte)0);
-					// Name, 0, compression method 0, then a zlib stream: 2 header bytes and deflate data.
-					if (nameEnd > 0 && nameEnd + 4 <= p.Length && p[nameEnd + 1] == 0)
-					{
-						using (DeflateStream inflate = new DeflateStream(new MemoryStream(p, nameEnd + 4, p.Length - nameEnd - 4), CompressionMode.Decompress))
-						using (MemoryStream icc = new MemoryStream())
-						{
-							inflate.CopyTo(icc);
-							Icc = icc.ToArray();
-						}
-					}
-				}
-				else if (type == "iTXt" && length > 22 && XmpLength == 0)
-				{
-					const string keyword = "XML:com.adobe.xmp\0";
-					byte[] p = ReadAt(data, (int)Math.Min(length, 1024));
-					if (StartsWith(p, keyword) && p[keyword.Length] == 0)
-					{
-						// Keyword, compression flag (0), method, language tag, 0, translated keyword, 0, text.
-						int at = keyword.Length + 2;
-						int languageEnd = Array.IndexOf(p, (byte)0, at);
-						int translatedEnd = languageEnd < 0 ? -1 : Array.IndexOf(p, (byte)0, languageEnd + 1);
-						if (translatedEnd > 0)
-						{
-							XmpOffset = data + translatedEnd + 1;
-							XmpLength = (int)(length - translatedEnd - 1);
-						}
-					}
-				}
-				else if (type == "eXIf" && length > 8)
-				{
-					ReadEmbeddedExif(data, data + length);
-				}
-				else if (type == "IEND")
-				{
-					break;
-				}
-				pos = data + length + 4;
-			}
-			return haveHeader;
-		}
-
-		private bool ReadBmp()
-		{
-			byte[] h = ReadAt(0, 26);
-			if (h[0] != 'B' || h[1] != 'M')
-			{
-				return false;
-			}
-			int headerSize = S32LE(h, 14);
-			int bitCount;
-			if (headerSize == 12)
-			{
-				Width = U16LE(h, 18);
-				Height = U16LE(h, 20);
-				bitCount = U16LE(h, 24);
-			}
-			else if (headerSize >= 40)
-			{
-				byte[] info = ReadAt(14, 40);
-				Width = S32LE(info, 4);
-				Height = Math.Abs(S32LE(info, 8));
-				bitCount = U16LE(info, 14);
-				XResolution = (int)Math.Round(S32LE(info, 24) * 0.0254);
-				YResolution = (int)Math.Round(S32LE(info, 28) * 0.0254);
-			}
-			else
-			{
-				return false;
-			}
-			// Palette and 16-bit pixels are colour pixels of 8-bit samples.
-			SamplesPerPixel = bitCount == 32 ? 4 : 3;
-			BitsPerSample = 8;
-			return true;
-		}
+		#region System.Drawing
 
 		private bool ReadThroughSystemDrawing(EImageFormatType format)
 		{
@@ -1136,10 +1002,7 @@ namespace AldeFen
 				using (Image image = Image.FromStream(stream, false, false))
 				{
 					// A file of another format than the one asked for is not taken.
-					ImageFormat expected = format == EImageFormatType.Jpeg ? ImageFormat.Jpeg
-						: format == EImageFormatType.Bmp ? ImageFormat.Bmp
-						: format == EImageFormatType.ePNG ? ImageFormat.Png
-						: ImageFormat.Tiff;
+					ImageFormat expected = format == EImageFormatType.Jpeg ? ImageFormat.Jpeg : ImageFormat.Tiff;
 					if (!image.RawFormat.Equals(expected))
 					{
 						return false;

@@ -108,7 +108,7 @@ namespace AldeFen
 
 		/// <summary>
 		/// Unwraps a mirror ball filling the width x height image (8 or 16 bits) into a 2 * width x height
-		/// latitude/longitude panorama (see FinBallPoint). interpMethod: 0 nearest pixel, 1 linear, 2 cubic. Returns 1.
+		/// latitude/longitude panorama (see FinBallPoint). interpMethod: 1 linear, 2 cubic. Returns 1.
 		/// </summary>
 		public static unsafe int remap_ldr(int interpMethod, int bps, int width, int height, int rowStrideIn, int rowStrideOut, int spp, PBuffer source, PBuffer dest)
 		{
@@ -232,18 +232,11 @@ namespace AldeFen
 
 		/// <summary>
 		/// The source pixels the value at (sx, sy) is made of, in x, y, with their weights (adding up to 1); returns
-		/// how many: method 0 the nearest pixel, 1 the four around it (linear), 2 the sixteen around it (cubic,
-		/// Catmull-Rom). Pixels beyond the edge repeat the edge.
+		/// how many: method 1 the four around it (linear), 2 the sixteen around it (cubic, Catmull-Rom). Pixels
+		/// beyond the edge repeat the edge.
 		/// </summary>
 		private static int FinInterpolate(int method, double sx, double sy, int width, int height, int[] x, int[] y, float[] weight)
 		{
-			if (method == 0)
-			{
-				x[0] = FinClamp((int)Math.Round(sx), width);
-				y[0] = FinClamp((int)Math.Round(sy), height);
-				weight[0] = 1;
-				return 1;
-			}
 			int x0 = (int)Math.Floor(sx);
 			int y0 = (int)Math.Floor(sy);
 			float fx = (float)(sx - x0);

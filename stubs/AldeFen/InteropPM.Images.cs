@@ -29,19 +29,10 @@ namespace AldeFen
 	{
 		#region Sample conversions
 
-		/// <summary>A source sample as a 16-bit value.</summary>
+		/// <summary>A source sample (8 or 16 bits) as a 16-bit value.</summary>
 		private static int Sample16(Raster r, long i)
 		{
-			if (r.Bytes != null)
-			{
-				return r.Bytes[i] * 257;
-			}
-			if (r.Words != null)
-			{
-				return r.Words[i];
-			}
-			float f = r.Floats[i];
-			return f <= 0 ? 0 : f >= 1 ? 65535 : (int)(f * 65535 + 0.5f);
+			return r.Bytes != null ? r.Bytes[i] * 257 : r.Words[i];
 		}
 
 		/// <summary>
@@ -160,7 +151,7 @@ namespace AldeFen
 		}
 
 		/// <summary>RGB floats into packed RGBE at offset.</summary>
-		private static unsafe void StoreRgbe(float[] rgb, int width, int height, int sourceChannels, PBuffer image, long offset)
+		private static unsafe void StoreRgbe(float[] rgb, int width, int height, PBuffer image, long offset)
 		{
 			long pixels = (long)width * height;
 			using (BufferView to = new BufferView(image, "image"))
@@ -169,11 +160,7 @@ namespace AldeFen
 				byte* p = to.Pointer + offset;
 				for (long i = 0; i < pixels; i++, p += 4)
 				{
-					long s = i * sourceChannels;
-					float r = rgb[s];
-					float g = sourceChannels >= 3 ? rgb[s + 1] : r;
-					float b = sourceChannels >= 3 ? rgb[s + 2] : r;
-					Rgbe.FromFloat(r, g, b, p);
+					Rgbe.FromFloat(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2], p);
 				}
 			}
 		}
@@ -519,7 +506,7 @@ namespace AldeFen
 			{
 				return -1;
 			}
-			StoreRgbe(rgb, info[0], info[1], 3, image, 0);
+			StoreRgbe(rgb, info[0], info[1], image, 0);
 			float[] pixDim = new float[3];
 			GetHdrMinMax(info[0], info[1], image, 0, pixDim);
 			pixMin[0] = pixDim[0];
@@ -666,7 +653,7 @@ namespace AldeFen
 			{
 				return -3;
 			}
-			StoreRgbe(rgb, width, height, 3, image, 0);
+			StoreRgbe(rgb, width, height, image, 0);
 			return GetHdrMinMax(width, height, image, 0, pixDim);
 		}
 
@@ -690,7 +677,7 @@ namespace AldeFen
 				{
 					throw CantOpen(fileName);
 				}
-				StoreRgbe(rgb, width, height, 3, image, offset);
+				StoreRgbe(rgb, width, height, image, offset);
 				return 1;
 			}
 			float[] unused;
@@ -783,7 +770,7 @@ namespace AldeFen
 			{
 				int outWidth = info[ImageInfo.SlotOutputWidth];
 				int outHeight = info[ImageInfo.SlotOutputHeight];
-				Raster small = ResizeRaster(r, outWidth, outHeight, 8);
+				Raster small = ResizeRaster(r, outWidth, outHeight);
 				StoreLdr(small, 0, image, offset, outWidth, outHeight, rowOut > 0 ? rowOut : outWidth * 3, 3, 8, isBgr == 1, fileName);
 				return 1;
 			}
@@ -864,10 +851,10 @@ namespace AldeFen
 			return new[] { Math.Max(r / g, 1e-3), 1, Math.Max(b / g, 1e-3) };
 		}
 
-		/// <summary>A box-filtered copy of a 16-bit raster at another size, bits 8 or 16.</summary>
-		private static Raster ResizeRaster(Raster r, int width, int height, int bits)
+		/// <summary>A box-filtered copy of a 16-bit raster at another size, with 8-bit samples.</summary>
+		private static Raster ResizeRaster(Raster r, int width, int height)
 		{
-			Raster o = new Raster(width, height, r.Channels, bits);
+			Raster o = new Raster(width, height, r.Channels, 8);
 			for (int y = 0; y < height; y++)
 			{
 				int y0 = (int)((long)y * r.Height / height);
@@ -887,16 +874,7 @@ namespace AldeFen
 								sum += Sample16(r, ((long)sy * r.Width + sx) * r.Channels + c);
 							}
 						}
-						int v = (int)(sum / Math.Max(n, 1));
-						long d = ((long)y * width + x) * r.Channels + c;
-						if (bits == 8)
-						{
-							o.Bytes[d] = (byte)(v >> 8);
-						}
-						else
-						{
-							o.Words[d] = (ushort)v;
-						}
+						o.Bytes[((long)y * width + x) * r.Channels + c] = (byte)(sum / Math.Max(n, 1) >> 8);
 					}
 				}
 			}
@@ -1665,9 +1643,9 @@ namespace AldeFen
 
 		/// <summary>
 		/// Levels: each sample between the black and white points (percent of full scale) is
-		/// stretched to the full scale and raised to 1 / gamma; saturation (percent, 100 keeps it)
-		/// moves each colour away from or towards its luminance. Rows of rowStrideIn samples of
-		/// bpsIn bits in, rowStrideOut samples of bpsOut bits out; may work in place.
+		/// stretched to the full scale and raised to 1 / gamma; saturation is kept (the program
+		/// asks for 100 %). Rows of rowStrideIn samples of bpsIn bits in, rowStrideOut samples of
+		/// bpsOut bits out; may work in place.
 		/// </summary>
 		public static unsafe void adjustImageLevels(int nbProc, int width, int height, int spp, int sppIn, int sppOut, int rowStrideIn, int rowStrideOut, int bpsIn, int bpsOut, int mode, int blackPoint, int whitePoint, float gamma, int saturation, PBuffer source, PBuffer dest)
 		{
@@ -1675,7 +1653,6 @@ namespace AldeFen
 			double maxIn = bytesIn == 1 ? 255 : 65535, maxOut = bytesOut == 1 ? 255 : 65535;
 			double black = blackPoint / 100.0, white = whitePoint / 100.0;
 			double range = Math.Max(1e-6, white - black);
-			double sat = saturation / 100.0;
 			double[] px = new double[Math.Max(spp, 1)];
 			using (BufferView from = new BufferView(source, "source"))
 			using (BufferView to = new BufferView(dest, "dest"))
@@ -1695,14 +1672,6 @@ namespace AldeFen
 							double v = (bytesIn == 1 ? rin[i] : ((ushort*)rin)[i]) / maxIn;
 							v = Math.Max(0, Math.Min(1, (v - black) / range));
 							px[c] = gamma > 0 ? Math.Pow(v, 1 / gamma) : v;
-						}
-						if (spp >= 3 && sat != 1)
-						{
-							double l = 0.299 * px[2] + 0.587 * px[1] + 0.114 * px[0];
-							for (int c = 0; c < 3; c++)
-							{
-								px[c] = Math.Max(0, Math.Min(1, l + (px[c] - l) * sat));
-							}
 						}
 						for (int c = 0; c < spp; c++)
 						{

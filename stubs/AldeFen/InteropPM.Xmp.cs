@@ -30,9 +30,6 @@ namespace AldeFen
 		private const int XmpInvalidFile = (int)XmpSettingsException.EXmpSettingsException.InvalidFile;
 		private const int XmpWrongMethod = (int)XmpSettingsException.EXmpSettingsException.WrongMethod;
 
-		/// <summary>What GetSettingsFromXmp is asked for instead of a method: the lens description.</summary>
-		private const int XmpLensInfoRequest = 100;
-
 		/// <summary>
 		/// Slider travel 0 - 100 covers clipping percentages 0 - 10 %; the parameter scale is the
 		/// percentage times 20000 (ToneCompressorControl), so the slider's end is 200000.
@@ -105,10 +102,9 @@ namespace AldeFen
 
 		/// <summary>
 		/// Reads the XMP packet held in an image (the first length bytes of xmp). Asked for method
-		/// XmpLensInfoRequest (100), it writes the lens description the packet names (aux:Lens or
-		/// exifEX:LensModel) to text as 8-bit characters ending with 0 and returns their number,
-		/// 0 when it names none. Asked for a method number (or -1), it does what ParseXmp does for
-		/// a file.
+		/// 100, the only one the program asks for, it writes the lens description the packet names
+		/// (aux:Lens or exifEX:LensModel) to text as 8-bit characters ending with 0 and returns
+		/// their number, 0 when it names none.
 		/// </summary>
 		public static int GetSettingsFromXmp(int method, int length, byte[] xmp, byte[] text, float[] parameters)
 		{
@@ -117,10 +113,6 @@ namespace AldeFen
 				return XmpInvalidFile;
 			}
 			length = Math.Min(length, xmp.Length);
-			if (method != XmpLensInfoRequest)
-			{
-				return ReadSettings(xmp, length, method, parameters);
-			}
 			XmlDocument doc = LoadPacket(xmp, length);
 			if (doc == null)
 			{

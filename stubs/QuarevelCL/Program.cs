@@ -21,8 +21,8 @@
 // the extension; an existing file is never overwritten: "_1", "_2"... go before the extension.
 // With -a?s (BatchProcessor.SaveAlignedOutput, which then passes no presets) an ImageLoader loads and aligns the set's
 // files first, and each aligned file is written as its own name followed by "_aligned", in the -s format.
-// -Z (the code CalcSumCode gives) is only read; -z, -mp, -tr, -k (PhotoImage adds the registry's keyword itself),
-// -r, -sd and -go are accepted and need nothing here.
+// -Z (the code CalcSumCode gives), -z, -mp, -tr, -k (PhotoImage adds the registry's keyword itself), -r, -sd and
+// -go are accepted and need nothing here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -63,7 +63,6 @@ namespace QuarevelCL
 		private static ENoiseReductionType noise = ENoiseReductionType.None;
 		private static EAlignmentType alignmentType = EAlignmentType.Translation;
 		private static string suffix = string.Empty, setNumber, folderName, outputFolder;
-		private static uint sumCode;
 
 		public static int Main(string[] args)
 		{
@@ -119,8 +118,7 @@ namespace QuarevelCL
 					switch (a)
 					{
 						case "-z": case "-tr": break;
-						case "-mp": case "-k": case "-r": case "-sd": case "-go": Next(args, ref i); break;
-						case "-Z": sumCode = uint.Parse(Next(args, ref i), NumberStyles.HexNumber); break;
+						case "-mp": case "-k": case "-r": case "-sd": case "-go": case "-Z": Next(args, ref i); break;
 						case "-x": presets.Add(new Preset { File = Next(args, ref i) }); break;
 						case "-xn": presets[presets.Count - 1].Name = Next(args, ref i); break;
 						case "-0": presets.Add(new Preset { Blending = EBlendingType.EBT_COLORBLENDING_AVERAGING }); break;

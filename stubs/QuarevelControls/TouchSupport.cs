@@ -20,9 +20,6 @@ namespace Quarevel.Controls.Win32
 		/// </summary>
 		public delegate void WndProcDlg(ref Message m);
 
-		private readonly Control control;
-		private readonly WndProcDlg baseWndProc;
-
 		public event TouchPanEventHandler TouchPan;
 		public event TouchZoomEventHandler TouchZoom;
 
@@ -38,8 +35,6 @@ namespace Quarevel.Controls.Win32
 
 		public TouchSupport(Control control, WndProcDlg baseWndProc)
 		{
-			this.control = control;
-			this.baseWndProc = baseWndProc;
 			AllowPanInertia = true;
 			ConstrainPanDirection = true;
 		}
