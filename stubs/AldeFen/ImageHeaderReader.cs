@@ -66,14 +66,11 @@ namespace AldeFen
 						ok = ReadJpeg();
 						break;
 					case EImageFormatType.Tiff:
-					case EImageFormatType.Tiff16:
-					case EImageFormatType.Tif32:
 						ok = ReadTiffFile();
 						break;
 					case EImageFormatType.Raw:
 						return ReadRaw();
 					case EImageFormatType.Psd8:
-					case EImageFormatType.Psd32:
 						ok = ReadPsd();
 						break;
 					case EImageFormatType.Hdr:
@@ -92,7 +89,7 @@ namespace AldeFen
 			{
 				ok = false;
 			}
-			if (!ok && format != EImageFormatType.Psd8 && format != EImageFormatType.Psd32)
+			if (!ok && format != EImageFormatType.Psd8)
 			{
 				ok = ReadThroughSystemDrawing(format);
 			}

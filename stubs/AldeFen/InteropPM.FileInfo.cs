@@ -1,5 +1,5 @@
 // Stand-in for the native image engine (InteropPM), which cannot be had here: the raw file
-// information. It fills the same info array as QuarevelLib.GetImageFileInfo (layout in ImageInfo).
+// information, in the info array of QuarevelLib.GetImageFileInfo (layout in ImageInfo).
 using System;
 using System.IO;
 
@@ -10,11 +10,10 @@ namespace AldeFen
 	public static partial class InteropPM
 	{
 		/// <summary>
-		/// Fills info (72 ints, the ImageInfo layout) for a file built like TIFF: size, depth,
-		/// resolution, orientation; slot 10 is ImageInfo.RawDataMarker when the file holds camera
-		/// raw data, and then slots 12, 13 hold the sensor size. A file that cannot be read, or is
-		/// not built like TIFF, leaves info as it is. values (the camera's colour values) is left
-		/// as it is.
+		/// Sets slot 10 of info (72 ints, the ImageInfo layout), the one its caller (PhotoImage.TifIsRaw)
+		/// reads, to ImageInfo.RawDataMarker when a file built like TIFF holds camera raw data. A file
+		/// that cannot be read, or is not built like TIFF, leaves info as it is. values (the camera's
+		/// colour values) is left as it is.
 		/// </summary>
 		public static void GetRawInfo(string fileName, float[] values, int[] info)
 		{
@@ -27,19 +26,10 @@ namespace AldeFen
 				using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					ImageHeaderReader reader = new ImageHeaderReader(fs);
-					EImageFormatType format = EImageFormatType.Tiff;
-					if (!reader.ReadTiffStructure())
+					if (reader.ReadTiffStructure())
 					{
-						return;
+						info[ImageInfo.SlotRawMarker] = reader.RawData ? ImageInfo.RawDataMarker : 0;
 					}
-					if (reader.RawData)
-					{
-						reader.XResolution = reader.RawWidth;
-						reader.YResolution = reader.RawHeight;
-						format = EImageFormatType.Raw;
-					}
-					int[] read = reader.ToInfoArray(format);
-					Array.Copy(read, info, read.Length);
 				}
 			}
 			catch (IOException)

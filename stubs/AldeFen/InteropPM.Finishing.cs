@@ -67,10 +67,6 @@ namespace AldeFen
 		/// </summary>
 		public static int extract_crop(int mode, int width, int height, int spp, int rowStride, int bps, int newWidth, int newHeight, int x, int y, PBuffer source, PBuffer dest)
 		{
-			if (mode != 1)
-			{
-				throw NotYet("extract_crop (mode " + mode + ")");
-			}
 			if (x + newWidth > width || y + newHeight > height)
 			{
 				throw new ArgumentOutOfRangeException("newWidth", string.Format("{0}x{1} at ({2},{3}) does not fit a {4}x{5} image", newWidth, newHeight, x, y, width, height));
@@ -308,7 +304,7 @@ namespace AldeFen
 		/// </summary>
 		public static unsafe int get_hsl(int nbProc, int width, int height, int spp, int mode, int rowStride, int bps, PBuffer source, PBuffer hslMap)
 		{
-			FinCheckLayout(mode, bps);
+			FinCheckLayout(bps);
 			int bytes = bps / 8;
 			float maxValue = bps == 8 ? 255 : 65535;
 			using (BufferView from = new BufferView(source, "source"))
@@ -340,13 +336,13 @@ namespace AldeFen
 		/// The finishing touch on image in place, in this order: lut16 (65536 entries, null for none) maps each
 		/// colour sample, read as 16 bits; saturationAdjustments (one a hue degree) scales each pixel's colour away
 		/// from its lightness by 1 + the value for its hue, the hue read from hslMap (get_hsl of the image before any
-		/// change) or, without a map, from the pixel; sharpenParams (factor, radius, threshold; factor 0 for none)
+		/// change); sharpenParams (factor, radius, threshold; factor 0 for none)
 		/// adds (factor - 1) times the difference from a Gaussian blur of that radius wherever the difference passes
 		/// the threshold, counted in 8-bit levels.
 		/// </summary>
 		public static unsafe void post_adj(int nbProc, int width, int height, int spp, int mode, int rowStride, int bps, ushort[] lut16, float[] saturationAdjustments, float[] sharpenParams, PBuffer hslMap, PBuffer image)
 		{
-			FinCheckLayout(mode, bps);
+			FinCheckLayout(bps);
 			int bytes = bps / 8;
 			int maxValue = bps == 8 ? 255 : 65535;
 			int colours = Math.Min(spp, 3);
@@ -359,14 +355,10 @@ namespace AldeFen
 				}
 			}
 			using (BufferView img = new BufferView(image, "image"))
-			using (BufferView map = hslMap != null ? new BufferView(hslMap, "hslMap") : null)
+			using (BufferView map = new BufferView(hslMap, "hslMap"))
 			{
 				img.Check(0, ((long)rowStride * (height - 1) + (long)width * spp) * bytes, "image");
-				if (map != null)
-				{
-					map.Check(0, (long)width * height * 3, "hslMap");
-				}
-				float h, s, l;
+				map.Check(0, (long)width * height * 3, "hslMap");
 				float[] c = new float[3];
 				for (int y = 0; y < height; y++)
 				{
@@ -384,16 +376,7 @@ namespace AldeFen
 						}
 						if (saturate)
 						{
-							int hue;
-							if (map != null)
-							{
-								hue = map.Pointer[((long)y * width + x) * 3] * 360 / 256;
-							}
-							else
-							{
-								FinRgbToHsl(c[2] / maxValue, c[1] / maxValue, c[0] / maxValue, out h, out s, out l);
-								hue = (int)h % 360;
-							}
+							int hue = map.Pointer[((long)y * width + x) * 3] * 360 / 256;
 							float factor = Math.Max(0, 1 + saturationAdjustments[hue % saturationAdjustments.Length]);
 							float light = (Math.Max(c[0], Math.Max(c[1], c[2])) + Math.Min(c[0], Math.Min(c[1], c[2]))) / 2;
 							for (int k = 0; k < 3; k++)
@@ -474,12 +457,8 @@ namespace AldeFen
 			}
 		}
 
-		private static void FinCheckLayout(int mode, int bps)
+		private static void FinCheckLayout(int bps)
 		{
-			if (mode != 1)
-			{
-				throw NotYet("finishing touch (mode " + mode + ")");
-			}
 			if (bps != 8 && bps != 16)
 			{
 				throw new ArgumentException("Bits per sample must be 8 or 16, not " + bps, "bps");

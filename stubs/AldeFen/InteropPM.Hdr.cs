@@ -516,8 +516,8 @@ namespace AldeFen
 		/// Marks, one bit a pixel (bit 128 >> (p % 8) of byte p / 8), the 16 x 16 blocks whose exposures disagree: where
 		/// two exposures both see a pixel well exposed, their radiances (value linearised by the response pm_hdr_merge
 		/// gives curve type mode without a curve table, measured from the images for 0, divided by the exposure) differ by more
-		/// than the threshold (in natural log; 0.4 / (1 + level) when threshold is not positive, level
-		/// being param[MaskSigmaRatio]), and that holds for more than a fifth of the pairs compared in the block (at
+		/// than 0.4 / (1 + level) in natural log, level being param[MaskSigmaRatio] (HdrGenerator passes no threshold of
+		/// its own), and that holds for more than a fifth of the pairs compared in the block (at
 		/// least a quarter as many pairs as it has pixels). The blocks around such a block are marked too. Returns the number of blocks
 		/// marked.
 		/// </summary>
@@ -526,7 +526,7 @@ namespace AldeFen
 			if ((bps != 8 && bps != 16) || nbImages < 1)
 				return -1;
 			float sensitivity = param != null && param.Length > (int)EParamFloat.MaskSigmaRatio ? Math.Max(0, param[(int)EParamFloat.MaskSigmaRatio]) : 0;
-			double limit = threshold > 0 ? threshold : 0.4 / (1 + sensitivity);
+			double limit = 0.4 / (1 + sensitivity);
 			float[] linear = HdrLinearTable(mode, null, nbImages, width, height, spp, bps, deltaT, images);
 			float[] exposure = HdrExposures(nbImages, deltaT);
 			bool[] seen = new bool[nbImages];

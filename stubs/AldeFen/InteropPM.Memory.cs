@@ -214,10 +214,6 @@ namespace AldeFen
 
 		public static unsafe void copyAndConvertImageRows(int width, int height, int rowStrideIn, int rowStrideOut, int spp, int bps, int mode, PBuffer source, long sourceOffset, PBuffer dest, long destOffset)
 		{
-			if (mode != 0)
-			{
-				throw NotYet("copyAndConvertImageRows (mode " + mode + ")");
-			}
 			if (bps != 8 && bps != 16 && bps != 32)
 			{
 				throw new ArgumentException("Bits per sample must be 8, 16 or 32, not " + bps, "bps");

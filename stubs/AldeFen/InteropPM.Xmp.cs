@@ -317,10 +317,6 @@ namespace AldeFen
 			{
 				return 0;
 			}
-			if (power <= 0)
-			{
-				power = 1;
-			}
 			return (int)Math.Round(SliderEnd * Math.Pow(value / ParamAtSliderEnd, 1 / power), MidpointRounding.AwayFromZero);
 		}
 
@@ -330,10 +326,6 @@ namespace AldeFen
 			if (slider <= 0)
 			{
 				return 0;
-			}
-			if (power <= 0)
-			{
-				power = 1;
 			}
 			return (int)Math.Round(ParamAtSliderEnd * Math.Pow(slider / SliderEnd, power), MidpointRounding.AwayFromZero);
 		}
