@@ -10,8 +10,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 
-using GarroLio;
-
 namespace AldeFen
 {
 	/// <summary>

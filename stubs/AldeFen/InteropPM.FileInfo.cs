@@ -3,8 +3,6 @@
 using System;
 using System.IO;
 
-using GarroLio;
-
 namespace AldeFen
 {
 	public static partial class InteropPM

@@ -355,7 +355,6 @@ namespace AldeFen
 		private static unsafe byte[] HdrGray(byte* images, long offset, int width, int height, int spp, int bps)
 		{
 			byte[] gray = new byte[(long)width * height];
-			int bytes = bps >> 3;
 			byte* image = images + offset;
 			for (long p = 0; p < gray.Length; p++)
 			{

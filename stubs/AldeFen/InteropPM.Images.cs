@@ -41,18 +41,17 @@ namespace AldeFen
 		/// </summary>
 		private static int[] ChannelMap(int sourceChannels, int spp, bool bgr)
 		{
-			// -2: no such channel in the source, the sample is opaque alpha.
-			int alpha = sourceChannels == 4 ? 3 : sourceChannels == 2 ? 1 : -2;
+			// -2: no such channel in the source (of 1 or 3 channels), the sample is opaque alpha.
 			int[] map = new int[spp];
 			for (int c = 0; c < spp; c++)
 			{
 				if (spp <= 2)
 				{
-					map[c] = c == 0 ? (sourceChannels >= 3 ? -1 : 0) : alpha;
+					map[c] = c == 0 ? (sourceChannels >= 3 ? -1 : 0) : -2;
 					continue;
 				}
 				int logical = bgr && c < 3 ? 2 - c : c;
-				map[c] = logical >= 3 ? alpha : sourceChannels >= 3 ? logical : 0;
+				map[c] = logical >= 3 ? -2 : sourceChannels >= 3 ? logical : 0;
 			}
 			return map;
 		}
@@ -1150,8 +1149,8 @@ namespace AldeFen
 
 		/// <summary>
 		/// Writes a packed RGBE buffer as an OpenEXR file (half floats) through ImageMagick, with
-		/// the OpenEXR compression of that number (0 none, 1 RLE, 2 ZIPS, 3 ZIP, 4 PIZ, 5 PXR24,
-		/// 6 B44, 7 B44A). Returns 1; -1 when ImageMagick fails, -5 when it is not installed.
+		/// the OpenEXR compression PhotoImage.SaveAsExr asks for: 4 PIZ, else (3) ZIP. Returns 1;
+		/// -1 when ImageMagick fails, -5 when it is not installed.
 		/// </summary>
 		public static int WriteExr(string fileName, int width, int height, int compressionType, PBuffer image)
 		{
@@ -1159,8 +1158,7 @@ namespace AldeFen
 			float[] rgb = LoadRgbe(image, 0, width, height);
 			byte[] input = new byte[rgb.Length * 4];
 			Buffer.BlockCopy(rgb, 0, input, 0, input.Length);
-			string[] compressions = { "None", "RLE", "ZipS", "Zip", "Piz", "Pxr24", "B44", "B44A" };
-			string compression = compressionType >= 0 && compressionType < compressions.Length ? compressions[compressionType] : "Zip";
+			string compression = compressionType == 4 ? "Piz" : "Zip";
 			List<string> args = new List<string>
 			{
 				"-size", string.Format(CultureInfo.InvariantCulture, "{0}x{1}", width, height),

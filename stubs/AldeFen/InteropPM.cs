@@ -4,8 +4,6 @@
 // counted in samples (bytes at 8 bits per sample), as QuarevelLib.CalcRowStride gives them.
 using System;
 
-using GarroLio;
-
 namespace AldeFen
 {
 	public static partial class InteropPM

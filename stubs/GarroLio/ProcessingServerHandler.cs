@@ -3,7 +3,6 @@
 // (SharedMemoryUtils) that the server keeps mapped, so unshared blocks are read and written through it.
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using Quarevel.Utils;
 
 namespace GarroLio

@@ -1,7 +1,6 @@
 // Stands in for the Windows touch-gesture support (WM_GESTURE messages read through user32), a
 // Windows host feature. No gesture messages arrive here, so HandleEvent consumes nothing, every
 // message goes on to the control's own window procedure, and TouchPan and TouchZoom never fire.
-using System;
 using System.Windows.Forms;
 
 namespace Quarevel.Controls.Win32
