@@ -240,6 +240,9 @@ namespace QuarevelCL
 			{
 				if (saveAligned)
 					SaveAligned();
+				// The merge and the blending both align the set's images: one step for the set.
+				else if (align)
+					Print(CodeAlign);
 				bool toneMapping = false;
 				foreach (Preset preset in presets)
 					toneMapping |= preset.File != null && MethodOf(preset) < (int)EBlendingType.Fusion;
@@ -399,8 +402,6 @@ namespace QuarevelCL
 					generator.GuessMultipleEV = true;
 				if (noise != ENoiseReductionType.None)
 					Print(CodeNoise);
-				if (align && !saveAligned)
-					Print(CodeAlign);
 				Print(stripByStrip ? CodeStripHdr : CodeHdr);
 				generator.ExecuteProcess();
 				return generator.OutputPhoto;
