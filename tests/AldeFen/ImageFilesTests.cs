@@ -63,6 +63,17 @@ namespace Quarevel.Tests.AldeFen
 			return photo;
 		}
 
+		/// <summary>An 8-bit image of the smooth pattern, off by at most 3 levels on average (JPEG's loss).</summary>
+		private static void AssertNearPattern(PhotoImage opened)
+		{
+			double error = 0;
+			for (int y = 0; y < H; y++)
+				for (int x = 0; x < W; x++)
+					for (int c = 0; c < 3; c++)
+						error += Math.Abs(Sample(opened, x, y, c) - (Pattern(x, y, c, true) >> 8));
+			Assert.InRange(error / (W * H * 3), 0, 3);
+		}
+
 		private static int Sample(PhotoImage photo, int x, int y, int c)
 		{
 			long i = (long)y * photo.RowStride + x * photo.SamplesPerPixel + c;
@@ -84,12 +95,7 @@ namespace Quarevel.Tests.AldeFen
 				Assert.Equal(new Size(W, H), opened.Size);
 				Assert.Equal(8, opened.BitsPerSample);
 				Assert.Equal(3, opened.SamplesPerPixel);
-				double error = 0;
-				for (int y = 0; y < H; y++)
-					for (int x = 0; x < W; x++)
-						for (int c = 0; c < 3; c++)
-							error += Math.Abs(Sample(opened, x, y, c) - (Pattern(x, y, c, true) >> 8));
-				Assert.InRange(error / (W * H * 3), 0, 3);
+				AssertNearPattern(opened);
 			}
 		}
 
@@ -196,12 +202,7 @@ namespace Quarevel.Tests.AldeFen
 			using (PhotoImage opened = new PhotoImage(jpeg))
 			{
 				Assert.Equal(8, opened.BitsPerSample);
-				double error = 0;
-				for (int y = 0; y < H; y++)
-					for (int x = 0; x < W; x++)
-						for (int c = 0; c < 3; c++)
-							error += Math.Abs(Sample(opened, x, y, c) - (Pattern(x, y, c, true) >> 8));
-				Assert.InRange(error / (W * H * 3), 0, 3);
+				AssertNearPattern(opened);
 			}
 		}
 

@@ -154,43 +154,36 @@ namespace Quarevel.Tests.MainWindow
 		{
 			// Left half red, right half blue.
 			string path = Jpeg(64, 48, 32);
-			try
+			using (MainForm form = new MainForm())
 			{
-				using (MainForm form = new MainForm())
+				form.Show();
+				form.OpenImages(new[] { path, path });
+				// Showing the other opened image keeps the first one usable.
+				form.ShowImage(form.Images[1]);
+				form.ShowImage(form.Images[0]);
+				Assert.True(form.Images[1].HasBuffer);
+				Application.DoEvents();
+
+				Assert.NotNull(form.ImageView.Photo);
+				Assert.Equal(path, form.ImageView.Photo.FileName);
+				Assert.Equal(new Size(64, 48), form.ImageView.Photo.Size);
+
+				// The view paints the picture: both of its colours, red left of blue.
+				Rectangle bounds = form.ImageView.ClientRectangle;
+				using (Bitmap shown = new Bitmap(bounds.Width, bounds.Height))
 				{
-					form.Show();
-					form.OpenImages(new[] { path, path });
-					// Showing the other opened image keeps the first one usable.
-					form.ShowImage(form.Images[1]);
-					form.ShowImage(form.Images[0]);
-					Assert.True(form.Images[1].HasBuffer);
-					Application.DoEvents();
-
-					Assert.NotNull(form.ImageView.Photo);
-					Assert.Equal(path, form.ImageView.Photo.FileName);
-					Assert.Equal(new Size(64, 48), form.ImageView.Photo.Size);
-
-					// The view paints the picture: both of its colours, red left of blue.
-					Rectangle bounds = form.ImageView.ClientRectangle;
-					using (Bitmap shown = new Bitmap(bounds.Width, bounds.Height))
-					{
-						form.ImageView.DrawToBitmap(shown, bounds);
-						int redX = -1, blueX = -1, row = -1;
-						for (int y = 0; y < shown.Height && row < 0; y += 2)
-							for (int x = 0; x < shown.Width; x++)
-							{
-								Color c = shown.GetPixel(x, y);
-								if (redX < 0 && Near(c, Color.Red)) redX = x;
-								if (redX >= 0 && Near(c, Color.Blue)) { blueX = x; row = y; break; }
-							}
-						Assert.True(row >= 0, "the view shows no red next to blue");
-						Assert.InRange(blueX - redX, 28, 36);
-					}
+					form.ImageView.DrawToBitmap(shown, bounds);
+					int redX = -1, blueX = -1, row = -1;
+					for (int y = 0; y < shown.Height && row < 0; y += 2)
+						for (int x = 0; x < shown.Width; x++)
+						{
+							Color c = shown.GetPixel(x, y);
+							if (redX < 0 && Near(c, Color.Red)) redX = x;
+							if (redX >= 0 && Near(c, Color.Blue)) { blueX = x; row = y; break; }
+						}
+					Assert.True(row >= 0, "the view shows no red next to blue");
+					Assert.InRange(blueX - redX, 28, 36);
 				}
-			}
-			finally
-			{
-				File.Delete(path);
 			}
 		}
 
@@ -199,42 +192,27 @@ namespace Quarevel.Tests.MainWindow
 		{
 			string jpeg = Jpeg(64, 48, 32), hdr = Path.ChangeExtension(jpeg, ".hdr");
 			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("convert-im6.q16hdri", jpeg + " " + hdr) { UseShellExecute = false }).WaitForExit();
-			try
+			using (MainForm form = new MainForm())
 			{
-				using (MainForm form = new MainForm())
-				{
-					form.Show();
-					form.OpenImages(new[] { jpeg });
-					Assert.True(Item(OpenMenu(form, "&Image"), "&Crop").Enabled);
-					form.OpenImages(new[] { hdr });
-					Assert.Equal(32, form.ImageView.Photo.BitsPerSample);
-					Assert.False(Item(OpenMenu(form, "&Image"), "&Crop").Enabled);
-				}
-			}
-			finally
-			{
-				File.Delete(jpeg);
-				File.Delete(hdr);
+				form.Show();
+				form.OpenImages(new[] { jpeg });
+				Assert.True(Item(OpenMenu(form, "&Image"), "&Crop").Enabled);
+				form.OpenImages(new[] { hdr });
+				Assert.Equal(32, form.ImageView.Photo.BitsPerSample);
+				Assert.False(Item(OpenMenu(form, "&Image"), "&Crop").Enabled);
 			}
 		}
 
-		/// <summary>Opens the file in a main window of that client size, runs the check on it, then deletes the file.</summary>
+		/// <summary>Opens the file in a main window of that client size and runs the check on it.</summary>
 		private static void Opened(string path, Size size, Action<MainForm> check)
 		{
-			try
+			using (MainForm form = new MainForm())
 			{
-				using (MainForm form = new MainForm())
-				{
-					form.ClientSize = size;
-					form.Show();
-					form.OpenImages(new[] { path });
-					Application.DoEvents();
-					check(form);
-				}
-			}
-			finally
-			{
-				File.Delete(path);
+				form.ClientSize = size;
+				form.Show();
+				form.OpenImages(new[] { path });
+				Application.DoEvents();
+				check(form);
 			}
 		}
 
