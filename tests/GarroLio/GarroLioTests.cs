@@ -97,6 +97,19 @@ namespace Quarevel.Tests.Core
 			MemoryManager.FreeMem(a);
 			Assert.Throws<MemoryManagerException>(() => a.Map());
 		}
+
+		[Fact]
+		public void AReallocatedBufferIsReadFromItsNewBlock()
+		{
+			MemoryManager.Initialize(true, true);
+			PBuffer a = MemoryManager.AllocMem(4, true);
+			a[2] = 42;
+			a.Reallocate();
+			Assert.Equal(42, a[2]);
+			a.Clear();
+			Assert.Equal(0, a[2]);
+			MemoryManager.FreeMem(a);
+		}
 	}
 
 	public class FileUtilsTests

@@ -274,6 +274,7 @@ namespace GarroLio {
         if (MiscUtils.TracingEnabled)
           DebugMemoryTracker.Instance.RemoveAlloc(newBlock);
 
+        Unmap();
         ProcessingServerHandler.Instance.DeleteServerMemory(mappingName);
         mappingName = newBlock.MappingName;
         newBlock.bufferType = EBufferType.Disposed;
