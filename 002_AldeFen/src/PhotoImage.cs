@@ -1217,7 +1217,12 @@ namespace AldeFen
 
                 MiscUtils.TraceMsg("Raw conversion took: {0}", (DateTime.Now - start).TotalMilliseconds);
 
-                if (this.Load16As8)
+                if (this.Load16As8 && rawBuf != null)
+                {
+                    InteropPM.from16to8(this.Width, this.Height, this.SamplesPerPixel, (this.RawConvertFillsRowStride ? this.RowStride : this.Width * this.SamplesPerPixel) * 2, rawBuf, 0);
+                    this.bps = 8;
+                }
+                else if (this.Load16As8)
                     ReduceBitDepth(true, 8);
 
 
@@ -1346,7 +1351,7 @@ namespace AldeFen
                 {
                     if (this.progNotifier != null)
                         progNotifier.SetProgress(LocalText.TextTxtReduceCA, 0, 1);
-                    this.ReduceCA(16);
+                    this.ReduceCA(this.Load16As8 ? 8 : 16);
                 }
 
                 if (RegistryAccess.RawReduceNoise != ENoiseReductionType.None)
@@ -1893,10 +1898,10 @@ namespace AldeFen
 		public void SetHdrHistogram()
 		{
 			// Images in the global buffer are read at their slot offset, which is computed here
-			// with the unbounded size.
+			// with the bounded size.
 			if (this.GlobalIndex >= 0)
 			{
-				long offSetGlobal = GlobalIndex * this.GetImageBufferSize(true);
+				long offSetGlobal = GlobalIndex * this.GetBoundedImageBufferSize(true);
 
 				this.histogram = InteropWrapper.GetHdrHistogram(Width, this.Height, this.GlobalImageBuffer, offSetGlobal, 
 					this.PixelDimensions);
@@ -1921,7 +1926,7 @@ namespace AldeFen
 
 			if (this.GlobalIndex >= 0)
 			{
-				long offSetGlobal = GlobalIndex * this.GetImageBufferSize(true);
+				long offSetGlobal = GlobalIndex * this.GetBoundedImageBufferSize(true);
 
 				pixelDimension = InteropWrapper.GetHdrPixelDimensions(w, this.Height, this.GlobalImageBuffer, offSetGlobal);
 			}else
@@ -2753,9 +2758,9 @@ namespace AldeFen
 
 			MiscUtils.TraceMsg("rr.1 {0} {1}", newSize, directlyFromFile);
 
-			// HDR images can be reduced straight from their file, so their buffer need not be
+			// Radiance images can be reduced straight from their file, so their buffer need not be
 			// loaded.
-			bool hasSourceFile = directlyFromFile && this.photoFileName != null && File.Exists(this.photoFileName) && IsHdr;
+			bool hasSourceFile = directlyFromFile && this.photoFileName != null && File.Exists(this.photoFileName) && this.imageFormat == EImageFormatType.Hdr;
 				
 
 			MiscUtils.TraceMsg("rr.2 {0} {1}", this.HasBuffer, hasSourceFile);
@@ -2802,6 +2807,7 @@ namespace AldeFen
 					{
 						if (graph != null)
 							graph.Dispose();
+						prevBmp.Dispose();
 					}
 
 					byte[] imgBytes = new byte[0];
@@ -2819,6 +2825,7 @@ namespace AldeFen
 					{
 						if (ms != null)
 							ms.Dispose();
+						zoomedBmp.Dispose();
 					}
 				
 
@@ -2925,9 +2932,12 @@ namespace AldeFen
 
 			int destStride = isBatch? w * spp : RowStride;
 			// The slot offset is halved because the 8-bit result takes half the 16-bit slot size.
-			long offSetGlobal = GlobalIndex * this.GetImageBufferSize(isBatch)/2;
+			long offSetGlobal = GlobalIndex * this.GetBoundedImageBufferSize(isBatch)/2;
 
-			InteropPM.from16to8(this.Width, this.Height, this.SamplesPerPixel, destStride*2, this.GlobalImageBuffer, offSetGlobal    );
+			if (this.GlobalIndex >= 0)
+				InteropPM.from16to8(this.Width, this.Height, this.SamplesPerPixel, destStride*2, this.GlobalImageBuffer, offSetGlobal    );
+			else
+				InteropPM.from16to8(this.Width, this.Height, this.SamplesPerPixel, destStride*2, this.bufImage, 0);
 			this.bps = newBps;
 		}
 

@@ -206,6 +206,25 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
+		[Fact]
+		public void A16BitTiffLoadedAs8BitsKeepsItsPixels()
+		{
+			PhotoImage photo = Ldr(16, false);
+			string path = File("narrowed.tif");
+			MainForm.SaveAs(photo, File("narrowed.jpg"), Filter(16, "jpg"));
+			MainForm.SaveAs(photo, path, Filter(16, "tif", "16"));
+			using (PhotoImage opened = new PhotoImage(path, false))
+			{
+				opened.Load16As8 = true;
+				opened.LoadBuffer();
+				Assert.Equal(8, opened.BitsPerSample);
+				for (int y = 0; y < H; y++)
+					for (int x = 0; x < W; x++)
+						for (int c = 0; c < 3; c++)
+							Assert.Equal(Pattern(x, y, c, false) >> 8, Sample(opened, x, y, c));
+			}
+		}
+
 		private static float HdrValue(int x, int y, int c)
 		{
 			// Six decades from left to right in red, a ramp in green, a constant blue.
@@ -482,6 +501,32 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
+		[Fact]
+		public void CameraRawLoadedAs8BitsKeepsItsColours()
+		{
+			string path = File("landscape.dng");
+			System.IO.File.WriteAllBytes(path, Dng(1));
+			bool correctCA = RegistryAccess.RawCorrectCA;
+			RegistryAccess.RawCorrectCA = true;
+			try
+			{
+				using (PhotoImage opened = new PhotoImage(path, false))
+				{
+					opened.Load16As8 = true;
+					opened.LoadBuffer();
+					Assert.Equal(8, opened.BitsPerSample);
+					int leftRed = Sample(opened, 8, 24, 2), leftBlue = Sample(opened, 8, 24, 0);
+					int rightRed = Sample(opened, 56, 24, 2), rightBlue = Sample(opened, 56, 24, 0);
+					Assert.True(leftRed > 2 * leftBlue, string.Format("left: red {0}, blue {1}", leftRed, leftBlue));
+					Assert.True(rightBlue > 2 * rightRed, string.Format("right: red {0}, blue {1}", rightRed, rightBlue));
+				}
+			}
+			finally
+			{
+				RegistryAccess.RawCorrectCA = correctCA;
+			}
+		}
+
 		/// <summary>Exposure time, f-number, ISO, exposure bias and focal length of an EXIF buffer.</summary>
 		private static double[] Exposure(int[] exif)
 		{
@@ -581,6 +626,19 @@ namespace Quarevel.Tests.AldeFen
 				double green = FromRgbe(pixels, (7 * 21 + 10) * 4, 1), blue = FromRgbe(pixels, (7 * 21 + 10) * 4, 2);
 				Assert.InRange(green, 2.2, 2.8);
 				Assert.InRange(blue, 0.49, 0.51);
+			}
+		}
+
+		[Fact]
+		public void AnOpenExrImageNotYetLoadedIsResizedFromItsLoadedBuffer()
+		{
+			string path = File("big.exr");
+			MainForm.SaveAs(Hdr(), path, 2);
+			using (PhotoImage opened = new PhotoImage(path, false))
+			{
+				opened.Resize(new Size(21, 15));
+				byte[] pixels = opened.ImageBuffer.GetByteArray();
+				Assert.InRange(FromRgbe(pixels, (7 * 21 + 10) * 4, 1), 2.2, 2.8);
 			}
 		}
 
