@@ -158,6 +158,23 @@ namespace Quarevel.Tests.AldeFen
 		}
 
 		[Fact]
+		public void CustomSettingsAreSavedIntoTheOutputFolderBesideTheSources()
+		{
+			BatchProcessor batch = NewBatch(Set("a"), new[] { 3 });
+			batch.OutputPath = "out";
+			batch.OutputRelativeToSource = true;
+			batch.SaveCustomSettings = true;
+			CustomSettings cs = new CustomSettings();
+			cs.Name = "Mine";
+			cs.Settings = new ToneMappingSettings(EToneMappingMethod.Details, XmpSettings.ESettingsType.Default);
+			cs.ProcessingMethod = cs.Settings.MethodNumber;
+			cs.Type = CustomSettings.SettingsType.CustomSettings;
+			batch.InputPresets = new List<CustomSettings> { cs };
+			Assert.Equal(false, Start(batch).Cancelled);
+			Assert.Contains("Enhancer01.xmp", Outputs());
+		}
+
+		[Fact]
 		public void StopEndsTheBatchAsCancelled()
 		{
 			List<string> files = new List<string>();

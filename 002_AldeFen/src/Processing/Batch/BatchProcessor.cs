@@ -1570,10 +1570,12 @@ namespace AldeFen.Processing.Batch
 						    break;
 				    }
                     
-                    // Files are written directly into outputPath, which already ends with a
+                    // Files are written directly into each output folder, which already ends with a
                     // backslash.
-                    InteropPM.WriteXmp(String.Format("{0}\\{1}{2:D2}.xmp", outputPath, fmt, (int)hashCustomCounter[methodNumber]), 
-                        methodNumber, settings.GetParams());
+                    string[] targetFolders = OutputRelativeToSource ? PopulatedOutputFolders : new string[] { outputPath };
+                    foreach (string folder in targetFolders)
+                        InteropPM.WriteXmp(String.Format("{0}\\{1}{2:D2}.xmp", folder, fmt, (int)hashCustomCounter[methodNumber]), 
+                            methodNumber, settings.GetParams());
                 }
             }
 	    }
