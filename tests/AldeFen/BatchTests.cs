@@ -361,6 +361,20 @@ namespace Quarevel.Tests.AldeFen
 				Assert.InRange(Sample(result, Width - 3, Height - 10), ring - 8, ring + 8);
 		}
 
+		[Fact]
+		public void AConversionThatFailsInTheBackgroundIsNotReportedAsASuccess()
+		{
+			Converter converter = NewConverter(EConvertType.RemoveWatermark, Path.Combine(folder, "missing.jpg"));
+			bool? cancelled = null;
+			using (ManualResetEvent done = new ManualResetEvent(false))
+			{
+				converter.BatchFinished += delegate(bool c) { cancelled = c; done.Set(); };
+				converter.StartBatch();
+				Assert.True(done.WaitOne(30000));
+			}
+			Assert.Equal(true, cancelled);
+		}
+
 		private static byte Sample(PhotoImage image, int x, int y)
 		{
 			return image.ImageBuffer.GetByte((long)y * image.RowStride + x * image.SamplesPerPixel + 1);

@@ -1267,13 +1267,22 @@ namespace AldeFen.Processing.Batch
 			SpawnDelegate d = new SpawnDelegate(this.StartBatchProcess);
 			// Runs on a thread-pool thread. All progress and finish events are therefore raised
 			// off the UI thread, and handlers must marshal back themselves.
-			d.BeginInvoke(new AsyncCallback(BatchDone), null);
+			d.BeginInvoke(new AsyncCallback(BatchDone), d);
 		}
 
 		protected void BatchDone(IAsyncResult res)
 		{
-			// BatchFinished is raised even if the batch threw, so handlers should not assume
-			// success unless cancelled is false.
+			// BatchFinished is raised even if the batch threw. A failed batch is reported with
+			// cancelled set to true.
+			try
+			{
+				((SpawnDelegate)res.AsyncState).EndInvoke(res);
+			}
+			catch (Exception e)
+			{
+				this.NotifyProgress(string.Format("## Batch failed : {0}", e.Message), ELoggingType.Trace);
+				this.cancelled = true;
+			}
 			if (BatchFinished != null)
 				BatchFinished(cancelled);
 		}
@@ -1283,6 +1292,8 @@ namespace AldeFen.Processing.Batch
 		private void ProcessWatermark()
 		{
 			PhotoImage pi = new PhotoImage(InputFileName);
+			try
+			{
 			// The output format follows the input, and only JPEG and 8-bit TIFF are saved. Other
 			// formats produce no file.
 			OutputImageFormat = pi.ImageFormat;
@@ -1306,6 +1317,11 @@ namespace AldeFen.Processing.Batch
 				case EImageFormatType.Tiff8:
 					pi.SaveAsTiff();
 					break;
+			}
+			}
+			finally
+			{
+				pi.Dispose();
 			}
 		}
 
