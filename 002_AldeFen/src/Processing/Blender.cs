@@ -243,9 +243,9 @@ namespace AldeFen.Processing
                 // Do selective processing
                 if (this.isSelectiveProcessing)
                 {
-                    // Normal blending with the scratch disk releases the in-memory input, so the
+                    // Normal or default blending with the scratch disk releases the in-memory input, so the
                     // combined input is read back from disk before selective processing needs it.
-                    if ((this.BlendingType == EBlendingType.EBT_COLORBLENDING_NORMAL) && this.UseScratchDisk)
+                    if (((this.BlendingType == EBlendingType.EBT_COLORBLENDING_NORMAL) || (this.BlendingType == EBlendingType.EB_DEFAULT)) && this.UseScratchDisk)
                     {
                         this.InputPhotosBuffer = null;
                         this.ReadBigBufferFromDisk();
