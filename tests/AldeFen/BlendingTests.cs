@@ -27,15 +27,15 @@ namespace Quarevel.Tests.AldeFen
 		/// One exposure (EV ev) of a grey scene whose left half is about 9 stops darker than its
 		/// right half, both with vertical stripes 2 pixels wide half as bright again as the rest.
 		/// </summary>
-		private static PhotoImage MakeExposure(double ev, int bps)
+		private static PhotoImage MakeExposure(double ev, int bps, int width = Width)
 		{
-			PhotoImage image = new PhotoImage(Width, Height, 3, bps);
+			PhotoImage image = new PhotoImage(width, Height, 3, bps);
 			image.FileName = Path.Combine(Folder, "exposure" + ev + ".jpg");
 			int stride = image.RowStride, bytes = bps / 8, max = (1 << bps) - 1;
 			image.ImageBuffer = MemoryManager.AllocOptimal((long)stride * Height * bytes, false);
 			for (int y = 0; y < Height; y++)
 			{
-				for (int x = 0; x < Width; x++)
+				for (int x = 0; x < width; x++)
 				{
 					double radiance = (x < Width / 2 ? 0.004 : 2.0) * (IsStripe(x) ? 2 : 1);
 					int v = (int)(Math.Pow(Math.Min(1, radiance * Math.Pow(2, ev)), 1 / 2.2) * max + 0.5);
@@ -263,6 +263,29 @@ namespace Quarevel.Tests.AldeFen
 						Assert.Equal(16, output.BitsPerSample);
 					}
 				}
+			}
+		}
+
+		[Fact]
+		public void SelectiveFusionOfOneImageWhoseWidthIsNoMultipleOfFourKeepsItsWidth()
+		{
+			using (PhotoImage source = MakeExposure(-3, 16, Width - 2))
+			using (RawExposureGenerator generator = new RawExposureGenerator(source))
+			using (Blender blender = new Blender(EBlendingType.FusionAuto))
+			{
+				Assert.True(generator.ExecuteProcess(), Convert.ToString(generator.LastException));
+				blender.DisposeInput = false;
+				blender.InputPhotos = generator.InputPhotos;
+				blender.UsesFakeExposures = true;
+				blender.LoadImagesRequired = false;
+				blender.IsSelectiveProcessing = true;
+				blender.ApplyWatermark = false;
+				blender.CheckIntegrity();
+				blender.StoredImageBufferFileName = generator.StoredImageBufferFileName;
+				blender.ReadBigBufferFromDisk();
+				Assert.True(blender.ExecuteProcess(), Convert.ToString(blender.LastException));
+				using (PhotoImage output = blender.OutputPhoto)
+					Assert.Equal(new System.Drawing.Size(Width - 2, Height), output.Size);
 			}
 		}
 	}

@@ -1213,6 +1213,16 @@ namespace AldeFen.Processing
                     Utils.MiscUtils.TraceMemory("(" + Name + ")pp.image.loading.d.#" + i);
                 }
 
+                Utils.MiscUtils.TraceMsg("({0})Waiting for all Loading done", Name);
+
+                // The loop must wait for every asynchronous loader before the buffer is resized,
+                // restacked or cropped below.
+                if (LoadThreaded)
+                {
+                    while (nbRunningLoader > 0)
+                    { }
+                }
+
                 // single channel images in the global buffer are expanded to 3 channels
                 if (useGlobalBuffer && InputPhotos[0].ImageFormat == EImageFormatType.JPEG && spp == 1)
                 {
@@ -1225,17 +1235,8 @@ namespace AldeFen.Processing
                         p.SamplesPerPixel = 3;
                         p.GlobalImageBuffer = rgbImagesBuffer;
                     }
+                    imagesBuffer.Dispose();
                     imagesBuffer = rgbImagesBuffer;
-                }
-
-                Utils.MiscUtils.TraceMsg("({0})Waiting for all Loading done", Name);
-
-                // The loop must wait for every asynchronous loader before the buffer is resized,
-                // restacked or cropped below.
-                if (LoadThreaded)
-                {
-                    while (nbRunningLoader > 0)
-                    { }
                 }
 
                 if (Downsize16To8)
@@ -1537,13 +1538,19 @@ namespace AldeFen.Processing
                     dstBuf = MemoryManager.AllocMem(dstBufSize);
                     if (dstBuf == null)
                     {
+                        MemoryManager.FreeMem(srcBuf);
                         break;
                     }
                     code = InteropPM.extract_crop(1, curW, curH, spp, curW*spp, bpsIn, newW, newH, 0, 0, srcBuf, dstBuf);
+                    MemoryManager.FreeMem(srcBuf);
                     if (code > 0)
+                    {
                         MemoryManager.CopyPBuffer(dstBuf, 0, imagesBuffer, i * dstBufSize, dstBufSize);
+                        MemoryManager.FreeMem(dstBuf);
+                    }
                     else
                     {
+                        MemoryManager.FreeMem(dstBuf);
                         break;
                     }
                 }
@@ -1802,7 +1809,10 @@ namespace AldeFen.Processing
             }
             // check if photos have ghosted zones
             if (coordGhostedRects == null)
+            {
+                w = sourceW;
                 return inputBuff;
+            }
 
             // Every ghosted rectangle must have an assigned photo entry, and -1 means that
             // rectangle is skipped.
@@ -1959,8 +1969,10 @@ namespace AldeFen.Processing
                         mask.Dispose();
                     if (compOutBuf != null)
                         compOutBuf.Dispose();
+                    w = sourceW;
                 }
             }
+            w = sourceW;
             // After a multi-photo selective run with single-file selective processing allowed, the
             // stacked input buffer is released.
             if (imagesBuffer != null && allowSingleFileSelectiveProcessing && selectiveInputNbImages > 1)
