@@ -117,6 +117,8 @@ namespace AldeFen.Processing
 					// On failure the map is not kept and post_adj receives a null map.
 					if (ret > 0)
 						SetHslMap(bufMap);
+					else
+						bufMap.Dispose();
 				}
 			}
 
