@@ -308,7 +308,7 @@ namespace AldeFen.Processing.Settings
 			int val;
 			
 			// The chained assignments set every listed property to 0.
-			Brightness = val = Contrast = val = Magenta = val = Purple = val =
+			Darks = Shadows = Brightness = val = Contrast = val = Magenta = val = Purple = val =
 				Blue = val = Aqua = val = Green = val = Yellow = val = Orange = val =
 					Red = val = 0;
 
