@@ -145,6 +145,35 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
+		[Fact]
+		public void ReplacementOnlyResultOfAPreviewOutlivesTheMapper()
+		{
+			using (PhotoImage hdr = MakeHdr())
+			{
+				ToneMappingSettings settings = new ToneMappingSettings(EToneMappingMethod.DetailsEnhancer, XmpSettings.ESettingsType.Default, EHdrDocumentType.Hdr);
+				PhotoImage replaced;
+				byte first;
+				using (ToneMapper mapper = new ToneMapper(settings.Method, hdr.DocumentType))
+				{
+					mapper.ApplySettings(settings);
+					mapper.InputPhoto = hdr;
+					mapper.DisposeInput = false;
+					mapper.DisposeOutput = false;
+					mapper.IsPreview = true;
+					mapper.ExecuteProcess();
+					first = mapper.OutputPhoto.ImageBuffer.GetByte(0);
+					mapper.OutputPhoto.Dispose();
+
+					// The second run only reuses the saved preview as its result.
+					mapper.OnlyReplacement = true;
+					mapper.ExecuteProcess();
+					replaced = mapper.OutputPhoto;
+				}
+				using (replaced)
+					Assert.Equal(first, replaced.ImageBuffer.GetByte(0));
+			}
+		}
+
 		[Theory]
 		[InlineData(EToneMappingMethod.DetailsEnhancer)]
 		[InlineData(EToneMappingMethod.ToneCompressor)]

@@ -151,7 +151,7 @@ namespace AldeFen.Processing
         }
         /// <summary>
         /// The first read runs a full DetailsEnhancer pass just to get the white point, and the
-        /// buffer that pass returns is dropped without being disposed.
+        /// buffer that pass returns is disposed.
         /// </summary>
         public float PercentileWhitePoint
         {
@@ -159,7 +159,7 @@ namespace AldeFen.Processing
             {
                 // calc percentile white point, on demand
                 if (!percentileWhitePointCalculated)
-                    this.DetailsEnhancer();
+                    this.DetailsEnhancer().Dispose();
 
                 return percentileWhitePoint;
             }
@@ -739,6 +739,7 @@ namespace AldeFen.Processing
 
                         outputBuffer.Dispose();
                         outputBuffer = outputScaledBuffer.GetNewRef();
+                        outputScaledBuffer.Dispose();
 
                         // Since we have the new scaled buffer, assign this one to be saved 
                         this.SavedProcessedBuffer = PBuffer.GetNewRef(outputBuffer);            // ref, since it's owned by "PhotoImage" class now
@@ -779,7 +780,7 @@ namespace AldeFen.Processing
 
                 // if we only have mask replacement or the case of smart blend where we already have the savedBuffer at this point
                 if (!this.isSelectiveProcessing && this.onlyReplacement)
-                    outputBuffer = this.savedBuffer;
+                    outputBuffer = PBuffer.GetNewRef(this.savedBuffer);
 
                 if (null != outputBuffer)
                 {
