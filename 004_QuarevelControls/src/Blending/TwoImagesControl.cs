@@ -73,10 +73,10 @@ namespace Quarevel.Controls.Blending {
 				images = value;
 				firstSelected = 0;
 				secondSelected = 1;
-				ctrlFirst.Images = value;
+				ctrlFirst.Images = GetImagesLessOne(secondSelected);
 				ctrlFirst.SelectedImageIndex = 0;
-				ctrlSecond.Images = value;
-				ctrlSecond.SelectedImageIndex = 1;
+				ctrlSecond.Images = GetImagesLessOne(firstSelected);
+				ctrlSecond.SelectedImageIndex = 0;
 			}
 		}
 
