@@ -63,7 +63,7 @@ namespace Quarevel.Controls
 				int yLoc = yCenter - arrowIcon.Height / 2 - 1;
 				imgIcon.Location = new Point(this.imgArrow.Right - IconWidthAdjust, yLoc);
 				imgIcon.Size = arrowIcon.Size;
-				if (imgIcon.Image == null)
+				if (imgIcon.Image != arrowIcon)
 					imgIcon.Image = arrowIcon;
 				imgIcon.Visible = true;
 				btnExpand.Visible = false;
