@@ -1506,13 +1506,19 @@ namespace Quarevel.Controls
                             // With a border, the source is shifted left instead so the view stays
                             // filled. In the example, srcX becomes 600, srcWidth stays 400, and
                             // the ratio returns to 1. When srcX ends at 0 or below, the image is
-                            // narrower than the view and the original ratio still applies to
-                            // qWidth.
+                            // narrower than the view, so the whole width is the source and
+                            // qWidth scales by the image's share of the view.
                             srcX -= (srcWidth - (photoImage.Width - srcX));
 							if (srcX > 0)
 							{
 								srcWidth = photoImage.Width - srcX;
 								factor = (float)(photoImage.Width - srcX)/(float)srcWidth;
+							}
+							else
+							{
+								factor = (float)photoImage.Width/(float)srcWidth;
+								srcX = 0;
+								srcWidth = photoImage.Width;
 							}
                             qWidth = (int)(qWidth*factor);
                         }
@@ -1533,6 +1539,12 @@ namespace Quarevel.Controls
 							{
 								srcHeight = photoImage.Height - srcY;
 								factor = (float)(photoImage.Height - srcY)/(float)srcHeight;
+							}
+							else
+							{
+								factor = (float)photoImage.Height/(float)srcHeight;
+								srcY = 0;
+								srcHeight = photoImage.Height;
 							}
                             qHeight = (int)(qHeight*factor);
                         }
@@ -1663,15 +1675,15 @@ namespace Quarevel.Controls
 									drawingRect.Left, qHeight + drawingRect.Top + topStart, 
 									drawingRect.Width, drawingRect.Height - qHeight - topStart);
 							}
-
-							// The bounds assume equal margins on both sides, as centring produces.
-							imageBounds = new Rectangle(screenImageOffsetLeft,
-								screenImageOffsetTop,
-								drawingRect.Width - 2 * screenImageOffsetLeft,
-								drawingRect.Height - 2 * screenImageOffsetTop);
-
-							DrawBorderAroundImage(graphics, drawingRect);
 						}
+
+						// The bounds assume equal margins on both sides, as centring produces.
+						imageBounds = new Rectangle(screenImageOffsetLeft,
+							screenImageOffsetTop,
+							drawingRect.Width - 2 * screenImageOffsetLeft,
+							drawingRect.Height - 2 * screenImageOffsetTop);
+
+						DrawBorderAroundImage(graphics, drawingRect);
 					} 
 					else
 					{
@@ -1726,7 +1738,7 @@ namespace Quarevel.Controls
                                                                              currentY,
                                                                              currentX,
                                                                              currentY,
-                                                                             this.factor,
+                                                                             ScaledFactor,
                                                                              photoImage.PixelAverage * exposureLevel,
                                                                              pixelBuf,
                                                                              photoImage.ImageBuffer,

@@ -212,6 +212,30 @@ namespace Quarevel.Tests.AldeFen
 		}
 
 		[Fact]
+		public void ABorderedViewDrawingThroughDibFramesAnImageThatFillsIt()
+		{
+			using (Form form = new Form())
+			using (View view = new View())
+			{
+				form.ClientSize = new Size(200, 150);
+				view.Dock = DockStyle.Fill;
+				view.HasBorder = true;
+				view.BorderColor = Color.Red;
+				form.Controls.Add(view);
+				form.Show();
+				view.SetPhotoImage(Image(640, 480, Pattern));
+				view.DrawingMode = DisplayableImageControl.EDrawingMode.DrawDIB;
+				Application.DoEvents();
+
+				using (Bitmap shot = new Bitmap(view.Width, view.Height))
+				{
+					view.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+					Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(0, 75).ToArgb());
+				}
+			}
+		}
+
+		[Fact]
 		public void UnwrappedBallIsTwiceAsWideWithItsCentreAndTopWhereTheMappingPutsThem()
 		{
 			Color centre = Color.FromArgb(200, 40, 10), top = Color.FromArgb(10, 220, 30);
