@@ -56,7 +56,7 @@ namespace Quarevel.Controls
                 Graphics grfx = Graphics.FromHwnd(this.Handle);
                 // Shrink by 0.1 pt until the tip, wrapped at the label width, fits the label
                 // height.
-                while (grfx.MeasureString(tip, adaptedFont, this.Width).Height > this.Height)
+                while (adaptedFont.Size > 0.1f && grfx.MeasureString(tip, adaptedFont, this.Width).Height > this.Height)
                 {
                     adaptedFont = new Font(adaptedFont.FontFamily, adaptedFont.Size - 0.1f);
                 }

@@ -116,5 +116,25 @@ namespace Quarevel.Tests.Controls
 				System.IO.File.Delete(path);
 			}
 		}
+
+		[Fact]
+		public void AHelpLabelTooLowForAnyTipStillShowsIt()
+		{
+			using (Form form = new Form())
+			{
+				Button button = new Button();
+				HelpLabel help = new HelpLabel { Bounds = new Rectangle(0, 40, 200, 1) };
+				form.Controls.Add(button);
+				form.Controls.Add(help);
+				ToolTip tips = new ToolTip();
+				tips.SetToolTip(button, "Stores the key and checks which licence it is.");
+				help.SetHelpHandlers(form, tips);
+				form.Show();
+
+				Raise(button, "OnMouseHover", EventArgs.Empty);
+
+				Assert.Equal("Stores the key and checks which licence it is.", help.Text);
+			}
+		}
 	}
 }
