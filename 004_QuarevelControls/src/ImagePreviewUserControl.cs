@@ -178,6 +178,7 @@ namespace Quarevel.Controls
 
 				catch (Exception e)
 				{
+					this.imgPreview.Visible = false;
                     MiscUtils.TraceMsg(">> Failed to get thumbnail from : {0}", e.Message);
 				}
                 finally
