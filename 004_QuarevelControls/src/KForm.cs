@@ -182,8 +182,11 @@ namespace Quarevel.Controls
         protected override void OnLostFocus(EventArgs e)
         {
             base.OnLostFocus(e);
-            // The title bar's Enabled state follows the form's focus.
-            titlePanel.Enabled = false;
+            // The title bar's Enabled state follows whether focus is within the form.
+            if (!ContainsFocus)
+            {
+                titlePanel.Enabled = false;
+            }
         }
         protected override void OnGotFocus(EventArgs e)
         {

@@ -169,7 +169,8 @@ namespace Quarevel.Controls
 		/// </summary>
 		private void WindowLostFocus(object sender, EventArgs e)
 		{
-			this.Enabled = false;
+			if (!this.parent.ContainsFocus)
+				this.Enabled = false;
 		}
 
 		protected override void Dispose(bool disposing)

@@ -136,5 +136,20 @@ namespace Quarevel.Tests.Controls
 				Assert.Equal("Stores the key and checks which licence it is.", help.Text);
 			}
 		}
+
+		[Fact]
+		public void FocusMovingIntoTheFormKeepsItsTitleBarEnabled()
+		{
+			using (KForm form = new KForm())
+			{
+				TextBox box = new TextBox();
+				form.Controls.Add(box);
+				form.Show();
+				form.Focus();
+				box.Focus();
+				Application.DoEvents();
+				Assert.True(form.Controls.OfType<TitleBar>().Single().Enabled);
+			}
+		}
 	}
 }
