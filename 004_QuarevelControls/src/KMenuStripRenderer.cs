@@ -131,7 +131,7 @@ namespace Quarevel.Controls
         {
             base.OnRenderToolStripBackground(e);
             // Only the top-level strip gets the skinned background; drop-downs keep the base one.
-            if (e.ToolStrip.Parent == null)
+            if (!e.ToolStrip.IsDropDown)
             {
                 SliceImages();
 
