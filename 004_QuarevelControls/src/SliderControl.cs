@@ -186,8 +186,8 @@ namespace Quarevel.Controls
 			this.Height = height + 5;
 
 			this.rectLeft   = new Rectangle(new Point(0, 0), this.imageLeft.Size);
-			// rectRight and trailWidth are fixed from the 200-pixel width set here and are not
-			// recomputed when the control is resized.
+			// rectRight and trailWidth are set from the 200-pixel width here and are
+			// recomputed in OnResize when the control is resized.
 			this.rectRight  = new Rectangle(new Point(Size.Width - this.imageRight.Width , 0), this.imageRight.Size);
 			this.trailWidth = this.Size.Width - SliderControl.CursorWidth;
 		}
@@ -204,13 +204,25 @@ namespace Quarevel.Controls
 			this.cursorPixInc = (float)this.trailWidth / (float)this.valueRange;
 			CalcCursorRectangle();
 		}
+
+
+		protected override void OnResize(EventArgs e)
+		{
+			base.OnResize(e);
+			if (this.imageRight == null)
+				return;
+			this.rectRight  = new Rectangle(new Point(Size.Width - this.imageRight.Width , 0), this.imageRight.Size);
+			this.trailWidth = this.Size.Width - SliderControl.CursorWidth;
+			if (this.valueRange != 0)
+				this.cursorPixInc = (float)this.trailWidth / (float)this.valueRange;
+		}
 		
 
 		private void CalcCursorRectangle()
 		{
-			// cursorPixInc * valueRange is about trailWidth, which scales the value offset to
-			// pixels. With the numbers above, 0.4 gives (int)72.8 - 1 = 71.
-			this.cursorPosition = (int)((this.curValue - this.minValue) * this.cursorPixInc * this.valueRange) - 1; 
+			// cursorPixInc * valueRange is about trailWidth, which scales the value offset, taken as a
+			// fraction of the range, to pixels. With the numbers above, 0.4 gives (int)72.8 - 1 = 71.
+			this.cursorPosition = (int)((this.curValue - this.minValue) / (this.maxValue - this.minValue) * this.cursorPixInc * this.valueRange) - 1; 
 			this.rectCursor = new Rectangle(new Point(this.cursorPosition, this.Size.Height - this.imageCursor.Height), this.imageCursor.Size);
 		}
 
@@ -338,6 +350,9 @@ namespace Quarevel.Controls
 				base.OnMouseUp(e);
 				EClickRegion upRegion = this.DetermineRegion(e.X, e.Y);
 
+				if (this.inDragMode)
+					RaiseValueChanged();
+
 				if (this.clickRegion == upRegion)
 				{
 
@@ -407,7 +422,7 @@ namespace Quarevel.Controls
 			if (this.inDragMode)
 			{
 				// Offsets the pointer so the centre of the cursor follows it, then clamps it to
-				// 0..trailWidth. The value becomes the fraction of the trail covered, from 0 to 1.
+				// 0..trailWidth. The value becomes the fraction of the trail covered, scaled to MinValue..MaxValue.
 				int mouseLoc = e.X - this.imageLeft.Size.Width - this.imageCursor.Size.Width/2 + 1;
 				if (mouseLoc < 0)
 					mouseLoc = 0;
@@ -415,7 +430,7 @@ namespace Quarevel.Controls
 				if (mouseLoc > this.trailWidth) 
 					mouseLoc = this.trailWidth;
 
-				this.curValue = (float)mouseLoc/(float)this.trailWidth;
+				this.curValue = this.minValue + (float)mouseLoc/(float)this.trailWidth * (this.maxValue - this.minValue);
 				Invalidate();
 
 				// Only SliderValueChanging is raised while dragging.
@@ -430,8 +445,8 @@ namespace Quarevel.Controls
 
 			// The base control treats arrow keys as navigation keys. Inverting its answer routes
 			// them to OnKeyDown instead of moving focus.
-			if (keyData == Keys.Right ||
-				keyData == Keys.Left  ||
+			if ((keyData & ~Keys.Shift) == Keys.Right ||
+				(keyData & ~Keys.Shift) == Keys.Left  ||
 				keyData == Keys.Shift)
 				return  !isInputKey;
 			
@@ -536,7 +551,7 @@ namespace Quarevel.Controls
 			
 			gr.FillRectangle(whiteBrush,whiteBack);
 
-			float ratio = (float)(this.curValue - this.minValue)/this.maxValue;
+			float ratio = (float)(this.curValue - this.minValue)/(this.maxValue - this.minValue);
 
 			float startVal=51f,endVal=153f;
 
@@ -585,6 +600,8 @@ namespace Quarevel.Controls
 
 			pe.Graphics.DrawImage(newImg,0,0);
 			gr.Dispose();
+			newImg.Dispose();
+			cursor.Dispose();
 			base.OnPaint (pe);
 		}
 

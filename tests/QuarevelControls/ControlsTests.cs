@@ -61,6 +61,30 @@ namespace Quarevel.Tests.Controls
 		}
 
 		[Fact]
+		public void DraggingTheSliderCursorToTheEndReportsTheMaximumOnRelease()
+		{
+			SliderControl slider = new SliderControl();
+			slider.Width = 300;
+			slider.MinValue = -10;
+			slider.MaxValue = 10;
+			slider.SmallValue = 1;
+			slider.CurrentValue = 0;
+			slider.InitSlider();
+			List<float> reported = new List<float>();
+			slider.SliderValueChanged += (sender, e) => reported.Add(e.SliderValue);
+
+			// The cursor of the middle value is in the middle of the widened slider.
+			int y = slider.Height - 5;
+			Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 150, y, 0));
+			Raise(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 400, y, 0));
+			Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 400, y, 0));
+
+			Assert.Equal(new[] { 10f }, reported);
+			using (Bitmap bitmap = new Bitmap(slider.Width, slider.Height))
+				slider.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+		}
+
+		[Fact]
 		public void PushingAButtonOfAGroupReleasesTheOthers()
 		{
 			Panel group = new Panel();
