@@ -66,9 +66,9 @@ namespace Quarevel.Controls.ToneMapping
             set
             {
                 // This mutes only the notification that CheckedChanged raises.
-                // RaiseLightSmoothingChanged turns notifications back on, so if the checked state
-                // does not change, the next real change is the one that gets muted.
-                this.notifyChanges = false;
+                // RaiseLightSmoothingChanged turns notifications back on, so the flag is cleared
+                // only when the checked state is about to change.
+                this.notifyChanges = (this.chkPresetsMode.Checked == value) && this.notifyChanges;
                 this.chkPresetsMode.Checked = value;
             }
         }
