@@ -22,6 +22,7 @@ namespace Quarevel.Controls
         {
             set
             {
+                this.sizeSet = false;
                 base.Size = value;
                 this.sizeSet = true;
             }
