@@ -1317,7 +1317,9 @@ namespace Quarevel.Controls
 
 			// Hit tests read these Y values, so they follow the text offset as of the last paint.
 			this.rectLeft.Y = this.rectRight.Y = offSetH;
-			g.DrawImage(this.GetSliderImage(), 0, offSetH);
+			Bitmap imageSlider = this.GetSliderImage();
+			g.DrawImage(imageSlider, 0, offSetH);
+			imageSlider.Dispose();
 			
 			base.OnPaint( pe );
 		}
