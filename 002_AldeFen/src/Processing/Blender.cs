@@ -290,7 +290,7 @@ namespace AldeFen.Processing
                 // Replacement-only runs without selective processing reuse the saved buffer as the
                 // result instead of blending again.
                 if (!this.isSelectiveProcessing && this.onlyReplacement)
-                    imagesBufferOut = this.savedBuffer;
+                    imagesBufferOut = PBuffer.GetNewRef(this.savedBuffer);
 
                 if (imagesBufferOut != null)
                 {
