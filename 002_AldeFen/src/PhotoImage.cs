@@ -896,11 +896,11 @@ namespace AldeFen
 
                 // Flip values 5 and 6 need a quarter turn: 5 rotates by 270 degrees and 6 by 90.
                 // Width and height are then swapped.
-                bool mustRotateLDR = (this.Flip == 5)  || (this.Flip == 6);
+                bool mustRotateLDR = (this.Flip == EOrientation.Rotate270CW)  || (this.Flip == EOrientation.Rotate90CW);
 
                 if (mustRotateLDR)
                 {
-                    PBuffer rotated = InteropWrapper.GetRotatedLdr(this, Flip == (int) 5 ? 270 : 90);
+                    PBuffer rotated = InteropWrapper.GetRotatedLdr(this, Flip == EOrientation.Rotate270CW ? 270 : 90);
                     this.ImageBuffer = rotated;
                     Size = new Size (Height, Width);
                 }
@@ -1304,7 +1304,7 @@ namespace AldeFen
 				// The flip value is captured before info is reloaded below.
 				int flipValue = this.Flip;
 
-				bool mustRotateLDR =		(flipValue == 5)  || (flipValue == 6);
+				bool mustRotateLDR =		(flipValue == EOrientation.Rotate270CW)  || (flipValue == EOrientation.Rotate90CW);
 
 
 				MiscUtils.TraceMsg("Before Get Raw Buff");
@@ -1331,7 +1331,7 @@ namespace AldeFen
 					// The swap, rotate and swap-again sequence leaves w and h describing the
 					// rotated buffer, which is what GetRotatedLdr expects to receive as input.
 					Size = new Size(Height, Width);
-					PBuffer rotated = InteropWrapper.GetRotatedLdr(this, flipValue == (int) 5 ? 270 : 90);
+					PBuffer rotated = InteropWrapper.GetRotatedLdr(this, flipValue == EOrientation.Rotate270CW ? 270 : 90);
 
 					this.ImageBuffer = rotated;
 					Size = new Size (Height, Width);
@@ -2329,7 +2329,7 @@ namespace AldeFen
 
             int flipValue = this.Flip;
 
-            bool doFlip =		(flipValue == 5)  || (flipValue == 6);
+            bool doFlip =		(flipValue == EOrientation.Rotate270CW)  || (flipValue == EOrientation.Rotate90CW);
 
 
             Size qvSize = GetPreviewSize(maxWidth, maxHeight);
@@ -2344,7 +2344,7 @@ namespace AldeFen
             // The preview is rotated, then its size swapped to match the rotated buffer.
             if (doFlip)
             {
-                rawPrev.ImageBuffer = InteropWrapper.GetRotatedLdr(rawPrev, flipValue == (int) 5 ? 270 : 90);
+                rawPrev.ImageBuffer = InteropWrapper.GetRotatedLdr(rawPrev, flipValue == EOrientation.Rotate270CW ? 270 : 90);
 
                 rawPrev.Size = new Size (rawPrev.Height, rawPrev.Width);
 

@@ -794,7 +794,7 @@ namespace AldeFen
 				return false;
 			}
 			int flip = FlipOfOrientation(Orientation);
-			bool quarter = flip == 5 || flip == 6;
+			bool quarter = flip == EOrientation.Rotate270CW || flip == EOrientation.Rotate90CW;
 			Width = quarter ? RawHeight : RawWidth;
 			Height = quarter ? RawWidth : RawHeight;
 			SamplesPerPixel = 3;

@@ -301,11 +301,11 @@ namespace AldeFen.Processing
                     imagesBufferOut = null;
 
                     // Flip raw to match the generation settings (only matters if 'Flip on import' off)
-                    if (!this.FlipRawsOnLoad && this.rawInfo != null && (this.rawInfo.Flip == 5 || this.rawInfo.Flip == 6))
+                    if (!this.FlipRawsOnLoad && this.rawInfo != null && (this.rawInfo.Flip == EOrientation.Rotate270CW || this.rawInfo.Flip == EOrientation.Rotate90CW))
                     {
                         // Flip codes 5 and 6 are turned by 270 and 90 degrees respectively, and
                         // width and height are swapped to match the rotated buffer.
-                        imageOut.ImageBuffer = InteropWrapper.GetRotatedLdr(imageOut, this.rawInfo.Flip == 5 ? 270 : 90);
+                        imageOut.ImageBuffer = InteropWrapper.GetRotatedLdr(imageOut, this.rawInfo.Flip == EOrientation.Rotate270CW ? 270 : 90);
                         imageOut.Size = new System.Drawing.Size(imageOut.Height, imageOut.Width);
                     }
                     

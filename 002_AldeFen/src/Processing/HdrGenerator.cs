@@ -204,15 +204,15 @@ namespace AldeFen.Processing {
 
 				// Flip values 5 and 6 are rotated back by 270 and 90 degrees, so pixels are loaded
 				// upright.
-				if (img.Flip == 5 || img.Flip == 6) img.UnFlip(img.Flip == 5 ? 270 : 90);
+				if (img.Flip == EOrientation.Rotate270CW || img.Flip == EOrientation.Rotate90CW) img.UnFlip(img.Flip == EOrientation.Rotate270CW ? 270 : 90);
 
 				bytesUnAligned = false;	// handled by lib raw
 			}
 			else {
 				base.LoadImageBuffer(imageIndex);
 
-				if (img.ImageFormat == EImageFormatType.Jpeg && (img.Flip == 5 || img.Flip == 6))
-					img.UnFlip(img.Flip == 5 ? 270 : 90);
+				if (img.ImageFormat == EImageFormatType.Jpeg && (img.Flip == EOrientation.Rotate270CW || img.Flip == EOrientation.Rotate90CW))
+					img.UnFlip(img.Flip == EOrientation.Rotate270CW ? 270 : 90);
 			}
 
 		}
@@ -579,8 +579,8 @@ namespace AldeFen.Processing {
 				output.ImageBuffer = PBuffer.GetNewRef(resImage);
 				// Output from RAW photos not flipped on load is rotated here, so the width and
 				// height swap.
-				if (!FlipRawsOnLoad && InputPhoto.IsRaw && (InputPhoto.Flip == 5 || InputPhoto.Flip == 6)) {
-					output.ImageBuffer = InteropWrapper.GetRotatedHdr(output, InputPhoto.Flip == 5 ? 270 : 90);
+				if (!FlipRawsOnLoad && InputPhoto.IsRaw && (InputPhoto.Flip == EOrientation.Rotate270CW || InputPhoto.Flip == EOrientation.Rotate90CW)) {
+					output.ImageBuffer = InteropWrapper.GetRotatedHdr(output, InputPhoto.Flip == EOrientation.Rotate270CW ? 270 : 90);
 					output.Size = new Size (output.Height, output.Width);
 				}
 
