@@ -1,7 +1,7 @@
 // Stand-in for the native image engine's library side (QuarevelLib), which cannot be had here.
 // Row strides and buffer sizes, what an image file tells about itself (ImageHeaderReader), and the
 // colour profiles of the output colour spaces (made from their primaries, IccProfile) work; binary
-// metadata is not in the stand-in yet.
+// metadata is not in the stand-in.
 using System;
 using System.IO;
 using System.Windows.Forms;
