@@ -11,7 +11,7 @@ namespace AldeFen.Processing
         private bool reduceNoise;
         private bool reduceCA;
         private bool useScratchDisk;
-        private long ba;
+        private long dynamicRange;
         /// <summary>
         /// Defaults to true, so blending calls receive the BGR flag as 1 unless a caller turns it
         /// off.
@@ -134,8 +134,8 @@ namespace AldeFen.Processing
      
         public long DynamicRange
         {
-            get => ba;
-            set => ba = value;
+            get => dynamicRange;
+            set => dynamicRange = value;
         }
 
         protected override void ProcessPhoto()

@@ -33,7 +33,7 @@ namespace AldeFen.Processing
         private static float contrastOptimizerDynamicRange;
 
         //** SpeedFix Tracing
-        private DateTime stt;
+        private DateTime callStartTime;
         private TimeSpan elapsedTMS, elapsedTM1, elapsedTM2, elapsedTM3;
         private bool threadOptimize = false;
         private bool processBGR = true;		// to reverse BGR to RGB
@@ -538,10 +538,10 @@ namespace AldeFen.Processing
                     float log_global_light = global_light;
 
 
-                    stt = DateTime.Now;
+                    callStartTime = DateTime.Now;
 
                     InteropPM.ToneMapSimple(dim_param, tmParams, this.lumParam, camCurve, optim_param, pIn, outputBuffer);
-                    elapsedTMS = DateTime.Now - stt;
+                    elapsedTMS = DateTime.Now - callStartTime;
                     Quarevel.Utils.MiscUtils.TraceMsg("**Elapsed for tm_simple({1}) call: {0}", elapsedTMS.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");
 
                 }
@@ -626,7 +626,7 @@ namespace AldeFen.Processing
 
                 Quarevel.Utils.MiscUtils.TraceMemory("TM0");
 
-                stt = DateTime.Now;
+                callStartTime = DateTime.Now;
 
                 IntPtr[] memRetBuffer = new IntPtr[1];
 
@@ -650,7 +650,7 @@ namespace AldeFen.Processing
 
                     retCode = InteropPM.pm_tm_enhancer((int)hdrType, dim_param, optim_param, tm2_param, tm2_lum, exp_lut, camCurve, progressCallback, this.InputPhoto.ImageBuffer, imageBuffer);
 
-                    elapsedTM1 = DateTime.Now - stt;
+                    elapsedTM1 = DateTime.Now - callStartTime;
                     Quarevel.Utils.MiscUtils.TraceMsg("**Elapsed for tm1({1}) call: {0}", elapsedTM1.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");
                     Quarevel.Utils.MiscUtils.TraceMsg("Retcode for Details Enhancer is: {0}", retCode);
 
