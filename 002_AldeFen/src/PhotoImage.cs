@@ -575,7 +575,7 @@ namespace AldeFen
 		{
 			get
 			{
-				int[] medians = InteropWrapper.GetImageMedian(1, (int)w, (int)h, (int)RowStride, (int)spp, bps, bufImage);
+				int[] medians = InteropWrapper.GetImageMedian(1, w, h, RowStride, spp, bps, bufImage);
 
 				return medians[0];
 

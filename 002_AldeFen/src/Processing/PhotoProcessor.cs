@@ -595,7 +595,7 @@ namespace AldeFen.Processing
         }
         public TimeSpan ProcessDuration
         {
-            get { return (TimeSpan)(endTime - startTime); }
+            get { return endTime - startTime; }
         }
         public Hashtable Properties
         {
@@ -1249,7 +1249,7 @@ namespace AldeFen.Processing
                 if (imgMaxSize.Width < w || imgMaxSize.Height < h)
                 {
                     SetImageProperties();
-                    ReStackBigBuffer((long)oldSize);
+                    ReStackBigBuffer(oldSize);
                 }
                 // if we allow for different size, we have do crop them
                 if (AllowDifferentSize)
@@ -1632,7 +1632,7 @@ namespace AldeFen.Processing
                     ProgressMeter.SetProgress(LocalText.TextTxtAlign, 1, 1);
                 }
 
-                Utils.MiscUtils.TraceMemory(string.Format("<({1})Before pp {0}>", sizeEstimated, Name), (long)(sizeEstimated / 1024));
+                Utils.MiscUtils.TraceMemory(string.Format("<({1})Before pp {0}>", sizeEstimated, Name), sizeEstimated / 1024);
                 DumpProperties();
                 ProcessPhoto();
                 // A single-image denoise is applied to the output for every processor type except
@@ -1801,7 +1801,7 @@ namespace AldeFen.Processing
             int fw = nW;
             int fh = nH;
 
-            for (ctr = 0; ctr < (int)(nbLevs); ctr++)
+            for (ctr = 0; ctr < nbLevs; ctr++)
             {
                 fw = (fw >> 1) + (fw % 2);
                 fh = (fh >> 1) + (fh % 2);

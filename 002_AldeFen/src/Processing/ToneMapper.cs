@@ -241,7 +241,7 @@ namespace AldeFen.Processing
             // The number of processors to use is capped at the number the machine actually has.
             optim_param.nbProc = UseScratchDisk ? 1 : GarroLio.RegistryAccess.NumberOfProcessorsToUse;
             if (optim_param.nbProc > GarroLio.RegistryAccess.NumberOfProcessors)
-                optim_param.nbProc = (int)GarroLio.RegistryAccess.NumberOfProcessors;
+                optim_param.nbProc = GarroLio.RegistryAccess.NumberOfProcessors;
 
             optim_param.readFromDisk = UseScratchDisk ? 1 : 0;
             optim_param.methodType = this.IsPreview ? 0 : 1;
@@ -333,7 +333,7 @@ namespace AldeFen.Processing
                 // The output buffer is at least w*h*4 bytes. For example, an 8-bit output with
                 // stride 3000 and h 1000 gives 3,000,000 bytes, which is below 4,000,000 for
                 // w=1000, so it is raised to 4,000,000.
-                long allocation = (long)stride * (long)h * ((int)bpsOut >> 3);  // bps / 8
+                long allocation = (long)stride * (long)h * (bpsOut >> 3);  // bps / 8
                 long allocMin = (long)w * (long)h * 4;
                 if (allocation < allocMin)
                     allocation = allocMin;
@@ -445,7 +445,7 @@ namespace AldeFen.Processing
             // using more conservative values and a stronger compression.
             histo[0] = 1;
 
-            PBuffer outputBuffer = MemoryManager.AllocOptimal((long)stride * (long)h * ((int)this.bpsOut >> 3), false);
+            PBuffer outputBuffer = MemoryManager.AllocOptimal((long)stride * (long)h * (this.bpsOut >> 3), false);
             try
             {
                 float[] tmParams = this.GetParams();
@@ -456,7 +456,7 @@ namespace AldeFen.Processing
                 float lightness = this.CurrentSettings.Compression;
                 // This maps contrast -10..10 onto 0..1. For example, a contrast of 2 gives
                 // (2+10)*0.05 = 0.6.
-                float sat_user_fac = (float)(log_contrast + 10) * 0.05f;      // user's saturation setting (2->1.5), same use as tm_contrast
+                float sat_user_fac = (log_contrast + 10) * 0.05f;      // user's saturation setting (2->1.5), same use as tm_contrast
                 float global_light = (float)tmParams[0];       // don't use saturation
                 int hdrType = (int)this.DocumentType;
 
@@ -508,14 +508,14 @@ namespace AldeFen.Processing
                         if (null != rgbeBuffer)
                         {
                             pCC = InteropWrapper.GetCamCurve(false, this.DocumentType);
-                            retCode = InteropPM.convert_to_rgbe(this.bpsIn, w, h, spp, (int)dim_param.rowIn, 1, pCC, this.InputPhoto.ImageBuffer, rgbeBuffer);
+                            retCode = InteropPM.convert_to_rgbe(this.bpsIn, w, h, spp, dim_param.rowIn, 1, pCC, this.InputPhoto.ImageBuffer, rgbeBuffer);
                             if (retCode < 0)
                                 throw new QuarevelException("convert_to_rgbe failed: {0}", retCode);
                         }
                     }
 
                     // Determine input image
-                    pIn = (int)hdrType == 0 ? this.InputPhoto.ImageBuffer : rgbeBuffer;
+                    pIn = hdrType == 0 ? this.InputPhoto.ImageBuffer : rgbeBuffer;
 
                     InteropPM.TM2init(w, h, camCurve, pIn, this.lumParam);
 
@@ -648,7 +648,7 @@ namespace AldeFen.Processing
                     QuarevelCallbacks.ProgressCallback progressCallback = null;    //Calls this each time a decomp is performed
                     progressCallback = new QuarevelCallbacks.ProgressCallback(HandleCallBack);
 
-                    retCode = InteropPM.pm_tm_enhancer((int)hdrType, dim_param, optim_param, tm2_param, tm2_lum, exp_lut, camCurve, progressCallback, this.InputPhoto.ImageBuffer, imageBuffer);
+                    retCode = InteropPM.pm_tm_enhancer(hdrType, dim_param, optim_param, tm2_param, tm2_lum, exp_lut, camCurve, progressCallback, this.InputPhoto.ImageBuffer, imageBuffer);
 
                     elapsedTM1 = DateTime.Now - callStartTime;
                     Quarevel.Utils.MiscUtils.TraceMsg("**Elapsed for tm1({1}) call: {0}", elapsedTM1.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");

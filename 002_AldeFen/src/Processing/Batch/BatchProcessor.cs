@@ -1059,7 +1059,7 @@ namespace AldeFen.Processing.Batch
 				    rt += 100 * (int) Math.Round(numInSet / 2.0);
 				    break;
 			    case ENoiseReductionType.Uniform:
-				    rt += 100 * (int) (numInSet / 2);
+				    rt += 100 * (numInSet / 2);
 				    break;
 			    case ENoiseReductionType.Extreme:
 				    rt += 100;
