@@ -135,8 +135,7 @@ namespace GarroLio {
     //________________________________________________________________
     public PBuffer AllocateManaged(Type type, long toAlloc) {
       ClearAddressSpace();
-      PBuffer buffer = PBuffer.MakeManagedBuffer(type, toAlloc);
-      return buffer;
+      return PBuffer.MakeManagedBuffer(type, toAlloc);
     }
 
     //________________________________________________________________

@@ -808,8 +808,7 @@ namespace GarroLio
             get
             {
                 string path = mainsAssembly.Location;
-                string part = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-                return part;
+                return path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             }
         }
         public static string SoftwareName
@@ -1125,8 +1124,7 @@ namespace GarroLio
         {
             get
             {
-                var height = GetQuarevelIntKey(ToneMappingSection, KeyPresetThumbnailsHeight, 0);
-                return height;
+                return GetQuarevelIntKey(ToneMappingSection, KeyPresetThumbnailsHeight, 0);
             }
             set { SetQuarevelKey(ToneMappingSection, KeyPresetThumbnailsHeight, value); }
         }
@@ -1138,8 +1136,7 @@ namespace GarroLio
         {
             get
             {
-                var width = GetQuarevelIntKey(ToneMappingSection, KeyPresetThumbnailsWidth, 0);
-                return width;
+                return GetQuarevelIntKey(ToneMappingSection, KeyPresetThumbnailsWidth, 0);
             }
             set { SetQuarevelKey(ToneMappingSection, KeyPresetThumbnailsWidth, value); }
         }
@@ -1217,8 +1214,7 @@ namespace GarroLio
         {
             get
             {
-                var index = GetQuarevelIntKey(ToneMappingSection, KeySelectedPresetTab, 0);
-                return index;
+                return GetQuarevelIntKey(ToneMappingSection, KeySelectedPresetTab, 0);
             }
             set { SetQuarevelKey(ToneMappingSection, KeySelectedPresetTab, value); }
         }
@@ -1229,8 +1225,7 @@ namespace GarroLio
         {
             get
             {
-                var text = GetQuarevelKey(ToneMappingSection, KeySelectedBuiltinPresetsCategory, "All") as string;
-                return text;
+                return GetQuarevelKey(ToneMappingSection, KeySelectedBuiltinPresetsCategory, "All") as string;
             }
             set { SetQuarevelKey(ToneMappingSection, KeySelectedBuiltinPresetsCategory, value); }
         }
@@ -1241,8 +1236,7 @@ namespace GarroLio
         {
             get
             {
-                var text = GetQuarevelKey(ToneMappingSection, KeySelectedMyPresetsCategory, "All") as string;
-                return text;
+                return GetQuarevelKey(ToneMappingSection, KeySelectedMyPresetsCategory, "All") as string;
             }
             set { SetQuarevelKey(ToneMappingSection, KeySelectedMyPresetsCategory, value); }
         }
@@ -1273,8 +1267,7 @@ namespace GarroLio
                     }
                 }
             }
-            var appsArray = (ApplicationItem[]) appsList.ToArray(typeof (ApplicationItem));
-            return appsArray;
+            return (ApplicationItem[]) appsList.ToArray(typeof (ApplicationItem));
 
         }
 
@@ -2131,8 +2124,7 @@ namespace GarroLio
         public static EBlendingType BlendingType
         {
             get {
-                var type = EBlendingType.Adjust;
-                return type;
+                return EBlendingType.Adjust;
             }
             set { SetQuarevelKey(BlendingSection, KeyBlendingType, (int)value); }
         }
