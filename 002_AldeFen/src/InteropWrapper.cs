@@ -904,8 +904,7 @@ namespace AldeFen {
 			PBuffer workBuff = null;
 			try {
 				workBuff = MemoryManager.AllocMem(workBuffSize, false);
-				int retCode = CorrectCA(w, h, bpr, bps, workBuff, imageBuff, 0);
-				return retCode;
+				return CorrectCA(w, h, bpr, bps, workBuff, imageBuff, 0);
 			} finally {
 				MemoryManager.FreeMem(workBuff);
 			}

@@ -1526,9 +1526,8 @@ namespace AldeFen
 			{
 				// When no settings are set, 21 zeros are passed, so writers always receive an
 				// array.
-				float[] ts = new float[21];
+				return new float[21];
 			
-				return ts;
 
 			}
 
@@ -1830,10 +1829,9 @@ namespace AldeFen
 		public bool SaveAsExr(bool compress)
 		{
 
-			bool ok = InteropWrapper.WriteExr(photoFileName, w, h, (compress? 4 : 3) , this.ImageBuffer)>0; 
+			return InteropWrapper.WriteExr(photoFileName, w, h, (compress? 4 : 3) , this.ImageBuffer)>0;
 			
 
-			return ok;
 
 		}
 
@@ -1843,10 +1841,9 @@ namespace AldeFen
 		{
 
 
-			bool ok = InteropWrapper.WriteFloatingPointTiff(photoFileName, w, h, 1 , this.ImageBuffer)>0; 
+			return InteropWrapper.WriteFloatingPointTiff(photoFileName, w, h, 1 , this.ImageBuffer)>0;
 			
 
-			return ok;
 
 		}
 

@@ -920,8 +920,7 @@ namespace AldeFen.Processing
                     // example, EVs {0, -2, 2} sort to {-2, 0, 2}, and the middle value 0 maps back
                     // to index 0. If two photos share an EV, the Hashtable keeps the later index.
                     // Any failure, such as missing EXIF, returns 0.
-                    int fileIndex = (int)inverseDeltaIndex[delta[NbImages / 2]];
-                    return fileIndex;
+                    return (int)inverseDeltaIndex[delta[NbImages / 2]];
                 }
                 catch (Exception)
                 {
