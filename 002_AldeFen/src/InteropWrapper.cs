@@ -608,7 +608,7 @@ namespace AldeFen {
 			}
 
 		public static float[] GetXmpParams(string xmpFileName, EToneMappingMethod method) {
-			float[] xmpParams = new float[20];
+			float[] xmpParams = new float[QuarevelConstants.XmpParamsLength];
 			int retCode = InteropPM.ParseXmp(xmpFileName, (int)method, xmpParams);
 			if (retCode < 0) {
 				throw new XmpSettingsException(retCode, xmpFileName, (int)method);
@@ -617,7 +617,7 @@ namespace AldeFen {
 		}
 
 		public static float[] GetXmpParams(string xmpFileName, EBlendingType method) {
-			float[] xmpParams = new float[20];
+			float[] xmpParams = new float[QuarevelConstants.XmpParamsLength];
 			// Only these three blending types have XMP settings. For any other type the parameters
 			// stay all zeros and the file is not read.
 			if (method != EBlendingType.Exposure && method != EBlendingType.ExposureFusion && method != EBlendingType.Average) {
@@ -633,7 +633,7 @@ namespace AldeFen {
 		public static float[] GetDefaultXmpParams(int method, int docType) {
 			// The index meanings depend on the method. Any slot not set below stays 0, and an
 			// unmatched method returns all zeros.
-			float[] curParams = new float[20];		// EToneMappingMethod
+			float[] curParams = new float[QuarevelConstants.XmpParamsLength];		// EToneMappingMethod
  
 			switch (method) {
 				// The case labels mix values cast from three different enums, so those enum values

@@ -1807,7 +1807,7 @@ namespace AldeFen
 		{
 			// Missing EXIF data or chromaticities are replaced with zero-filled arrays of the size
 			// the writer expects.
-			int[] exifBuf = (this.ExifBuffer != null)? this.ExifBuffer : new int[60];
+			int[] exifBuf = (this.ExifBuffer != null)? this.ExifBuffer : new int[ImageInfo.ExifLength];
 
 			float[] rgbwCoords = (this.rgbwCoords != null)? this.rgbwCoords : new float[7];
 
@@ -1989,7 +1989,7 @@ namespace AldeFen
 
 		private  bool TifIsRaw(string fileName)
 		{
-			int[] info = new int[72];
+			int[] info = new int[ImageInfo.InfoLength];
 
 			float[] dummy = null;
 
@@ -1998,7 +1998,7 @@ namespace AldeFen
 			InteropPM.GetRawInfo(fileName, dummy, info);
 			
 			// Slot 10 of the RAW info decides whether a TIFF is treated as RAW.
-			return info[10] == 45;
+			return info[ImageInfo.SlotRawMarker] == ImageInfo.RawDataMarker;
 		}
 
 
@@ -2290,13 +2290,13 @@ namespace AldeFen
 
             try
             {
-                int[] info = new int[72];
-                info[0] = Width;
-                info[1] = Height;
+                int[] info = new int[ImageInfo.InfoLength];
+                info[ImageInfo.SlotWidth] = Width;
+                info[ImageInfo.SlotHeight] = Height;
                 // With a quarter turn, the converter is given swapped target dimensions, because
                 // rotation happens afterwards.
-                info[2] = doFlip? qvSize.Height : qvSize.Width;
-                info[3] = doFlip? qvSize.Width  : qvSize.Height;
+                info[ImageInfo.SlotOutputWidth] = doFlip? qvSize.Height : qvSize.Width;
+                info[ImageInfo.SlotOutputHeight] = doFlip? qvSize.Width  : qvSize.Height;
 
                 // These slots are zeroed so the converter gets defined values.
                 info[4] = info[5] = info[6] = info[7] = info[8] = 0;
@@ -2422,11 +2422,11 @@ namespace AldeFen
                 }
                 else if (IsRaw)
                 {
-                    int[] info = new int[72];
-                    info[0] = Width;
-                    info[1] = Height;
-                    info[2] = size.Width;
-                    info[3] = size.Height;
+                    int[] info = new int[ImageInfo.InfoLength];
+                    info[ImageInfo.SlotWidth] = Width;
+                    info[ImageInfo.SlotHeight] = Height;
+                    info[ImageInfo.SlotOutputWidth] = size.Width;
+                    info[ImageInfo.SlotOutputHeight] = size.Height;
 
                     info[4] = info[5] = info[6] = info[7] = info[8] = 0;
 

@@ -795,8 +795,8 @@ namespace AldeFen.Processing
                 PhotoImage photoForExif = InputPhotos[MedianPhotoIndex];
                 if (photoForExif != null && photoForExif.ExifBuffer != null)
                 {
-                    var exifArray = new int[60];
-                    Array.Copy(photoForExif.ExifBuffer, exifArray, 60);
+                    var exifArray = new int[ImageInfo.ExifLength];
+                    Array.Copy(photoForExif.ExifBuffer, exifArray, ImageInfo.ExifLength);
                     exifBuffer = exifArray;
                 }
             }
@@ -1271,8 +1271,8 @@ namespace AldeFen.Processing
                         PhotoImage photoForExif = InputPhotos[MedianPhotoIndex];
                         if (photoForExif != null && photoForExif.ExifBuffer != null)
                         {
-                            var exifArray = new int[60];
-                            Array.Copy(photoForExif.ExifBuffer, exifArray, 60);
+                            var exifArray = new int[ImageInfo.ExifLength];
+                            Array.Copy(photoForExif.ExifBuffer, exifArray, ImageInfo.ExifLength);
                             exifBuffer = exifArray;
                         }
                     }

@@ -382,7 +382,7 @@ namespace AldeFen.Processing.Settings
     /// </summary>
     public override float[] GetParams()
     {
-      float[] blendingParams = new float[19];
+      float[] blendingParams = new float[QuarevelConstants.BlendingParamsLength];
       switch (BlendingType)
       {
         case EBlendingType.Adjusted:
