@@ -450,14 +450,14 @@ namespace AldeFen.Processing
             {
                 float[] tmParams = this.GetParams();
 
-                float examp = (float)tmParams[3] * 0.01f;         // becomes exponent
-                float contrast = (float)tmParams[4] * 0.01f; // becomes contrast
+                float examp = tmParams[3] * 0.01f;         // becomes exponent
+                float contrast = tmParams[4] * 0.01f; // becomes contrast
                 float log_contrast = this.CurrentSettings.Contrast;
                 float lightness = this.CurrentSettings.Compression;
                 // This maps contrast -10..10 onto 0..1. For example, a contrast of 2 gives
                 // (2+10)*0.05 = 0.6.
                 float sat_user_fac = (log_contrast + 10) * 0.05f;      // user's saturation setting (2->1.5), same use as tm_contrast
-                float global_light = (float)tmParams[0];       // don't use saturation
+                float global_light = tmParams[0];       // don't use saturation
                 int hdrType = (int)this.DocumentType;
 
                 float[] camCurve = new float[256];
@@ -529,9 +529,9 @@ namespace AldeFen.Processing
                     // unchanged, and at 10 it is 0.7. For example, lumParam[3]=0.3 and
                     // lightness=-5 gives 0.01+0.5*0.29 = 0.155.
                     if (lightness < 0) //lighten the image by raising the pow exp
-                        expB = 0.01f + ((float)(10f + lightness) / 10f) * (this.lumParam[3] - 0.01f);
+                        expB = 0.01f + ((10f + lightness) / 10f) * (this.lumParam[3] - 0.01f);
                     else if (lightness > 0) //darken the image by lowering the pow exp
-                        expB = 0.7f - ((float)(10f - lightness) / 10f) * (0.7f - this.lumParam[3]);
+                        expB = 0.7f - ((10f - lightness) / 10f) * (0.7f - this.lumParam[3]);
 
                     float glight = 1.0f - sat_user_fac;
                     float log_exp = expB;
