@@ -1793,7 +1793,7 @@ namespace AldeFen
 			{
 				from.Check(0, rowIn * (height - 1) + (long)width * pixel, "source");
 				// The view is cut to the buffer, which is as large as the screen.
-				drawWidth = (int)Math.Min(drawWidth, rowStrideOut / 3);
+				drawWidth = Math.Min(drawWidth, rowStrideOut / 3);
 				drawHeight = (int)Math.Min(drawHeight, to.Length / Math.Max(1, rowStrideOut));
 				int[] xs = new int[drawWidth * steps];
 				for (int dx = 0; dx < drawWidth; dx++)
