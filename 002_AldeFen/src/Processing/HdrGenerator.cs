@@ -286,7 +286,7 @@ namespace AldeFen.Processing {
 			MiscUtils.TraceMsg("({0}) Setting delta", Name);
 			MiscUtils.TraceMsg("({0}) Setting curve", Name);
 			SetCurve();
-			float[] mmm = new float[3];
+			float[] minMaxMean = new float[3];
 			progress = 0;
 			ProgressMeter.SetProgress (LocalText.TextTxtCombiHdr, progress, NumSteps);
 			float[] param = new float[20];
@@ -456,7 +456,7 @@ namespace AldeFen.Processing {
 								"About to call pm_hdr_merge for blending: k={0}, w={1}, h={2}, spp={3}, bps={4}",
 								NbImages, w, h, spp, bpsIn
 							);
-							status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, mmm, imagesBufferFull, cntExpo * sizePhoto);
+							status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, minMaxMean, imagesBufferFull, cntExpo * sizePhoto);
 							MiscUtils.TraceMsg("pm_hdr_merge returned: {0}", status);
 							unghostedPixRatios = null;
 							GC.Collect();
@@ -500,8 +500,8 @@ namespace AldeFen.Processing {
 							// may move imagesBuffer to disk.
 							RemoveImagesBuffer(null);
 							MiscUtils.TraceMsg(
-								"About to call pm_deghost: cntExpo={0}(+1) w={1}, h={2}, lenPyram={3}\nindexFixedExpo={4}\nnormExpos={5}\nmmm={6}",
-								cntExpo, w, h, lenPyram, MiscUtils.DumpArray(indexFixedExpo), MiscUtils.DumpArray(normExpos), MiscUtils.DumpArray(mmm)
+								"About to call pm_deghost: cntExpo={0}(+1) w={1}, h={2}, lenPyram={3}\nindexFixedExpo={4}\nnormExpos={5}\nminMaxMean={6}",
+								cntExpo, w, h, lenPyram, MiscUtils.DumpArray(indexFixedExpo), MiscUtils.DumpArray(normExpos), MiscUtils.DumpArray(minMaxMean)
 							);
 							InteropPMStructs.optim_param_struct pm_param = new InteropPMStructs.optim_param_struct();
 							pm_param.nbProc = RegistryAccess.NumberOfProcessorsToUse;
@@ -519,7 +519,7 @@ namespace AldeFen.Processing {
 							  imagesBufferFull,
 							  indexFixedExpo,
 							  ghostMask,
-							  mmm,
+							  minMaxMean,
 							  IsPreview ? resImage : imagesBuffer
 							);
 							// Outside preview, pm_deghost writes into imagesBuffer. The result is
@@ -549,7 +549,7 @@ namespace AldeFen.Processing {
 					MiscUtils.TraceMsg("({0}) About to merge to HDR", Name);
 					float[] unghostedPixRatios = new float[1 << bpsIn];
 					try {
-						status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, mmm, resImage, 0);
+						status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, minMaxMean, resImage, 0);
 					} catch(OutOfMemoryException oome) {
 						string msg = LocalText.TextMsgOutOfMemory;
 						if (NbImages > 3) msg += "\n\n" + String.Format(LocalText.TextMsgOutOfMemoryTooManyPhotos, NbImages);
@@ -575,7 +575,7 @@ namespace AldeFen.Processing {
 
 				MiscUtils.TraceMsg("({0}) Creating results HDR image", Name);
 				PhotoImage output = new PhotoImage(w, h, 3, 32, EImageFormatType.Quarevel, EPhotoImageType.Hdr);
-				output.PixelDimensions = mmm;
+				output.PixelDimensions = minMaxMean;
 				output.ImageBuffer = PBuffer.GetNewRef(resImage);
 				// Output from RAW photos not flipped on load is rotated here, so the width and
 				// height swap.
@@ -604,9 +604,9 @@ namespace AldeFen.Processing {
 				#endregion
 
 				MiscUtils.TraceMsg("({0}) Finalizing HDR image", Name);
-				output.PixelMin = mmm[0];
-				output.PixelMax = mmm[1];
-				output.PixelAverage = mmm[2];
+				output.PixelMin = minMaxMean[0];
+				output.PixelMax = minMaxMean[1];
+				output.PixelAverage = minMaxMean[2];
 				output.SetHdrPixelDimensions();
 				output.SetHdrHistogram();
 				output.BitsPerSample = 32;

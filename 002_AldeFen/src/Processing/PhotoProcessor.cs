@@ -1787,8 +1787,8 @@ namespace AldeFen.Processing
 
             int nW = w;
             int nH = h;
-            // key size to be allocated
-            long KeySize = ((long)(nW) * (long)(nH));
+            // length of the image pyramid: the image and each level halved from it
+            long pyramidLength = ((long)(nW) * (long)(nH));
             int nlevels = nH;
             if (nH > nW)
                 nlevels = nW;
@@ -1804,7 +1804,7 @@ namespace AldeFen.Processing
             {
                 fw = (fw >> 1) + (fw % 2);
                 fh = (fh >> 1) + (fh % 2);
-                KeySize += (long)fw * (long)fh;
+                pyramidLength += (long)fw * (long)fh;
             }
             // check if photos have ghosted zones
             if (coordGhostedRects == null)
@@ -1843,7 +1843,7 @@ namespace AldeFen.Processing
                 }
             }
             // nInpUsed now contains a number of selective input buffers to fill with W * H bits of 0
-            PBuffer Tok = null;
+            PBuffer deghostedBuf = null;
             PBuffer compOutBuf = null;
             if (nInpUsed > 0)
             {
@@ -1877,7 +1877,7 @@ namespace AldeFen.Processing
                         InteropPM.mergeBlocksWithOr(h * dimImp >> 3, curMask, pmOffs, mask, mskOffs >> 3);
                     }
 
-                    Tok = MemoryManager.AllocOptimal((long)stride * (long)nH * 4, false);
+                    deghostedBuf = MemoryManager.AllocOptimal((long)stride * (long)nH * 4, false);
 
                     // compOutBuf will hold compensated output buffer
                     compOutBuf = MemoryManager.AllocMem(inputBufLen * nInpUsed + outBufLen);
@@ -1927,11 +1927,11 @@ namespace AldeFen.Processing
                     if (SelectiveInputPhotos.Length == 1 && w != sourceW)
                         code = InteropPM.pm_deghost(ip, null, shaderParams, nInpUsed + 1,
                             w, h, w * spp, 0, 3, selectiveBpsIn, bpsOut, 16,
-                            16, KeySize, 0, 0, null, compOutBuf, null, mask, null, Tok);
+                            16, pyramidLength, 0, 0, null, compOutBuf, null, mask, null, deghostedBuf);
                     else
                         code = InteropPM.pm_deghost(ip, null, shaderParams, nInpUsed + 1,
                             w, h, w * spp + Xdelta, 0, 3, selectiveBpsIn, bpsOut, 16,
-                            16, KeySize, 0, 0, null, compOutBuf, null, mask, null, Tok);
+                            16, pyramidLength, 0, 0, null, compOutBuf, null, mask, null, deghostedBuf);
                     mask.Dispose(); mask = null;
                     Utils.MiscUtils.TraceMsg("pm_deghost returned: {0}", code);
                     // A negative code from pm_deghost is raised as a ProcessException, and the
@@ -1948,12 +1948,12 @@ namespace AldeFen.Processing
                         int rowStride = w * spp;
                         int newRowStride = sourceW * spp + Xdelta;
                         PBuffer newCompOut = MemoryManager.AllocMem((long)newRowStride * (long)h * (bpsOut >> 3));
-                        InteropPM.copyAndConvertImageRows(sourceW, h, rowStride, newRowStride, spp, bpsOut, 0, Tok, 0, newCompOut, 0);
+                        InteropPM.copyAndConvertImageRows(sourceW, h, rowStride, newRowStride, spp, bpsOut, 0, deghostedBuf, 0, newCompOut, 0);
                         w = sourceW;
                         inputBuff = newCompOut;
                     }
                     else
-                        inputBuff = PBuffer.GetNewRef(Tok);
+                        inputBuff = PBuffer.GetNewRef(deghostedBuf);
                 }
                 catch (Exception ex)
                 {
@@ -1962,8 +1962,8 @@ namespace AldeFen.Processing
                 }
                 finally
                 {
-                    if (Tok != null)
-                        Tok.Dispose();
+                    if (deghostedBuf != null)
+                        deghostedBuf.Dispose();
                     if (mask != null)
                         mask.Dispose();
                     if (compOutBuf != null)
