@@ -343,7 +343,7 @@ namespace AldeFen.Processing
                 // When retCode is 0 or less, nothing is added.
                 retCode = InteropPM.mem4contrast_optimizer(RegistryAccess.NumberOfProcessorsToUse, dim_param, memRetBuffer);
                 if (retCode > 0)
-                    memForCCORetBuffer = (long)(System.IntPtr)memRetBuffer[0];
+                    memForCCORetBuffer = (long)memRetBuffer[0];
 
                 // Get the buffer
                 imgBuffer = MemoryManager.AllocOptimal(allocation + memForCCORetBuffer, false);
@@ -636,7 +636,7 @@ namespace AldeFen.Processing
                 // this call is not checked before allocating.
                 retCode = InteropPM.mem4enhancer(hdrType, dim_param, tm2_param, null, memRetBuffer);
 
-                long ll_pImage_len = (long)(System.IntPtr)memRetBuffer[0];
+                long ll_pImage_len = (long)memRetBuffer[0];
 
                 // Get the buffer
                 PBuffer imageBuffer = MemoryManager.AllocOptimal(ll_pImage_len, false);
