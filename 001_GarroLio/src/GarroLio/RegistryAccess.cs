@@ -1258,9 +1258,9 @@ namespace GarroLio
                     {
                         var appInfo = new ApplicationItem(rkApp.GetValue("InstallLocation") as string, rkApp.GetValue("DisplayName") as string);
                         var table = new Hashtable();
-                        foreach (string skName2 in rkApp.GetValueNames())
+                        foreach (string valueName in rkApp.GetValueNames())
                         {
-                            table.Add(skName2, rkApp.GetValue(skName2));
+                            table.Add(valueName, rkApp.GetValue(valueName));
                         }
                         tableList.Add(table);
                         appsList.Add(appInfo);
