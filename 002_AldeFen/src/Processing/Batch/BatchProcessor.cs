@@ -1501,10 +1501,9 @@ namespace AldeFen.Processing.Batch
 					SaveCustomXmpSettings();
                 }
             }
-            catch (SystemException s)
+            catch (SystemException)
             {
                 // The exception text is not reported. Only the generic error message is shown.
-                string S = s.ToString();
                 if (currentSetNumber > 0)
                     message = String.Format(LocalText.TextMsgBatchEnd, outputPath);
                 message = LocalText.TextMsgBatchEnderror;
