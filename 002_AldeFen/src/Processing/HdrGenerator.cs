@@ -295,9 +295,9 @@ namespace AldeFen.Processing {
 			EExposureInfo imageStatus = ExifMissing();
 			int status = 0;
 			if (GuessMultipleEV && imageStatus == EExposureInfo.Different) {
-				int[] niv = new int[NbImages];
-				status = InteropPM.ImageMedian(NbImages, w, h, w * spp, spp, bpsIn, imagesBuffer, niv);
-				status = InteropPM.GuessEV(0, NbImages, 0, niv, deltaT);
+				int[] medians = new int[NbImages];
+				status = InteropPM.ImageMedian(NbImages, w, h, w * spp, spp, bpsIn, imagesBuffer, medians);
+				status = InteropPM.GuessEV(0, NbImages, 0, medians, deltaT);
 			}
 			GhostMask = null;
 			int[] rks = new int[NbImages];
