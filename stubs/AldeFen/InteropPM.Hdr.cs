@@ -88,7 +88,7 @@ namespace AldeFen
 		/// The median of each image's pixels (the mean of their samples), on a scale of 0 - 255 whatever the depth.
 		/// Image i starts at i * rowStride * height samples.
 		/// </summary>
-		public static unsafe int ImageMedian(int nbImages, int width, int height, int rowStride, int spp, int bps, PBuffer images, int[] modes)
+		public static unsafe int ImageMedian(int nbImages, int width, int height, int rowStride, int spp, int bps, PBuffer images, int[] medians)
 		{
 			int bytes = bps >> 3;
 			long imageSamples = (long)rowStride * height;
@@ -114,7 +114,7 @@ namespace AldeFen
 					int median = 0;
 					while (median < 255 && seen + histogram[median] <= half)
 						seen += histogram[median++];
-					modes[i] = median;
+					medians[i] = median;
 				}
 			}
 			return 1;
