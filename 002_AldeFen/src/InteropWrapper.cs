@@ -917,14 +917,13 @@ namespace AldeFen {
 			if (bps != 32) return -1;
 			int retCode = 0;
 			long lenLong = (long)w*(long)h*4;
-			long len0 = lenLong;
 			PBuffer tmpBuff = null;
 			try {
 				tmpBuff = MemoryManager.AllocMem(lenLong, false);
 				retCode = InteropPM.Denoise1(denoisingType, w, h, rowStride, spp, bps, imageBuff, tmpBuff);
 				// Here only a positive code counts as success, unlike CorrectCA, which accepts
 				// zero. Zero therefore ends up as ProcessException(0).
-				if (retCode > 0 ) retCode = InteropPM.CopyMem(tmpBuff, 0, len0, imageBuff, 0);
+				if (retCode > 0 ) retCode = InteropPM.CopyMem(tmpBuff, 0, lenLong, imageBuff, 0);
 				else {
 					if (retCode == -4) throw new OutOfMemoryHdrGenerationReduceNoise();
 					throw new ProcessException(retCode);
