@@ -534,8 +534,6 @@ namespace AldeFen.Processing
                         expB = 0.7f - ((10f - lightness) / 10f) * (0.7f - this.lumParam[3]);
 
                     float glight = 1.0f - sat_user_fac;
-                    float log_exp = expB;
-                    float log_global_light = global_light;
 
 
                     callStartTime = DateTime.Now;
