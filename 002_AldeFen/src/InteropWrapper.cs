@@ -86,7 +86,7 @@ namespace AldeFen {
 				retCode = InteropPM.raw_convert(RegistryAccess.NumberOfProcessorsToUse, fileName, convParams, infos, rowOut, isBgr?1:0, applySRGB?1:0, pImage, offset);
 				// A return code of -4 becomes OutOfMemoryException rather than a read failure. It
 				// is checked first because it is also negative.
-				if (retCode == -4) throw new OutOfMemoryException();
+				if (retCode == (int)EReturnCode.OutOfMemory) throw new OutOfMemoryException();
 				if (retCode < 0) throw new CantOpenHdrException(retCode, CantOpenHdrException.ExceptionLocation.Reading);
 			} finally {
 				// This sits in finally, so the return code is traced even when one of the
@@ -887,7 +887,7 @@ namespace AldeFen {
 				// other negative code becomes ProcessException.
 				if (retCode >= 0) retCode = InteropPM.CopyMem(tmpBuff, 0, (long)bpr*(long)h, imageBuff, 0);
 				else {
-					if (retCode == -4) throw new OutOfMemoryHdrGenerationReduceCA();
+					if (retCode == (int)EReturnCode.OutOfMemory) throw new OutOfMemoryHdrGenerationReduceCA();
 					throw new ProcessException(retCode);
 				}
 				return retCode;
@@ -925,7 +925,7 @@ namespace AldeFen {
 				// zero. Zero therefore ends up as ProcessException(0).
 				if (retCode > 0 ) retCode = InteropPM.CopyMem(tmpBuff, 0, lenLong, imageBuff, 0);
 				else {
-					if (retCode == -4) throw new OutOfMemoryHdrGenerationReduceNoise();
+					if (retCode == (int)EReturnCode.OutOfMemory) throw new OutOfMemoryHdrGenerationReduceNoise();
 					throw new ProcessException(retCode);
 				}
 				return retCode;

@@ -532,7 +532,7 @@ namespace AldeFen.Processing {
 							MiscUtils.TraceMsg("pm_deghost returned: {0}", status);
 							// Status -4 is reported as out of memory while deghosting, and any
 							// other negative status becomes a ProcessException.
-							if (status == -4) throw new OutOfMemoryHdrGenerationDeghost();
+							if (status == (int)EReturnCode.OutOfMemory) throw new OutOfMemoryHdrGenerationDeghost();
 							if (status < 0) throw new ProcessException(status);
 						} finally {
 							if (imagesBufferFull != null) imagesBufferFull.Dispose();

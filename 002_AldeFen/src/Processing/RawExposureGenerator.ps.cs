@@ -94,7 +94,7 @@ namespace AldeFen.Processing
 			                                        inputImg.ImageBuffer, imagesBuffer,
 			                                        new GarroLio.QuarevelCallbacks.ProgressCallback(ProgressCallback));
 			// -4 is reported as out-of-memory; any other negative code becomes a ProcessException.
-			if (ret == -4)
+			if (ret == (int)EReturnCode.OutOfMemory)
 				throw new OutOfMemoryException();
 			else if (ret < 0)
 				throw new ProcessException(ret);

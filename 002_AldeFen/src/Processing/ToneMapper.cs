@@ -398,7 +398,7 @@ namespace AldeFen.Processing
                 {
                     // A return code of -4 is reported as an out-of-memory error. Any other
                     // negative code becomes a generic exception.
-                    if (retCode == -4)
+                    if (retCode == (int)EReturnCode.OutOfMemory)
                         throw new OutOfMemoryException();
                     throw new Exception(string.Format("Error in Details Enhancer: {0}", retCode));
                 }
@@ -654,7 +654,7 @@ namespace AldeFen.Processing
 
                     if (retCode < 0)
                     {
-                        if (retCode == -4)
+                        if (retCode == (int)EReturnCode.OutOfMemory)
                             throw new OutOfMemoryException();
                         throw new Exception(string.Format("Error in Details Enhancer: {0}", retCode));
                     }
