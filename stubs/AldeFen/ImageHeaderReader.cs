@@ -460,7 +460,7 @@ namespace AldeFen
 			{
 				return false;
 			}
-			if (e.Type != 5 && e.Type != 10)
+			if (e.Type != TiffDirectory.Rational && e.Type != TiffDirectory.SRational)
 			{
 				long value = UInt(ifd, tag, index, long.MinValue);
 				if (value == long.MinValue)
@@ -472,8 +472,8 @@ namespace AldeFen
 				return true;
 			}
 			byte[] b = ReadAt(e.ValueOffset + index * 8, 8);
-			numerator = e.Type == 10 ? (long)(int)U32(b, 0) : U32(b, 0);
-			denominator = e.Type == 10 ? (long)(int)U32(b, 4) : U32(b, 4);
+			numerator = e.Type == TiffDirectory.SRational ? (long)(int)U32(b, 0) : U32(b, 0);
+			denominator = e.Type == TiffDirectory.SRational ? (long)(int)U32(b, 4) : U32(b, 4);
 			return true;
 		}
 
