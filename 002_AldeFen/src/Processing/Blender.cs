@@ -337,7 +337,7 @@ namespace AldeFen.Processing
                     imageOut.XmpData = this.xmpDataBuffer;
                     imageOut.LensInfo = this.lensInfo;
                     imageOut.IptcBuffer = this.iptcBuffer;
-                    imageOut.IptcLen = this.ipctLen;
+                    imageOut.IptcLen = this.iptcLen;
                     imageOut.KeywordAdded = 0;
                     
                     if (RegistryAccess.PhotoNamingSuffixType == EDefaultNameSuffixType.EDNST_SUFFIX)

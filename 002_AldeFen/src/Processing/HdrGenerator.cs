@@ -619,7 +619,7 @@ namespace AldeFen.Processing {
 				output.IptcBuffer = iptcBuffer;
 				output.XmpData = xmpDataBuffer;
 				output.LensInfo = lensInfo;
-				output.IptcLen = ipctLen;
+				output.IptcLen = iptcLen;
 				output.KeywordAdded = 0;
 
 

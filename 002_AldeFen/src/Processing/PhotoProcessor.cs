@@ -40,7 +40,7 @@ namespace AldeFen.Processing
         public long size;
         public int stride;
         public int profileLen;
-        public int ipctLen;
+        public int iptcLen;
         public int dpi;
         public int orientation;
         protected bool isPreview = false;         // flag to indicate a preview processing
@@ -808,7 +808,7 @@ namespace AldeFen.Processing
                 profileLen = InputPhoto.ProfileLen;
             }
             iptcBuffer = InputPhoto.IptcBuffer;
-            ipctLen = InputPhoto.IptcLen;
+            iptcLen = InputPhoto.IptcLen;
             xmpDataBuffer = InputPhoto.XmpData;
             lensInfo = InputPhoto.LensInfo;
         }
@@ -1122,7 +1122,7 @@ namespace AldeFen.Processing
                             SetImageProperties();
 
                             Utils.MiscUtils.TraceMsg("({10})w={0}\r\nh={1}\r\nbps={2}\r\nspp={3}\r\nsize={4}\r\nstride={5}\r\ndpi={6}\r\nimf={7}\r\nipctl={8}\r\npl={9}",
-                                w, h, bpsIn, spp, size, stride, dpi, imageFormat, ipctLen, profileLen, Name);
+                                w, h, bpsIn, spp, size, stride, dpi, imageFormat, iptcLen, profileLen, Name);
                             Utils.MiscUtils.TraceMsg("({3})exfl={0}\r\ngpsl={1}\r\nrpl={2}", exifBuffer != null ? exifBuffer.Length : -1,
                                gpsBuffer != null ? gpsBuffer.Length : -1, profileBuffer != null ? profileBuffer.Length : -1, Name);
                             long newSize = size * NbImages;
@@ -1283,7 +1283,7 @@ namespace AldeFen.Processing
                         profileLen = InputPhoto.ProfileLen;
                     }
                     iptcBuffer = InputPhoto.IptcBuffer;
-                    ipctLen = InputPhoto.IptcLen;
+                    iptcLen = InputPhoto.IptcLen;
                     xmpDataBuffer = InputPhoto.XmpData;
                     lensInfo = InputPhoto.LensInfo;
                 }

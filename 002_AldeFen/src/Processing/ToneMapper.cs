@@ -796,7 +796,7 @@ namespace AldeFen.Processing
                     newImage.ProfileLen = profileLen;
                     newImage.XmpData = xmpDataBuffer;
                     newImage.LensInfo = lensInfo;
-                    newImage.IptcLen = ipctLen;
+                    newImage.IptcLen = iptcLen;
                     newImage.KeywordAdded = 0;
                     newImage.DPI = dpi;
                     newImage.Orientation = orientation;
