@@ -779,11 +779,11 @@ namespace GarroLio
         /// Must be assigned at startup, before MainApplicationPath and the folders built on it are
         /// read.
         /// </summary>
-        private static Assembly mainsAssembly;
+        private static Assembly mainAssembly;
         public static Assembly MainAssembly
         {
-            get { return mainsAssembly; }
-            set { mainsAssembly = value; }
+            get { return mainAssembly; }
+            set { mainAssembly = value; }
         }
 
         public static WriteMessageHandler messageWriter = null;
@@ -807,7 +807,7 @@ namespace GarroLio
         {
             get
             {
-                string path = mainsAssembly.Location;
+                string path = mainAssembly.Location;
                 return path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             }
         }

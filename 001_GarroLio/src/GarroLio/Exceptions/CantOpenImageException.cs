@@ -20,7 +20,7 @@ namespace GarroLio.Exceptions
             RawUnableToRead = 7
         }
 
-        private string mainErroMessage = LocalText.TextMsgErrOpen;
+        private string mainErrorMessage = LocalText.TextMsgErrOpen;
         private ELoadingImageError reason;
         private string fileName;
 
