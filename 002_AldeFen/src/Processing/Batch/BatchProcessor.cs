@@ -1040,33 +1040,33 @@ namespace AldeFen.Processing.Batch
         {
             // Relative cost of a set. For example, 3 images with alignment and Heavy noise
             // reduction give 60 + 100 + 200 = 360.
-            int rt = 20 * numInSet;
+            int rt = QuarevelConstants.ImageLoadTime * numInSet;
 
 		    if (AlignImages)
-                rt += 100;
+                rt += QuarevelConstants.ImageAlignTime;
 		
             if (HdrGenerationSettings.DeghostingEnabled && HdrGenerationSettings.DeghostingStrength > 0)
-                rt += 100;
+                rt += QuarevelConstants.ImageDeghostTime;
             
 		    switch (HdrGenerationSettings.ReduceNoise)
 		    {
 			    case ENoiseReductionType.CyanMagenta:
-				    rt += 100 * numInSet;
+				    rt += QuarevelConstants.ImageDenoiseTime * numInSet;
 				    break;
 			    case ENoiseReductionType.Heavy:
 				    // Math.Round rounds halves to even, so 3 images give 2 and 5 images also give
 				    // 2. Uniform truncates instead.
-				    rt += 100 * (int) Math.Round(numInSet / 2.0);
+				    rt += QuarevelConstants.ImageDenoiseTime * (int) Math.Round(numInSet / 2.0);
 				    break;
 			    case ENoiseReductionType.Uniform:
-				    rt += 100 * (numInSet / 2);
+				    rt += QuarevelConstants.ImageDenoiseTime * (numInSet / 2);
 				    break;
 			    case ENoiseReductionType.Extreme:
-				    rt += 100;
+				    rt += QuarevelConstants.ImageDenoiseTime;
 				    break;
             }
             if (HdrGenerationSettings.ReduceChromaticAberrations)
-			    rt += 100;
+			    rt += QuarevelConstants.ImageRemoveCATime;
             return rt;
         }
 

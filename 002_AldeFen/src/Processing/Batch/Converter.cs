@@ -620,19 +620,19 @@ namespace AldeFen.Processing.Batch
 				switch (conversionType)
 				{
 					case EConvertType.Hdr2Ldr:
-						if (DetailsEnhance) weight += 100;
-						if (ContrastOptimize) weight += 60;
-						if (ToneCompress) weight += 50;
+						if (DetailsEnhance) weight += QuarevelConstants.DetailsEnhancerTime;
+						if (ContrastOptimize) weight += QuarevelConstants.ContrastOptimizerTime;
+						if (ToneCompress) weight += QuarevelConstants.ToneCompressorTime;
 						// The CA and noise weights are added even when no tone-mapping method is
 						// selected, to match the preprocessing PreProcessHdrToLdr may run.
-						if (RegistryAccess.RawCorrectCA) weight += 100;
-						if (RegistryAccess.RawReduceNoise != ENoiseReductionType.NotSet) weight += 100;
+						if (RegistryAccess.RawCorrectCA) weight += QuarevelConstants.ImageRemoveCATime;
+						if (RegistryAccess.RawReduceNoise != ENoiseReductionType.NotSet) weight += QuarevelConstants.ImageDenoiseTime;
 						break;
 					case EConvertType.Ldr2Hdr:
-						weight += 100;
+						weight += QuarevelConstants.ImageGenerateHDRTime;
 						break;
 					case EConvertType.RemoveWatermark:
-						weight += 10;
+						weight += QuarevelConstants.ImageRemoveWatermarkTime;
 						break;
 					default:
 						// Other conversion types weigh 1, so the global maximum never depends on
