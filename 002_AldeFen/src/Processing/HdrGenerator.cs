@@ -239,10 +239,10 @@ namespace AldeFen.Processing {
 			base.InitProcess();
 		}
 
-		protected int ReduceCASteps { get { return (CurrentSettings.ReduceChromaticAberrations ? 100 : 0); } }
-		protected int GenerateHDRSteps { get { return 100; } }
+		protected int ReduceCASteps { get { return (CurrentSettings.ReduceChromaticAberrations ? QuarevelConstants.ImageRemoveCATime : 0); } }
+		protected int GenerateHDRSteps { get { return QuarevelConstants.ImageGenerateHDRTime; } }
 		protected int DenoiseMergedImageSteps {
-			get { return ReduceNoise == ENoiseReductionType.ReduceChromaticNoiseSmart ? 100 : 0; }
+			get { return ReduceNoise == ENoiseReductionType.ReduceChromaticNoiseSmart ? QuarevelConstants.DenoiseMergedImageTime : 0; }
 		}
 
 		/// <summary>

@@ -551,7 +551,7 @@ namespace AldeFen.Processing
         // Number of steps to complete : Load + Align + Denoise
         protected int ImageLoadSteps
         {
-            get { return NbImages * 20; }
+            get { return NbImages * QuarevelConstants.ImageLoadTime; }
         }
         protected int DenoiseSteps
         {
@@ -561,7 +561,7 @@ namespace AldeFen.Processing
                 // denoise steps to the loading phase.
                 if (ReduceNoise == ENoiseReductionType.DenoiseSingleImage)
                     return 0;
-                return GetNumberOfImagesToDenoise() * 100;
+                return GetNumberOfImagesToDenoise() * QuarevelConstants.ImageDenoiseTime;
             }
         }
         protected int AlignSteps
@@ -569,7 +569,7 @@ namespace AldeFen.Processing
             // 100 steps are counted per pair of images, with integer division. For example, 3
             // images give 150 steps and 1 image gives 50, although AlignImages already excludes
             // the case of a single image.
-            get { return (AlignImages && !(imagesAligned)) ? 100 * NbImages / 2 : 0; }
+            get { return (AlignImages && !(imagesAligned)) ? QuarevelConstants.ImageAlignTime * NbImages / 2 : 0; }
         }
 
         public virtual string FileSuffix
@@ -1109,7 +1109,7 @@ namespace AldeFen.Processing
                     string txt = curInput.RealFormat == EImageFormatType.Raw ? string.Format(LocalText.TextTxtLoad3, curInput.ShortFileName) : LocalText.TextTxtLoad2;
                     // Loading advances by 20 per image, which matches ImageLoadSteps (NbImages *
                     // 20).
-                    ProgressMeter.SetProgress(txt, (i + 1) * 20, ImageLoadSteps);
+                    ProgressMeter.SetProgress(txt, (i + 1) * QuarevelConstants.ImageLoadTime, ImageLoadSteps);
 
                     Utils.MiscUtils.TraceMemory("(" + Name + ")pp.image.loading.a");
                     try
@@ -1386,7 +1386,7 @@ namespace AldeFen.Processing
                         strInputFileName = InputPhotos[EVorder[cpt]].ShortFileName;
                     ProgressMeter.SetProgress(string.Format(LocalText.TextReducingNoiseOnImage, strInputFileName), progress, DenoiseSteps);
                     code = InteropPM.Denoise2(w, h, spp, w * spp, bpsIn, maxMWork, thread, coef, workBuf, bb, EVorder[cpt] * imageDataSize, outputBuf);
-                    progress += 100;
+                    progress += QuarevelConstants.ImageDenoiseTime;
                     ProgressMeter.SetProgress(string.Format(LocalText.TextReducingNoiseOnImage, strInputFileName), progress, DenoiseSteps);
                     // The denoised copy replaces the original image only when Denoise2 succeeds.
                     // On a negative code, that image stays as loaded.
