@@ -1419,14 +1419,14 @@ namespace AldeFen.Processing.Batch
     /// </summary>
     public float[] GetDelta(PhotoImage img)
     {
-      float[] exifdata = new float[7];
+      float[] exifdata = new float[QuarevelConstants.ExpositionLength];
 
       // Only one image is processed, using seven EXIF values. GetEV rewrites the array in place,
       // and the first slot holds the result.
       for (int i = 0; i < 1; ++i)
-        for (int c = 0; c < 7; ++c)
+        for (int c = 0; c < QuarevelConstants.ExpositionLength; ++c)
         {
-          exifdata[i * 7 + c] = img.ExifBuffer[c];
+          exifdata[i * QuarevelConstants.ExpositionLength + c] = img.ExifBuffer[c];
         }
 
       float[] _image_delta_ev = new float[1];
@@ -1434,7 +1434,7 @@ namespace AldeFen.Processing.Batch
       {
         for (int i = 0; i < _image_delta_ev.Length; ++i)
         {
-          _image_delta_ev[i] = exifdata[i * 7 + 0];
+          _image_delta_ev[i] = exifdata[i * QuarevelConstants.ExpositionLength + 0];
         }
       }
 
