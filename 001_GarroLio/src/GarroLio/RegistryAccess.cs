@@ -1579,25 +1579,25 @@ namespace GarroLio
 
         public static int MainTop
         {
-            get { return GetQuarevelIntKey(GeneralSection, KeyMainTop, 15); }
+            get { return GetQuarevelIntKey(GeneralSection, KeyMainTop, QuarevelConstants.DefaultMainTop); }
             set { SetQuarevelKey(GeneralSection, KeyMainTop, value); }
         }
 
         public static int MainLeft
         {
-            get { return GetQuarevelIntKey(GeneralSection, KeyMainLeft, 15); }
+            get { return GetQuarevelIntKey(GeneralSection, KeyMainLeft, QuarevelConstants.DefaultMainLeft); }
             set { SetQuarevelKey(GeneralSection, KeyMainLeft, value); }
         }
 
         public static int MainWidth
         {
-            get { return GetQuarevelIntKey(GeneralSection, KeyMainWidth, 1000); }
+            get { return GetQuarevelIntKey(GeneralSection, KeyMainWidth, QuarevelConstants.DefaultMainWidth); }
             set { SetQuarevelKey(GeneralSection, KeyMainWidth, value); }
         }
 
         public static int MainHeight
         {
-            get { return GetQuarevelIntKey(GeneralSection, KeyMainHeight, 720); }
+            get { return GetQuarevelIntKey(GeneralSection, KeyMainHeight, QuarevelConstants.DefaultMainHeight); }
             set { SetQuarevelKey(GeneralSection, KeyMainHeight, value); }
         }
 
