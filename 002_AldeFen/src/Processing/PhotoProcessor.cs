@@ -1431,7 +1431,7 @@ namespace AldeFen.Processing
             // A max shift of zero means "not set", and the default proportion is used instead.
             if (maxShift == 0)
             {
-                maxShift = 0.12f;
+                maxShift = QuarevelConstants.AlignmentDefaultMaxShiftProportionGUI;
             }
             if (AlignmentType == EAlignmentType.Translation)
             {

@@ -725,7 +725,7 @@ namespace AldeFen.Processing.Batch
                 // 0.12 is sent as 12.
                 float maxShift = AlignmentMaxShiftProportion;
                 if (maxShift == 0)
-				    maxShift = 0.12f;
+				    maxShift = QuarevelConstants.AlignmentDefaultMaxShiftProportionBatch;
 			    maxShift *= 100;
                 rt.AppendFormat("{0} {1} ", "-am", maxShift);
             }
