@@ -143,7 +143,7 @@ namespace GarroLio {
     public PBuffer AllocateOptimal(Type type, long toAlloc, bool shareable) {
       // Above 102,400 elements the buffer goes to shared memory; at or below it stays a managed
       // array.
-      if (toAlloc > 100 * 1024)
+      if (toAlloc > QuarevelConstants.MaxClientSideOptimAllocBytes)
         return Allocate(type, toAlloc, shareable);
       else
         return AllocateManaged(type, toAlloc);

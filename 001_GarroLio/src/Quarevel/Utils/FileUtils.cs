@@ -305,8 +305,8 @@ namespace Quarevel.Utils
 
                 // Several files from one folder are handled: after the first deletion the folder
                 // no longer exists, so later entries are skipped.
-                if (tempFolder.StartsWith("temp_lrexport2quarevel_")
-                    && tempFolder.Length == 35
+                if (tempFolder.StartsWith(QuarevelConstants.ImportTempFolderPrefix)
+                    && tempFolder.Length == QuarevelConstants.ImportTempFolderLength
                     && Directory.Exists(dirName))
                 {
                     try
