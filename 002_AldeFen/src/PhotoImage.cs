@@ -2518,10 +2518,10 @@ namespace AldeFen
 
 			// Slots 16 and 17 of the EXIF data hold the embedded thumbnail's file offset and
 			// length.
-			if (info != null && info.ExifBuffer != null && info.ExifBuffer.Length > 17)
+			if (info != null && info.ExifBuffer != null && info.ExifBuffer.Length > QuarevelConstants.IndexExifThumbLength)
 			{
-				int thumbOffset = info.ExifBuffer[16];
-				int thumbLen = info.ExifBuffer[17];
+				int thumbOffset = info.ExifBuffer[QuarevelConstants.IndexExifThumbOffset];
+				int thumbLen = info.ExifBuffer[QuarevelConstants.IndexExifThumbLength];
 
 				// Lengths of 32 bytes or less are not treated as a thumbnail.
 				if (thumbOffset > 0 && thumbLen > 32)

@@ -409,7 +409,7 @@ namespace AldeFen.Processing.Batch
 					{
 						double numpix = (double)info.Width * ((double)info.Height)/1000000.0;
 						this.NotifyProgress("## Image megapixels: " + numpix.ToString(), ELoggingType.Trace);
-						if (numpix > 50.0)
+						if (numpix > QuarevelConstants.ToneMapHDRLargeImageMPix)
 							return true;
 					}
 				}
