@@ -24,13 +24,13 @@ namespace Quarevel.Controls.ToneMapping
             // The order sets the value mapping: index 0 (btnMin) reads as 4 and index 4 (btnMax)
             // reads as 0, so reordering this array changes LightSmoothing.
             this.lightSmoothingButtons = new KButton[] { btnMin, btnLow, btnMid, btnHigh, btnMax };
-            foreach (KButton kbutton1 in this.lightSmoothingButtons)
+            foreach (KButton button in this.lightSmoothingButtons)
             {
-                kbutton1.ButtonPushed += new KButton.ButtonPushedHandler(this.PushedButtonChanged);
+                button.ButtonPushed += new KButton.ButtonPushedHandler(this.PushedButtonChanged);
                 // Each button moves 2 px right and loses 2 px of height. This runs once, on the
                 // designer layout.
-                kbutton1.Location = new Point(kbutton1.Left + 2, kbutton1.Top);
-                kbutton1.Size = new Size(kbutton1.Width, kbutton1.Height - 2);
+                button.Location = new Point(button.Left + 2, button.Top);
+                button.Size = new Size(button.Width, button.Height - 2);
             }
             this.sldSmoothing = new KSlider();
             this.sldSmoothing.TabIndex = 0;
@@ -92,8 +92,8 @@ namespace Quarevel.Controls.ToneMapping
             {
                 for (int index = 0; index < this.lightSmoothingButtons.Length; index++)
                 {
-                    KButton kbutton1 = this.lightSmoothingButtons[index];
-                    if (kbutton1.IsSelectePushButton)
+                    KButton button = this.lightSmoothingButtons[index];
+                    if (button.IsSelectePushButton)
                     {
                         // Example: btnMid at index 2 returns 2 and btnMin returns 4.
                         return 4 - index;
@@ -125,11 +125,11 @@ namespace Quarevel.Controls.ToneMapping
         {
             get
             {
-                foreach (KButton kbutton1 in this.lightSmoothingButtons)
+                foreach (KButton button in this.lightSmoothingButtons)
                 {
-                    if (kbutton1.IsSelectePushButton)
+                    if (button.IsSelectePushButton)
                     {
-                        return kbutton1;
+                        return button;
                     }
                 }
                 return null;
@@ -139,34 +139,34 @@ namespace Quarevel.Controls.ToneMapping
         {
             // Resizing runs only when the expanded state flips, so repeated calls with the same
             // value do not keep growing the control.
-            bool flag1 = this.expanded != expanded;
-            int num1 = expanded ? 1 : -1;
-            if (flag1)
+            bool stateChanged = this.expanded != expanded;
+            int direction = expanded ? 1 : -1;
+            if (stateChanged)
             {
                 this.expanded = expanded;
                 // This is ±12 px. Each button gets half of it, 6 px.
-                int num2 = this.expandWidth * num1;
-                foreach (Control control1 in new Control[4] { this, this.pnlMain, this.pnlMain, this.pnlButtons
+                int widthChange = this.expandWidth * direction;
+                foreach (Control control in new Control[4] { this, this.pnlMain, this.pnlMain, this.pnlButtons
                  })
                 {
-                    control1.Size = new Size(control1.Width + num2, control1.Height);
+                    control.Size = new Size(control.Width + widthChange, control.Height);
                 }
-                foreach (KButton kbutton1 in this.lightSmoothingButtons)
+                foreach (KButton button in this.lightSmoothingButtons)
                 {
-                    kbutton1.Size = new Size(kbutton1.Width + (num2 / 2), kbutton1.Height);
+                    button.Size = new Size(button.Width + (widthChange / 2), button.Height);
                     // Cache the designer font once so the +0.25 pt is always applied to the
                     // original size and never stacks across toggles.
-                    if (initLightBtnFont == null) { initLightBtnFont = kbutton1.Font; }
+                    if (initLightBtnFont == null) { initLightBtnFont = button.Font; }
                     Font fnt = initLightBtnFont;
                     float size = fnt.Size;
                     if (expanded) { size += .25f; }
                     Font fntNew = new Font(fnt.FontFamily.ToString(), size, fnt.Style, fnt.Unit, fnt.GdiCharSet);
-                    kbutton1.Font = fntNew;
+                    button.Font = fntNew;
                     // btnHigh and btnMax stay in place, and the other buttons shift by the same 6
                     // px their width changes.
-                    if ((kbutton1 != this.btnHigh) && (kbutton1 != this.btnMax))
+                    if ((button != this.btnHigh) && (button != this.btnMax))
                     {
-                        kbutton1.Location = new Point(kbutton1.Left + (num2 / 2), kbutton1.Top);
+                        button.Location = new Point(button.Left + (widthChange / 2), button.Top);
                     }
                 }
             }
