@@ -781,8 +781,7 @@ namespace Quarevel.Controls
         public static int GetTextWidth(Graphics g, Font f, string text)
         {
             // SizeF.ToSize truncates, so fractional widths round down.
-            int width = g.MeasureString(text, f).ToSize().Width; 
-            return width;
+            return g.MeasureString(text, f).ToSize().Width;
         }
 
         public static int GetTextWidth(Control c, string text)

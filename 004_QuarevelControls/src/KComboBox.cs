@@ -61,9 +61,7 @@ namespace Quarevel.Controls
                 // Visible rows are capped at MaxDropDownItems. For example, 20 items, a cap of 8
                 // and a row height of 16 give 128 px. An empty list gives 0.
                 int height = Math.Min(MaxDropDownItems, Items.Count) * (DrawMode == DrawMode.OwnerDrawVariable ? DropDownItemHeight : ItemHeight);
-                int width = DropDownWidth;
-                Rectangle r = new Rectangle(0, 0, width, height);
-                return r;
+                return new Rectangle(0, 0, DropDownWidth, height);
             }
         }
         private Rectangle RectangleListAndText

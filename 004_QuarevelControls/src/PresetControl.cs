@@ -344,12 +344,11 @@ namespace Quarevel.Controls
                 // This call is required by the Windows.Forms Designer.
                 InitializeComponent();
 
-                int ebTypeTemp = method;
                 KMenuStripRenderer kmsr;
 
                 // Tone-mapping and blending values share one integer range, so the same number
                 // selects the default label for either kind.
-                switch (ebTypeTemp)
+                switch (method)
                 {
                     case (int)EToneMappingMethod.ToneCompressor:
                         mnuItmDefault.Text = LocalText.TextPresetThumbnailsCompressorDefault;

@@ -139,9 +139,8 @@ namespace Quarevel.Controls.ToneMapping
         {
             // Resizing runs only when the expanded state flips, so repeated calls with the same
             // value do not keep growing the control.
-            bool stateChanged = this.expanded != expanded;
             int direction = expanded ? 1 : -1;
-            if (stateChanged)
+            if (this.expanded != expanded)
             {
                 this.expanded = expanded;
                 // This is ±12 px. Each button gets half of it, 6 px.
@@ -160,8 +159,7 @@ namespace Quarevel.Controls.ToneMapping
                     Font fnt = initLightBtnFont;
                     float size = fnt.Size;
                     if (expanded) { size += .25f; }
-                    Font fntNew = new Font(fnt.FontFamily.ToString(), size, fnt.Style, fnt.Unit, fnt.GdiCharSet);
-                    button.Font = fntNew;
+                    button.Font = new Font(fnt.FontFamily.ToString(), size, fnt.Style, fnt.Unit, fnt.GdiCharSet);
                     // btnHigh and btnMax stay in place, and the other buttons shift by the same 6
                     // px their width changes.
                     if ((button != this.btnHigh) && (button != this.btnMax))
