@@ -153,7 +153,7 @@ namespace Quarevel.Controls
                         // Bounded by PreviewWidth x PreviewHeight, 120 x 90 by default.
                         // StretchImage scales the bitmap to exactly that size.
                         this.imgPreview.Size = thumbnail.GetPreviewSize(PreviewWidth, PreviewHeight);
-                        this.imgPreview.Image = (Image)thumbnail.GetAsBitmap();
+                        this.imgPreview.Image = thumbnail.GetAsBitmap();
                         this.imgPreview.Visible = this.chkShowPreview.Checked;
                         MiscUtils.TraceMsg(">> this.imgPreview.Image={0}", (imgPreview == null) ? "null" : "not null");
                     }

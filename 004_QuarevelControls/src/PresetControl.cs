@@ -1392,7 +1392,7 @@ namespace Quarevel.Controls
 
                     if (isDefault)
                     {
-                        tmpSettings = (XmpSettings)setting.GetCopy();
+                        tmpSettings = setting.GetCopy();
                         tmpSettings.SetDefault();
                         if (tmpSettings.Equals(setting))
                         {
@@ -1404,7 +1404,7 @@ namespace Quarevel.Controls
 
                     if (pmenu.DropDownItems.Count == 0)
                     {
-                        tmpSettings = (XmpSettings)setting.GetCopy();
+                        tmpSettings = setting.GetCopy();
                         if (tmpSettings.EqualsFile(GetXmpFileName(pmenu)))
                         {
                             CheckOnly((ToolStripMenuItem)item);
@@ -1415,7 +1415,7 @@ namespace Quarevel.Controls
 
                     foreach (PresetComboMenuItem item2 in pmenu.DropDownItems)
                     {
-                        tmpSettings = (XmpSettings)setting.GetCopy();
+                        tmpSettings = setting.GetCopy();
                         if (tmpSettings.EqualsFile(GetXmpFileName(item2)))
                         {
                             this.CheckOnly(item2);

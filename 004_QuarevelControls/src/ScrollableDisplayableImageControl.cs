@@ -336,8 +336,8 @@ namespace Quarevel.Controls
                 // Scroll offsets divided by ZoomFactor, rounded by adding 0.5. For example, offset
                 // 300 at zoom 2 gives 150. SetZoom compares the result with Photo.Width.
                 return new Rectangle(
-                    scrollHorizontal.Visible ? (int)(this.ScrollHorizontalValue / this.ZoomFactor + 0.5f) : (int)0,
-                    scrollVertical.Visible ? (int)(ScrollVerticalValue / this.ZoomFactor + 0.5f) : (int)0,
+                    scrollHorizontal.Visible ? (int)(this.ScrollHorizontalValue / this.ZoomFactor + 0.5f) : 0,
+                    scrollVertical.Visible ? (int)(ScrollVerticalValue / this.ZoomFactor + 0.5f) : 0,
                     (int)(ClientImageWidth / this.ZoomFactor + 0.5f),
                     (int)(ClientImageHeight / this.ZoomFactor + 0.5f));
             }

@@ -36,9 +36,9 @@ namespace Quarevel.Controls.ToneMapping
                 // Sticky settings start from the last values kept. Otherwise the tone compressor
                 // defaults are used.
                 if (hasStickySettings)
-                    ((XmpSettings)this.settings).SetSticky();
+                    this.settings.SetSticky();
                 else
-                    ((XmpSettings)this.settings).SetDefault();
+                    this.settings.SetDefault();
                 this.SetSliderValues();
 
                 this.sldBrightnessTC.SliderValueChanged += new KSlider.SliderValueHandler(this.SlidersValueChanged);
@@ -151,7 +151,7 @@ namespace Quarevel.Controls.ToneMapping
         }
         public void Reset()
         {
-            ((XmpSettings)this.CurrentSettings).SetDefault();
+            this.CurrentSettings.SetDefault();
             this.SetSliderValues();
         }
         public override void SetSliderValues()
