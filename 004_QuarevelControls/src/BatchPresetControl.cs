@@ -417,7 +417,7 @@ namespace Quarevel.Controls
 							int currentMethodNumber = InteropPM.ParseXmp(fileName, -1, null);
 
 							// Skip multi-file & single file XMP files if doing batch processing of 1 file only
-							if (singleFile && (currentMethodNumber >= 10))
+							if (singleFile && (currentMethodNumber >= (int)EBlendingType.Fusion))
 								continue;
 
 							// The preset name is the file name without its last extension.
@@ -592,7 +592,7 @@ namespace Quarevel.Controls
 				if (RegistryAccess.LastSettingsUsed == LocalText.TextTxtAve)	// Exposure Fusion bracketed was used
 					previousPresetItem.ProcessingMethod = PresetsCategoriesBatchBracketed;
 				else if (RegistryAccess.LastSettingsUsed == LocalText.TextPresetThumbnailsFusionAuto)	// Exposure Fusion single file was used
-					previousPresetItem.ProcessingMethod = 12;
+					previousPresetItem.ProcessingMethod = (int)EBlendingType.FusionAuto;
 				else
 					previousPresetItem.ProcessingMethod = InteropPM.ParseXmp(RegistryAccess.LastSettingsUsed, -1, null);
 
