@@ -93,9 +93,9 @@ namespace Quarevel.Controls
             }
         }
 
-        public CropController(DisplayableImageControl ctrl2Control)
+        public CropController(DisplayableImageControl imageControl)
         {
-            ctrlImage = ctrl2Control;
+            ctrlImage = imageControl;
             CropRectangle = Rectangle.Empty;
             CropRectangleImageUnits = Rectangle.Empty;
         }

@@ -1838,11 +1838,11 @@ namespace Quarevel.Controls
                                                 );
                                         }
                                     }
-                                    catch (Exception ku)
+                                    catch (Exception ex)
                                     {
                                         // A failed conversion is logged, and the buffer keeps
                                         // whatever it held.
-                                        MiscUtils.TraceMsg("ControlDisplay Caught:\n {0}", ku);
+                                        MiscUtils.TraceMsg("ControlDisplay Caught:\n {0}", ex);
                                         MiscUtils.TraceMsg("Image Dump is:\n{0}", photoImage.GetDebugDump());
                                     }
                                 }
