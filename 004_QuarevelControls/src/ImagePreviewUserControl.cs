@@ -28,13 +28,13 @@ namespace Quarevel.Controls
 
 		public int PreviewWidth
 		{ 
-			get { return this.pw;}
-			set { this.pw =value;}
+			get { return this.previewWidth;}
+			set { this.previewWidth =value;}
 		}
 		public int PreviewHeight
 		{
-			get { return this.ph;}
-			set { this.ph =value;}
+			get { return this.previewHeight;}
+			set { this.previewHeight =value;}
 		}
 
 		public bool ShowPreview
@@ -43,8 +43,8 @@ namespace Quarevel.Controls
 			set { this.chkShowPreview.Checked =value;}
 		}
 
-		private int pw=120;
-		private int ph=90;
+		private int previewWidth=120;
+		private int previewHeight=90;
 
 		public ImagePreviewUserControl() 
 		{
