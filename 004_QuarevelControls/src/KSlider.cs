@@ -675,7 +675,7 @@ namespace Quarevel.Controls
 		}
 
 		/// <summary>
-		/// This function call will raise the KSliderValueChnaged event that 
+		/// This function call will raise the SliderValueChanged event that 
 		/// indicates that the value of the slider has changed.
 		/// </summary> 
 		private void RaiseValueChanged( float val )
@@ -686,7 +686,7 @@ namespace Quarevel.Controls
 			OnPropertyChanged( new PropertyChangedEventArgs("CurrentValue") );
 		}
 		/// <summary>
-		/// This function call will raise the KSliderValueChnaged event that 
+		/// This function call will raise the SliderValueChanged event that 
 		/// indicates that the value of the slider has changed.
 		/// </summary> 
 		private void RaiseValueChanged()
@@ -695,7 +695,7 @@ namespace Quarevel.Controls
 		}
 
 		/// <summary>
-		/// This function call will raise the KSliderValueChnaging event that 
+		/// This function call will raise the SliderValueChanging event that 
 		/// indicates that the value of the slider has changed.
 		/// </summary> 
 		private void RaiseValueChanging( float val )
@@ -705,7 +705,7 @@ namespace Quarevel.Controls
 			OnPropertyChanged( new PropertyChangedEventArgs("CurrentValue") );
 		}
 		/// <summary>
-		/// This function call will raise the KSliderValueChnaging event that 
+		/// This function call will raise the SliderValueChanging event that 
 		/// indicates that the value of the slider has changed.
 		/// </summary> 
 		private void RaiseValueChanging()
@@ -1167,7 +1167,7 @@ namespace Quarevel.Controls
 			this.Refresh();
 			this.RaiseValueChanging();
 			
-			// since the timer will raise the event KSliderValueChanged if the value has changed 
+			// since the timer will raise the event SliderValueChanged if the value has changed 
 			// during period of time, the timer has to be set up after the value is set.
 			this.startWheelTimer();
 		}
