@@ -43,8 +43,8 @@ namespace Quarevel.Controls
 			set { this.chkShowPreview.Checked =value;}
 		}
 
-		private int previewWidth=120;
-		private int previewHeight=90;
+		private int previewWidth=GarroLio.QuarevelConstants.DefaultPreviewWidth;
+		private int previewHeight=GarroLio.QuarevelConstants.DefaultPreviewHeight;
 
 		public ImagePreviewUserControl() 
 		{
