@@ -129,10 +129,10 @@ namespace Quarevel.Controls
                         if (img.IsRaw || img.ImageFormat == GarroLio.EImageFormatType.ePNG)
                         {
 
-                            if (img.Flip == 5 || img.Flip == 6)
+                            if (img.Flip == GarroLio.EOrientation.Rotate270CW || img.Flip == GarroLio.EOrientation.Rotate90CW)
                             {
                                 int rotation = 90;
-                                if (img.Flip == 5)
+                                if (img.Flip == GarroLio.EOrientation.Rotate270CW)
                                     rotation = 270;
                                 GarroLio.PBuffer pBuffer = InteropWrapper.GetRotatedLdr(thumbnail, rotation);
                                 // Width and height are swapped only when a turned buffer comes
