@@ -260,7 +260,7 @@ namespace Quarevel.Controls
         private void RenderSelectedItem(ToolStripItemRenderEventArgs e)
         {
             // Draw contour in window
-            Rectangle srcRect = new Rectangle(1, 0, e.Item.Width - 1, e.Item.Height + 1);
+            Rectangle destRect = new Rectangle(1, 0, e.Item.Width - 1, e.Item.Height + 1);
             Bitmap[] imgComp = null;
 
             if (e.Item.Enabled)
@@ -270,9 +270,9 @@ namespace Quarevel.Controls
 
             // The first rectangle is the destination on the item; the second trims 5 px from each
             // side of the joined bitmap as the source.
-            Bitmap bord = ControlImages.BuildJoinedControl(imgComp, srcRect.Size, false);
-            Rectangle dstRect = new Rectangle(5, 5, bord.Width - 10, bord.Height - 10);
-            e.Graphics.DrawImage(bord, srcRect, dstRect, GraphicsUnit.Pixel);
+            Bitmap bord = ControlImages.BuildJoinedControl(imgComp, destRect.Size, false);
+            Rectangle sourceRect = new Rectangle(5, 5, bord.Width - 10, bord.Height - 10);
+            e.Graphics.DrawImage(bord, destRect, sourceRect, GraphicsUnit.Pixel);
         }
     }
 }
