@@ -1121,17 +1121,17 @@ namespace Quarevel.Controls
                 return false;
             if (m.Msg == WM_MOUSEWHEEL)
             {
-                IntPtr mwg = NativeMethods.GetWindowUnderCursor();
+                IntPtr windowUnderCursor = NativeMethods.GetWindowUnderCursor();
                 // Reacts only when the window under the cursor is this control's own handle. A
                 // wheel over a child scrollbar is left to that scrollbar.
-                if ( parent.Handle == mwg)
+                if ( parent.Handle == windowUnderCursor)
                 {
                     // For WM_MOUSEWHEEL, lParam packs the cursor position in screen coordinates: x
                     // in the low 16 bits, y in the high 16 bits.
                     int x = m.LParam.ToInt32() & 0xFFFF;
                     int y = m.LParam.ToInt32() >> 16;
-                    Point ctr = parent.PointToScreen(Point.Empty);
-                    if (x >= ctr.X && y >= ctr.Y && x <= ctr.X + parent.Width && y <= ctr.Y + parent.Height)
+                    Point origin = parent.PointToScreen(Point.Empty);
+                    if (x >= origin.X && y >= origin.Y && x <= origin.X + parent.Width && y <= origin.Y + parent.Height)
                     {
                         int d = 0;
                         // The wheel delta is the signed high word of wParam. On 64-bit, the value
