@@ -136,7 +136,7 @@ namespace QuarevelPro
 			fusionPanel.AutoScroll = true;
 			fusionPanel.Dock = DockStyle.Right;
 			fusionPanel.Width = 300;
-			fusionPanel.BackColor = Color.FromArgb(96, 96, 96);
+			fusionPanel.BackColor = QuarevelConstants.ColorBackDark;
 
 			Label title = new Label();
 			title.Text = LocalText.GetMethodName(EBlendingType.Fusion);
