@@ -146,7 +146,7 @@ namespace Quarevel.Controls
         public Size ScaledSize
         {
             // SizeF.ToSize truncates, as ImageWidth and ImageHeight do.
-            get { return new SizeF (Photo.Width*ScaledFactor, Photo.Height*ScaledFactor).ToSize(); }
+            get { return new SizeF ((float)(Photo.Width*ScaledFactor), (float)(Photo.Height*ScaledFactor)).ToSize(); }
         }
 
 		/// <summary>

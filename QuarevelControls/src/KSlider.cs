@@ -1283,11 +1283,11 @@ namespace Quarevel.Controls
 				// Ten ticks span wndWidth and every tenth one is big. A 187 px trail gives a
 				// trailRect width of 189 and spacing of 18.8, with ticks at 0, 18.8 up to 188.
 				// That makes eleven ticks, big at the first and last.
-				float tinyTicksCount = groups / (float) gradEvery;
+				float tinyTicksCount = (float)groups / (float) gradEvery;
 				for( float counter=0; counter<=trailRect.Width; counter+=tinyTicksCount)
 				{
 					Bitmap bm = i % gradEvery == 0 ? imageGraduationBigNow : imageGraduationSmallNow;
-					float xo = counter;
+					float xo = (float)(counter);
 					// Centres each tick image on x + 6, so an 8 px tick starts 1 px right of the
 					// counter.
 					xo += 6 - (float)(bm.Width/2+1);
