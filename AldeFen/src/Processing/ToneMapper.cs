@@ -736,8 +736,7 @@ namespace AldeFen.Processing
                         int ret = InteropPM.pm_downsample(w, h, srcRowStride, DownsampleWidth, DownsampleHeight, dstRowStride, spp, this.bpsOut, outputBuffer, 0L, outputScaledBuffer, 0L);
 
                         outputBuffer.Dispose();
-                        outputBuffer = outputScaledBuffer.GetNewRef();
-                        outputScaledBuffer.Dispose();
+                        outputBuffer = outputScaledBuffer;
 
                         // Since we have the new scaled buffer, assign this one to be saved 
                         this.SavedProcessedBuffer = PBuffer.GetNewRef(outputBuffer);            // ref, since it's owned by "PhotoImage" class now
