@@ -68,7 +68,8 @@ namespace Quarevel.Controls.ToneMapping
                 // This mutes only the notification that CheckedChanged raises.
                 // RaiseLightSmoothingChanged turns notifications back on, so the flag is cleared
                 // only when the checked state is about to change.
-                this.notifyChanges = (this.chkPresetsMode.Checked == value) && this.notifyChanges;
+                if (this.chkPresetsMode.Checked != value)
+                    this.notifyChanges = false;
                 this.chkPresetsMode.Checked = value;
             }
         }
