@@ -211,7 +211,6 @@ namespace Quarevel.Tests.AldeFen
 		{
 			PhotoImage photo = Ldr(16, false);
 			string path = File("narrowed.tif");
-			MainForm.SaveAs(photo, File("narrowed.jpg"), Filter(16, "jpg"));
 			MainForm.SaveAs(photo, path, Filter(16, "tif", "16"));
 			using (PhotoImage opened = new PhotoImage(path, false))
 			{
