@@ -879,11 +879,10 @@ namespace Quarevel.Controls
 							if( this.smallValue <= 1.01f )
 								lx = Math.Max(e.X - this.CursorVisibleRect.Width / 2, 0);
 
-							// Maps the click x to a value. It rounds to one decimal when
-							// smallValue is exactly 0.1f and to a whole number otherwise. With
-							// range 0..100, smallValue 1 and a 187 px trail, lx 94 gives 94 * 100
-							// / 187 = 50.3, stored as 50.
-							this.curValue = (float)Math.Round(((float)lx * valueRange) / trailWidth * smallValue + minValue, smallValue == 0.1f ? 1 : 0);
+							// Maps the click x to a value, rounded to the nearest whole smallValue
+							// step. With range 0..100, smallValue 1 and a 187 px trail, lx 94 gives
+							// 94 * 100 / 187 = 50.3 steps, stored as 50.
+							this.curValue = (float)Math.Round(((float)lx * valueRange) / trailWidth) * smallValue + minValue;
 							this.Invalidate();
 							this.RaiseValueChanged();
 						}
@@ -896,7 +895,7 @@ namespace Quarevel.Controls
 
 						// Uses the same mapping as the left trail, capped at maxValue for clicks
 						// past the end of the trail.
-						this.curValue = (float)Math.Round(Math.Min((float)lx * valueRange / trailWidth * smallValue + minValue, maxValue), smallValue == 0.1f ? 1 : 0 );
+						this.curValue = Math.Min((float)Math.Round((float)lx * valueRange / trailWidth) * smallValue + minValue, maxValue);
 						this.Invalidate();
 						this.RaiseValueChanged();
 					}

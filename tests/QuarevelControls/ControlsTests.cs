@@ -85,6 +85,23 @@ namespace Quarevel.Tests.Controls
 		}
 
 		[Fact]
+		public void ClickingTheSliderTrailsMovesToTheNearestStep()
+		{
+			// Range 0..1 in steps of 0.01 with the value at 0.4: the cursor covers x 73 to 86.
+			KSlider slider = new KSlider();
+			slider.InitSlider();
+
+			Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 56, 5, 0));
+			Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 56, 5, 0));
+			Assert.Equal(0.27, slider.CurrentValue, 4);
+
+			slider.InitSlider();
+			Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 150, 5, 0));
+			Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 150, 5, 0));
+			Assert.Equal(0.77, slider.CurrentValue, 4);
+		}
+
+		[Fact]
 		public void PushingAButtonOfAGroupReleasesTheOthers()
 		{
 			Panel group = new Panel();
