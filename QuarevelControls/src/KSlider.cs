@@ -1150,7 +1150,7 @@ namespace Quarevel.Controls
 			float scrollCount = (float)e.Delta / (float)System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
 			
 			if( this.shiftKeyDown )
-				scrollCount *= this.bigValue;
+				scrollCount *= this.bigValue / this.smallValue;
 			
 			float newValue = this.curValue + scrollCount * this.smallValue;
 			

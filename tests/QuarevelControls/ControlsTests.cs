@@ -102,6 +102,18 @@ namespace Quarevel.Tests.Controls
 		}
 
 		[Fact]
+		public void TheWheelWithShiftHeldMovesTheSliderByTheBigStep()
+		{
+			KSlider slider = new KSlider();
+			slider.CurrentValue = 0.4f;
+
+			Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.ShiftKey | Keys.Shift));
+			Raise(slider, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 50, 5, SystemInformation.MouseWheelScrollDelta));
+			// As with Shift and an arrow key, the step is BigValue (0.1), not SmallValue (0.01).
+			Assert.Equal(0.5, slider.CurrentValue, 4);
+		}
+
+		[Fact]
 		public void PushingAButtonOfAGroupReleasesTheOthers()
 		{
 			Panel group = new Panel();
