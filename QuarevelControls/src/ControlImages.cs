@@ -437,16 +437,18 @@ namespace Quarevel.Controls
 
                     if (x + inW > outW)
                     {
-                        xw = outW - inW;
+                        xw = outW - x;
                     }
 
                     if (y + inH > outH)
                     {
-                        yh = outH - inH;
+                        yh = outH - y;
                     }
 
 
                     Rectangle outRect = new Rectangle(x, y, xw, yh);
+                    // A partial tile takes the pattern's top-left part at its own size.
+                    srcRect.Size = outRect.Size;
 
                     g.DrawImage(pattern, outRect, srcRect, GraphicsUnit.Pixel);
 

@@ -1,0 +1,29 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Quarevel.Controls;
+using Xunit;
+
+namespace Quarevel.Tests.Controls
+{
+	public class ControlImagesTests
+	{
+		[Fact]
+		public void TheLastPartialTileIsCutNotStretched()
+		{
+			using (Bitmap pattern = new Bitmap(8, 8))
+			{
+				for (int x = 0; x < 8; x++)
+					for (int y = 0; y < 8; y++)
+						pattern.SetPixel(x, y, Color.FromArgb(255, x * 30, y * 30, 0));
+
+				// The corner tile at (16, 16) is the pattern's top-left 4×4.
+				using (Bitmap tiled = ControlImages.TilePattern(pattern, new Size(20, 20)))
+				{
+					for (int x = 16; x < 20; x++)
+						for (int y = 16; y < 20; y++)
+							Assert.Equal(pattern.GetPixel(x - 16, y - 16), tiled.GetPixel(x, y));
+				}
+			}
+		}
+	}
+}
