@@ -575,9 +575,9 @@ namespace Quarevel.Controls
 					else // group row with stretchable image
 						height = sHeight;
 
-                    // Scaling applies only when the width shrinks by more than 1%. The ceilings
-                    // round each cell up, so a row can total a pixel more than the control and be
-                    // clipped at its edge.
+                    // Scaling applies only when the width or the height shrinks by more than 1%. The
+                    // ceilings round each cell up, so a row can total a pixel more than the control
+                    // and be clipped at its edge.
                     if (((i == 0) || (i == 2)) && (stretchV <= 0.99f)) // adjust height of corners and top and bottom slices
                     {
                         height = (int)Math.Ceiling(height * stretchV);
@@ -585,7 +585,7 @@ namespace Quarevel.Controls
                     }
                     else // adjust width
                     {
-                        if (stretchV <= 0.99f)
+                        if (stretchV <= 0.99f || stretchH <= 0.99f)
                         {
                             width = (int)Math.Ceiling(width * stretchV);
                             height = (int)Math.Ceiling(height * stretchH);

@@ -25,5 +25,22 @@ namespace Quarevel.Tests.Controls
 				}
 			}
 		}
+
+		[Fact]
+		public void AControlShorterThanItsSlicesShowsItsBottomRow()
+		{
+			// Red above, blue in the bottom 8 px margin.
+			Bitmap skin = new Bitmap(24, 24);
+			using (Graphics g = Graphics.FromImage(skin))
+			{
+				g.Clear(Color.Red);
+				g.FillRectangle(Brushes.Blue, 0, 16, 24, 8);
+			}
+			Bitmap[] slices = ControlImages.SliceImage(skin, 8);
+
+			Bitmap joined = ControlImages.BuildJoinedControl(slices, new Size(40, 12), false);
+
+			Assert.Equal(Color.Blue.ToArgb(), joined.GetPixel(20, 11).ToArgb());
+		}
 	}
 }
