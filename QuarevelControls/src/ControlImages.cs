@@ -303,9 +303,10 @@ namespace Quarevel.Controls
 
         public static Bitmap[] SliceImage(Bitmap srcImage, bool vertical, int imgIdx, Size itemSize, Padding margin) // inherited slicing parameters for image sequence
         {
-            // Cached by source bitmap reference, then itemSize, then imgIdx.
+            // Cached by source bitmap reference, then itemSize, then imgIdx with orientation and margin.
             Hashtable sizeH = null;
             Hashtable imgIdxH = null;
+            Tuple<int, bool, Padding> imgKey = Tuple.Create(imgIdx, vertical, margin);
 
             if (slicedImages.ContainsKey(srcImage))
             {
@@ -313,9 +314,9 @@ namespace Quarevel.Controls
                 if (sizeH.ContainsKey(itemSize))
                 {
                     imgIdxH = sizeH[itemSize] as Hashtable;
-                    if (imgIdxH.ContainsKey(imgIdx))
+                    if (imgIdxH.ContainsKey(imgKey))
                     {
-                        return (Bitmap[])imgIdxH[imgIdx];
+                        return (Bitmap[])imgIdxH[imgKey];
                     }
                 }
                 else
@@ -376,7 +377,7 @@ namespace Quarevel.Controls
                 yoffset += ih;
             }
 
-            imgIdxH[imgIdx] = imgs; // hash control elements under the given image index
+            imgIdxH[imgKey] = imgs; // hash control elements under the given image index, orientation and margin
 
             return imgs;
         }

@@ -42,5 +42,22 @@ namespace Quarevel.Tests.Controls
 
 			Assert.Equal(Color.Blue.ToArgb(), joined.GetPixel(20, 11).ToArgb());
 		}
+
+		[Fact]
+		public void SlicingWithAnotherMarginOrOrientationCutsAnew()
+		{
+			// A 16×16 skin of 8×8 cells: frame 1 is the bottom-left cell down the strip and the
+			// top-right cell across it.
+			Bitmap skin = new Bitmap(16, 16);
+			using (Graphics g = Graphics.FromImage(skin))
+			{
+				g.FillRectangle(Brushes.Red, 8, 0, 8, 8);
+				g.FillRectangle(Brushes.Blue, 0, 8, 8, 8);
+			}
+
+			Assert.Equal(2, ControlImages.SliceImage(skin, true, 1, new Size(8, 8), 2)[0].Width);
+			Assert.Equal(3, ControlImages.SliceImage(skin, true, 1, new Size(8, 8), 3)[0].Width);
+			Assert.Equal(Color.Red.ToArgb(), ControlImages.SliceImage(skin, false, 1, new Size(8, 8), 3)[4].GetPixel(1, 1).ToArgb());
+		}
 	}
 }
