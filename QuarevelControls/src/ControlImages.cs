@@ -837,7 +837,8 @@ namespace Quarevel.Controls
         /// <summary>
         /// The old width is measured from ctrl.Text, so Text is replaced only after measuring. By
         /// default the control grows to the left and keeps its right edge. Example: X 100, width 80
-        /// and text 15 px wider give X 85, width 95. moveRight flips the sign of the change.
+        /// and text 15 px wider give X 85, width 95. moveRight moves X the other way instead (X 115),
+        /// and the width still becomes 95.
         /// </summary>
         public static void LocalizeControlAndAdjustLocation(Control ctrl, string newText, bool moveRight, bool changeLoc, bool changeSize)
         {
@@ -846,9 +847,9 @@ namespace Quarevel.Controls
             
             using (Graphics g = Graphics.FromHwnd(ctrl.Handle))
             {
-                int widthDelta = GetTextSizeDifference(g, ctrl.Font, newText, ctrl.Text) * (moveRight ? -1 : 1);
+                int widthDelta = GetTextSizeDifference(g, ctrl.Font, newText, ctrl.Text);
 
-                loc.X = loc.X - widthDelta;
+                loc.X = loc.X - widthDelta * (moveRight ? -1 : 1);
 
                 // Clamping keeps X at 0 or more, but the width still changes by the full delta, so
                 // the right edge then moves.

@@ -8,6 +8,20 @@ namespace Quarevel.Tests.Controls
 	public class ControlImagesTests
 	{
 		[Fact]
+		public void ALongerTextWidensTheControlAlsoWhenItMovesRight()
+		{
+			using (Label label = new Label())
+			{
+				label.Text = "Go";
+				label.Bounds = new Rectangle(100, 10, 50, 20);
+
+				ControlImages.LocalizeControlAndAdjustLocation(label, "Go on to the next step", true);
+
+				Assert.True(label.Width > 50);
+			}
+		}
+
+		[Fact]
 		public void TheLastPartialTileIsCutNotStretched()
 		{
 			using (Bitmap pattern = new Bitmap(8, 8))
