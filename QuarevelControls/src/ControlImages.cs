@@ -709,6 +709,8 @@ namespace Quarevel.Controls
 
 
         static PrivateFontCollection customFonts = null;
+        // The memory behind each font added to customFonts, which reads it for as long as it lives.
+        static List<IntPtr> customFontMemory = new List<IntPtr>();
 
         [DllImport("gdi32.dll")]
         private static extern IntPtr AddFontMemResourceEx(IntPtr pbFont, uint cbFont, IntPtr pdv, [In] ref uint pcFonts);
@@ -754,12 +756,12 @@ namespace Quarevel.Controls
                     fontStream.Read(fontdata, 0, (int)fontStream.Length);
                     System.Runtime.InteropServices.Marshal.Copy(fontdata, 0, fontPtr, (int)fontStream.Length);
                     uint dummy = 0;
-                    // The same buffer is registered with GDI and with the collection before it is
-                    // freed.
+                    // The same buffer is registered with GDI and with the collection, and is kept
+                    // for as long as the collection uses it.
                     AddFontMemResourceEx(fontPtr, (uint)fontdata.Length, IntPtr.Zero, ref dummy);
                     customFonts.AddMemoryFont(fontPtr, (int)fontStream.Length);
                     fontStream.Close();
-                    System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fontPtr);
+                    customFontMemory.Add(fontPtr);
                     // The newly added family is taken to be the last entry in Families.
                     fontIdx = customFonts.Families.Length - 1;
                 }
