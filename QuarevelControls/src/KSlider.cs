@@ -776,7 +776,7 @@ namespace Quarevel.Controls
 
 		protected override void OnMouseEnter(EventArgs e) {
 			this.activationTimer.Start();
-			base.OnMouseHover( e );
+			base.OnMouseEnter( e );
 			// If Ctrl is already held on entry, the slider takes focus straight away and is marked
 			// as hover activated.
 			if( !Focused ) {

@@ -114,6 +114,18 @@ namespace Quarevel.Tests.Controls
 		}
 
 		[Fact]
+		public void ThePointerEnteringTheSliderRaisesMouseEnter()
+		{
+			KSlider slider = new KSlider();
+			List<string> raised = new List<string>();
+			slider.MouseEnter += (sender, e) => raised.Add("enter");
+			slider.MouseHover += (sender, e) => raised.Add("hover");
+
+			Raise(slider, "OnMouseEnter", EventArgs.Empty);
+			Assert.Equal(new[] { "enter" }, raised);
+		}
+
+		[Fact]
 		public void PushingAButtonOfAGroupReleasesTheOthers()
 		{
 			Panel group = new Panel();
