@@ -257,5 +257,28 @@ namespace Quarevel.Tests.AldeFen
 				Assert.Null(generator.OutputPhoto);
 			}
 		}
+
+		[Fact]
+		public void AMergeWithGhostRemovalThatFailsReportsItsError()
+		{
+			// Images that are HDR already, which the engine does not merge, with ghost removal asked for.
+			PhotoImage[] photos = new PhotoImage[2];
+			for (int i = 0; i < 2; i++)
+			{
+				photos[i] = new PhotoImage(Width, Height, 3, 32, EImageFormatType.Hdr, EPhotoImageType.Hdr);
+				photos[i].ImageBuffer = MemoryManager.AllocOptimal(photos[i].GetImageBufferSize(), false);
+			}
+			using (HdrGenerator generator = new HdrGenerator())
+			{
+				generator.InputPhotos = photos;
+				generator.UseGlobalBuffer = false;
+				generator.AlignImages = false;
+				generator.GhostingType = EGhostingType.DetectAndRemove;
+				generator.SetDelta(new float[] { 1, 4 });
+				QuarevelException e = Assert.Throws<QuarevelException>(() => generator.ExecuteProcess());
+				Assert.StartsWith("Error while merging to HDR", e.Message);
+				Assert.Null(generator.OutputPhoto);
+			}
+		}
 	}
 }

@@ -458,6 +458,7 @@ namespace AldeFen.Processing {
 							);
 							status = InteropPM.pm_hdr_merge(HandleCallBack, CurveTypeInt, NbImages, w, h, spp, bpsIn, 0, curve, -1.0f, deltaT, imagesBuffer, minMaxMean, imagesBufferFull, cntExpo * sizePhoto);
 							MiscUtils.TraceMsg("pm_hdr_merge returned: {0}", status);
+							if (status < 0) throw new QuarevelException(String.Format("Error while merging to HDR: {0}", status));
 							unghostedPixRatios = null;
 							GC.Collect();
 
