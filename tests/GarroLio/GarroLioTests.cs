@@ -110,6 +110,20 @@ namespace Quarevel.Tests.Core
 			Assert.Equal(0, a[2]);
 			MemoryManager.FreeMem(a);
 		}
+
+		[Fact]
+		public void AClientBufferIsFreedAfterTheManagerCameOn()
+		{
+			// No manager yet, as at the program's start: the managed allocation turns one on.
+			FieldInfo instance = typeof(MemoryManager).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+			object inUse = instance.GetValue(null);
+			instance.SetValue(null, null);
+			MemoryManager.Initialize(false, true);
+			PBuffer a = MemoryManager.AllocMem(8);
+			MemoryManager.AllocOptimal(8, false).Dispose();
+			instance.SetValue(null, inUse);
+			MemoryManager.FreeMem(a);
+		}
 	}
 
 	public class FileUtilsTests

@@ -318,10 +318,11 @@ namespace GarroLio {
     public static void FreeMem(PBuffer buffer2Free) {
       if (buffer2Free == null)
         return;
-      if (useManager)
+      // Client buffers are HGlobal memory even when the manager came on after they were made.
+      if (useManager && buffer2Free.BufferType != PBuffer.EBufferType.ClientSide)
         Instance.Free(buffer2Free);
       else
-        FreeMem(buffer2Free.Address);
+        Marshal.FreeHGlobal(buffer2Free.Address);
     }
 
     //________________________________________________________________
