@@ -124,6 +124,18 @@ namespace Quarevel.Tests.Core
 			instance.SetValue(null, inUse);
 			MemoryManager.FreeMem(a);
 		}
+
+		[Fact]
+		public void FindPBufferSkipsUnsharedBuffers()
+		{
+			MemoryManager.Initialize(true, true);
+			PBuffer unshared = MemoryManager.AllocMem(4, false);
+			PBuffer shared = MemoryManager.AllocMem(4, true);
+			object manager = typeof(MemoryManager).GetProperty("Instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Assert.Same(shared, ((MemoryManager)manager).FindPBuffer(shared.Address));
+			MemoryManager.FreeMem(unshared);
+			MemoryManager.FreeMem(shared);
+		}
 	}
 
 	public class FileUtilsTests

@@ -153,9 +153,8 @@ namespace GarroLio {
     public PBuffer FindPBuffer(IntPtr ptr) {
       for (int cnt = 0; cnt < allocateds.Count; cnt++) {
         PBuffer curBuf = (PBuffer) allocateds[cnt];
-        // Address maps each buffer as it scans, so this search can attach every shareable block
-        // and throws on unshareable ones.
-        if (curBuf.Address == ptr)
+        // Only already-mapped buffers can match, because AddressIfMapped does not map.
+        if (curBuf.AddressIfMapped == ptr)
           return curBuf;
       }
       return null;
