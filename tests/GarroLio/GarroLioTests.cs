@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.IO.MemoryMappedFiles;
 using System.Reflection;
 using System.Windows.Forms;
 using GarroLio;
@@ -122,6 +124,16 @@ namespace Quarevel.Tests.Core
 			PBuffer a = MemoryManager.AllocMem(8);
 			MemoryManager.AllocOptimal(8, false).Dispose();
 			instance.SetValue(null, inUse);
+			MemoryManager.FreeMem(a);
+		}
+
+		[Fact]
+		public void AWideSharedBufferIsMappedWhole()
+		{
+			MemoryManager.Initialize(true, true);
+			PBuffer a = MemoryManager.AllocMem(typeof(float), 4, true);
+			IDictionary views = (IDictionary)typeof(SharedMemoryUtils).GetField("views", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Assert.Equal(a.FullLength, ((MemoryMappedViewAccessor)views[a.Address.ToInt64()]).Capacity);
 			MemoryManager.FreeMem(a);
 		}
 

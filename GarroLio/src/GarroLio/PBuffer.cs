@@ -215,12 +215,12 @@ namespace GarroLio {
       if (handle == IntPtr.Zero) {
         // The allocated flag keeps the server from being asked twice for the same named block.
         if (!allocated) {
-          ProcessingServerHandler.Instance.EnsureServerMemoryPresent(mappingName, len, shareable);
+          ProcessingServerHandler.Instance.EnsureServerMemoryPresent(mappingName, FullLength, shareable);
           allocated = true;
         }
         handle = SharedMemoryUtils.AttachToSharedMemory(mappingName);
       }
-      ptr = SharedMemoryUtils.MapSharedMemory(handle, 0, (ulong) len);
+      ptr = SharedMemoryUtils.MapSharedMemory(handle, 0, (ulong) FullLength);
     }
 
 
@@ -255,7 +255,7 @@ namespace GarroLio {
       // Seems to be necessary for nonmanaged code.  Otherwise you get these drops in performance before it is finally mapped.
       if(BufferType == EBufferType.ServerSide || BufferType == EBufferType.Shareable)
         if(!allocated) {
-          ProcessingServerHandler.Instance.EnsureServerMemoryPresent(mappingName, len, shareable);
+          ProcessingServerHandler.Instance.EnsureServerMemoryPresent(mappingName, FullLength, shareable);
           allocated = true;
         }
     }
