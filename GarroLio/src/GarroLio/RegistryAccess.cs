@@ -1871,8 +1871,8 @@ namespace GarroLio
         }
 
         /// <summary>
-        /// The rule is taken from the directory's ACL, including inherited entries, and is not
-        /// filtered by identity, so an allow entry for any account counts. An entry must grant
+        /// The rule is taken from the directory's ACL, including inherited entries, and only entries
+        /// for the current user or one of the user's groups count. An entry must grant
         /// every right in the mask; for example, Modify qualifies and WriteData alone does not. A
         /// deny entry is counted only when it too covers the whole mask. Any exception, such as a
         /// missing directory or unreadable security, gives false.
@@ -1893,6 +1893,7 @@ namespace GarroLio
             AuthorizationRuleCollection rules;
             try
             {
+                WindowsIdentity user = WindowsIdentity.GetCurrent();
                 ds = Directory.GetAccessControl(path);
                 if (ds == null)
                     return false;
@@ -1901,7 +1902,8 @@ namespace GarroLio
                     return false;
                 foreach (FileSystemAccessRule rule in rules)
                 {
-                    if ((rightsMask & rule.FileSystemRights) == rightsMask)
+                    if ((rightsMask & rule.FileSystemRights) == rightsMask &&
+                        (user.User.Equals(rule.IdentityReference) || user.Groups.Contains(rule.IdentityReference)))
                     {
                         if (rule.AccessControlType == AccessControlType.Allow)
                         {
