@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using AldeFen.Processing.Settings;
 using GarroLio;
 using Quarevel.Controls;
+using Quarevel.Controls.Blending;
 using Xunit;
 
 namespace Quarevel.Tests.Controls
@@ -214,6 +216,24 @@ namespace Quarevel.Tests.Controls
 				box.Focus();
 				Application.DoEvents();
 				Assert.True(form.Controls.OfType<TitleBar>().Single().Enabled);
+			}
+		}
+
+		[Fact]
+		public void RealisticSlidersStartAtTheStickySettings()
+		{
+			BlendingSettings sticky = new BlendingSettings(EBlendingType.Realistic, BlendingSettings.ESettingsType.Default);
+			sticky.RealisticStrength = 4.5f;
+			sticky.SaveSticky();
+			try
+			{
+				RealisticSlidersControl sliders = new RealisticSlidersControl(true);
+				Assert.Equal(4.5f, sliders.Strength);
+				Assert.Equal(4.5f, sliders.CurrentSettings.RealisticStrength);
+			}
+			finally
+			{
+				System.IO.File.Delete(sticky.StickyFileName);
 			}
 		}
 	}

@@ -91,13 +91,12 @@ namespace Quarevel.Controls.Blending {
                 settings.SetDefault();
             }
             
+            InitializeSliderValues();
             SetSliderValues();
 
             sldColorSaturation.Text = LocalText.TextEFC_SliderColorSaturation;
             sldSharpness.Text = LocalText.TextEFC_SliderSharpness;
             sldStrength.Text = LocalText.TextEFC_SliderStrength;
-
-            InitializeSliderValues();
 
             // One label delegate is shared by all six sliders.
             KSlider.SliderLabelFunction floatLabelFunction
