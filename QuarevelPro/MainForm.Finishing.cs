@@ -59,7 +59,7 @@ namespace QuarevelPro
 				// A crop box belongs to the image it was started on.
 				if (cropShown != imageView.Photo)
 					LeaveCropMode();
-				// CropController crops 8-bit images only.
+				// The menu offers the crop for LDR images only.
 				bool croppable = shown && imageView.Photo.IsLdr;
 				cropItem.Enabled = croppable;
 				applyCropItem.Enabled = croppable && crop != null && crop.CanCrop;

@@ -421,6 +421,12 @@ namespace Quarevel.Controls
                 {
                     imBuf = InteropWrapper.GetCroppedImage(image, rect);
                 }
+                else
+                {
+                    // An HDR buffer holds packed RGBE pixels: four 8-bit samples, rows unpadded.
+                    imBuf = MemoryManager.AllocOptimal((long)rect.Width * rect.Height * 4, false);
+                    InteropPM.extract_crop(1, image.Width, image.Height, 4, image.Width * 4, 8, rect.Width, rect.Height, rect.X, rect.Y, image.ImageBuffer, imBuf);
+                }
 
                 image.Width = rect.Width;
                 image.Height = rect.Height;

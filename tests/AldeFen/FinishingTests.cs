@@ -170,6 +170,26 @@ namespace Quarevel.Tests.AldeFen
 			}
 		}
 
+		[Fact]
+		public void CropOfAnHdrImageKeepsTheRectanglesPixels()
+		{
+			using (View view = new View())
+			{
+				PhotoImage photo = new PhotoImage(64, 48, 3, 32, EImageFormatType.Hdr, EPhotoImageType.Hdr);
+				photo.ImageBuffer = MemoryManager.AllocOptimal(64 * 48 * 4, false);
+				for (int i = 0; i < 64 * 48 * 4; i++)
+					photo.ImageBuffer.SetByte(i, (byte)(i * 7));
+				CropController crop = new CropController(view);
+
+				crop.CropImage(photo, new Rectangle(20, 10, 30, 20));
+
+				Assert.Equal(new Size(30, 20), new Size(photo.Width, photo.Height));
+				for (int y = 0; y < 20; y++)
+					for (int x = 0; x < 30 * 4; x++)
+						Assert.Equal((byte)(((10 + y) * 64 * 4 + 20 * 4 + x) * 7), photo.ImageBuffer.GetByte(y * 30 * 4 + x));
+			}
+		}
+
 		/// <summary>A scrollable view whose mouse can be driven.</summary>
 		private class ScrollView : ScrollableDisplayableImageControl
 		{
