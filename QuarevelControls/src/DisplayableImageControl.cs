@@ -1067,8 +1067,8 @@ namespace Quarevel.Controls
 				return;
 			}
 			
-			// If the factor is unchanged, SetZoom returns without refreshing. The new position is
-			// then drawn on the next paint, although the event fires now.
+			// If the factor is unchanged, SetZoom returns without refreshing, so a changed
+			// position is drawn here before the event fires.
 			bool positionChanged = this.x != x || this.y != y;
 
 			this.x = x;
@@ -1076,7 +1076,10 @@ namespace Quarevel.Controls
 			SetZoom(factor);
 			
 			if (positionChanged)
+			{
+				Refresh();
 				FireImagePositionChangedEvent();
+			}
 		}
 		#endregion
 

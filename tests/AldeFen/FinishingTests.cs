@@ -93,6 +93,14 @@ namespace Quarevel.Tests.AldeFen
 		/// <summary>A view whose mouse can be driven.</summary>
 		private class View : DisplayableImageControl
 		{
+			public int Paints;
+
+			protected override void OnPaint(PaintEventArgs e)
+			{
+				Paints++;
+				base.OnPaint(e);
+			}
+
 			public void Drag(int fromX, int fromY, int toX, int toY)
 			{
 				OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, fromX, fromY, 0));
@@ -228,6 +236,29 @@ namespace Quarevel.Tests.AldeFen
 				view.Move(90, 60);
 				view.Move(80, 40);
 				Assert.Equal(new Point(start.X + 20, start.Y + 60), view.ViewPort.Location);
+			}
+		}
+
+		[Fact]
+		public void ANewPositionAtTheSameZoomIsDrawn()
+		{
+			using (Form form = new Form())
+			using (View view = new View())
+			{
+				form.ClientSize = new Size(160, 100);
+				view.Dock = DockStyle.Fill;
+				view.DrawingMode = DisplayableImageControl.EDrawingMode.DrawDIB;
+				form.Controls.Add(view);
+				form.Show();
+				view.SetPhotoImage(Image(240, 140, Pattern));
+				view.SetZoomAndImagePosition(1f, 0, 0);
+				Application.DoEvents();
+				int paints = view.Paints;
+
+				view.SetZoomAndImagePosition(1f, 40, 20);
+				Application.DoEvents();
+
+				Assert.True(view.Paints > paints);
 			}
 		}
 
