@@ -236,10 +236,13 @@ namespace Quarevel.Tests.AldeFen
 			Assert.Equal(LocalText.TextMsgErrDim, e.Message);
 		}
 
-		[Fact]
-		public void AMergeThatFailsReportsItsError()
+		[Theory]
+		[InlineData(EGhostingType.None)]
+		[InlineData(EGhostingType.DetectAndRemove)]
+		public void AMergeThatFailsReportsItsError(EGhostingType ghosting)
 		{
-			// Images that are HDR already: the engine merges only 8 and 16-bit exposures.
+			// Images that are HDR already: the engine merges only 8 and 16-bit exposures, with or
+			// without ghost removal.
 			PhotoImage[] photos = new PhotoImage[2];
 			for (int i = 0; i < 2; i++)
 			{
@@ -251,29 +254,7 @@ namespace Quarevel.Tests.AldeFen
 				generator.InputPhotos = photos;
 				generator.UseGlobalBuffer = false;
 				generator.AlignImages = false;
-				generator.SetDelta(new float[] { 1, 4 });
-				QuarevelException e = Assert.Throws<QuarevelException>(() => generator.ExecuteProcess());
-				Assert.StartsWith("Error while merging to HDR", e.Message);
-				Assert.Null(generator.OutputPhoto);
-			}
-		}
-
-		[Fact]
-		public void AMergeWithGhostRemovalThatFailsReportsItsError()
-		{
-			// Images that are HDR already, which the engine does not merge, with ghost removal asked for.
-			PhotoImage[] photos = new PhotoImage[2];
-			for (int i = 0; i < 2; i++)
-			{
-				photos[i] = new PhotoImage(Width, Height, 3, 32, EImageFormatType.Hdr, EPhotoImageType.Hdr);
-				photos[i].ImageBuffer = MemoryManager.AllocOptimal(photos[i].GetImageBufferSize(), false);
-			}
-			using (HdrGenerator generator = new HdrGenerator())
-			{
-				generator.InputPhotos = photos;
-				generator.UseGlobalBuffer = false;
-				generator.AlignImages = false;
-				generator.GhostingType = EGhostingType.DetectAndRemove;
+				generator.GhostingType = ghosting;
 				generator.SetDelta(new float[] { 1, 4 });
 				QuarevelException e = Assert.Throws<QuarevelException>(() => generator.ExecuteProcess());
 				Assert.StartsWith("Error while merging to HDR", e.Message);
